@@ -1,0 +1,69 @@
+using System;
+using System.Runtime.Serialization;
+using FluentValidation.Results;
+using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Models;
+using PrisaDex.MLInfrastructure.Services;
+using PrisaDex.MCSPlatform.SDK.ViewModels;
+
+namespace PrisaDex
+{
+	/// <summary>
+	/// One calibration point pairing a magnet current with the field it produces.
+	/// </summary>
+	[DataContract(Namespace = "")]
+	[Serializable]
+	public class CurrentFieldRow : ModelBase
+	{
+		private double current;
+		private double field;
+
+		public CurrentFieldRow()
+			: this(0, 0)
+		{
+		}
+
+		/// <summary>
+		/// The hash is a per-instance id, not derived from Current and Field, so rows stay stable
+		/// as dictionary keys after edits.
+		/// </summary>
+		private readonly int hashCode = UniqueIdService.GetNextId(nameof(CurrentFieldRow));
+		public CurrentFieldRow(double current, double field)
+		{
+			this.Current = current;
+			this.Field = field;
+		}
+
+		[DataMember]
+		public double Current { get => this.current; set => this.SetProperty(ref this.current, value); }
+
+		[DataMember]
+		public double Field { get => this.field; set => this.SetProperty(ref this.field, value); }
+
+		public CurrentFieldRow Copy() => new CurrentFieldRow(this.Current, this.Field);
+
+		public override bool Equals(object obj)
+		{
+			if (obj == null)
+			{
+				return false;
+			}
+
+			if (ReferenceEquals(this, obj))
+			{
+				return true;
+			}
+
+			return obj is CurrentFieldRow otherCurrentFieldRow && this.Equals(otherCurrentFieldRow);
+		}
+
+		public override int GetHashCode() => this.hashCode;
+
+		protected override ValidationResult Validate() => new ValidationResult();
+
+		/// <summary>
+		/// Uses MathHelper tolerance comparison rather than exact double equality.
+		/// </summary>
+		private bool Equals(CurrentFieldRow other) => MathHelper.AreEqual(this.Current, other.Current) && MathHelper.AreEqual(this.Field, other.Field);
+	}
+}

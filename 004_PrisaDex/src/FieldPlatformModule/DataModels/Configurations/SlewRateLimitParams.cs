@@ -1,0 +1,14 @@
+namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
+{
+    using System.Collections.ObjectModel;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// Each value is written as its own SlewRateLimitParam element, in collection order, with no
+    /// XML namespace.
+    /// </summary>
+    [CollectionDataContract(Namespace = "", ItemName = "SlewRateLimitParam")]
+    public class SlewRateLimitParams : Collection<double>
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace PrisaDex.Zalsalix
+{
+    public interface IFieldModeQuery
+    {
+        /// <summary>
+        /// Reports the instrument's current FieldMode.
+        /// </summary>
+        FieldMode GetFieldMode();
+    }
+}

@@ -1,0 +1,12 @@
+using PrisaDex.MLInfrastructure.Types;
+
+namespace PrisaDex.Zalsalix
+{
+    public interface ISlewRateLimitCommand
+    {
+        /// <summary>
+        /// Sent only when changed.
+        /// </summary>
+        void SetSlewRateLimitParamsIfNecessary(CollectionOfDouble slewRateLimitParams);
+    }
+}

@@ -1,0 +1,10 @@
+namespace PrisaDex.Zalsalix
+{
+    public interface IVsmControllerMeasurementLogger
+    {
+        /// <summary>
+        /// Logs each measurement.
+        /// </summary>
+        void Log(VsmControllerMeasurement measurement);
+    }
+}

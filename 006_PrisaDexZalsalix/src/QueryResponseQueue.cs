@@ -1,0 +1,12 @@
+using System.Collections.Concurrent;
+
+namespace PrisaDex.Zalsalix
+{
+    public class QueryResponseQueue : BlockingCollection<string>
+    {
+        public QueryResponseQueue()
+        {
+
+        }
+    }
+}
