@@ -15,6 +15,7 @@ namespace PrisaDex
     using MCSPlatformCommon.Interfaces;
     using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Settings;
+    using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
 
     /// <summary>
     /// Driver for a PrisaDex 625 superconducting magnet power supply and its simulations.
@@ -578,7 +579,7 @@ namespace PrisaDex
             var inspect = this.GetOutputLimits();
             var current1 = inspect[0];
             var voltage1 = inspect[1];
-            inspect = this.GetOutputLimits();
+            inspect = this.ls625B.GetOutputLimits();
             var current2 = inspect[0];
             var voltage2 = inspect[1];
             this.ls625A.SetOutputLimits(current1, voltage1, halfCurrentRate);
@@ -706,6 +707,7 @@ namespace PrisaDex
 
             this.dataChannels.SetUpDataChannels(
                 template, this.dataFeedEngine, this, this.Name);
+            template.EmbeddedView = new Ls625DriverMonitorViewModel(this, this.dataChannels, template);
 
             base.AddToMonitorPane(template);
         }
@@ -756,17 +758,17 @@ namespace PrisaDex
             // error is therefore reported even while a ramp is in progress.
             if (!this.Connected)
             {
-                return FieldControlState.Disabled;
+                return FieldControlState.Off;
             }
 
             if (this.HasFieldControlError)
             {
-                return FieldControlState.Error;
+                return FieldControlState.Fault;
             }
 
             if (!this.IsFieldRamping)
             {
-                return FieldControlState.Stable;
+                return FieldControlState.OK;
             }
 
             return FieldControlState.Ramping;
@@ -787,9 +789,9 @@ namespace PrisaDex
             // user will be asked to decide retry or proceed with other instruments.
             if (this.Ls625DualSettings.ApplyGoToFieldAtFinish)
             {
-                // The finish ramp uses the current combined rate. Any exception here goes to the
+                // The finish ramp runs at the present ramp rate. Any exception here goes to the
                 // experiment workflow, which asks the user whether to retry.
-                this.GoToField(this.Ls625DualSettings.FieldAtFinish, this.CurrentRampRate);
+                this.GoToField(this.Ls625DualSettings.FieldAtFinish);
             }
         }
 

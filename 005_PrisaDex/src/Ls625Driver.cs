@@ -715,6 +715,7 @@ namespace PrisaDex
         {
             monitorPaneTemplate = template;
             dataChannels.SetUpDataChannels(template, dataFeedEngine, this, Name);
+            template.EmbeddedView = new Ls625DriverMonitorViewModel(this, dataChannels, template);
             PersistentSwitchDataChannel = new DataChannel(Name, "Persistent Switch State", "Current status of the persistent switch 0=Off, 1=On, 2=Warming, 3=Cooling", PrisaDex.MLInfrastructure.Types.DataType.Int32, RampPollInterval);
 
             dataFeedEngine.AddRange(new[] { PersistentSwitchDataChannel });
@@ -772,7 +773,7 @@ namespace PrisaDex
         private FieldControlState GetState()
         {
             if (!Connected)
-                return FieldControlState.None;
+                return FieldControlState.Off;
 
             if (HasFieldControlError)
                 return FieldControlState.Fault;
@@ -901,7 +902,7 @@ namespace PrisaDex
         private void DoFinishOperations(CancellationToken cancellationToken)
         {
             if (Ls625Settings.ApplyGoToFieldAtFinish)
-                GoToField(Ls625Settings.FieldAtFinish, CurrentRampRate);
+                GoToField(Ls625Settings.FieldAtFinish);
         }
 
         private string GetFinishOperationDescription()

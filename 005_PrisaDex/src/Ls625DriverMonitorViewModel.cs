@@ -159,29 +159,29 @@ namespace PrisaDex
 
             try
             {
-                switch (this.dataChannels.FieldControlStateDataChannel.Value)
+                switch ((FieldControlState?)(this.dataChannels.FieldControlStateDataChannel.Value as int?))
                 {
-                    case FieldControlState.Offline:
-                        this.monitorPaneTemplate.Status = FieldControlState.Offline.GetDescription();
+                    case FieldControlState.Off:
+                        this.monitorPaneTemplate.Status = FieldControlState.Off.GetDescription();
                         this.monitorPaneTemplate.ClearFault();
                         break;
 
-                    case FieldControlState.Standby:
-                        this.monitorPaneTemplate.Status = FieldControlState.Standby.GetDescription();
+                    case FieldControlState.OK:
+                        this.monitorPaneTemplate.Status = FieldControlState.OK.GetDescription();
                         this.monitorPaneTemplate.ClearFault();
                         break;
 
-                    // The stable state leaves the status and fault unchanged.
-                    case FieldControlState.FieldControlStable:
+                    // Settling leaves the status and fault unchanged.
+                    case FieldControlState.Settling:
                         break;
 
-                    case FieldControlState.FieldControlRamping:
-                        this.monitorPaneTemplate.Status = FieldControlState.FieldControlRamping.GetDescription();
+                    case FieldControlState.Ramping:
+                        this.monitorPaneTemplate.Status = FieldControlState.Ramping.GetDescription();
                         this.monitorPaneTemplate.ClearFault();
                         break;
 
-                    case FieldControlState.ControllerFault:
-                        this.monitorPaneTemplate.Status = FieldControlState.ControllerFault.GetDescription();
+                    case FieldControlState.Fault:
+                        this.monitorPaneTemplate.Status = FieldControlState.Fault.GetDescription();
                         this.monitorPaneTemplate.SetFault(this.model.FieldControlErrorMessage);
                         break;
 
@@ -210,9 +210,8 @@ namespace PrisaDex
 
             try
             {
-                // This reacts to field changes but displays the current channel value, and only
-                // when that value is a Field.
-                if (this.dataChannels.CurrentDataChannel.Value is Field field)
+                // Shown only when the channel holds a Field.
+                if (this.dataChannels.FieldDataChannel.Value is Field field)
                 {
                     this.monitorPaneTemplate.Value = this.model.Connected ? field.ToString() : "--";
                 }

@@ -347,7 +347,7 @@ namespace PrisaDex
         public enum HardwareError
         {
             [Description("No error")]
-            None = 0x0,
+            NoError = 0x0,
 
             [Description("Temperature fault")]
             TemperatureFault = 0x1,
@@ -372,7 +372,7 @@ namespace PrisaDex
         public enum OperationalError
         {
             [Description("No error")]
-            None = 0x0,
+            NoError = 0x0,
 
             [Description("Calibration error")]
             CalibrationError = 0x1,
@@ -400,7 +400,7 @@ namespace PrisaDex
         public enum PersistentSwitchHeaterErrors
         {
             [Description("No error")]
-            None = 0x0,
+            NoError = 0x0,
 
             [Description("Open")]
             Open = 0x1,

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
-using PrisaDex.MCSPlatform.Utilities.Extensions;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.PrismExtensions;
@@ -72,6 +71,9 @@ namespace PrisaDex
             CurrentStepLimit = 0.22;
             DisplayMode = 0; // Current mode (0 - I display, 1 - B display)
             FieldAtFinish = Field.Tesla(0.0);
+            PersistentSwitchCurrentInMilliAmps = 50.0;
+            PersistentSwitchDelayInSeconds = 10.0;
+            PersistentSwitchRampRate = 0.5;
             // Runs after all interfaces are added so each one gets its change lock.
             UpdateInterfaceSettingsPermissions();
         }
@@ -104,6 +106,12 @@ namespace PrisaDex
 
         [DataMember] public Field FieldAtFinish { get; set; }
 
+        [DataMember] public double PersistentSwitchCurrentInMilliAmps { get; set; }
+
+        [DataMember] public double PersistentSwitchDelayInSeconds { get; set; }
+
+        [DataMember] public double PersistentSwitchRampRate { get; set; }
+
         /// <summary>
         /// Manual member-wise copy; any new DataMember must be added here or copies will drop it.
         /// </summary>
@@ -114,9 +122,6 @@ namespace PrisaDex
 
             copy.RampRateInAmpsPerSecond = RampRateInAmpsPerSecond;
             copy.FieldConstantInTeslaPerAmp = FieldConstantInTeslaPerAmp;
-            // This hands the copy the same rate array as the source, so the CopyTo below writes
-            // into that shared array.
-            copy.RampSegmentRatesInAmpsPerSecond = RampSegmentRatesInAmpsPerSecond;
             copy.ComplianceVoltageInVolts = ComplianceVoltageInVolts;
             copy.OutputCurrentLimitInAmps = OutputCurrentLimitInAmps;
             copy.OutputVoltageLimitInVolts = OutputVoltageLimitInVolts;
@@ -126,6 +131,9 @@ namespace PrisaDex
             copy.ApplyGoToFieldAtFinish = ApplyGoToFieldAtFinish;
             // Rebuilt from value and units so the copy does not share the Field instance.
             copy.FieldAtFinish = Field.Create(FieldAtFinish.Value, FieldAtFinish.Units);
+            copy.PersistentSwitchCurrentInMilliAmps = PersistentSwitchCurrentInMilliAmps;
+            copy.PersistentSwitchDelayInSeconds = PersistentSwitchDelayInSeconds;
+            copy.PersistentSwitchRampRate = PersistentSwitchRampRate;
 
             // CopyTo needs the copy's array to be at least as long as the source; the copy comes
             // from base.Copy, which is expected to start with the constructor defaults of five
@@ -190,6 +198,8 @@ namespace PrisaDex
             regionManager.RequestNavigate("DeviceSettingsTabRegion", "Ls625SettingsView",
                 NavigationUtility.Callback, ls625SettingsParameter);
         }
+
+        protected override FluentValidation.Results.ValidationResult Validate() => new Ls625SettingsValidator().Validate(this);
 
         protected override DeviceSettings CreateNewSettings()
         {

@@ -131,7 +131,7 @@ namespace PrisaDex
         {
             get
             {
-                return FieldUnits.TESLA.CreateField(this.currentSetPoint * FieldConstantInTeslaPerAmp);
+                return FieldUnits.Tesla.CreateField(this.currentSetPoint * FieldConstantInTeslaPerAmp);
             }
 
             set
@@ -147,7 +147,7 @@ namespace PrisaDex
                     }
                 }
 
-                var setPoint = value.ConvertTo(FieldUnits.TESLA);
+                var setPoint = value.ConvertTo(FieldUnits.Tesla);
 
                 if (!setPoint.Value.HasValue)
                 {
@@ -194,7 +194,7 @@ namespace PrisaDex
             }
 
             set {
-                FieldSetPoint = FieldUnits.TESLA.CreateField(value * FieldConstantInTeslaPerAmp);
+                FieldSetPoint = FieldUnits.Tesla.CreateField(value * FieldConstantInTeslaPerAmp);
             }
         }
 
@@ -383,7 +383,7 @@ namespace PrisaDex
                 // Ramp down all the way
                 if (FieldSetPoint.Value != null && !FieldSetPoint.Value.Value.Equals(0.0))
                 {
-                    FieldSetPoint = FieldUnits.TESLA.CreateField(0.0);
+                    FieldSetPoint = FieldUnits.Tesla.CreateField(0.0);
                 }
 
                 UpdatePowerStatus();

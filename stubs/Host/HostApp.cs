@@ -1,0 +1,199 @@
+// The host stand-in itself: builds the container with the host's services, loads every part's
+// module in dependency order, adds devices as the host's system setup does, and runs commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Models;
+using MCSPlatformCommon.Settings;
+using PrisaDex.MLInfrastructure.Interfaces;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Modularity;
+using Prism.Regions;
+using Prism.Services.Dialogs;
+
+namespace PrisaDex.HostStandIn
+{
+    public sealed class HostApp : IDisposable
+    {
+        /// <summary>The parts' assemblies, as the host's module catalog lists them.</summary>
+        public static readonly string[] PartAssemblies =
+        {
+            "Ls625DriverModule"
+        };
+
+        private readonly List<IDriver> devices = new List<IDriver>();
+
+        public HostApp(string dataFolder, TextWriter writer)
+        {
+            DataFolder = Path.GetFullPath(dataFolder);
+            Directory.CreateDirectory(DataFolder);
+            Output = new HostOutput(writer);
+            Container = new UnityContainerExtension();
+            Logger = new ConsoleLogger(Output);
+            Dialogs = new DialogService(Output) { Container = Container };
+            Panes = new MonitorPaneTemplateService(Output, Dialogs);
+            Regions = new RegionManager(Container, Output);
+            Commands = new ScriptRunner(this);
+        }
+
+        public string DataFolder { get; }
+
+        public HostOutput Output { get; }
+
+        public UnityContainerExtension Container { get; }
+
+        public ConsoleLogger Logger { get; }
+
+        public DialogService Dialogs { get; }
+
+        public MonitorPaneTemplateService Panes { get; }
+
+        public RegionManager Regions { get; }
+
+        public DriverRegistry Drivers { get; } = new DriverRegistry();
+
+        public DataFeed Feed { get; } = new DataFeed();
+
+        public UserPreferences Preferences { get; } = new UserPreferences();
+
+        public UtilityTemplateService Utilities { get; } = new UtilityTemplateService();
+
+        public GlobalExecutionService Execution { get; } = new GlobalExecutionService();
+
+        public ScriptRunner Commands { get; }
+
+        public IReadOnlyList<IDriver> Devices => devices;
+
+        public List<string> LoadedModules { get; } = new List<string>();
+
+        /// <summary>Registers the host's services and loads the modules.</summary>
+        public void Start()
+        {
+            ContainerLocator.SetContainer(Container);
+            Container.RegisterInstance(Output);
+            Container.RegisterInstance<ILoggerFacade>(Logger);
+            Container.RegisterInstance<IDriverRegistry>(Drivers);
+            Container.RegisterInstance<IDataFeedEngine>(Feed);
+            Container.RegisterInstance<IUserPreferences>(Preferences);
+            Container.RegisterInstance<IGlobalExecutionService>(Execution);
+            Container.RegisterInstance<IEventAggregator>(new EventAggregator());
+            Container.RegisterInstance<IRegionManager>(Regions);
+            Container.RegisterInstance<IDialogService>(Dialogs);
+            Container.RegisterInstance<IMonitorPaneTemplateService>(Panes);
+            Container.RegisterInstance<IUtilityTemplateService>(Utilities);
+            Container.Register<ICommunicator, HostCommunicator>();
+            Container.Register<ITimer, HostTimer>();
+            LoadModules();
+        }
+
+        /// <summary>Runs commands, one a line, printing each result; returns how many failed.</summary>
+        public int Run(TextReader input) => Commands.Run(input);
+
+        /// <summary>
+        /// Adds a device as the host's system setup does: the driver's default settings with the
+        /// given values, the registered factory, its owned devices, then its pane and utilities.
+        /// </summary>
+        public IDriver AddDevice(string driverName, string deviceName, IEnumerable<KeyValuePair<string, string>> settingsValues)
+        {
+            if (devices.Any(d => d.Name == deviceName))
+            {
+                throw new ArgumentException($"A device named '{deviceName}' exists already.");
+            }
+
+            var info = Drivers.Find(driverName);
+            var settings = DefaultSettings(info);
+            settings.Name = deviceName;
+            foreach (var (name, value) in settingsValues)
+            {
+                ScriptRunner.SetMember(settings, name, value);
+            }
+
+            var device = info.Factory(settings);
+            device.Name = deviceName;
+            var owner = device as FieldPlatformDriverBase;
+            var index = 0;
+            foreach (var ownedType in info.OwnedDrivers)
+            {
+                var ownedInfo = Drivers.FindByType(ownedType);
+                var ownedSettings = DefaultSettings(ownedInfo);
+                ownedSettings.Name = $"{deviceName}#{++index}";
+                var owned = ownedInfo.Factory(ownedSettings);
+                owned.Name = ownedSettings.Name;
+                devices.Add(owned);
+                owner?.OwnedDevices.Add(new DeviceMetadata(owned));
+            }
+
+            devices.Add(device);
+            device.AddToMonitorPane(Panes);
+            device.AddToUtilities(Utilities);
+            return device;
+        }
+
+        public IDriver Device(string name) =>
+            devices.FirstOrDefault(d => d.Name == name) ?? throw new ArgumentException($"No device named '{name}'.");
+
+        public void Dispose()
+        {
+            foreach (var device in devices.AsEnumerable().Reverse())
+            {
+                try
+                {
+                    device.CancelLongRunningProcesses();
+                    device.Connected = false;
+                }
+                catch (Exception)
+                {
+                    // A device that cannot disconnect cleanly is left as it is at exit.
+                }
+            }
+
+            foreach (var pane in Panes.Templates)
+            {
+                pane.Close();
+            }
+        }
+
+        private static DeviceSettings DefaultSettings(InstantiableDriverInfo info) =>
+            info.Factory(null).GetDefaultSettings();
+
+        private void LoadModules()
+        {
+            var modules = PartAssemblies
+                .Select(Assembly.Load)
+                .SelectMany(a => a.GetTypes())
+                .Where(t => typeof(IModule).IsAssignableFrom(t) && !t.IsAbstract)
+                .ToList();
+            var loaded = new HashSet<string>();
+            while (modules.Count > 0)
+            {
+                var ready = modules.FirstOrDefault(m => Dependencies(m).All(d => loaded.Contains(d) || modules.All(o => o.Name != d)));
+                if (ready == null)
+                {
+                    throw new InvalidOperationException("The modules' dependencies form a cycle.");
+                }
+
+                foreach (var missing in Dependencies(ready).Where(d => !loaded.Contains(d)))
+                {
+                    Output.Line($"[host] module {ready.Name} depends on {missing}, which is not loaded");
+                }
+
+                var module = (IModule)Activator.CreateInstance(ready);
+                module.RegisterTypes(Container);
+                module.OnInitialized(Container);
+                loaded.Add(ready.Name);
+                LoadedModules.Add(ready.Name);
+                modules.Remove(ready);
+            }
+        }
+
+        private static IEnumerable<string> Dependencies(Type module) =>
+            module.GetCustomAttributes<ModuleDependencyAttribute>().Select(a => a.ModuleName);
+    }
+}

@@ -1,0 +1,408 @@
+// Stand-ins for the host program's services (the host is not to be had): each does the host's
+// part and no more, printing what a person would see.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows;
+using MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
+using PrisaDex.MLInfrastructure.Enums;
+using PrisaDex.MLInfrastructure.Interfaces;
+using Prism.Ioc;
+using Prism.Mvvm;
+using Prism.Regions;
+using Prism.Services.Dialogs;
+using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
+
+namespace PrisaDex.HostStandIn
+{
+    /// <summary>Everything the host prints goes through here, one line at a time.</summary>
+    public sealed class HostOutput
+    {
+        private readonly TextWriter writer;
+
+        public HostOutput(TextWriter writer) => this.writer = writer;
+
+        public void Line(string text)
+        {
+            lock (writer)
+            {
+                writer.WriteLine(text);
+                writer.Flush();
+            }
+        }
+    }
+
+    public sealed class ConsoleLogger : ILoggerFacade
+    {
+        private readonly HostOutput output;
+
+        public ConsoleLogger(HostOutput output) => this.output = output;
+
+        public bool ShowDebug { get; set; }
+
+        public void Log(string message, Category category, Priority priority = Priority.None)
+        {
+            if (category == Category.Debug && !ShowDebug)
+            {
+                return;
+            }
+
+            output.Line($"[log {category}] {message}");
+        }
+    }
+
+    /// <summary>A real timer: Tick is raised on a pool thread every Interval while started, never overlapping itself.</summary>
+    public sealed class HostTimer : ITimer, IDisposable
+    {
+        private readonly Timer timer;
+        private int running;
+
+        public HostTimer() => timer = new Timer(_ => OnTick());
+
+        public event EventHandler Tick;
+
+        public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
+
+        public bool IsEnabled { get; private set; }
+
+        public void Start()
+        {
+            IsEnabled = true;
+            timer.Change(Interval, Interval);
+        }
+
+        public void Stop()
+        {
+            IsEnabled = false;
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        public void Dispose() => timer.Dispose();
+
+        private void OnTick()
+        {
+            if (!IsEnabled || Interlocked.Exchange(ref running, 1) == 1)
+            {
+                return;
+            }
+
+            try
+            {
+                Tick?.Invoke(this, EventArgs.Empty);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref running, 0);
+            }
+        }
+    }
+
+    public sealed class UserPreferences : IUserPreferences
+    {
+        private int currentDigits = 4;
+        private int voltageDigits = 4;
+        private int fieldDigits = 4;
+        private FieldUnits fieldUnits = FieldUnits.Tesla;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public int PreferredCurrentDigits { get => currentDigits; set => Set(ref currentDigits, value); }
+
+        public int PreferredVoltageDigits { get => voltageDigits; set => Set(ref voltageDigits, value); }
+
+        public int PreferredFieldDigits { get => fieldDigits; set => Set(ref fieldDigits, value); }
+
+        public FieldUnits PreferredFieldUnits { get => fieldUnits; set => Set(ref fieldUnits, value); }
+
+        private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
+        {
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+
+    public sealed class GlobalExecutionService : IGlobalExecutionService
+    {
+        public bool IsExecuting { get; set; }
+    }
+
+    /// <summary>No instrument is attached to this machine: a real interface cannot be opened.</summary>
+    public sealed class HostCommunicator : ICommunicator
+    {
+        public ICommunicationLogger CommunicationLogger { get; set; }
+
+        public string Connect(InterfaceSettings interfaceSettings, string idQuery, string instrumentSignature) =>
+            throw new InstrumentCommunicationException(
+                $"No instrument is attached to the host stand-in: the {interfaceSettings?.Name} interface cannot be opened; use the Simulator interface.");
+
+        public void Disconnect()
+        {
+        }
+
+        public string Query(string query) => throw NotConnected();
+
+        public string Query(string query, int timeoutInMilliseconds) => throw NotConnected();
+
+        public string Read() => throw NotConnected();
+
+        public void Write(string command) => throw NotConnected();
+
+        private static InstrumentCommunicationException NotConnected() =>
+            new InstrumentCommunicationException("No instrument is attached to the host stand-in.");
+    }
+
+    /// <summary>The data feed: keeps every channel the drivers add, to be listed by instrument.</summary>
+    public sealed class DataFeed : IDataFeedEngine
+    {
+        private readonly List<DataChannel> channels = new List<DataChannel>();
+
+        public void AddRange(IEnumerable<DataChannel> added)
+        {
+            lock (channels)
+            {
+                channels.AddRange(added);
+            }
+        }
+
+        public IReadOnlyList<DataChannel> ChannelsOf(string instrumentName)
+        {
+            lock (channels)
+            {
+                return channels.Where(c => c.InstrumentName == instrumentName).ToList();
+            }
+        }
+    }
+
+    /// <summary>The driver types that modules registered, by driver name.</summary>
+    public sealed class DriverRegistry : IDriverRegistry
+    {
+        private readonly List<(InstantiableDriverInfo Info, IDriver Template)> drivers = new List<(InstantiableDriverInfo, IDriver)>();
+
+        public IEnumerable<InstantiableDriverInfo> Drivers => drivers.Select(d => d.Info);
+
+        public void Register(IDriver template, Func<DeviceSettings, IDriver> factory, IEnumerable<Assembly> assemblies = null) =>
+            drivers.Add((new InstantiableDriverInfo(template.DriverName, template.Description, template.Version, template.License,
+                template.GetType(), factory, assemblies), template));
+
+        public void Register(InstantiableDriverInfo driverInfo) => drivers.Add((driverInfo, null));
+
+        public InstantiableDriverInfo Find(string driverName) =>
+            drivers.Select(d => d.Info).FirstOrDefault(i => string.Equals(i.DriverName, driverName, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ArgumentException($"No driver named '{driverName}' is registered.");
+
+        public InstantiableDriverInfo FindByType(string typeFullName) =>
+            drivers.Select(d => d.Info).FirstOrDefault(i => i.DriverType.FullName == typeFullName)
+            ?? throw new ArgumentException($"No driver of type '{typeFullName}' is registered.");
+    }
+
+    /// <summary>One device's pane: what the driver sets is kept; faults and errors are printed.</summary>
+    public sealed class MonitorPaneTemplate : IMonitorPaneTemplate
+    {
+        private readonly HostOutput output;
+        private readonly DialogService dialogs;
+
+        public MonitorPaneTemplate(IDriver driver, HostOutput output, DialogService dialogs)
+        {
+            Driver = driver;
+            this.output = output;
+            this.dialogs = dialogs;
+        }
+
+        public event EventHandler TemplateClosing;
+
+        public IDriver Driver { get; }
+
+        public string Header { get; set; }
+
+        public object EmbeddedView { get; set; }
+
+        public bool ValueVisible { get; set; }
+
+        public bool StatusVisible { get; set; }
+
+        public bool ConnectionSwitchEnabled { get; set; }
+
+        public string Value { get; set; }
+
+        public string Status { get; set; }
+
+        public string Fault { get; private set; }
+
+        public ITimer RefreshTimer { get; } = new HostTimer();
+
+        /// <summary>The view model behind the pane's embedded view.</summary>
+        public object ViewModel => EmbeddedView is FrameworkElement view ? view.DataContext : EmbeddedView;
+
+        public void SetFault(string fault)
+        {
+            if (Fault != fault)
+            {
+                output.Line($"[pane {Driver.Name}] fault: {fault}");
+            }
+
+            Fault = fault;
+        }
+
+        public void ClearFault() => Fault = null;
+
+        public void LogError(string message, Category category) => output.Line($"[pane {Driver.Name}] {category}: {message}");
+
+        public void ShowErrorDialog(string header, string message, MessageBoxImage image, string details = "", object owner = null) =>
+            dialogs.Show(header, message, MessageBoxButton.OK, image);
+
+        public void ReportCommunicationsError(InstrumentCommunicationException exception) =>
+            output.Line($"[pane {Driver.Name}] communication error: {exception.Message}");
+
+        public void ReportMonitorPaneOperationException(Exception exception, string message) =>
+            output.Line($"[pane {Driver.Name}] {message}: {exception.Message}");
+
+        public void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string message)
+        {
+            output.Line($"[pane {Driver.Name}] {message}: {exception.Message}; disconnecting");
+            Driver.Connected = false;
+        }
+
+        public void Close()
+        {
+            TemplateClosing?.Invoke(this, EventArgs.Empty);
+            RefreshTimer.Stop();
+        }
+    }
+
+    public sealed class MonitorPaneTemplateService : IMonitorPaneTemplateService
+    {
+        private readonly ConcurrentDictionary<string, MonitorPaneTemplate> templates = new ConcurrentDictionary<string, MonitorPaneTemplate>();
+        private readonly HostOutput output;
+        private readonly DialogService dialogs;
+
+        public MonitorPaneTemplateService(HostOutput output, DialogService dialogs)
+        {
+            this.output = output;
+            this.dialogs = dialogs;
+        }
+
+        public IEnumerable<MonitorPaneTemplate> Templates => templates.Values;
+
+        public string AddTemplate(IDriver driver)
+        {
+            var id = Guid.NewGuid().ToString();
+            templates[id] = new MonitorPaneTemplate(driver, output, dialogs);
+            return id;
+        }
+
+        public IMonitorPaneTemplate GetTemplate(string templateId) => templates[templateId];
+
+        public MonitorPaneTemplate TemplateOf(IDriver driver) => templates.Values.FirstOrDefault(t => t.Driver == driver);
+    }
+
+    public sealed class UtilityTemplateService : IUtilityTemplateService
+    {
+    }
+
+    /// <summary>
+    /// Shows a message by printing it, and answers with the next answer the script gave, else with
+    /// the default button.
+    /// </summary>
+    public sealed class DialogService : IDialogService
+    {
+        private readonly HostOutput output;
+        private readonly ConcurrentQueue<string> answers = new ConcurrentQueue<string>();
+
+        public DialogService(HostOutput output) => this.output = output;
+
+        public IContainerProvider Container { get; set; }
+
+        public void Answer(string answer) => answers.Enqueue(answer);
+
+        public MessageBoxResult Show(string caption, string message, MessageBoxButton buttons, MessageBoxImage image)
+        {
+            var answer = NextAnswer(buttons == MessageBoxButton.OK || buttons == MessageBoxButton.OKCancel ? MessageBoxResult.OK : MessageBoxResult.Yes);
+            output.Line($"[dialog {image}] {caption}: {message} -> {answer}");
+            return answer;
+        }
+
+        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => ShowDialog(name, parameters, callback);
+
+        /// <summary>Opens a registered dialog's view model, and closes it with the script's answer unless the view model closes itself.</summary>
+        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
+        {
+            var viewModelType = ViewModelLocationProvider.GetViewModelType(name)
+                                ?? throw new ArgumentException($"No dialog named '{name}' is registered.");
+            var viewModel = Container.Resolve(viewModelType);
+            IDialogResult result = null;
+            if (viewModel is IDialogAware aware)
+            {
+                aware.RequestClose += r => result = r;
+                aware.OnDialogOpened(parameters ?? new DialogParameters());
+                output.Line($"[dialog] {aware.Title ?? name} opened");
+                result ??= new DialogResult(ToButton(NextAnswer(MessageBoxResult.OK)));
+                aware.OnDialogClosed();
+            }
+
+            callback?.Invoke(result ?? new DialogResult(ButtonResult.OK));
+        }
+
+        private static ButtonResult ToButton(MessageBoxResult answer) => (ButtonResult)(int)answer;
+
+        private MessageBoxResult NextAnswer(MessageBoxResult fallback) =>
+            answers.TryDequeue(out var answer) && Enum.TryParse<MessageBoxResult>(answer, true, out var parsed) ? parsed : fallback;
+    }
+
+    /// <summary>
+    /// Navigating to a view name builds the registered view with its view model, calls
+    /// OnNavigatedTo with the parameters, and keeps the view model as the region's active one.
+    /// </summary>
+    public sealed class RegionManager : IRegionManager
+    {
+        private readonly IContainerProvider container;
+        private readonly HostOutput output;
+        private readonly ConcurrentDictionary<string, object> active = new ConcurrentDictionary<string, object>();
+
+        public RegionManager(IContainerProvider container, HostOutput output)
+        {
+            this.container = container;
+            this.output = output;
+        }
+
+        public object ActiveViewModel(string regionName) => active.TryGetValue(regionName, out var viewModel) ? viewModel : null;
+
+        public void RequestNavigate(string regionName, string target) => RequestNavigate(regionName, target, null, null);
+
+        public void RequestNavigate(string regionName, string target, NavigationParameters navigationParameters) =>
+            RequestNavigate(regionName, target, null, navigationParameters);
+
+        public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
+        {
+            var context = new NavigationContext(new Uri(target, UriKind.Relative), navigationParameters);
+            try
+            {
+                var view = container.Resolve(typeof(object), target);
+                var viewModel = view is FrameworkElement element ? element.DataContext : null;
+                viewModel ??= container.Resolve(ViewModelLocationProvider.GetViewModelType(target));
+                if (view is FrameworkElement withoutContext && withoutContext.DataContext == null)
+                {
+                    withoutContext.DataContext = viewModel;
+                }
+
+                (viewModel as INavigationAware)?.OnNavigatedTo(context);
+                active[regionName] = viewModel;
+                navigationCallback?.Invoke(new NavigationResult(context, true));
+            }
+            catch (Exception ex)
+            {
+                output.Line($"[navigation] {target} in {regionName} failed: {ex.GetBaseException().Message}");
+                navigationCallback?.Invoke(new NavigationResult(context, false, ex));
+            }
+        }
+    }
+}

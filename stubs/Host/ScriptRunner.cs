@@ -1,0 +1,322 @@
+// The host stand-in's commands, one a line (see the README): add devices, connect them, get, set
+// and call members of a device or of the view model of its monitor pane or settings tab, run its
+// finish operation, list its data channels, answer dialogs and wait.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Input;
+using MCSPlatformCommon.Drivers;
+using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Enums;
+
+namespace PrisaDex.HostStandIn
+{
+    public sealed class ScriptRunner
+    {
+        private const string SettingsRegion = "DeviceSettingsTabRegion";
+        private readonly HostApp host;
+        private readonly Dictionary<IDriver, object> settingsTabs = new Dictionary<IDriver, object>();
+
+        public ScriptRunner(HostApp host) => this.host = host;
+
+        public int Run(TextReader input)
+        {
+            var failures = 0;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                var tolerated = line.StartsWith("try ", StringComparison.Ordinal);
+                host.Output.Line("> " + line);
+                try
+                {
+                    var result = Execute(tolerated ? line.Substring(4) : line);
+                    if (result != null)
+                    {
+                        host.Output.Line(result);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    var inner = ex is TargetInvocationException or AggregateException ? ex.GetBaseException() : ex;
+                    host.Output.Line($"error: {inner.GetType().Name}: {inner.Message}");
+                    if (!tolerated)
+                    {
+                        failures++;
+                    }
+                }
+            }
+
+            return failures;
+        }
+
+        /// <summary>Runs one command and returns what it prints, or null.</summary>
+        public string Execute(string line)
+        {
+            var words = Split(line);
+            var verb = words[0].ToLowerInvariant();
+            switch (verb)
+            {
+                case "add":
+                    var values = words.Skip(3).Select(w => w.Split('=', 2)).Select(p => new KeyValuePair<string, string>(p[0], p.Length > 1 ? p[1] : string.Empty));
+                    var added = host.AddDevice(words[1], words[2], values);
+                    return $"added {added.Name} ({added.DriverName})";
+                case "connect":
+                case "disconnect":
+                    var device = host.Device(words[1]);
+                    device.Connected = verb == "connect";
+                    return $"{device.Name} connected: {device.Connected}";
+                case "get":
+                    return Format(GetPath(Target(words[1]), words[2], words[1]));
+                case "set":
+                    var (owner, member) = Parent(Target(words[1]), words[2], words[1]);
+                    SetMember(owner, member, string.Join(" ", words.Skip(3)));
+                    return $"{words[2]} = {Format(GetMember(owner, member))}";
+                case "call":
+                    var (callOwner, callMember) = Parent(Target(words[1]), words[2], words[1]);
+                    return Format(Call(callOwner, callMember, words.Skip(3).ToArray()));
+                case "finish":
+                    var finish = host.Device(words[1]).GetFinishOperation();
+                    host.Output.Line($"finish {finish.InstrumentName}: {finish.Description}");
+                    finish.Execute(CancellationToken.None);
+                    return "finish done";
+                case "feed":
+                    var name = host.Device(words[1]).Name;
+                    return string.Join(Environment.NewLine, host.Feed.ChannelsOf(name).Select(c => $"{c.ChannelName} = {Format(c.Value)}"));
+                case "answer":
+                    host.Dialogs.Answer(words[1]);
+                    return null;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
+                    return null;
+                case "echo":
+                    return string.Join(" ", words.Skip(1));
+                case "devices":
+                    return string.Join(Environment.NewLine, host.Devices.Select(d => $"{d.Name} ({d.DriverName}) connected: {d.Connected}"));
+                case "drivers":
+                    return string.Join(Environment.NewLine, host.Drivers.Drivers.Select(d => $"{d.DriverName}: {d.Description}"));
+                case "modules":
+                    return string.Join(", ", host.LoadedModules);
+                default:
+                    throw new ArgumentException($"Unknown command '{words[0]}'.");
+            }
+        }
+
+        /// <summary>What a target names: a device, or its pane template, pane view model, settings tab view model or settings object.</summary>
+        public object Target(string target)
+        {
+            var parts = target.Split('/', 2);
+            var device = host.Device(parts[0]);
+            if (parts.Length == 1)
+            {
+                return device;
+            }
+
+            switch (parts[1])
+            {
+                case "template":
+                    return host.Panes.TemplateOf(device) ?? throw new InvalidOperationException($"{device.Name} has no monitor pane.");
+                case "pane":
+                    return host.Panes.TemplateOf(device)?.ViewModel ?? throw new InvalidOperationException($"{device.Name} has no monitor pane view model.");
+                case "deviceSettings":
+                    return device.Settings;
+                case "settings":
+                    if (!settingsTabs.TryGetValue(device, out var tab))
+                    {
+                        device.Settings.ShowProperties(host.Regions, device.Settings);
+                        tab = host.Regions.ActiveViewModel(SettingsRegion) ?? throw new InvalidOperationException($"{device.Name} has no settings tab.");
+                        settingsTabs[device] = tab;
+                    }
+
+                    return tab;
+                default:
+                    throw new ArgumentException($"Unknown target '{parts[1]}'.");
+            }
+        }
+
+        public static void SetMember(object owner, string name, string text)
+        {
+            var property = FindProperty(owner, name);
+            property.SetValue(owner, Convert(text, property.PropertyType));
+        }
+
+        public static object Convert(string text, Type type)
+        {
+            var underlying = Nullable.GetUnderlyingType(type);
+            if (underlying != null)
+            {
+                return text == "null" ? null : Convert(text, underlying);
+            }
+
+            if (type == typeof(string) || type == typeof(object))
+            {
+                return text;
+            }
+
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, text, true);
+            }
+
+            if (type == typeof(bool))
+            {
+                return bool.Parse(text);
+            }
+
+            if (type == typeof(Field))
+            {
+                return ParseField(text);
+            }
+
+            if (type == typeof(TimeSpan))
+            {
+                return TimeSpan.FromSeconds(double.Parse(text, CultureInfo.InvariantCulture));
+            }
+
+            if (type.IsArray)
+            {
+                var items = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var array = Array.CreateInstance(type.GetElementType(), items.Length);
+                for (var i = 0; i < items.Length; i++)
+                {
+                    array.SetValue(Convert(items[i], type.GetElementType()), i);
+                }
+
+                return array;
+            }
+
+            return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        public static string Format(object value) => value switch
+        {
+            null => "null",
+            string text => text,
+            double number => number.ToString("G10", CultureInfo.InvariantCulture),
+            IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
+            IEnumerable sequence => "[" + string.Join(", ", sequence.Cast<object>().Select(Format)) + "]",
+            _ => value.ToString()
+        };
+
+        private static Field ParseField(string text)
+        {
+            var match = Regex.Match(text.Trim(), @"^([-+]?[0-9.]+(?:[eE][-+]?[0-9]+)?)\s*([A-Za-z]*)$");
+            if (!match.Success)
+            {
+                throw new FormatException($"'{text}' is not a field such as 1.5T or 200G.");
+            }
+
+            var units = match.Groups[2].Value.ToLowerInvariant() switch
+            {
+                "" or "t" or "tesla" => FieldUnits.Tesla,
+                "g" or "gauss" => FieldUnits.Gauss,
+                "oe" or "oersted" => FieldUnits.Oersted,
+                var other => throw new FormatException($"Unknown field units '{other}'.")
+            };
+            return new Field(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), units);
+        }
+
+        private static PropertyInfo FindProperty(object owner, string name) =>
+            owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.Name == name)
+                .OrderByDescending(p => p.DeclaringType == owner.GetType())
+                .FirstOrDefault()
+            ?? throw new ArgumentException($"{owner.GetType().Name} has no property '{name}'.");
+
+        private static object GetMember(object owner, string name)
+        {
+            var property = owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => p.Name == name);
+            return property != null ? property.GetValue(owner) : Call(owner, name, Array.Empty<string>());
+        }
+
+        /// <summary>Presses a command property, or calls the method whose parameters the arguments convert to.</summary>
+        private static object Call(object owner, string name, string[] args)
+        {
+            var property = owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => p.Name == name);
+            if (property != null && typeof(ICommand).IsAssignableFrom(property.PropertyType))
+            {
+                var command = (ICommand)property.GetValue(owner);
+                var parameter = args.Length > 0 ? string.Join(" ", args) : null;
+                if (!command.CanExecute(parameter))
+                {
+                    throw new InvalidOperationException($"{name} is disabled.");
+                }
+
+                command.Execute(parameter);
+                return $"{name} pressed";
+            }
+
+            foreach (var method in owner.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name == name))
+            {
+                var parameters = method.GetParameters();
+                if (parameters.Length != args.Length)
+                {
+                    continue;
+                }
+
+                object[] converted;
+                try
+                {
+                    converted = parameters.Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
+                }
+                catch (Exception ex) when (ex is FormatException or InvalidCastException or ArgumentException or OverflowException)
+                {
+                    continue;
+                }
+
+                var result = method.Invoke(owner, converted);
+                return method.ReturnType == typeof(void) ? $"{name} done" : result;
+            }
+
+            throw new ArgumentException($"{owner.GetType().Name} has no method '{name}' taking {args.Length} argument(s) of those types.");
+        }
+
+        private static void CheckScriptable(object owner, string name)
+        {
+            if (owner is not IDriver)
+            {
+                return;
+            }
+
+            var members = owner.GetType().GetMember(name, BindingFlags.Public | BindingFlags.Instance);
+            if (!members.Any(m => Attribute.IsDefined(m, typeof(ScriptableAttribute), true)))
+            {
+                throw new InvalidOperationException($"{owner.GetType().Name}.{name} is not scriptable.");
+            }
+        }
+
+        private static object GetPath(object target, string path, string targetName)
+        {
+            var (owner, member) = Parent(target, path, targetName);
+            return GetMember(owner, member);
+        }
+
+        /// <summary>Walks a dotted member path to the object holding its last member; a device's first member must be scriptable.</summary>
+        private static (object Owner, string Member) Parent(object target, string path, string targetName)
+        {
+            var names = path.Split('.');
+            CheckScriptable(target, names[0]);
+            var owner = target;
+            foreach (var name in names.Take(names.Length - 1))
+            {
+                owner = GetMember(owner, name) ?? throw new InvalidOperationException($"{targetName} {name} is null.");
+            }
+
+            return (owner, names[^1]);
+        }
+
+        private static string[] Split(string line) =>
+            Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+    }
+}

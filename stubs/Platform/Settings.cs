@@ -1,0 +1,216 @@
+// Stand-in for the host program's MCSPlatformCommon.Settings (not to be had): device settings
+// with their communication interfaces, copy and validation.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using FluentValidation;
+using MCSPlatformCommon.Drivers;
+using PrisaDex.MLInfrastructure.Models;
+using Prism.Regions;
+
+namespace MCSPlatformCommon.Settings
+{
+    [DataContract(Namespace = "")]
+    public abstract class InterfaceSettings
+    {
+        [DataMember]
+        public string Name { get; set; }
+
+        public virtual InterfaceSettings Copy() => (InterfaceSettings)MemberwiseClone();
+    }
+
+    [DataContract(Namespace = "")]
+    public class SimulatorSettings : InterfaceSettings
+    {
+        public SimulatorSettings() => Name = "Simulator";
+    }
+
+    [DataContract(Namespace = "")]
+    public abstract class RealInterfaceSettings : InterfaceSettings
+    {
+        [DataMember]
+        public bool DisableTerminationSettingsChanges { get; set; }
+    }
+
+    [DataContract(Namespace = "")]
+    public class GpibSettings : RealInterfaceSettings
+    {
+        public GpibSettings() => Name = "GPIB";
+
+        [DataMember]
+        public int Address { get; set; }
+
+        [DataMember]
+        public int Board { get; set; }
+
+        [DataMember]
+        public int? SecondaryAddress { get; set; }
+
+        public void CopyTo(GpibSettings other)
+        {
+            other.Address = Address;
+            other.Board = Board;
+            other.SecondaryAddress = SecondaryAddress;
+            other.DisableTerminationSettingsChanges = DisableTerminationSettingsChanges;
+        }
+    }
+
+    [DataContract(Namespace = "")]
+    public class SerialSettings : RealInterfaceSettings
+    {
+        public SerialSettings() => Name = "Serial";
+
+        [DataMember]
+        public string Port { get; set; }
+
+        [DataMember]
+        public int BaudRate { get; set; }
+
+        [DataMember]
+        public int DataBits { get; set; } = 8;
+
+        [DataMember]
+        public Ivi.Visa.SerialStopBitsMode StopBits { get; set; } = Ivi.Visa.SerialStopBitsMode.One;
+
+        [DataMember]
+        public Ivi.Visa.SerialFlowControlModes FlowControl { get; set; }
+
+        [DataMember]
+        public Ivi.Visa.SerialParity Parity { get; set; }
+
+        [DataMember]
+        public int TimeoutInMilliseconds { get; set; } = 2000;
+
+        [DataMember]
+        public string CommunicationLoggerName { get; set; }
+
+        [DataMember]
+        public bool DisableSerialSettingsChanges { get; set; }
+
+        public void CopyTo(SerialSettings other)
+        {
+            other.Port = Port;
+            other.BaudRate = BaudRate;
+            other.DataBits = DataBits;
+            other.StopBits = StopBits;
+            other.FlowControl = FlowControl;
+            other.Parity = Parity;
+            other.TimeoutInMilliseconds = TimeoutInMilliseconds;
+            other.CommunicationLoggerName = CommunicationLoggerName;
+            other.DisableSerialSettingsChanges = DisableSerialSettingsChanges;
+            other.DisableTerminationSettingsChanges = DisableTerminationSettingsChanges;
+        }
+    }
+
+    /// <summary>A serial port driven by the operating system rather than VISA, over the wrapped serial settings.</summary>
+    [DataContract(Namespace = "")]
+    public class NativeSerialSettings : InterfaceSettings
+    {
+        public NativeSerialSettings(SerialSettings serialSettings)
+        {
+            Name = "NativeSerial";
+            SerialSettings = serialSettings;
+        }
+
+        [DataMember]
+        public SerialSettings SerialSettings { get; private set; }
+
+        [DataMember]
+        public bool DisableSerialSettingsChanges { get; set; }
+
+        public override InterfaceSettings Copy()
+        {
+            var copy = (NativeSerialSettings)base.Copy();
+            copy.SerialSettings = (SerialSettings)SerialSettings.Copy();
+            return copy;
+        }
+    }
+
+    /// <summary>
+    /// Settings of one device: its name, identification, the communication interfaces it offers
+    /// (the simulator first, then SupportedInterfaces) and which one is in use.
+    /// </summary>
+    [DataContract(Namespace = "")]
+    public abstract class DeviceSettings : ModelBase
+    {
+        private readonly SimulatorSettings simulatorSettings = new SimulatorSettings();
+
+        private List<InterfaceSettings> supportedInterfaces = new List<InterfaceSettings>();
+
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public string CommunicationLoggerName { get; set; }
+
+        [DataMember]
+        public string InstrumentSignature { get; set; }
+
+        [DataMember]
+        public string IdQuery { get; set; } = "*IDN?";
+
+        [DataMember]
+        public string CurrentInterface { get; set; }
+
+        [DataMember]
+        public string DefaultRealInterface { get; set; }
+
+        [DataMember]
+        public List<InterfaceSettings> SupportedInterfaces
+        {
+            get => supportedInterfaces ??= new List<InterfaceSettings>();
+            private set => supportedInterfaces = value;
+        }
+
+        /// <summary>The simulator, then every supported interface.</summary>
+        public IReadOnlyList<InterfaceSettings> Interfaces =>
+            new InterfaceSettings[] { simulatorSettings ?? new SimulatorSettings() }
+                .Concat(SupportedInterfaces.Where(i => i is not SimulatorSettings))
+                .ToList();
+
+        /// <summary>The interface named by CurrentInterface.</summary>
+        public InterfaceSettings CurrentInterfaceSettings =>
+            Interfaces.FirstOrDefault(i => string.Equals(i.Name, CurrentInterface, StringComparison.OrdinalIgnoreCase));
+
+        public abstract DriverCategory DriverCategory { get; }
+
+        /// <summary>A new settings object of the same type carrying this one's base values and interfaces.</summary>
+        public virtual DeviceSettings Copy()
+        {
+            var copy = CreateNewSettings();
+            copy.Name = Name;
+            copy.CommunicationLoggerName = CommunicationLoggerName;
+            copy.InstrumentSignature = InstrumentSignature;
+            copy.IdQuery = IdQuery;
+            copy.CurrentInterface = CurrentInterface;
+            copy.DefaultRealInterface = DefaultRealInterface;
+            copy.SupportedInterfaces = SupportedInterfaces.Select(i => i.Copy()).ToList();
+            return copy;
+        }
+
+        public override bool Equals(object obj) =>
+            obj is DeviceSettings other && other.GetType() == GetType() && other.Name == Name
+            && other.CurrentInterface == CurrentInterface && other.InstrumentSignature == InstrumentSignature;
+
+        public override int GetHashCode() => HashCode.Combine(GetType(), Name);
+
+        /// <summary>Shows the device's settings page; devices without one show nothing.</summary>
+        public virtual void ShowProperties(IRegionManager regionManager, DeviceSettings deviceSettings)
+        {
+        }
+
+        protected abstract DeviceSettings CreateNewSettings();
+    }
+
+    /// <summary>The rules every device's settings share: a name and a known current interface.</summary>
+    public class DeviceSettingsValidator : AbstractValidator<DeviceSettings>
+    {
+        public DeviceSettingsValidator()
+        {
+            RuleFor(s => s.Name).NotEmpty().WithMessage("The device needs a name");
+            RuleFor(s => s.CurrentInterfaceSettings).NotNull()
+                .WithMessage(s => $"Unknown communication interface '{s.CurrentInterface}'");
+        }
+    }
+}

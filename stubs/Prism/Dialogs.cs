@@ -1,0 +1,104 @@
+// Stand-in for Prism.Services.Dialogs (Prism is not served): the dialog service contract,
+// parameters and results.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Prism.Services.Dialogs
+{
+    public enum ButtonResult
+    {
+        Abort = 3,
+        Cancel = 2,
+        Ignore = 5,
+        No = 7,
+        None = 0,
+        OK = 1,
+        Retry = 4,
+        Yes = 6
+    }
+
+    public interface IDialogParameters : IEnumerable<KeyValuePair<string, object>>
+    {
+        void Add(string key, object value);
+
+        bool ContainsKey(string key);
+
+        T GetValue<T>(string key);
+
+        bool TryGetValue<T>(string key, out T value);
+    }
+
+    public class DialogParameters : IDialogParameters
+    {
+        private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
+
+        public void Add(string key, object value) => entries[key] = value;
+
+        public bool ContainsKey(string key) => entries.ContainsKey(key);
+
+        public T GetValue<T>(string key) => entries.TryGetValue(key, out var value) ? (T)value : default;
+
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            if (entries.TryGetValue(key, out var found) && found is T typed)
+            {
+                value = typed;
+                return true;
+            }
+
+            value = default;
+            return false;
+        }
+
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => entries.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public interface IDialogResult
+    {
+        IDialogParameters Parameters { get; }
+
+        ButtonResult Result { get; }
+    }
+
+    public class DialogResult : IDialogResult
+    {
+        public DialogResult()
+        {
+        }
+
+        public DialogResult(ButtonResult result) => Result = result;
+
+        public DialogResult(ButtonResult result, IDialogParameters parameters)
+        {
+            Result = result;
+            Parameters = parameters;
+        }
+
+        public IDialogParameters Parameters { get; private set; } = new DialogParameters();
+
+        public ButtonResult Result { get; private set; }
+    }
+
+    public interface IDialogAware
+    {
+        string Title { get; }
+
+        event Action<IDialogResult> RequestClose;
+
+        bool CanCloseDialog();
+
+        void OnDialogClosed();
+
+        void OnDialogOpened(IDialogParameters parameters);
+    }
+
+    public interface IDialogService
+    {
+        void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback);
+
+        void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback);
+    }
+}
