@@ -1,5 +1,6 @@
 // The host stand-in's commands, one a line (see the README): add devices, connect them, get, set
-// and call members of a device or of the view model of its monitor pane or settings tab, run its
+// and call members of a device or of the view model of its monitor pane or settings tab, run a
+// command in the background and cancel a device's long operations (the host's abort), run its
 // finish operation, list its data channels, answer dialogs and wait.
 using System;
 using System.Collections;
@@ -86,6 +87,23 @@ namespace PrisaDex.HostStandIn
                 case "call":
                     var (callOwner, callMember) = Parent(Target(words[1]), words[2], words[1]);
                     return Format(Call(callOwner, callMember, words.Skip(3).ToArray()));
+                case "start":
+                    var background = line.Substring(line.IndexOf(' ') + 1);
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        try
+                        {
+                            host.Output.Line($"[done] {background}: {Execute(background)}");
+                        }
+                        catch (Exception ex)
+                        {
+                            host.Output.Line($"[failed] {background}: {ex.GetBaseException().GetType().Name}: {ex.GetBaseException().Message}");
+                        }
+                    });
+                    return $"started {background}";
+                case "cancel":
+                    host.Device(words[1]).CancelLongRunningProcesses();
+                    return $"{words[1]} cancelled";
                 case "finish":
                     var finish = host.Device(words[1]).GetFinishOperation();
                     host.Output.Line($"finish {finish.InstrumentName}: {finish.Description}");
