@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.Types;
-using PrisaDex.MCSPlatform.SDK.ViewModels;
 
 namespace PrisaDex
 {

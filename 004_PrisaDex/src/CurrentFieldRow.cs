@@ -4,7 +4,6 @@ using FluentValidation.Results;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.Services;
-using PrisaDex.MCSPlatform.SDK.ViewModels;
 
 namespace PrisaDex
 {

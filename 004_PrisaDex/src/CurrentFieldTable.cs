@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Exceptions;
-using PrisaDex.MLInfrastructure.Extensions;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.Services;
 

@@ -7,7 +7,6 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.SDK.ViewModels;
 
 namespace PrisaDex
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using PrisaDex.MCSPlatform.SDK;
-using PrisaDex.MCSPlatform.SDK.ViewModels;
 
 namespace PrisaDex
 {

@@ -1,7 +1,7 @@
 namespace PrisaDex
 {
-    using global::PrisaDex.MCSPlatformCommon.Drivers;
-    using global::PrisaDex.MCSPlatformCommon.Settings;
+    using global::MCSPlatformCommon.Drivers;
+    using global::MCSPlatformCommon.Settings;
     using PrisaDex.MLInfrastructure;
     using Newtonsoft.Json;
     using Prism.Ioc;
@@ -124,8 +124,8 @@ namespace PrisaDex
                 }
 
                 this.isCustomConfiguration = value;
-                // Every change of a selection setter re-filters and revalidates, but none of them
-                // clears currentFieldControlConfiguration.
+                // Every change of a selection setter re-filters, revalidates and chooses the
+                // configuration again.
                 this.RefreshMatchingFieldControlConfigurations();
             }
         }
@@ -335,8 +335,7 @@ namespace PrisaDex
         /// <returns>The configuration or <c>null</c>.</returns>
         public virtual FieldControlConfiguration GetSelectedFieldControlConfiguration()
         {
-            // The cached configuration is returned even if the selections have changed since it
-            // was cached.
+            // The cached configuration holds until a selection changes.
             if (this.currentFieldControlConfiguration != null)
             {
                 return this.currentFieldControlConfiguration;
@@ -380,6 +379,7 @@ namespace PrisaDex
             // The filter runs after the file-existence filter in the manager, so a higher-priority
             // file that has been deleted lets a lower-priority one through.
             this.MatchingPreDefinedFieldControlConfigurations = filter.FilterOutDuplicatesBetweenPreInstalledSharedAndUser(this.MatchingPreDefinedFieldControlConfigurations);
+            this.currentFieldControlConfiguration = this.MatchingPreDefinedFieldControlConfigurations.Count == 1 ? this.MatchingPreDefinedFieldControlConfigurations.First() : null;
             this.ValidateModel();
         }
 

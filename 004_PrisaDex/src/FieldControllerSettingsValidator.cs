@@ -1,7 +1,7 @@
 namespace PrisaDex
 {
     using FluentValidation;
-    using PrisaDex.MCSPlatformCommon.Settings;
+    using MCSPlatformCommon.Settings;
 
     /// <summary>
     /// Validates FieldControllerSettings

@@ -1,7 +1,5 @@
 using FluentValidation.Results;
-using PrisaDex.Infrastructure;
 using PrisaDex.Interfaces;
-using PrisaDex.Interfaces.DAL;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Views;
@@ -227,7 +225,7 @@ namespace PrisaDex
         public FieldUnits PreferredFieldUnits => this.userPreferences.PreferredFieldUnits;
 
         public bool SelectedConfigurationIsPreInstalled =>
-            this.SelectedConfiguration?.RegistrationType == RegistrationTypes.Default;
+            this.SelectedConfiguration?.RegistrationType == RegistrationTypes.SystemRegistration;
 
         public string SelectedFileName { get; set; }
 
@@ -646,7 +644,7 @@ namespace PrisaDex
 
             if (this.FilteredCollection?.Count == 0)
             {
-                this.CreateNewConfiguration(RegistrationTypes.User);
+                this.CreateNewConfiguration(RegistrationTypes.UserRegistration);
             }
         }
 
@@ -825,7 +823,7 @@ namespace PrisaDex
         protected virtual bool CanSaveConfiguration()
         {
             // Pre-installed (Default) configurations can never be saved over.
-            return this.IsDirty && this.SelectedConfiguration.RegistrationType != RegistrationTypes.Default &&
+            return this.IsDirty && this.SelectedConfiguration.RegistrationType != RegistrationTypes.SystemRegistration &&
                    !this.IsRunningLinearization();
         }
 
@@ -926,7 +924,7 @@ namespace PrisaDex
             }
 
             return this.SelectedConfiguration != null &&
-                   this.SelectedConfiguration.RegistrationType != RegistrationTypes.Default &&
+                   this.SelectedConfiguration.RegistrationType != RegistrationTypes.SystemRegistration &&
                    !this.IsRunningLinearization();
         }
 
@@ -1027,7 +1025,7 @@ namespace PrisaDex
 
         private void CreateNewConfigurationToShared()
         {
-            this.CreateNewConfiguration(RegistrationTypes.Shared);
+            this.CreateNewConfiguration(RegistrationTypes.SharedRegistration);
         }
 
         private bool CanCreateNewConfigurationToUser()
@@ -1037,7 +1035,7 @@ namespace PrisaDex
 
         private void CreateNewConfigurationToUser()
         {
-            this.CreateNewConfiguration(RegistrationTypes.User);
+            this.CreateNewConfiguration(RegistrationTypes.UserRegistration);
         }
 
         /// <summary>
@@ -1107,13 +1105,13 @@ namespace PrisaDex
             // The non-short-circuit & still evaluates every term. Together with the && it requires
             // clean, error-free, not already Shared, and no linearization running.
             return !this.IsDirty & !this.WorkingModel.HasErrors &
-                   !(this.SelectedConfiguration.RegistrationType == RegistrationTypes.Shared) &&
+                   !(this.SelectedConfiguration.RegistrationType == RegistrationTypes.SharedRegistration) &&
                    !this.IsRunningLinearization();
         }
 
         private void CopyConfigurationToShared()
         {
-            this.CopyConfiguration(RegistrationTypes.Shared);
+            this.CopyConfiguration(RegistrationTypes.SharedRegistration);
         }
 
         private bool CanCopyConfigurationToUser()
@@ -1124,13 +1122,13 @@ namespace PrisaDex
             }
 
             return !this.IsDirty & !this.WorkingModel.HasErrors &
-                   (this.SelectedConfiguration.RegistrationType != RegistrationTypes.User) &&
+                   (this.SelectedConfiguration.RegistrationType != RegistrationTypes.UserRegistration) &&
                    !this.IsRunningLinearization();
         }
 
         private void CopyConfigurationToUser()
         {
-            this.CopyConfiguration(RegistrationTypes.User);
+            this.CopyConfiguration(RegistrationTypes.UserRegistration);
         }
 
         private void CopyConfiguration(RegistrationTypes registrationType)
@@ -1216,14 +1214,13 @@ namespace PrisaDex
             // Works on a copy so the object from the dialog is not changed.
             FieldControlConfiguration importedModel = configuration.Copy();
 
-            // The existence check uses the User group, but the save uses the imported model's own
-            // group.
+            // An imported configuration goes to the User group.
             string targetPath =
-                this.configurationManager.CreateFilePath(importedModel.Name, RegistrationTypes.User);
+                this.configurationManager.CreateFilePath(importedModel.Name, RegistrationTypes.UserRegistration);
             if (File.Exists(targetPath))
             {
                 bool doOverwrite = this.commonDialogService.ShowMessageBox(this,
-                                       $"A new configuration,\n\n{importedModel.Name},\n\nalready exists in the {RegistrationTypes.User} group.\n\nWould you like to overwrite it?",
+                                       $"A new configuration,\n\n{importedModel.Name},\n\nalready exists in the {RegistrationTypes.UserRegistration} group.\n\nWould you like to overwrite it?",
                                        MessageBoxButton.YesNo, MessageBoxImage.Question,
                                        MessageBoxResult.No) ==
                                    MessageBoxResult.Yes;
@@ -1235,10 +1232,10 @@ namespace PrisaDex
             }
 
 
-            this.configurationManager.SaveToFile(importedModel.Name, importedModel.RegistrationType, importedModel);
+            this.configurationManager.SaveToFile(importedModel.Name, RegistrationTypes.UserRegistration, importedModel);
 
             this.RefreshFilteredCollection(true);
-            this.SelectConfiguration(importedModel.Name, importedModel.RegistrationType);
+            this.SelectConfiguration(importedModel.Name, RegistrationTypes.UserRegistration);
         }
 
         private void SetModel(FieldControlConfiguration configuration)

@@ -1,6 +1,8 @@
+using PrisaDex.Interfaces;
 using PrisaDex.MCSPlatform;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MLInfrastructure.Interfaces;
+using PrisaDex.Services;
 using PrisaDex.ViewModels;
 using PrisaDex.Views;
 using MCSPlatformCommon;
@@ -12,14 +14,8 @@ using Prism.Regions;
 
 namespace PrisaDex
 {
-    public class FieldPlatformModule : IModule
+    public partial class FieldPlatformModule : IModule
     {
-        public void OnInitialized(IContainerProvider containerProvider)
-        {
-            // Shows the field platform view once the module is loaded.
-            containerProvider.Resolve<IRegionManager>().RequestNavigate(RegionNames.FieldPlatformRegion, nameof(FieldPlatformView));
-        }
-
         public void RegisterTypes(IContainerRegistry containerRegistry)
         {
             // Drivers are built by factory so each one gets settings defaults in the user's
@@ -40,36 +36,10 @@ namespace PrisaDex
                                context.Resolve<IWindowShellInitializationService>(),
                                context.Resolve<IUserPreferences>());
             });
-            containerRegistry.Register<OpenLoopFieldController>(context =>
-            {
-                return new OpenLoopFieldController(() =>
-                {
-                    var userPreferences = context.Resolve<IUserPreferences>();
-                    return new OpenLoopControlConfiguration { DisplayFieldUnits = userPreferences.PreferredFieldUnits };
-                },
-                               () =>
-                               new PowerSupplyControlRealInterfaceSettings
-                               { Name = PrisaDex.MCSPlatform.PowerSupplyControlRealInterfaceSettings.SettingsName },
-                               context.Resolve<ISettingsPersistence>(),
-                               context.Resolve<ICommunicator>());
-            });
-            containerRegistry.Register<PermanentMagnet>(context =>
-            {
-                // Permanent magnet defaults need no preferences here; its settings constructor
-                // resolves preferred units itself.
-                return new PermanentMagnet(() => new PermanentMagnetSettings(),
-                                           context.Resolve<ISettingsPersistence>(),
-                                           context.Resolve<ICommunicator>(),
-                                           context.Resolve<ICommonDialogService>());
-            });
-            // Registered plainly because OnInitialized navigates to it by type name.
-            containerRegistry.Register<FieldPlatformView>();
-            containerRegistry.RegisterForNavigation<MagnetConfigurationView, MagnetConfigurationViewModel>();
+            containerRegistry.RegisterSingleton<IFieldControlConfigurationManager, FieldControlConfigurationManager>();
+            containerRegistry.RegisterSingleton<IFieldControllerConfigurationDialogService, FieldControllerConfigurationDialogService>();
             containerRegistry.RegisterForNavigation<ManualFieldDriverSettingsView, ManualFieldDriverSettingsViewModel>();
-            containerRegistry.RegisterForNavigation<OpenLoopFieldControllerSettingsView, OpenLoopFieldControllerSettingsViewModel>();
             containerRegistry.RegisterForNavigation<PermanentMagnetSettingsView, PermanentMagnetSettingsViewModel>();
-            // One magnet control service is shared by every consumer.
-            containerRegistry.RegisterSingleton<IMagnetControlService, MagnetControlService>();
         }
     }
 }

@@ -9,7 +9,7 @@ using Prism.Modularity;
 
 namespace PrisaDex
 {
-    public class FieldPlatformModule : IModule
+    public partial class FieldPlatformModule : IModule
     {
         private IContainerProvider container;
 

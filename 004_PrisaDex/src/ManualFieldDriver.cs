@@ -61,7 +61,7 @@ namespace PrisaDex
 
             // Starts at zero with no field control current, since this driver cannot measure or
             // supply current itself.
-            fieldControlState = FieldControlState.AtZero;
+            fieldControlState = FieldControlState.OK;
             MaxFieldControlCurrentInAmps = 0.0;
             monitorPaneDialogOwner = monitorPaneWindowShellService;
             windowDialogOwner = windowShellInitializationService;
@@ -87,6 +87,7 @@ namespace PrisaDex
 
                 if (value)
                 {
+                    Initialize();
                     // Completion runs before the logger is initialized, so the connection summary
                     // is logged after the base class has finished connecting.
                     OnConnectedComplete();
@@ -259,7 +260,7 @@ namespace PrisaDex
             // and that owner exists, otherwise to the monitor pane.
             var owner = OwnerIsNotNull() && IsExecutingInEitherScriptOrSequenceWindow() ? windowDialogOwner : monitorPaneDialogOwner;
             OpenDialogBoxToPromptUseToApplyField(owner, fieldValue);
-            // State goes Ramping while the dialog is open and AtTarget after, so IsFieldRamping is
+            // State goes Ramping while the dialog is open and OK after, so IsFieldRamping is
             // true only while waiting on the operator.
             StopRamping();
         }
@@ -291,7 +292,7 @@ namespace PrisaDex
 
         private void StopRamping()
         {
-            fieldControlState = FieldControlState.AtTarget;
+            fieldControlState = FieldControlState.OK;
         }
     }
 }

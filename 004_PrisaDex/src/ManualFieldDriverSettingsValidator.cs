@@ -1,3 +1,4 @@
+using FluentValidation;
 using System;
 
 namespace PrisaDex

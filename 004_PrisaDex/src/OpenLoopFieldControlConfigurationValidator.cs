@@ -1,3 +1,4 @@
+using FluentValidation;
 using System.Collections.Generic;
 using System.Linq;
 using SciChart.Core.Extensions;

@@ -11,6 +11,8 @@ using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 using MCSPlatformCommon.Settings;
+using PrisaDex.MCSPlatform;
+using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MLInfrastructure.Interfaces;
 using Prism.Events;
 using Prism.Ioc;
@@ -25,6 +27,7 @@ namespace PrisaDex.HostStandIn
         /// <summary>The parts' assemblies, as the host's module catalog lists them.</summary>
         public static readonly string[] PartAssemblies =
         {
+            "FieldPlatformModule",
             "Ls625DriverModule"
         };
 
@@ -67,6 +70,8 @@ namespace PrisaDex.HostStandIn
 
         public GlobalExecutionService Execution { get; } = new GlobalExecutionService();
 
+        public DriverModuleService DriverModules { get; } = new DriverModuleService();
+
         public ScriptRunner Commands { get; }
 
         public IReadOnlyList<IDriver> Devices => devices;
@@ -86,6 +91,14 @@ namespace PrisaDex.HostStandIn
             Container.RegisterInstance<IEventAggregator>(new EventAggregator());
             Container.RegisterInstance<IRegionManager>(Regions);
             Container.RegisterInstance<IDialogService>(Dialogs);
+            Container.RegisterInstance(Dialogs);
+            Container.RegisterInstance<ICommonDialogService>(Dialogs);
+            Container.Register(typeof(ITypedDialogService<>), typeof(TypedDialogService<>));
+            Container.RegisterInstance<IProduct>(new ProductFolders(DataFolder));
+            Container.RegisterInstance<IDriverModuleService>(DriverModules);
+            var shells = new WindowShells();
+            Container.RegisterInstance<IMonitorPaneWindowShellService>(shells);
+            Container.RegisterInstance<IWindowShellInitializationService>(shells);
             Container.RegisterInstance<IMonitorPaneTemplateService>(Panes);
             Container.RegisterInstance<IUtilityTemplateService>(Utilities);
             Container.Register<ICommunicator, HostCommunicator>();
@@ -127,13 +140,33 @@ namespace PrisaDex.HostStandIn
                 var owned = ownedInfo.Factory(ownedSettings);
                 owned.Name = ownedSettings.Name;
                 devices.Add(owned);
-                owner?.OwnedDevices.Add(new DeviceMetadata(owned));
+                owner?.OwnedDevices.Add(new DeviceInfo(owned));
             }
 
             devices.Add(device);
             device.AddToMonitorPane(Panes);
             device.AddToUtilities(Utilities);
             return device;
+        }
+
+        /// <summary>Once the system's devices are added, runs what the modules asked to run then (once).</summary>
+        public void DevicesAdded()
+        {
+            if (!DriverModules.Ran)
+            {
+                DriverModules.RunPostDriverInitializeActions();
+            }
+        }
+
+        /// <summary>A service of the container, named by its type's name (an interface of a part or of the platform).</summary>
+        public object Service(string typeName)
+        {
+            var type = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => !a.IsDynamic)
+                .SelectMany(a => a.GetExportedTypes())
+                .FirstOrDefault(t => t.Name == typeName)
+                ?? throw new ArgumentException($"No type named '{typeName}'.");
+            return Container.Resolve(type);
         }
 
         public IDriver Device(string name) =>

@@ -15,6 +15,8 @@ using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
+using PrisaDex.MCSPlatform;
+using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using Prism.Ioc;
@@ -131,9 +133,57 @@ namespace PrisaDex.HostStandIn
         }
     }
 
+    /// <summary>The product's folders, under the data folder given on the command line.</summary>
+    public sealed class ProductFolders : IProduct
+    {
+        public ProductFolders(string dataFolder)
+        {
+            PreInstalledPlatformConfigurationsDirectory = Path.Combine(dataFolder, "PreInstalled");
+            PublicDocumentDirectory = Path.Combine(dataFolder, "Public");
+            UserApplicationDataDirectory = Path.Combine(dataFolder, "User");
+            DocumentDirectory = Path.Combine(dataFolder, "Documents");
+        }
+
+        public string PreInstalledPlatformConfigurationsDirectory { get; }
+
+        public string PublicDocumentDirectory { get; }
+
+        public string UserApplicationDataDirectory { get; }
+
+        public string PlatformConfigurationsFolderName => "PlatformConfigurations";
+
+        public string DocumentDirectory { get; }
+    }
+
+    /// <summary>Keeps the actions that modules register and runs them once the devices are added.</summary>
+    public sealed class DriverModuleService : IDriverModuleService
+    {
+        private readonly List<Action> actions = new List<Action>();
+
+        public bool Ran { get; private set; }
+
+        public void RegisterPostDriverInitializeAction(Action action) => actions.Add(action);
+
+        public void RunPostDriverInitializeActions()
+        {
+            Ran = true;
+            foreach (var action in actions)
+            {
+                action();
+            }
+        }
+    }
+
+    /// <summary>The windows that own dialogs; nothing is shown here.</summary>
+    public sealed class WindowShells : IMonitorPaneWindowShellService, IWindowShellInitializationService
+    {
+    }
+
     public sealed class GlobalExecutionService : IGlobalExecutionService
     {
-        public bool IsExecuting { get; set; }
+        public bool Executing { get; set; }
+
+        public bool IsExecuting(object context) => Executing;
     }
 
     /// <summary>No instrument is attached to this machine: a real interface cannot be opened.</summary>
@@ -313,16 +363,48 @@ namespace PrisaDex.HostStandIn
     /// Shows a message by printing it, and answers with the next answer the script gave, else with
     /// the default button.
     /// </summary>
-    public sealed class DialogService : IDialogService
+    public sealed class DialogService : IDialogService, ICommonDialogService
     {
         private readonly HostOutput output;
         private readonly ConcurrentQueue<string> answers = new ConcurrentQueue<string>();
+        private readonly ConcurrentQueue<string> files = new ConcurrentQueue<string>();
 
         public DialogService(HostOutput output) => this.output = output;
 
         public IContainerProvider Container { get; set; }
 
         public void Answer(string answer) => answers.Enqueue(answer);
+
+        /// <summary>The path the next file dialog returns; without one a file dialog is cancelled.</summary>
+        public void File(string path) => files.Enqueue(path);
+
+        public void ShowMessageBox(object owner, string message) => output.Line($"[dialog] {message} -> OK");
+
+        public MessageBoxResult ShowMessageBox(object owner, string message, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult defaultResult)
+        {
+            var answer = NextAnswer(defaultResult == MessageBoxResult.None ? (buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK) : defaultResult);
+            output.Line($"[dialog {image}] {message} -> {answer}");
+            return answer;
+        }
+
+        public void ShowErrorDialog(object owner, string caption, string message, MessageBoxImage image, string details = "") =>
+            output.Line($"[dialog {image}] {caption}: {message}");
+
+        public MessageBoxResult ShowSaveDontSaveMessageBox(object owner, string message, string caption) =>
+            Show(caption, message, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+
+        public bool ShowOpenFileDialog(object owner, string fileName, string extension, string filter, string initialDirectory, out string path) =>
+            FileDialog("open", out path);
+
+        public bool ShowSaveFileDialog(object owner, string defaultFileName, string extension, string filter, bool overwritePrompt, out string path) =>
+            FileDialog("save", out path);
+
+        private bool FileDialog(string kind, out string path)
+        {
+            var chosen = files.TryDequeue(out path);
+            output.Line($"[dialog] {kind} file -> {(chosen ? path : "cancelled")}");
+            return chosen;
+        }
 
         public MessageBoxResult Show(string caption, string message, MessageBoxButton buttons, MessageBoxImage image)
         {
@@ -356,6 +438,27 @@ namespace PrisaDex.HostStandIn
 
         private MessageBoxResult NextAnswer(MessageBoxResult fallback) =>
             answers.TryDequeue(out var answer) && Enum.TryParse<MessageBoxResult>(answer, true, out var parsed) ? parsed : fallback;
+    }
+
+    /// <summary>
+    /// Shows a dialog window: it gets its data context, and the script's answer (OK unless told
+    /// otherwise) becomes its result.
+    /// </summary>
+    public sealed class TypedDialogService<TDialog> : ITypedDialogService<TDialog>
+        where TDialog : Window, new()
+    {
+        private readonly DialogService dialogs;
+
+        public TypedDialogService(DialogService dialogs) => this.dialogs = dialogs;
+
+        public object DialogDataContext { private get; set; }
+
+        public bool? ShowDialog(object owner)
+        {
+            var dialog = new TDialog { DataContext = DialogDataContext };
+            dialog.DialogResult = dialogs.Show(dialog.Title ?? typeof(TDialog).Name, "shown", MessageBoxButton.OKCancel, MessageBoxImage.None) == MessageBoxResult.OK;
+            return dialog.ShowDialog();
+        }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 // The host stand-in's commands, one a line (see the README): add devices, connect them, get, set
-// and call members of a device or of the view model of its monitor pane or settings tab, run a
+// and call members of a device, of the view model of its monitor pane or settings tab or of a
+// service of the host's container, run a
 // command in the background and cancel a device's long operations (the host's abort), run its
 // finish operation, list its data channels, answer dialogs and wait.
 using System;
@@ -23,6 +24,7 @@ namespace PrisaDex.HostStandIn
         private const string SettingsRegion = "DeviceSettingsTabRegion";
         private readonly HostApp host;
         private readonly Dictionary<IDriver, object> settingsTabs = new Dictionary<IDriver, object>();
+        private object lastResult;
 
         public ScriptRunner(HostApp host) => this.host = host;
 
@@ -67,6 +69,13 @@ namespace PrisaDex.HostStandIn
         {
             var words = Split(line);
             var verb = words[0].ToLowerInvariant();
+            if (verb != "add" && verb != "answer" && verb != "file")
+            {
+                // The leading add commands are the system configuration (answers for the dialogs
+                // to come may stand among them).
+                host.DevicesAdded();
+            }
+
             switch (verb)
             {
                 case "add":
@@ -79,7 +88,8 @@ namespace PrisaDex.HostStandIn
                     device.Connected = verb == "connect";
                     return $"{device.Name} connected: {device.Connected}";
                 case "get":
-                    return Format(GetPath(Target(words[1]), words[2], words[1]));
+                    lastResult = GetPath(Target(words[1]), words[2], words[1]);
+                    return Format(lastResult);
                 case "set":
                     var (owner, member) = Parent(Target(words[1]), words[2], words[1]);
                     SetMember(owner, member, string.Join(" ", words.Skip(3)));
@@ -115,6 +125,9 @@ namespace PrisaDex.HostStandIn
                 case "answer":
                     host.Dialogs.Answer(words[1]);
                     return null;
+                case "file":
+                    host.Dialogs.File(Path.GetFullPath(words[1]));
+                    return null;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
                     return null;
@@ -135,6 +148,11 @@ namespace PrisaDex.HostStandIn
         public object Target(string target)
         {
             var parts = target.Split('/', 2);
+            if (parts[0] == "service" && parts.Length == 2)
+            {
+                return host.Service(parts[1]);
+            }
+
             var device = host.Device(parts[0]);
             if (parts.Length == 1)
             {
@@ -149,6 +167,8 @@ namespace PrisaDex.HostStandIn
                     return host.Panes.TemplateOf(device)?.ViewModel ?? throw new InvalidOperationException($"{device.Name} has no monitor pane view model.");
                 case "deviceSettings":
                     return device.Settings;
+                case "finish":
+                    return device.GetFinishOperation();
                 case "settings":
                     if (!settingsTabs.TryGetValue(device, out var tab))
                     {
@@ -245,6 +265,19 @@ namespace PrisaDex.HostStandIn
             return new Field(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), units);
         }
 
+        /// <summary>An argument: "null", or a value of the parameter's type.</summary>
+        private object ConvertArgument(string text, Type type)
+        {
+            if (text.StartsWith("@", StringComparison.Ordinal))
+            {
+                var reference = text.Substring(1).Split(':', 2);
+                var referenced = reference[0] == "last" ? lastResult : Target(reference[0]);
+                return reference.Length == 1 ? referenced : GetPath(referenced, reference[1], reference[0]);
+            }
+
+            return text == "null" && !type.IsValueType ? null : Convert(text, type);
+        }
+
         private static PropertyInfo FindProperty(object owner, string name) =>
             owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.Name == name)
@@ -252,14 +285,19 @@ namespace PrisaDex.HostStandIn
                 .FirstOrDefault()
             ?? throw new ArgumentException($"{owner.GetType().Name} has no property '{name}'.");
 
-        private static object GetMember(object owner, string name)
+        private object GetMember(object owner, string name)
         {
+            if (int.TryParse(name, out var index) && owner is IEnumerable items)
+            {
+                return items.Cast<object>().ElementAt(index);
+            }
+
             var property = owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => p.Name == name);
             return property != null ? property.GetValue(owner) : Call(owner, name, Array.Empty<string>());
         }
 
         /// <summary>Presses a command property, or calls the method whose parameters the arguments convert to.</summary>
-        private static object Call(object owner, string name, string[] args)
+        private object Call(object owner, string name, string[] args)
         {
             var property = owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => p.Name == name);
             if (property != null && typeof(ICommand).IsAssignableFrom(property.PropertyType))
@@ -278,15 +316,20 @@ namespace PrisaDex.HostStandIn
             foreach (var method in owner.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name == name))
             {
                 var parameters = method.GetParameters();
-                if (parameters.Length != args.Length)
+                var inputs = parameters.Where(p => !p.IsOut).ToArray();
+                if (inputs.Length != args.Length)
                 {
                     continue;
                 }
 
-                object[] converted;
+                var converted = new object[parameters.Length];
                 try
                 {
-                    converted = parameters.Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
+                    var next = 0;
+                    for (var i = 0; i < parameters.Length; i++)
+                    {
+                        converted[i] = parameters[i].IsOut ? null : ConvertArgument(args[next++], parameters[i].ParameterType);
+                    }
                 }
                 catch (Exception ex) when (ex is FormatException or InvalidCastException or ArgumentException or OverflowException)
                 {
@@ -294,7 +337,17 @@ namespace PrisaDex.HostStandIn
                 }
 
                 var result = method.Invoke(owner, converted);
-                return method.ReturnType == typeof(void) ? $"{name} done" : result;
+                if (result is System.Threading.Tasks.Task task)
+                {
+                    task.Wait();
+                    result = null;
+                }
+
+                var outParameters = parameters.Where(p => p.IsOut).ToList();
+                lastResult = outParameters.Count == 1 ? converted[outParameters[0].Position] : result;
+                var outputs = parameters.Where(p => p.IsOut).Select(p => $"{p.Name} = {Format(converted[p.Position])}").ToList();
+                var text = method.ReturnType == typeof(void) ? $"{name} done" : Format(result);
+                return outputs.Count == 0 ? (method.ReturnType == typeof(void) ? text : result) : string.Join("; ", new[] { text }.Concat(outputs));
             }
 
             throw new ArgumentException($"{owner.GetType().Name} has no method '{name}' taking {args.Length} argument(s) of those types.");
@@ -314,14 +367,14 @@ namespace PrisaDex.HostStandIn
             }
         }
 
-        private static object GetPath(object target, string path, string targetName)
+        private object GetPath(object target, string path, string targetName)
         {
             var (owner, member) = Parent(target, path, targetName);
             return GetMember(owner, member);
         }
 
         /// <summary>Walks a dotted member path to the object holding its last member; a device's first member must be scriptable.</summary>
-        private static (object Owner, string Member) Parent(object target, string path, string targetName)
+        private (object Owner, string Member) Parent(object target, string path, string targetName)
         {
             var names = path.Split('.');
             CheckScriptable(target, names[0]);

@@ -259,6 +259,12 @@ namespace MCSPlatformCommon.Drivers
     {
     }
 
+    /// <summary>An installed utility's template, as the host shows it.</summary>
+    public interface IUtilityTemplate
+    {
+        string Header { get; set; }
+    }
+
     public static class ScpiUtilities
     {
         public static bool FromScpi(string response) => response.Trim() == "1" || response.Trim().Equals("ON", StringComparison.OrdinalIgnoreCase);
@@ -357,6 +363,13 @@ namespace MCSPlatformCommon.Drivers
         public abstract void AddToUtilities(IUtilityTemplateService templateService);
 
         public abstract void CancelLongRunningProcesses();
+
+        /// <summary>False, with the reason, while closing the host now would leave the device in an unsafe state.</summary>
+        public virtual bool IsSafeToClose(out string unsafeToCloseReason)
+        {
+            unsafeToCloseReason = string.Empty;
+            return true;
+        }
 
         public virtual InstrumentFinishOperation GetFinishOperation() =>
             new InstrumentFinishOperation("No change to instrument", _ => { }) { InstrumentName = Name, IsEnabled = false };

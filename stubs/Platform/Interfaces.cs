@@ -21,22 +21,23 @@ namespace MCSPlatformCommon.Interfaces
     /// <summary>Tells whether the host is running an experiment or script.</summary>
     public interface IGlobalExecutionService
     {
-        bool IsExecuting { get; }
+        /// <summary>True while the host runs a script or sequence (for the given window, or any when null).</summary>
+        bool IsExecuting(object context);
     }
 }
 
 namespace MCSPlatformCommon.Models
 {
     /// <summary>One device of the system configuration.</summary>
-    public class DeviceMetadata
+    public class DeviceInfo
     {
-        public DeviceMetadata(IDriver device) => Device = device;
+        public DeviceInfo(IDriver device) => Device = device;
 
         public IDriver Device { get; }
     }
 
     /// <summary>The devices a composite device owns, in order.</summary>
-    public class DeviceMetadataCollection : List<DeviceMetadata>
+    public class DeviceMetadataCollection : List<DeviceInfo>, IReadOnlyList<DeviceInfo>
     {
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for Ivi.Visa (VISA is not to be had here): the serial enums that the settings name.
+// Stand-in for Ivi.Visa (VISA is not to be had here): the serial enums and the session
+// interface that the settings name.
 namespace Ivi.Visa
 {
     public enum SerialStopBitsMode
@@ -23,5 +24,11 @@ namespace Ivi.Visa
         Even = 2,
         Mark = 3,
         Space = 4
+    }
+
+    /// <summary>A VISA session that exchanges messages; the interface settings configure it.</summary>
+    public interface IMessageBasedSession
+    {
+        int TimeoutMilliseconds { get; set; }
     }
 }

@@ -39,9 +39,9 @@ namespace PrisaDex.MLInfrastructure
         [DataMember]
         public FieldUnits Units { get; set; }
 
-        public static Field Tesla(double value) => new Field(value, FieldUnits.Tesla);
+        public static Field Tesla(double? value) => new Field(value, FieldUnits.Tesla);
 
-        public static Field Gauss(double value) => new Field(value, FieldUnits.Gauss);
+        public static Field Gauss(double? value) => new Field(value, FieldUnits.Gauss);
 
         public static Field Create(double? value, FieldUnits units) => new Field(value, units);
 
@@ -68,36 +68,92 @@ namespace PrisaDex.MLInfrastructure
 
         public static bool AreEqual(double? a, double? b) => a.HasValue && b.HasValue ? AreEqual(a.Value, b.Value) : a.HasValue == b.HasValue;
 
+        public static bool AreEqual(this int a, double b) => AreEqual((double)a, b);
+
+        public static bool AreEqual(double a, double? b) => AreEqual((double?)a, b);
+
+        /// <summary>True when a is below b by more than the tolerance.</summary>
+        public static bool LessThan(double a, double b) => a < b && !AreEqual(a, b);
+
         /// <summary>Equal when both round to the same value at the given number of decimal digits.</summary>
         public static bool AreEqual(double a, double b, int digits) => Math.Round(a, digits) == Math.Round(b, digits);
     }
 
     public static class Utilities
     {
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<INotifyPropertyChanged, System.Collections.Generic.List<WeakHandler>> Handlers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<INotifyPropertyChanged, System.Collections.Generic.List<WeakHandler>>();
+
         /// <summary>Subscribes a handler that does not keep its target alive.</summary>
         public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
         {
-            if (handler.Target == null)
+            var weak = new WeakHandler(source, handler);
+            lock (Handlers)
             {
-                source.PropertyChanged += handler;
-                return;
+                Handlers.GetOrCreateValue(source).Add(weak);
             }
 
-            var target = new WeakReference(handler.Target);
-            var method = handler.Method;
-            PropertyChangedEventHandler forwarder = null;
-            forwarder = (sender, e) =>
+            source.PropertyChanged += weak.Forward;
+        }
+
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            lock (Handlers)
             {
+                if (!Handlers.TryGetValue(source, out var list))
+                {
+                    return;
+                }
+
+                foreach (var weak in list.FindAll(w => w.Matches(handler)))
+                {
+                    source.PropertyChanged -= weak.Forward;
+                    list.Remove(weak);
+                }
+            }
+        }
+
+        private sealed class WeakHandler
+        {
+            private readonly INotifyPropertyChanged source;
+            private readonly WeakReference target;
+            private readonly MethodInfo method;
+            private readonly PropertyChangedEventHandler staticHandler;
+
+            public WeakHandler(INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+            {
+                this.source = source;
+                method = handler.Method;
+                if (handler.Target == null)
+                {
+                    staticHandler = handler;
+                }
+                else
+                {
+                    target = new WeakReference(handler.Target);
+                }
+            }
+
+            public bool Matches(PropertyChangedEventHandler handler) =>
+                handler.Method == method && (staticHandler != null || ReferenceEquals(target.Target, handler.Target));
+
+            public void Forward(object sender, PropertyChangedEventArgs e)
+            {
+                if (staticHandler != null)
+                {
+                    staticHandler(sender, e);
+                    return;
+                }
+
                 var alive = target.Target;
                 if (alive == null)
                 {
-                    source.PropertyChanged -= forwarder;
+                    source.PropertyChanged -= Forward;
                     return;
                 }
 
                 method.Invoke(alive, new[] { sender, e });
-            };
-            source.PropertyChanged += forwarder;
+            }
         }
     }
 
@@ -114,6 +170,94 @@ namespace PrisaDex.MLInfrastructure
             });
     }
 
+    /// <summary>A validation failure as a view shows it, by property.</summary>
+    public class DisplayError
+    {
+        public DisplayError(string propertyName, string message)
+        {
+            PropertyName = propertyName;
+            Message = message;
+        }
+
+        public string PropertyName { get; }
+
+        public string Message { get; }
+
+        public override string ToString() => Message;
+    }
+
+    /// <summary>
+    /// Reads and writes one object as a JSON file that keeps its concrete type, so a file saved
+    /// through a base type loads as the type it was.
+    /// </summary>
+    public static class JsonSerializer<T>
+    {
+        private static readonly Newtonsoft.Json.JsonSerializerSettings Settings = new Newtonsoft.Json.JsonSerializerSettings
+        {
+            TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto,
+            Formatting = Newtonsoft.Json.Formatting.Indented
+        };
+
+        public static T CreateFromFile(string path) =>
+            Newtonsoft.Json.JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(path), Settings);
+
+        /// <summary>Writes the file; an existing file is replaced when overwrite is set, unless exceptionOnExists asks for an error.</summary>
+        public static void SaveToFile(T value, string path, bool overwrite = true, bool exceptionOnExists = false)
+        {
+            if (System.IO.File.Exists(path) && (exceptionOnExists || !overwrite))
+            {
+                if (exceptionOnExists)
+                {
+                    throw new System.IO.IOException($"The file {path} exists already.");
+                }
+
+                return;
+            }
+
+            System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(value, typeof(T), Settings));
+        }
+    }
+
+    public static class EngineeringNotationWithUnitPrefix
+    {
+        [Flags]
+        public enum OptionFlags
+        {
+            None = 0,
+            Abbreviated = 1,
+            SignStrip = 2,
+            HideNumberWhenPrefixIsUnity = 4
+        }
+
+        private static readonly string[] Prefixes = { "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
+
+        /// <summary>
+        /// The value with an SI prefix, e.g. 0.0005 becomes "500µ", to the number of significant
+        /// digits; the prefixes may be limited to those listed. SignStrip drops the sign; the unity
+        /// prefix is written as nothing (HideNumberWhenPrefixIsUnity asks for that).
+        /// </summary>
+        public static string ToEngineeringNotationWithUnitPrefix(this double value, int significantDigits, OptionFlags flags = OptionFlags.None, string allowedPrefixes = null)
+        {
+            if (flags.HasFlag(OptionFlags.SignStrip))
+            {
+                value = Math.Abs(value);
+            }
+
+            var exponent = value == 0 || double.IsNaN(value) || double.IsInfinity(value) ? 0 : (int)Math.Floor(Math.Log10(Math.Abs(value)) / 3) * 3;
+            exponent = Math.Max(-12, Math.Min(12, exponent));
+            while (allowedPrefixes != null && exponent != 0 && !allowedPrefixes.Contains(Prefixes[exponent / 3 + 4]))
+            {
+                exponent += exponent > 0 ? -3 : 3;
+            }
+
+            var scaled = value / Math.Pow(10, exponent);
+            var prefix = Prefixes[exponent / 3 + 4];
+            var digitsBeforePoint = scaled == 0 ? 1 : (int)Math.Floor(Math.Log10(Math.Abs(scaled))) + 1;
+            var decimals = Math.Max(0, significantDigits - digitsBeforePoint);
+            return Math.Round(scaled, decimals).ToString("0." + new string('#', decimals), CultureInfo.CurrentCulture) + prefix;
+        }
+    }
+
     /// <summary>Base of the parts' FluentValidation validators.</summary>
     public abstract class FluentValidator<T> : AbstractValidator<T>
     {
@@ -124,29 +268,35 @@ namespace PrisaDex.MLInfrastructure.Enums
 {
     public enum FieldUnits
     {
-        [Description("Tesla")]
+        [Description("T")]
         Tesla,
 
-        [Description("Gauss")]
+        [Description("G")]
         Gauss,
 
-        [Description("Oersted")]
-        Oersted
+        [Description("Oe")]
+        Oersted,
+
+        [Description("A/m")]
+        AmpsPerMeter
     }
 
     public static class FieldUnitsExtensions
     {
-        public static Field CreateField(this FieldUnits units, double value) => new Field(value, units);
+        public static Field CreateField(this FieldUnits units, double? value) => new Field(value, units);
 
-        public static string Abbreviation(this FieldUnits units) => units switch
+        /// <summary>A value in one unit expressed in another.</summary>
+        public static double ConvertTo(FieldUnits from, FieldUnits to, double value) => value * to.PerTesla() / from.PerTesla();
+
+        public static string Abbreviation(this FieldUnits units) => units.GetDescription();
+
+        /// <summary>How many of these units make one tesla in free space (1 T = 10 kG = 10 kOe = 10^7/(4π) A/m).</summary>
+        internal static double PerTesla(this FieldUnits units) => units switch
         {
-            FieldUnits.Tesla => "T",
-            FieldUnits.Gauss => "G",
-            _ => "Oe"
+            FieldUnits.Tesla => 1.0,
+            FieldUnits.AmpsPerMeter => 1.0e7 / (4 * Math.PI),
+            _ => 1.0e4
         };
-
-        /// <summary>How many of these units make one tesla in free space.</summary>
-        internal static double PerTesla(this FieldUnits units) => units == FieldUnits.Tesla ? 1.0 : 1.0e4;
     }
 
     public enum Category
@@ -173,7 +323,32 @@ namespace PrisaDex.MLInfrastructure.Interfaces
 
     public interface ILoggerFacade
     {
-        void Log(string message, Category category, Priority priority = Priority.None);
+        void Log(string message, Category category = Category.Info, Priority priority = Priority.None);
+    }
+
+    /// <summary>The host's message boxes and file dialogs.</summary>
+    public interface ICommonDialogService
+    {
+        void ShowMessageBox(object owner, string message);
+
+        System.Windows.MessageBoxResult ShowMessageBox(object owner, string message, System.Windows.MessageBoxButton buttons,
+            System.Windows.MessageBoxImage image, System.Windows.MessageBoxResult defaultResult);
+
+        void ShowErrorDialog(object owner, string caption, string message, System.Windows.MessageBoxImage image, string details = "");
+
+        System.Windows.MessageBoxResult ShowSaveDontSaveMessageBox(object owner, string message, string caption);
+
+        bool ShowOpenFileDialog(object owner, string fileName, string extension, string filter, string initialDirectory, out string path);
+
+        bool ShowSaveFileDialog(object owner, string defaultFileName, string extension, string filter, bool overwritePrompt, out string path);
+    }
+
+    /// <summary>Shows one kind of dialog window with the data context it is given.</summary>
+    public interface ITypedDialogService<TDialog>
+    {
+        object DialogDataContext { set; }
+
+        bool? ShowDialog(object owner);
     }
 
     /// <summary>A timer raising Tick every Interval while started.</summary>
@@ -199,6 +374,13 @@ namespace PrisaDex.MLInfrastructure.Types
         Float,
         Int32
     }
+
+    /// <summary>A list of numbers compared value by value.</summary>
+    public class CollectionOfDouble : System.Collections.Generic.List<double>
+    {
+        public bool AreEqual(CollectionOfDouble other) =>
+            other != null && other.Count == Count && this.Zip(other, (a, b) => a.AreEqual(b)).All(equal => equal);
+    }
 }
 
 namespace PrisaDex.MLInfrastructure.Exceptions
@@ -216,54 +398,52 @@ namespace PrisaDex.MLInfrastructure.Models
 {
     using System.Collections;
     using System.Collections.Generic;
+    using System.Collections.ObjectModel;
     using System.Runtime.CompilerServices;
     using FluentValidation.Results;
+    using PrisaDex.MLInfrastructure.Events;
 
     /// <summary>
     /// A bindable model that validates itself: ValidateModel runs Validate and publishes the
-    /// failures through INotifyDataErrorInfo.
+    /// failures as Errors and through INotifyDataErrorInfo; the errors of its child models count
+    /// as its own.
     /// </summary>
     [DataContract(Namespace = "")]
     public abstract class ModelBase : INotifyPropertyChanged, INotifyDataErrorInfo
     {
-        [NonSerialized]
-        private Dictionary<string, List<string>> errors = new Dictionary<string, List<string>>();
+        private ObservableCollection<DisplayError> errors;
+        private ObservableCollection<ModelBase> childModels;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
-        public bool HasErrors => Errors.Count > 0;
+        /// <summary>Models whose errors count as this one's.</summary>
+        public ObservableCollection<ModelBase> ChildModels => childModels ??= new ObservableCollection<ModelBase>();
 
-        public ValidationResult ValidationResult { get; private set; } = new ValidationResult();
+        /// <summary>The failures of the last validation, as views show them.</summary>
+        public ObservableCollection<DisplayError> Errors => errors ??= new ObservableCollection<DisplayError>();
 
-        private Dictionary<string, List<string>> Errors => errors ??= new Dictionary<string, List<string>>();
+        public bool HasErrors => Errors.Count > 0 || ChildModels.Any(c => c != null && c.HasErrors);
 
         public IEnumerable GetErrors(string propertyName) =>
-            Errors.TryGetValue(propertyName ?? string.Empty, out var list) ? list : Enumerable.Empty<string>();
+            Errors.Where(e => string.IsNullOrEmpty(propertyName) || e.PropertyName == propertyName).Select(e => e.Message).ToList();
 
-        /// <summary>Runs the model's validator and publishes its failures by property.</summary>
+        /// <summary>Runs the model's validator (a null result counts as valid) and publishes its failures.</summary>
         public ValidationResult ValidateModel()
         {
             var result = Validate() ?? new ValidationResult();
-            var changed = Errors.Keys.ToList();
+            var changed = Errors.Select(e => e.PropertyName).ToList();
             Errors.Clear();
             foreach (var failure in result.Errors)
             {
-                var key = failure.PropertyName ?? string.Empty;
-                if (!Errors.TryGetValue(key, out var list))
-                {
-                    Errors[key] = list = new List<string>();
-                }
-
-                list.Add(failure.ErrorMessage);
-                changed.Add(key);
+                FormatErrorForDisplay(failure);
+                changed.Add(failure.PropertyName);
             }
 
-            ValidationResult = result;
-            foreach (var key in changed.Distinct())
+            foreach (var name in changed.Distinct())
             {
-                ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(key));
+                OnErrorsChanged(new DataErrorsChangedEventArgs(name));
             }
 
             RaisePropertyChanged(nameof(HasErrors));
@@ -271,6 +451,12 @@ namespace PrisaDex.MLInfrastructure.Models
         }
 
         protected virtual ValidationResult Validate() => new ValidationResult();
+
+        /// <summary>Turns one failure into the error a view shows.</summary>
+        protected virtual void FormatErrorForDisplay(ValidationFailure failure) =>
+            Errors.Add(new DisplayError(failure.PropertyName, failure.ErrorMessage));
+
+        protected void OnErrorsChanged(DataErrorsChangedEventArgs e) => ErrorsChanged?.Invoke(this, e);
 
         protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
         {
@@ -286,6 +472,33 @@ namespace PrisaDex.MLInfrastructure.Models
 
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>An observable collection that also tells when one of its items changed.</summary>
+    public class ObservableCollectionWithItemChanged<T> : ObservableCollection<T>
+    {
+        public ObservableCollectionWithItemChanged()
+        {
+        }
+
+        public ObservableCollectionWithItemChanged(IEnumerable<T> items)
+            : base(items)
+        {
+        }
+
+        public event EventHandler<ItemChangedEventArgs<T>> ItemChanged;
+
+        protected void RaiseItemChanged(T item) => ItemChanged?.Invoke(this, new ItemChangedEventArgs<T>(item));
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.Events
+{
+    public class ItemChangedEventArgs<T> : EventArgs
+    {
+        public ItemChangedEventArgs(T item) => Item = item;
+
+        public T Item { get; }
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the host program's PrisaDex.MCSPlatform library (not to be had): the base of the
-// device settings tabs.
+// device settings tabs, the configuration registration types, the product's folders and the
+// host services that the parts resolve.
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
@@ -25,7 +26,7 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
         }
 
         /// <summary>Settings cannot be edited while the host runs an experiment.</summary>
-        public bool IsEditable => !GlobalExecutionService.IsExecuting;
+        public bool IsEditable => !GlobalExecutionService.IsExecuting(null);
 
         protected IEventAggregator EventAggregator { get; }
 
@@ -37,6 +38,102 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         public virtual void OnNavigatedFrom(NavigationContext navigationContext)
         {
+        }
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Utilities.ViewModels
+{
+    /// <summary>Base of the view model that edits one part of a device's settings.</summary>
+    public abstract class SettingViewModelBase<T> : BindableBase, INavigationAware
+    {
+        protected SettingViewModelBase(IEventAggregator eventAggregator) => EventAggregator = eventAggregator;
+
+        protected IEventAggregator EventAggregator { get; }
+
+        public abstract void OnNavigatedTo(NavigationContext navigationContext);
+
+        public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
+
+        public virtual void OnNavigatedFrom(NavigationContext navigationContext)
+        {
+        }
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Models
+{
+    /// <summary>Where a configuration is registered: pre-installed with the system, shared by all users, or the user's own.</summary>
+    public enum RegistrationTypes
+    {
+        SystemRegistration,
+        SharedRegistration,
+        UserRegistration
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Interfaces
+{
+    using System;
+
+    /// <summary>The installed product's folders.</summary>
+    public interface IProduct
+    {
+        string PreInstalledPlatformConfigurationsDirectory { get; }
+
+        string PublicDocumentDirectory { get; }
+
+        string UserApplicationDataDirectory { get; }
+
+        string PlatformConfigurationsFolderName { get; }
+
+        string DocumentDirectory { get; }
+    }
+
+    /// <summary>Runs actions once every device's driver has been initialized.</summary>
+    public interface IDriverModuleService
+    {
+        void RegisterPostDriverInitializeAction(Action action);
+    }
+
+    /// <summary>The main window's shell, an owner for dialogs opened while a script or sequence runs.</summary>
+    public interface IWindowShellInitializationService
+    {
+    }
+}
+
+namespace PrisaDex.MCSPlatform
+{
+    /// <summary>The monitor pane window's shell, an owner for the dialogs a pane opens.</summary>
+    public interface IMonitorPaneWindowShellService
+    {
+    }
+
+    public static class RegionNames
+    {
+        public const string DeviceSettingsTabRegion = "DeviceSettingsTabRegion";
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Views
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+
+    /// <summary>The host's main window shell: runs the closing actions that views add before it closes.</summary>
+    public class WindowShell
+    {
+        private readonly List<Action<CancelEventArgs>> closingActions = new List<Action<CancelEventArgs>>();
+
+        public void AddClosingAction(Action<CancelEventArgs> action) => closingActions.Add(action);
+
+        /// <summary>True when no closing action cancelled the close.</summary>
+        public bool Close()
+        {
+            var args = new CancelEventArgs();
+            closingActions.ForEach(a => a(args));
+            return !args.Cancel;
         }
     }
 }

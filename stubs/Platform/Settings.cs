@@ -12,12 +12,37 @@ using Prism.Regions;
 namespace MCSPlatformCommon.Settings
 {
     [DataContract(Namespace = "")]
-    public abstract class InterfaceSettings
+    public abstract class InterfaceSettings : ModelBase
     {
         [DataMember]
         public string Name { get; set; }
 
+        /// <summary>The address a real session opens; empty for interfaces without one.</summary>
+        public virtual string ConnectionString => string.Empty;
+
+        /// <summary>The view that edits this interface's settings.</summary>
+        public virtual string SettingsViewName => null;
+
         public virtual InterfaceSettings Copy() => (InterfaceSettings)MemberwiseClone();
+
+        /// <summary>Applies these settings to an opened session.</summary>
+        public virtual void ConfigureSession(Ivi.Visa.IMessageBasedSession session)
+        {
+        }
+    }
+
+    /// <summary>The interface of a device that has no communication settings.</summary>
+    [DataContract(Namespace = "")]
+    public class EmptyInterfaceSettings : InterfaceSettings
+    {
+        public EmptyInterfaceSettings() => Name = "No settings";
+    }
+
+    /// <summary>The real (not simulated) interface of a device that talks through other devices.</summary>
+    [DataContract(Namespace = "")]
+    public class NonSimulatorSettings : InterfaceSettings
+    {
+        public NonSimulatorSettings() => Name = "Real";
     }
 
     [DataContract(Namespace = "")]
@@ -174,6 +199,14 @@ namespace MCSPlatformCommon.Settings
             Interfaces.FirstOrDefault(i => string.Equals(i.Name, CurrentInterface, StringComparison.OrdinalIgnoreCase));
 
         public abstract DriverCategory DriverCategory { get; }
+
+        /// <summary>Where the host's help finds this device's page.</summary>
+        public virtual string HelpTarget => null;
+
+        public virtual string HelpContext => null;
+
+        /// <summary>The settings of the devices this one owns.</summary>
+        public IList<DeviceSettings> OwnedDriverSettings { get; } = new List<DeviceSettings>();
 
         /// <summary>A new settings object of the same type carrying this one's base values and interfaces.</summary>
         public virtual DeviceSettings Copy()

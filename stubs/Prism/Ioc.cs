@@ -23,6 +23,8 @@ namespace Prism.Ioc
 
         IContainerRegistry Register<T>();
 
+        IContainerRegistry Register<T>(Func<IContainerProvider, T> factoryMethod);
+
         IContainerRegistry Register(Type from, Type to);
 
         IContainerRegistry Register(Type from, Type to, string name);
@@ -81,6 +83,12 @@ namespace Prism.Ioc
         public IContainerRegistry Register<T>()
         {
             Instance.RegisterType<T>();
+            return this;
+        }
+
+        public IContainerRegistry Register<T>(Func<IContainerProvider, T> factoryMethod)
+        {
+            Instance.RegisterFactory<T>(_ => factoryMethod(this));
             return this;
         }
 

@@ -51,6 +51,31 @@ namespace System.Windows
     public class FrameworkElement : DependencyObject
     {
         public object DataContext { get; set; }
+
+        public DependencyObject Parent { get; internal set; }
+    }
+
+    public class Window : System.Windows.Controls.ContentControl
+    {
+        public string Title { get; set; }
+
+        public Window Owner { get; set; }
+
+        public bool? DialogResult { get; set; }
+
+        /// <summary>Shows the window until it closes; a placeholder closes at once with its DialogResult.</summary>
+        public virtual bool? ShowDialog() => DialogResult;
+
+        public void Close()
+        {
+        }
+    }
+
+    public class Application
+    {
+        public static Application Current { get; } = new Application();
+
+        public Window MainWindow { get; set; }
     }
 
     /// <summary>
@@ -86,11 +111,44 @@ namespace System.Windows
 
 namespace System.Windows.Controls
 {
+    using System.Collections.ObjectModel;
+
     public class Control : FrameworkElement
     {
     }
 
-    public class UserControl : Control
+    public class ContentControl : Control
     {
+        public object Content { get; set; }
+    }
+
+    public class UserControl : ContentControl
+    {
+    }
+
+    public class Decorator : FrameworkElement
+    {
+        public FrameworkElement Child { get; set; }
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public Collection<FrameworkElement> Children { get; } = new Collection<FrameworkElement>();
+    }
+
+    public class ItemsControl : Control
+    {
+        public Collection<object> Items { get; } = new Collection<object>();
+    }
+}
+
+namespace System.Windows.Input
+{
+    public static class Keyboard
+    {
+        /// <summary>Takes the keyboard focus from the focused element, committing its edit.</summary>
+        public static void ClearFocus()
+        {
+        }
     }
 }

@@ -100,12 +100,12 @@ namespace PrisaDex.Services
 
         public bool IsShared
         {
-            // Anything except Machine counts as shared, so extra registration types map to true.
-            get => SelectedRegistrationType != PrisaDex.MCSPlatform.Models.RegistrationTypes.Machine;
+            // Anything except the user's own registration counts as shared.
+            get => SelectedRegistrationType != PrisaDex.MCSPlatform.Models.RegistrationTypes.UserRegistration;
 
             set
             {
-                SelectedRegistrationType = value ? PrisaDex.MCSPlatform.Models.RegistrationTypes.Shared : PrisaDex.MCSPlatform.Models.RegistrationTypes.Machine;
+                SelectedRegistrationType = value ? PrisaDex.MCSPlatform.Models.RegistrationTypes.SharedRegistration : PrisaDex.MCSPlatform.Models.RegistrationTypes.UserRegistration;
 
                 // The setter of SelectedRegistrationType already raises its own change, and also
                 // IsShared's when the value differs; this line raises it again.

@@ -84,7 +84,7 @@ namespace PrisaDex.ViewModels
             this.monitorPaneTemplate.Status = FieldControlState.Ramping.GetDescription();
 
         private void SetMonitorPaneStatusToOk() => 
-            this.monitorPaneTemplate.Status = FieldControlState.Ok.GetDescription();
+            this.monitorPaneTemplate.Status = FieldControlState.OK.GetDescription();
 
         /// <summary>
         /// Blocks the calling thread for up to 1000 ms while a refresh holds the event reset; it

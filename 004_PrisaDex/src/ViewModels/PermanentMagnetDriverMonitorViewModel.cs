@@ -138,7 +138,7 @@ namespace PrisaDex.ViewModels
         }
 
         private void SetMonitorPaneStatusToOk() => 
-            this.monitorPaneTemplate.Status = FieldControlState.Ok.GetDescription();
+            this.monitorPaneTemplate.Status = FieldControlState.OK.GetDescription();
 
         /// <summary>
         /// Lets a disconnect wait up to 1 s for an in-flight refresh.

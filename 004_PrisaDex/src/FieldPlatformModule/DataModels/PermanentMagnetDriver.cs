@@ -1,6 +1,5 @@
-namespace PrisaDex.FieldPlatformModule.DataModels
+namespace PrisaDex
 {
-    using Configurations;
     using MCSPlatform;
     using MCSPlatform.Interfaces;
     using MCSPlatformCommon.Communicators;
@@ -56,7 +55,7 @@ namespace PrisaDex.FieldPlatformModule.DataModels
 
             this.globalExecutionService = globalExecutionService;
             this.commonDialogService = commonDialogService;
-            this.fieldControlState = FieldControlState.Idle;
+            this.fieldControlState = FieldControlState.OK;
             this.currentField = new Field(0, FieldUnits.Gauss);
             this.MaxFieldControlCurrentInAmps = 0;
             this.monitorPaneDialogOwner = monitorPaneWindowShellService;
@@ -326,7 +325,7 @@ namespace PrisaDex.FieldPlatformModule.DataModels
 
         private void PromptUserToApplyFieldValue(Field fieldValue)
         {
-            // FieldControlState reads RampingToSetPoint while the dialog is open.
+            // FieldControlState reads Ramping while the dialog is open.
             this.StartRamping();
             // The script/sequence window owns the dialog only while something is executing;
             // otherwise the monitor pane owns it.
@@ -338,7 +337,7 @@ namespace PrisaDex.FieldPlatformModule.DataModels
 
         private void StartRamping()
         {
-            this.fieldControlState = FieldControlState.RampingToSetPoint;
+            this.fieldControlState = FieldControlState.Ramping;
         }
 
         private bool IsExecutingInEitherScriptOrSequenceWindow()
@@ -369,7 +368,7 @@ namespace PrisaDex.FieldPlatformModule.DataModels
 
         private void StopRamping()
         {
-            this.fieldControlState = FieldControlState.Idle;
+            this.fieldControlState = FieldControlState.OK;
         }
 
         private bool SetFieldPermanentMagnetFieldStates(Field setPoint)

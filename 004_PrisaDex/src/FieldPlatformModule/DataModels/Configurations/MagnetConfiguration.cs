@@ -1,4 +1,4 @@
-namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
+namespace PrisaDex
 {
     using FluentValidation;
     using FluentValidation.Results;

@@ -1,4 +1,4 @@
-namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
+namespace PrisaDex
 {
     using System.Runtime.Serialization;
 
@@ -117,6 +117,9 @@ namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
                     MigrateCurrentFieldValuesTableDataToCalibrationTable();
                 }
             }
+
+            // The table rules ran while the file was read, before the table had its rows.
+            this.ValidateModel();
         }
     }
 }

@@ -1,4 +1,4 @@
-namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
+namespace PrisaDex
 {
     using FluentValidation.Results;
     using MCSPlatformCommon.Interfaces;
@@ -6,7 +6,6 @@ namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
     using MLInfrastructure;
     using MLInfrastructure.Enums;
     using MLInfrastructure.PrismExtensions;
-    using Prism.Common;
     using Prism.Ioc;
     using Prism.Regions;
     using System;

@@ -1,4 +1,4 @@
-namespace PrisaDex.FieldPlatformModule.DataModels.Configurations
+namespace PrisaDex
 {
     using System.Collections.ObjectModel;
     using System.Runtime.Serialization;
