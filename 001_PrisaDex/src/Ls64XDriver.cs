@@ -12,7 +12,6 @@ using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Exceptions;
-using PrisaDex.MLInfrastructure.Extensions;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.Types;
 
@@ -332,7 +331,6 @@ namespace PrisaDex
                 // The ramp is started after the setpoint is written, and the output is turned on
                 // last.
                 InitiateRampWithPolling();
-                CurrentAmplitudeDataChannel?.UpdateCurrentValue(value);
             }
         }
 
@@ -773,9 +771,8 @@ namespace PrisaDex
             }
 
             List<String> descriptions = new List<String>();
-            // Checks bitFlags[1] through bitFlags[7], which is bits 1 to 64; the 128 flag is never
-            // examined.
-            for (Int32 ii = 1; ii < 8; ++ii)
+            // Checks bitFlags[1] through bitFlags[8], which is bits 1 to 128.
+            for (Int32 ii = 1; ii < bitFlags.Length; ++ii)
             {
                 if ((errors & (Ls64XReal.HardwareError)bitFlags[ii]) == (Ls64XReal.HardwareError)bitFlags[ii])
                 {
@@ -794,7 +791,7 @@ namespace PrisaDex
             }
 
             List<String> descriptions = new List<String>();
-            for (Int32 ii = 1; ii < 8; ++ii)
+            for (Int32 ii = 1; ii < bitFlags.Length; ++ii)
             {
                 if ((errors & (Ls64XReal.OperationalError)bitFlags[ii]) == (Ls64XReal.OperationalError)bitFlags[ii])
                 {

@@ -12,7 +12,7 @@ namespace PrisaDex
         #region Private Fields
 
         private readonly Func<Ls64XReal> realFactory;
-        private readonly Func<Ls64XSimulator> simulatorFactory;
+        private readonly Func<Ls64XSettings, Ls64XSimulator> simulatorFactory;
 
         #endregion
 
@@ -23,7 +23,7 @@ namespace PrisaDex
         /// </summary>
         /// <param name="realFactory">The real factory.</param>
         /// <param name="simulatorFactory">The simulator factory.</param>
-        public Ls64XFactory(Func<Ls64XReal> realFactory, Func<Ls64XSimulator> simulatorFactory)
+        public Ls64XFactory(Func<Ls64XReal> realFactory, Func<Ls64XSettings, Ls64XSimulator> simulatorFactory)
         {
             this.realFactory = realFactory;
             this.simulatorFactory = simulatorFactory;
@@ -45,12 +45,11 @@ namespace PrisaDex
             IMagnetPowerSupply result;
             if (isSimulated)
             {
-                result = simulatorFactory();
+                result = simulatorFactory(deviceSettings);
             }
             else
             {
-                // Only the real unit connects here; the simulator gets no settings, so
-                // deviceSettings may be unused in simulation.
+                // Only the real unit connects here; the simulator is built from the settings.
                 var unit = realFactory();
                 unit.Connect(deviceSettings);
                 // The identity reply must contain the settings' signature; otherwise the unit is

@@ -19,6 +19,12 @@ namespace PrisaDex
         /// </summary>
         private IContainerProvider container; 
 
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.Register<ILs64XFactory, Ls64XFactory>();
+            containerRegistry.RegisterForNavigation<Ls64XSettingsView, Ls64XSettingsViewModel>();
+        }
+
         /// <summary> 
         /// This method runs after the dependent modules and then this module has been initialized. 
         /// </summary> 

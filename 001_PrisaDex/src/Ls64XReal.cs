@@ -23,7 +23,7 @@ namespace PrisaDex
             /// No error.
             /// </summary> 
             [Description("No error")] 
-            None = 0, 
+            NoError = 0, 
 
             /// <summary> 
             /// Output control failure. 
@@ -72,7 +72,7 @@ namespace PrisaDex
             /// No error.
             /// </summary> 
             [Description("No error")] 
-            None = 0, 
+            NoError = 0, 
 
             /// <summary> 
             /// Calibration error. 

@@ -28,6 +28,7 @@ namespace PrisaDex.HostStandIn
         public static readonly string[] PartAssemblies =
         {
             "FieldPlatformModule",
+            "Ls64xDriverModule",
             "Ls625DriverModule"
         };
 
@@ -96,6 +97,7 @@ namespace PrisaDex.HostStandIn
             Container.Register(typeof(ITypedDialogService<>), typeof(TypedDialogService<>));
             Container.RegisterInstance<IProduct>(new ProductFolders(DataFolder));
             Container.RegisterInstance<IDriverModuleService>(DriverModules);
+            Container.RegisterInstance<IDeviceFinder>(new DeviceFinder(() => devices));
             var shells = new WindowShells();
             Container.RegisterInstance<IMonitorPaneWindowShellService>(shells);
             Container.RegisterInstance<IWindowShellInitializationService>(shells);

@@ -174,6 +174,18 @@ namespace PrisaDex.HostStandIn
         }
     }
 
+    /// <summary>Finds an added device by the reference's device name, as the type asked for.</summary>
+    public sealed class DeviceFinder : IDeviceFinder
+    {
+        private readonly Func<IEnumerable<IDriver>> devices;
+
+        public DeviceFinder(Func<IEnumerable<IDriver>> devices) => this.devices = devices;
+
+        public T LocateInstrument<T>(PrisaDex.MCSPlatform.Models.DeviceInfoReference reference) =>
+            devices().Where(d => d.Name == reference?.DeviceName).OfType<T>().FirstOrDefault()
+            ?? throw new InvalidOperationException($"No device {reference} of type {typeof(T).Name} is in the system configuration.");
+    }
+
     /// <summary>The windows that own dialogs; nothing is shown here.</summary>
     public sealed class WindowShells : IMonitorPaneWindowShellService, IWindowShellInitializationService
     {

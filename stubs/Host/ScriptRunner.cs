@@ -186,7 +186,26 @@ namespace PrisaDex.HostStandIn
         public static void SetMember(object owner, string name, string text)
         {
             var property = FindProperty(owner, name);
-            property.SetValue(owner, Convert(text, property.PropertyType));
+            var value = Convert(text, property.PropertyType);
+            Unwrapped(() =>
+            {
+                property.SetValue(owner, value);
+                return null;
+            });
+        }
+
+        /// <summary>Runs a reflected call and rethrows what the member itself threw.</summary>
+        private static object Unwrapped(Func<object> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
         }
 
         public static object Convert(string text, Type type)
@@ -293,7 +312,7 @@ namespace PrisaDex.HostStandIn
             }
 
             var property = owner.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => p.Name == name);
-            return property != null ? property.GetValue(owner) : Call(owner, name, Array.Empty<string>());
+            return property != null ? Unwrapped(() => property.GetValue(owner)) : Call(owner, name, Array.Empty<string>());
         }
 
         /// <summary>Presses a command property, or calls the method whose parameters the arguments convert to.</summary>
@@ -336,7 +355,7 @@ namespace PrisaDex.HostStandIn
                     continue;
                 }
 
-                var result = method.Invoke(owner, converted);
+                var result = Unwrapped(() => method.Invoke(owner, converted));
                 if (result is System.Threading.Tasks.Task task)
                 {
                     task.Wait();

@@ -43,7 +43,7 @@ namespace MCSPlatformCommon.Communicators
     }
 }
 
-namespace MCSPlatformCommon.DataFeed
+namespace MCSPlatformCommon.Drivers
 {
     public interface IDataChannel : INotifyPropertyChanged
     {
@@ -55,6 +55,11 @@ namespace MCSPlatformCommon.DataFeed
 
         bool IsActive { get; }
     }
+}
+
+namespace MCSPlatformCommon.DataFeed
+{
+    using MCSPlatformCommon.Drivers;
 
     /// <summary>One named value of an instrument, refreshed by its driver and read by the host's data feed.</summary>
     public class DataChannel : IDataChannel

@@ -63,6 +63,33 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
 namespace PrisaDex.MCSPlatform.Models
 {
+    using System.Runtime.Serialization;
+
+    /// <summary>Names a device of the system configuration that another device uses.</summary>
+    [DataContract(Namespace = "")]
+    public class DeviceInfoReference
+    {
+        public DeviceInfoReference(string deviceName, string driverName)
+        {
+            DeviceName = deviceName;
+            DriverName = driverName;
+        }
+
+        [DataMember]
+        public string DeviceName { get; private set; }
+
+        [DataMember]
+        public string DriverName { get; private set; }
+
+        public DeviceInfoReference Copy() => new DeviceInfoReference(DeviceName, DriverName);
+
+        public override bool Equals(object obj) => obj is DeviceInfoReference other && other.DeviceName == DeviceName && other.DriverName == DriverName;
+
+        public override int GetHashCode() => (DeviceName ?? string.Empty).GetHashCode();
+
+        public override string ToString() => $"{DeviceName} ({DriverName})";
+    }
+
     /// <summary>Where a configuration is registered: pre-installed with the system, shared by all users, or the user's own.</summary>
     public enum RegistrationTypes
     {
@@ -88,6 +115,12 @@ namespace PrisaDex.MCSPlatform.Interfaces
         string PlatformConfigurationsFolderName { get; }
 
         string DocumentDirectory { get; }
+    }
+
+    /// <summary>Finds a device of the system configuration as the type its user needs.</summary>
+    public interface IDeviceFinder
+    {
+        T LocateInstrument<T>(PrisaDex.MCSPlatform.Models.DeviceInfoReference reference);
     }
 
     /// <summary>Runs actions once every device's driver has been initialized.</summary>

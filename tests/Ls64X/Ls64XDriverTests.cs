@@ -1,0 +1,212 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MCSPlatformCommon.Drivers;
+using PrisaDex.MCSPlatform.Interfaces;
+using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MLInfrastructure.Exceptions;
+using PrisaDex.Tests.Host;
+using Xunit;
+
+namespace PrisaDex.Tests.Ls64X
+{
+    /// <summary>The LS64X driver's jobs, run from the host on the LS64X simulator.</summary>
+    public class Ls64XDriverTests : IDisposable
+    {
+        private readonly TestHost host = new TestHost();
+
+        public Ls64XDriverTests()
+        {
+            host.Do("add Ls64X mps");
+        }
+
+        private Ls64XDriver Mps => host.Device<Ls64XDriver>("mps");
+
+        private Ls64XSimulator Simulator => Internals.Field<Ls64XSimulator>(Mps, "supply");
+
+        public void Dispose() => host.Dispose();
+
+        [Theory]
+        [InlineData("Ls643", "70", "GALLEVEL,MODEL643 simulated")]
+        [InlineData("Ls648", "135", "GALLEVEL,MODEL648 simulated")]
+        public void Connect_reads_the_model_s_state_and_disconnect_releases_it(string model, string limit, string identity)
+        {
+            host.Do($"add Ls64X supply Model={model}");
+
+            host.Do("connect supply");
+
+            Assert.Equal(limit, host.Do("get supply CurrentLimit"));
+            Assert.Equal("0", host.Do("get supply OutputCurrent"));
+            Assert.Equal("Internal", host.Do("get supply ProgrammingMode"));
+            Assert.Equal("False", host.Do("get supply HasInstrumentErrors"));
+            Assert.Equal("Simulator", host.Do("get supply InstrumentId"));
+            // The simulator is built from the device's settings.
+            Assert.Equal(identity, host.Device<Ls64XDriver>("supply").LastIdQueryResponse);
+
+            host.Do("disconnect supply");
+            Assert.Throws<InvalidOperationException>(() => host.Do("get supply OutputCurrent"));
+        }
+
+        [Fact]
+        public void A_blocking_ramp_returns_at_the_current_and_a_started_one_ends_on_the_timer()
+        {
+            host.Do("connect mps");
+
+            host.Do("call mps RampToCurrent 5");
+            Assert.Equal(5.0, Mps.OutputCurrent);
+
+            host.Do("call mps StartRampToCurrent 10");
+            Assert.True(Mps.IsCurrentRamping);
+            Assert.True(SpinWait.SpinUntil(() => !Mps.IsCurrentRamping, 5000));
+            Assert.Equal(10.0, Mps.OutputCurrent);
+        }
+
+        [Fact]
+        public void Cancel_ends_a_blocking_ramp()
+        {
+            host.Do("connect mps");
+            host.Do("set mps CurrentRampRate 1");
+            var ramp = Task.Run(() => Mps.RampToCurrent(50));
+            Assert.True(SpinWait.SpinUntil(() => Mps.IsCurrentRamping, 5000));
+
+            host.Do("cancel mps");
+
+            var error = Assert.ThrowsAny<Exception>(() => ramp.Wait(5000));
+            Assert.IsAssignableFrom<OperationCanceledException>(error.GetBaseException());
+        }
+
+        [Fact]
+        public void The_supply_is_configured_through_the_driver()
+        {
+            host.Do("connect mps");
+
+            host.Do("set mps CurrentRampRate 2");
+            Mps.SetOutputLimits(60, 40);
+            Assert.Equal("2", host.Do("get mps CurrentRampRate"));
+            Assert.Equal(new[] { 60.0, 40.0 }, Mps.GetOutputLimits());
+
+            host.Do("call mps ConfigureRampSegment 1 10 1");
+            host.Do("set mps RampSegmentsEnabled true");
+            host.Do("call mps ConfigureOutput false");
+
+            Assert.Equal("True", host.Do("get mps RampSegmentsEnabled"));
+            // With segments on, the rate is the segment's for the present current.
+            Assert.Equal("1", host.Do("get mps CurrentRampRate"));
+        }
+
+        [Fact]
+        public void The_programming_mode_is_retried_until_the_supply_takes_it()
+        {
+            host.Do("connect mps");
+            Simulator.ResetProgrammingModeSetterRequiredAttempts(3);
+
+            host.Do("set mps ProgrammingMode External");
+
+            Assert.Equal(ProgrammingMode.External, Mps.ProgrammingMode);
+            Simulator.ResetProgrammingModeSetterRequiredAttempts(20);
+            Assert.Throws<OperationFailedException>(() => Mps.ProgrammingMode = ProgrammingMode.Internal);
+        }
+
+        [Fact]
+        public void Instrument_errors_are_described_and_cleared()
+        {
+            host.Do("connect mps");
+
+            Simulator.TriggerErrors(0x04, 0x80);
+
+            Assert.Equal("True", host.Do("get mps HasInstrumentErrors"));
+            Assert.Equal("Output over current", host.Do("get mps InstrumentErrorMessage"));
+            Simulator.TriggerErrors(0, 0x80 | 0x08);
+            Assert.Equal("Low line voltage, Remote enable fault detected", host.Do("get mps InstrumentErrorMessage"));
+
+            Mps.ClearError();
+            Assert.Equal("False", host.Do("get mps HasInstrumentErrors"));
+        }
+
+        [Fact]
+        public void Raw_queries_and_writes_pass_through_to_the_supply()
+        {
+            host.Do("connect mps");
+
+            Assert.Equal("Simulator", host.Do("call mps Query \"*IDN?\""));
+            Assert.Equal("Write done", host.Do("call mps Write \"RATE 1\""));
+            Assert.Equal("Simulator", host.Do("call mps Read"));
+        }
+
+        [Fact]
+        public void The_pane_shows_the_measured_current_and_its_command_starts_a_ramp()
+        {
+            host.Do("connect mps");
+            var pane = host.App.Panes.TemplateOf(Mps);
+
+            host.Do("set mps/pane RampRateParameter 20");
+            host.Do("set mps/pane SetpointParameter 4");
+            host.Do("call mps/pane StartRampCommand");
+            // The setpoint is not shown as if it were the measured current.
+            Assert.NotEqual(4.0, Mps.CurrentAmplitudeDataChannel.Value);
+
+            Assert.True(SpinWait.SpinUntil(() => pane.Value == "4A" && pane.Status == "Ok", 8000));
+            Assert.Equal(
+                new[] { "CurrentAmplitude = 4", "CurrentRampRate = 20", "CurrentRampRateLimit = 50" },
+                host.Do("feed mps").Split(Environment.NewLine));
+        }
+
+        [Fact]
+        public void The_finish_operation_sets_the_programming_mode_and_ramps_to_the_finish_current()
+        {
+            host.Do("set mps/deviceSettings ApplyCurrentAtFinish true");
+            host.Do("set mps/deviceSettings CurrentAtFinish 2");
+            host.Do("set mps/deviceSettings ApplyProgrammingModeAtFinish true");
+            host.Do("set mps/deviceSettings ProgrammingModeAtFinish External");
+            host.Do("connect mps");
+
+            host.Do("finish mps");
+
+            Assert.Equal(2.0, Mps.OutputCurrent);
+            Assert.Equal(ProgrammingMode.External, Mps.ProgrammingMode);
+        }
+
+        [Fact]
+        public void The_settings_tab_switches_the_model_and_its_limits_and_edits_segments()
+        {
+            var settings = (Ls64XSettings)Mps.Settings;
+
+            host.Do("set mps/settings InstrumentModel Ls648");
+            host.Do("set mps/settings Segments.0.CurrentAmplitudeInAmps 12");
+            host.Do("set mps/settings ToggleSettingsApplyIsChecked true");
+
+            Assert.Equal(Ls64XModel.Ls648, settings.Model);
+            Assert.Equal("135", host.Do("get mps/settings OutputCurrentLimitInAmps"));
+            Assert.Equal(12.0, settings.RampSegmentCurrentsInAmps[0]);
+            Assert.True(settings.GetModelSettings().ApplyOutputLimits);
+        }
+
+        [Fact]
+        public void Settings_applied_on_connect_reach_the_supply()
+        {
+            host.Do("set mps/settings ApplyOutputLimits true");
+            host.Do("set mps/settings OutputCurrentLimitInAmps 40");
+            host.Do("set mps/settings ApplyProgrammingMode true");
+            host.Do("set mps/settings ProgrammingMode External");
+
+            host.Do("connect mps");
+
+            Assert.Equal("40", host.Do("get mps CurrentLimit"));
+            Assert.Equal("External", host.Do("get mps ProgrammingMode"));
+        }
+
+        [Fact]
+        public void The_host_s_device_finder_hands_it_on_as_a_magnet_power_supply()
+        {
+            var finder = host.App.Container.Resolve<IDeviceFinder>();
+
+            var supply = finder.LocateInstrument<IMagnetPowerSupplyDriver>(new DeviceInfoReference("mps", "Ls64x"));
+
+            Assert.Same(Mps, supply);
+            supply.Connected = true;
+            supply.RampToCurrent(1);
+            Assert.Equal(1.0, supply.OutputCurrent);
+        }
+    }
+}
