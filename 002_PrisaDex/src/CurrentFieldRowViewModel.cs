@@ -3,7 +3,6 @@ using System.Linq;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.MLInfrastructure.ModuleInitialization;
 using MCSPlatformCommon.Interfaces;
 using Prism.Modularity;
 using Prism.Mvvm;

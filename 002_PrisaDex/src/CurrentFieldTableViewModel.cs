@@ -1,6 +1,5 @@
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.MLInfrastructure.ModuleInitialization;
 using MCSPlatformCommon.Interfaces;
 
 namespace PrisaDex

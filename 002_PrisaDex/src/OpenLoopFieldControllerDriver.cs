@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Reflection;
-using Ls64xDriverModule;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
@@ -15,8 +14,6 @@ using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
 using Prism.Services.Dialogs;
-using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.RibbonView;
 
 namespace PrisaDex
 {
@@ -284,8 +281,8 @@ namespace PrisaDex
             // Raising inRefresh stops a pending tick from reading the supply while it is being
             // cleared.
             inRefresh = true;
-            // Assumes AddToMonitorPane already ran; monitorPaneTemplate is only assigned there.
-            monitorPaneTemplate.RefreshTimer.Stop();
+            // monitorPaneTemplate is assigned only by AddToMonitorPane.
+            monitorPaneTemplate?.RefreshTimer.Stop();
             connected = false;
             Log("Disconnected", Category.Operational);
             supply = null;
@@ -331,11 +328,11 @@ namespace PrisaDex
             // When there is no maximum the setpoint is its own limit, so no clamping occurs.
             double? limitInGauss = MaximumFieldSetpoint.Value ?? setpointInGauss.Value;
             double? setpointGauss = setpointInGauss.Value;
-            // Only the magnitude is compared, and a clamped request takes the positive limit; for
-            // example -600 G with a 500 G limit becomes 500 G.
+            // Only the magnitude is compared, and a clamped request keeps its sign; for example
+            // -600 G with a 500 G limit becomes -500 G.
             double? actualSetpointGauss =
                 Math.Abs(setpointGauss ?? 0) > limitInGauss
-                    ? limitInGauss
+                    ? Math.Sign(setpointGauss ?? 0) * limitInGauss
                     : setpointGauss;
             double current = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(actualSetpointGauss ?? 0);
             Log($"Field setpoint set to {actualSetpointGauss}", Category.Operational);
@@ -353,10 +350,8 @@ namespace PrisaDex
             Field setpointInGauss = setPoint.ConvertTo(FieldUnits.Gauss);
             double? rampRateGpS = rampRateInGaussPerSecond.ConvertTo(FieldUnits.Gauss).Value;
             Debug.Assert(rampRateGpS != null, "Sanity check");
-            // The ramp rate in G/s is turned into A/s through the same table used for field
-            // values, so it is correct only where the table passes near the origin with a linear
-            // slope.
-            double currentRampRate = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(rampRateGpS.Value);
+            // The ramp rate in G/s is turned into A/s by the table's full-scale current per field.
+            double currentRampRate = rampRateGpS.Value * openLoopControlConfiguration.CalibrationTable.MaxCurrent / openLoopControlConfiguration.CalibrationTable.MaxField;
             if (setpointInGauss.Value == null)
             {
                 return;
@@ -365,7 +360,7 @@ namespace PrisaDex
             double? setpointGauss = setpointInGauss.Value;
             double? actualSetpointGauss =
                 Math.Abs(setpointGauss ?? 0) > limitInGauss
-                    ? limitInGauss
+                    ? Math.Sign(setpointGauss ?? 0) * limitInGauss
                     : setpointGauss;
             double current = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(actualSetpointGauss ?? 0);
             Log($"Field set point set to {actualSetpointGauss}", Category.Operational);
@@ -376,7 +371,7 @@ namespace PrisaDex
 
         public override void Initialize()
         {
-            monitorPaneTemplate.RefreshTimer.Start();
+            monitorPaneTemplate?.RefreshTimer.Start();
         }
 
         [Scriptable]
@@ -393,7 +388,7 @@ namespace PrisaDex
             double? setpointGauss = setpointInGauss.Value;
             double? actualSetpointGauss =
                 Math.Abs(setpointGauss ?? 0) > limitInGauss
-                    ? limitInGauss
+                    ? Math.Sign(setpointGauss ?? 0) * limitInGauss
                     : setpointGauss;
             double current = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(actualSetpointGauss ?? 0);
             Log($"Field setpoint set to {actualSetpointGauss}", Category.Operational);
@@ -413,12 +408,12 @@ namespace PrisaDex
             Field rampRateInGaussPerSecond = new Field(rampRate, setPoint.Units);
             double? rampRateGpS = rampRateInGaussPerSecond.ConvertTo(FieldUnits.Gauss).Value;
             Debug.Assert(rampRateGpS != null, "Sanity check");
-            double currentRampRate = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(rampRateGpS.Value);
+            double currentRampRate = rampRateGpS.Value * openLoopControlConfiguration.CalibrationTable.MaxCurrent / openLoopControlConfiguration.CalibrationTable.MaxField;
             double? limitInGauss = MaximumFieldSetpoint.Value ?? setpointInGauss.Value;
             double? setpointGauss = setpointInGauss.Value;
             double? actualSetpointGauss =
                 Math.Abs(setpointGauss ?? 0) > limitInGauss
-                    ? limitInGauss
+                    ? Math.Sign(setpointGauss ?? 0) * limitInGauss
                     : setpointGauss;
             double current = openLoopControlConfiguration.CalibrationTable.GetInterpolatedCurrentValue(actualSetpointGauss ?? 0);
             Log($"Field set point set to {actualSetpointGauss}", Category.Operational);
@@ -434,17 +429,17 @@ namespace PrisaDex
         {
             if (!Connected)
             {
-                return FieldControlState.Unknown;
+                return FieldControlState.Off;
             }
             if (HasFieldControlError)
             {
-                return FieldControlState.IncompleteOrInvalidConfiguration;
+                return FieldControlState.Fault;
             }
             if (!IsFieldRamping)
             {
-                return FieldControlState.Idle;
+                return FieldControlState.OK;
             }
-            return FieldControlState.Sweeping;
+            return FieldControlState.Ramping;
         }
 
         private void Log(string message, Category category)
@@ -472,7 +467,7 @@ namespace PrisaDex
             DataChannels.Add(FieldSetPointDataChannel.ChannelName, FieldSetPointDataChannel);
             CurrentDataChanel = new DataChannel(
                 Name, CurrentChannelName, "Current in Amps",
-                DataType.Temperature, 500.0);
+                DataType.Double, 500.0);
             DataChannels.Add(CurrentDataChanel.ChannelName, CurrentDataChanel);
             dataFeedEngine.AddRange(DataChannels.Values);
         }

@@ -6,7 +6,6 @@ using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Loggers;
 using Prism.Commands;
 using Prism.Mvvm;
 
@@ -165,7 +164,7 @@ namespace PrisaDex
 
                     switch (state)
                     {
-                        case FieldControlState.Ready:
+                        case FieldControlState.OK:
                             this.monitorPaneTemplate.Status = state.GetDescription();
                             this.monitorPaneTemplate.ClearFault();
 
@@ -177,22 +176,22 @@ namespace PrisaDex
 
                             break;
 
-                        case FieldControlState.Paused:
+                        case FieldControlState.Settling:
                             this.monitorPaneTemplate.Status = state.GetDescription();
                             this.monitorPaneTemplate.ClearFault();
 
                             break;
 
-                        // Only an overheat or quench sets a fault, using the driver's error
-                        // message; the other handled states clear it.
-                        case FieldControlState.OverheatQuench:
+                        // Only a fault sets a fault, using the driver's error message; the other
+                        // handled states clear it.
+                        case FieldControlState.Fault:
                             this.monitorPaneTemplate.Status = state.GetDescription();
                             this.monitorPaneTemplate.SetFault(this.model.FieldControlErrorMessage);
 
                             break;
 
-                        // NotInstalled leaves the status and fault untouched.
-                        case FieldControlState.NotInstalled:
+                        // Off leaves the status and fault untouched.
+                        case FieldControlState.Off:
                             // do nothing
                             break;
 

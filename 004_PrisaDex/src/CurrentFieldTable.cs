@@ -40,6 +40,9 @@ namespace PrisaDex
 			return newRow;
 		}
 
+		/// <summary>Adds a row with the default current and field, for the user to fill in.</summary>
+		public CurrentFieldRow AddRow() => this.AddRow(0, 0);
+
 		public void RemoveRowAt(int index)
 		{
 			try

@@ -14,6 +14,8 @@ namespace PrisaDex
         [Description("Open Loop")]
         OpenLoop = 1,
         [Description("Closed Loop")]
-        ClosedLoop = 2
+        ClosedLoop = 2,
+        [Description("Manual")]
+        Manual = 3
     }
 }

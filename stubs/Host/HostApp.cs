@@ -29,6 +29,7 @@ namespace PrisaDex.HostStandIn
         {
             "FieldPlatformModule",
             "Ls64xDriverModule",
+            "OpenLoopFieldControllerModule",
             "Ls625DriverModule"
         };
 
@@ -98,6 +99,7 @@ namespace PrisaDex.HostStandIn
             Container.RegisterInstance<IProduct>(new ProductFolders(DataFolder));
             Container.RegisterInstance<IDriverModuleService>(DriverModules);
             Container.RegisterInstance<IDeviceFinder>(new DeviceFinder(() => devices));
+            ScriptRunner.DeviceReference = name => new PrisaDex.MCSPlatform.Models.DeviceInfoReference(name, Device(name).DriverName);
             var shells = new WindowShells();
             Container.RegisterInstance<IMonitorPaneWindowShellService>(shells);
             Container.RegisterInstance<IWindowShellInitializationService>(shells);
@@ -105,6 +107,8 @@ namespace PrisaDex.HostStandIn
             Container.RegisterInstance<IUtilityTemplateService>(Utilities);
             Container.Register<ICommunicator, HostCommunicator>();
             Container.Register<ITimer, HostTimer>();
+            Container.RegisterInstance<IDispatcherService>(new Dispatcher());
+            HostTimer.UnhandledException = ex => Output.Line($"[host] unhandled exception in a timer: {ex.GetType().Name}: {ex.Message}");
             LoadModules();
         }
 
@@ -113,7 +117,8 @@ namespace PrisaDex.HostStandIn
 
         /// <summary>
         /// Adds a device as the host's system setup does: the driver's default settings with the
-        /// given values, the registered factory, its owned devices, then its pane and utilities.
+        /// given values, the registered factory, its owned devices, then its pane and utilities;
+        /// the devices' settings then hear of the changed configuration.
         /// </summary>
         public IDriver AddDevice(string driverName, string deviceName, IEnumerable<KeyValuePair<string, string>> settingsValues)
         {
@@ -148,6 +153,8 @@ namespace PrisaDex.HostStandIn
             devices.Add(device);
             device.AddToMonitorPane(Panes);
             device.AddToUtilities(Utilities);
+            Container.Resolve<IEventAggregator>().GetEvent<PrisaDex.MCSPlatform.Events.DeviceAddedOrRemovedFromConfigurationEvent>()
+                .Publish(new PrisaDex.MCSPlatform.Models.SystemConfiguration(devices.Select(d => new DeviceInfo(d)).ToList()));
             return device;
         }
 

@@ -71,6 +71,9 @@ namespace PrisaDex.HostStandIn
 
         public HostTimer() => timer = new Timer(_ => OnTick());
 
+        /// <summary>Where an exception that a Tick handler lets out goes, as the host's unhandled-exception handler.</summary>
+        public static Action<Exception> UnhandledException { get; set; }
+
         public event EventHandler Tick;
 
         public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
@@ -101,6 +104,10 @@ namespace PrisaDex.HostStandIn
             try
             {
                 Tick?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                UnhandledException?.Invoke(ex);
             }
             finally
             {
@@ -367,8 +374,50 @@ namespace PrisaDex.HostStandIn
         public MonitorPaneTemplate TemplateOf(IDriver driver) => templates.Values.FirstOrDefault(t => t.Driver == driver);
     }
 
+    /// <summary>The installed utilities; opening one builds its view and calls its navigation-complete callback.</summary>
     public sealed class UtilityTemplateService : IUtilityTemplateService
     {
+        private readonly List<UtilityTemplateParameters> utilities = new List<UtilityTemplateParameters>();
+        private readonly Dictionary<UtilityTemplateParameters, object> opened = new Dictionary<UtilityTemplateParameters, object>();
+
+        public IEnumerable<UtilityTemplateParameters> Utilities => utilities;
+
+        public bool IsUtilityInstalled(string header) => utilities.Any(u => u.Header == header);
+
+        public void AddUtility(UtilityTemplateParameters parameters) => utilities.Add(parameters);
+
+        /// <summary>The view model of an installed utility, as the host shows it when the person opens it.</summary>
+        public object Open(string header)
+        {
+            var utility = utilities.FirstOrDefault(u => u.Header == header)
+                          ?? throw new ArgumentException($"No utility '{header}' is installed.");
+            if (!utility.NavigationEnabled)
+            {
+                throw new InvalidOperationException($"The utility '{header}' is not available now.");
+            }
+
+            if (!opened.TryGetValue(utility, out var viewModel))
+            {
+                var view = utility.ViewFactory();
+                utility.RibbonTabFactory?.Invoke();
+                viewModel = view is FrameworkElement element ? element.DataContext : view;
+                opened[utility] = viewModel;
+                utility.NavigationCompleteCallback?.Invoke(new UtilityTemplate { Header = header });
+            }
+
+            return viewModel;
+        }
+
+        private sealed class UtilityTemplate : IUtilityTemplate
+        {
+            public string Header { get; set; }
+        }
+    }
+
+    /// <summary>There is one thread for the user interface here: actions run at once.</summary>
+    public sealed class Dispatcher : IDispatcherService
+    {
+        public void Invoke(Action action) => action();
     }
 
     /// <summary>
@@ -427,23 +476,45 @@ namespace PrisaDex.HostStandIn
 
         public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => ShowDialog(name, parameters, callback);
 
-        /// <summary>Opens a registered dialog's view model, and closes it with the script's answer unless the view model closes itself.</summary>
+        /// <summary>The dialog window open now, if any (its view model).</summary>
+        public object OpenDialog { get; private set; }
+
+        /// <summary>
+        /// Opens a registered dialog's view model; it stays open, for the script to work in, until
+        /// it asks to close or the script closes it.
+        /// </summary>
         public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
         {
             var viewModelType = ViewModelLocationProvider.GetViewModelType(name)
                                 ?? throw new ArgumentException($"No dialog named '{name}' is registered.");
             var viewModel = Container.Resolve(viewModelType);
-            IDialogResult result = null;
-            if (viewModel is IDialogAware aware)
+            var aware = viewModel as IDialogAware;
+            if (aware != null)
             {
-                aware.RequestClose += r => result = r;
+                aware.RequestClose += result =>
+                {
+                    OpenDialog = null;
+                    aware.OnDialogClosed();
+                    output.Line($"[dialog] {aware.Title ?? name} closed: {result.Result}");
+                    callback?.Invoke(result);
+                };
                 aware.OnDialogOpened(parameters ?? new DialogParameters());
-                output.Line($"[dialog] {aware.Title ?? name} opened");
-                result ??= new DialogResult(ToButton(NextAnswer(MessageBoxResult.OK)));
-                aware.OnDialogClosed();
             }
 
-            callback?.Invoke(result ?? new DialogResult(ButtonResult.OK));
+            OpenDialog = viewModel;
+            output.Line($"[dialog] {aware?.Title ?? name} opened");
+        }
+
+        /// <summary>Closes the open dialog as its window's close button does.</summary>
+        public void CloseDialog(ButtonResult result)
+        {
+            if (OpenDialog is IDialogAware aware && aware.CanCloseDialog())
+            {
+                var raise = aware.GetType().GetField(nameof(IDialogAware.RequestClose), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(aware) as Action<IDialogResult>;
+                raise?.Invoke(new DialogResult(result));
+            }
+
+            OpenDialog = null;
         }
 
         private static ButtonResult ToButton(MessageBoxResult answer) => (ButtonResult)(int)answer;

@@ -28,6 +28,9 @@ namespace PrisaDex.HostStandIn
 
         public ScriptRunner(HostApp host) => this.host = host;
 
+        /// <summary>The reference to an added device, as the settings' device pickers make it.</summary>
+        public static Func<string, PrisaDex.MCSPlatform.Models.DeviceInfoReference> DeviceReference { get; set; }
+
         public int Run(TextReader input)
         {
             var failures = 0;
@@ -92,7 +95,22 @@ namespace PrisaDex.HostStandIn
                     return Format(lastResult);
                 case "set":
                     var (owner, member) = Parent(Target(words[1]), words[2], words[1]);
-                    SetMember(owner, member, string.Join(" ", words.Skip(3)));
+                    var text = string.Join(" ", words.Skip(3));
+                    if (text.StartsWith("@", StringComparison.Ordinal))
+                    {
+                        var property = FindProperty(owner, member);
+                        var referenced = ConvertArgument(text, property.PropertyType);
+                        Unwrapped(() =>
+                        {
+                            property.SetValue(owner, referenced);
+                            return null;
+                        });
+                    }
+                    else
+                    {
+                        SetMember(owner, member, text);
+                    }
+
                     return $"{words[2]} = {Format(GetMember(owner, member))}";
                 case "call":
                     var (callOwner, callMember) = Parent(Target(words[1]), words[2], words[1]);
@@ -122,6 +140,9 @@ namespace PrisaDex.HostStandIn
                 case "feed":
                     var name = host.Device(words[1]).Name;
                     return string.Join(Environment.NewLine, host.Feed.ChannelsOf(name).Select(c => $"{c.ChannelName} = {Format(c.Value)}"));
+                case "closedialog":
+                    host.Dialogs.CloseDialog((Prism.Services.Dialogs.ButtonResult)Enum.Parse(typeof(Prism.Services.Dialogs.ButtonResult), words[1], true));
+                    return null;
                 case "answer":
                     host.Dialogs.Answer(words[1]);
                     return null;
@@ -151,6 +172,16 @@ namespace PrisaDex.HostStandIn
             if (parts[0] == "service" && parts.Length == 2)
             {
                 return host.Service(parts[1]);
+            }
+
+            if (parts[0] == "utility" && parts.Length == 2)
+            {
+                return host.Utilities.Open(parts[1]);
+            }
+
+            if (target == "dialog")
+            {
+                return host.Dialogs.OpenDialog ?? throw new InvalidOperationException("No dialog is open.");
             }
 
             var device = host.Device(parts[0]);
@@ -234,6 +265,12 @@ namespace PrisaDex.HostStandIn
             if (type == typeof(Field))
             {
                 return ParseField(text);
+            }
+
+            if (type == typeof(PrisaDex.MCSPlatform.Models.DeviceInfoReference))
+            {
+                // A device picker's choice: the device named.
+                return DeviceReference(text);
             }
 
             if (type == typeof(TimeSpan))

@@ -66,7 +66,7 @@ namespace MCSPlatformCommon.DataFeed
     {
         private object value;
 
-        public DataChannel(string instrumentName, string channelName, string description, DataType dataType, int refreshIntervalInMilliseconds)
+        public DataChannel(string instrumentName, string channelName, string description, DataType dataType, double refreshIntervalInMilliseconds)
         {
             InstrumentName = instrumentName;
             ChannelName = channelName;
@@ -85,7 +85,7 @@ namespace MCSPlatformCommon.DataFeed
 
         public DataType DataType { get; }
 
-        public int RefreshIntervalInMilliseconds { get; }
+        public double RefreshIntervalInMilliseconds { get; }
 
         public bool IsActive { get; private set; }
 

@@ -255,8 +255,40 @@ namespace MCSPlatformCommon.Drivers
         IMonitorPaneTemplate GetTemplate(string templateId);
     }
 
+    /// <summary>Installs utilities (a view and its ribbon tab) in the host's Utilities area.</summary>
     public interface IUtilityTemplateService
     {
+        bool IsUtilityInstalled(string header);
+
+        void AddUtility(UtilityTemplateParameters parameters);
+    }
+
+    /// <summary>What the host needs to show a utility: factories for its view and ribbon tab, and how to present it.</summary>
+    public class UtilityTemplateParameters
+    {
+        public UtilityTemplateParameters(Func<object> viewFactory, Func<object> ribbonTabFactory)
+        {
+            ViewFactory = viewFactory;
+            RibbonTabFactory = ribbonTabFactory;
+        }
+
+        public Func<object> ViewFactory { get; }
+
+        public Func<object> RibbonTabFactory { get; }
+
+        public IDriver Device { get; set; }
+
+        public string Header { get; set; }
+
+        public string HelpTarget { get; set; }
+
+        public string HelpContext { get; set; }
+
+        public bool NavigationEnabled { get; set; }
+
+        public Action<IUtilityTemplate> NavigationCompleteCallback { get; set; }
+
+        public object Icon { get; set; }
     }
 
     /// <summary>An installed utility's template, as the host shows it.</summary>

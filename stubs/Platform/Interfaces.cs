@@ -34,6 +34,8 @@ namespace MCSPlatformCommon.Models
         public DeviceInfo(IDriver device) => Device = device;
 
         public IDriver Device { get; }
+
+        public MCSPlatformCommon.Settings.DeviceSettings DeviceSettings => Device.Settings;
     }
 
     /// <summary>The devices a composite device owns, in order.</summary>

@@ -157,6 +157,24 @@ namespace PrisaDex.MLInfrastructure
         }
     }
 
+    /// <summary>Loads an image that the calling assembly carries; here it names the image it shows.</summary>
+    public static class ImageResourceLoader
+    {
+        public static System.Windows.Controls.Image LoadCallingAssemblyImage(string resourceName) =>
+            new System.Windows.Controls.Image { Source = resourceName };
+    }
+
+    public static class CollectionExtensions
+    {
+        public static void AddRange<T>(this System.Collections.Generic.ICollection<T> collection, System.Collections.Generic.IEnumerable<T> items)
+        {
+            foreach (var item in items)
+            {
+                collection.Add(item);
+            }
+        }
+    }
+
     public static class EnumExtensions
     {
         private static readonly ConcurrentDictionary<Enum, string> Descriptions = new ConcurrentDictionary<Enum, string>();
@@ -351,6 +369,12 @@ namespace PrisaDex.MLInfrastructure.Interfaces
         bool? ShowDialog(object owner);
     }
 
+    /// <summary>Runs an action on the user interface's thread.</summary>
+    public interface IDispatcherService
+    {
+        void Invoke(Action action);
+    }
+
     /// <summary>A timer raising Tick every Interval while started.</summary>
     public interface ITimer
     {
@@ -372,7 +396,9 @@ namespace PrisaDex.MLInfrastructure.Types
     {
         Double,
         Float,
-        Int32
+        Int32,
+        Field,
+        String
     }
 
     /// <summary>A list of numbers compared value by value.</summary>
@@ -489,6 +515,23 @@ namespace PrisaDex.MLInfrastructure.Models
         public event EventHandler<ItemChangedEventArgs<T>> ItemChanged;
 
         protected void RaiseItemChanged(T item) => ItemChanged?.Invoke(this, new ItemChangedEventArgs<T>(item));
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.ViewModels
+{
+    using Prism.Mvvm;
+
+    /// <summary>A view model over one model object.</summary>
+    public abstract class ModelBaseViewModel<T> : BindableBase
+    {
+        private T model;
+
+        public T Model
+        {
+            get => model;
+            set => SetProperty(ref model, value);
+        }
     }
 }
 

@@ -25,8 +25,8 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
             set => SetProperty(ref title, value);
         }
 
-        /// <summary>Settings cannot be edited while the host runs an experiment.</summary>
-        public bool IsEditable => !GlobalExecutionService.IsExecuting(null);
+        /// <summary>True while the host runs a measurement; settings are not edited then.</summary>
+        public bool IsMeasurementExecuting => GlobalExecutionService.IsExecuting(null);
 
         protected IEventAggregator EventAggregator { get; }
 
@@ -88,6 +88,20 @@ namespace PrisaDex.MCSPlatform.Models
         public override int GetHashCode() => (DeviceName ?? string.Empty).GetHashCode();
 
         public override string ToString() => $"{DeviceName} ({DriverName})";
+
+        /// <summary>True when the last configuration checked no longer holds the device.</summary>
+        public bool Invalid { get; private set; }
+
+        public void Validate(SystemConfiguration configuration) =>
+            Invalid = !System.Linq.Enumerable.Any(configuration.Devices, d => d.DeviceSettings?.Name == DeviceName);
+    }
+
+    /// <summary>The devices of the working system configuration.</summary>
+    public class SystemConfiguration
+    {
+        public SystemConfiguration(System.Collections.Generic.IReadOnlyList<MCSPlatformCommon.Models.DeviceInfo> devices) => Devices = devices;
+
+        public System.Collections.Generic.IReadOnlyList<MCSPlatformCommon.Models.DeviceInfo> Devices { get; }
     }
 
     /// <summary>Where a configuration is registered: pre-installed with the system, shared by all users, or the user's own.</summary>
@@ -135,8 +149,33 @@ namespace PrisaDex.MCSPlatform.Interfaces
     }
 }
 
+namespace PrisaDex.MCSPlatform.Events
+{
+    using Prism.Events;
+    using PrisaDex.MCSPlatform.Models;
+
+    public class DeviceAddedOrRemovedFromConfigurationEvent : PubSubEvent<SystemConfiguration>
+    {
+    }
+
+    public class WorkingSystemConfigurationChangedEvent : PubSubEvent<SystemConfiguration>
+    {
+    }
+}
+
 namespace PrisaDex.MCSPlatform
 {
+    using System;
+    using System.Globalization;
+    using PrisaDex.MLInfrastructure;
+
+    /// <summary>Shows a field as text, e.g. "0.5 T"; no value shows "--".</summary>
+    public class FieldToFormattedTextConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            value is Field field ? field.ToString() : "--";
+    }
+
     /// <summary>The monitor pane window's shell, an owner for the dialogs a pane opens.</summary>
     public interface IMonitorPaneWindowShellService
     {

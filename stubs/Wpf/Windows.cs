@@ -136,6 +136,12 @@ namespace System.Windows.Controls
         public Collection<FrameworkElement> Children { get; } = new Collection<FrameworkElement>();
     }
 
+    /// <summary>An image; Source names what it shows.</summary>
+    public class Image : FrameworkElement
+    {
+        public object Source { get; set; }
+    }
+
     public class ItemsControl : Control
     {
         public Collection<object> Items { get; } = new Collection<object>();

@@ -6,14 +6,12 @@ using System.Windows;
 using System.Windows.Input;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.Utilities.Services;
 using PrisaDex.Utilities.Views;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using static MCSPlatformCommon.Interfaces.MCSConstants;
 
 namespace PrisaDex.Utilities.ViewModels
 {
@@ -171,6 +169,7 @@ namespace PrisaDex.Utilities.ViewModels
                 // Setting this with no configuration selected throws, so the bound editor must be
                 // disabled when the list is empty.
                 SelectedConfiguration.MaxFieldSetpointInGauss = value;
+                SaveSelectedConfiguration();
                 RaisePropertyChanged(nameof(MaxFieldSetpointInGauss));
             }
         }
@@ -181,6 +180,7 @@ namespace PrisaDex.Utilities.ViewModels
             set
             {
                 SelectedConfiguration.MaxRampRateInGaussPerSecond = value;
+                SaveSelectedConfiguration();
                 RaisePropertyChanged(nameof(MaxRampRateInGaussPerSecond));
             }
         }
@@ -191,6 +191,7 @@ namespace PrisaDex.Utilities.ViewModels
             set
             {
                 SelectedConfiguration.Comment = value;
+                SaveSelectedConfiguration();
                 RaisePropertyChanged(nameof(Comment));
             }
         }
@@ -241,10 +242,14 @@ namespace PrisaDex.Utilities.ViewModels
             // The configuration is removed from the manager and its file is deleted before the
             // list is rebuilt, so it no longer shows up.
             configurationManager.RemoveConfiguration(SelectedConfiguration);
-            configurationManager.DeleteFile(SelectedConfiguration.Name, SelectedConfiguration.RegistrationType);
+            configurationManager.DeleteFile(System.IO.Path.GetFileName(SelectedConfiguration.SourceFilePath), SelectedConfiguration.RegistrationType);
 
             UpdateConfigurationList();
         }
+
+        /// <summary>Writes an edit of the selected configuration back to its file.</summary>
+        private void SaveSelectedConfiguration() =>
+            configurationManager.SaveToFile(System.IO.Path.GetFileName(SelectedConfiguration.SourceFilePath), SelectedConfiguration.RegistrationType, SelectedConfiguration);
 
         private void HandleDialogResult(IDialogResult dialogResult)
         {

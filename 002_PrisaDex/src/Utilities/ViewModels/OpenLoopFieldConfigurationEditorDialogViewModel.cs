@@ -175,7 +175,7 @@ namespace PrisaDex.Utilities.ViewModels
             {
                 // Whatever units the caller supplies, the value is normalised to gauss, so a
                 // setpoint entered as 1 T is stored as 10000.
-                Model.MaxFieldSetpointInGauss = value.ConvertTo(FieldUnits.G).Value;
+                Model.MaxFieldSetpointInGauss = value.ConvertTo(FieldUnits.Gauss).Value;
                 Model.ValidateModel();
 
                 RaisePropertyChanged(nameof(MaxFieldSetpoint));
@@ -188,7 +188,7 @@ namespace PrisaDex.Utilities.ViewModels
             get => Field.Gauss(Model?.MaxRampRateInGaussPerSecond).ConvertTo(userPreferences.PreferredFieldUnits);
             set
             {
-                Model.MaxRampRateInGaussPerSecond = value.ConvertTo(FieldUnits.G).Value;
+                Model.MaxRampRateInGaussPerSecond = value.ConvertTo(FieldUnits.Gauss).Value;
                 Model.ValidateModel();
 
                 RaisePropertyChanged(nameof(MaxRampRate));
@@ -348,7 +348,7 @@ namespace PrisaDex.Utilities.ViewModels
 
                 Model = new OpenLoopControlConfiguration(magnetConfig)
                 {
-                    RegistrationType = RegistrationTypes.Default
+                    RegistrationType = RegistrationTypes.UserRegistration
                 };
 
                 Title = $"Create New Open Loop Configuration";
