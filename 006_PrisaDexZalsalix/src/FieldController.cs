@@ -11,7 +11,7 @@ namespace PrisaDex.Zalsalix
 {
     /// <summary>
     /// Drives the magnet field through the state controller. A GoToField call completes when the
-    /// ramp-done or DoneRamping events arrive.
+    /// field has settled (the Ok state) or the controller faulted.
     /// </summary>
     public class FieldController : IFieldController, IDisposable
     {
@@ -154,7 +154,7 @@ namespace PrisaDex.Zalsalix
             stateController.StateChanged += StateController_StateChanged;
             mpsMaxCurrentDetector.Start();
             FieldMode fieldMode = fieldModeQuery.GetFieldMode();
-            MCSPlatformCommon.Drivers.FieldControlState initialFieldControlState = fieldMode == FieldMode.ManualUni ? MCSPlatformCommon.Drivers.FieldControlState.ManualUniPolar : MCSPlatformCommon.Drivers.FieldControlState.AutoZero;
+            MCSPlatformCommon.Drivers.FieldControlState initialFieldControlState = fieldMode == FieldMode.ManualUni ? MCSPlatformCommon.Drivers.FieldControlState.Off : MCSPlatformCommon.Drivers.FieldControlState.OK;
             stateController.Start(initialFieldControlState);
             DestinationSetpointInPreferredUnits = initialSetpointInPreferredUnit;
             vsmControllerMonitor.VsmControllerMeasurementUpdated += VsmControllerMonitor_VsmControllerMeasurementUpdated;
@@ -174,7 +174,7 @@ namespace PrisaDex.Zalsalix
         }
 
         /// <summary>
-        /// Blocks until the ramp is done and the pause has passed. A ramp or state exception is
+        /// Blocks until the field has settled and the pause has passed. A ramp or state exception is
         /// rethrown here on the caller's thread.
         /// </summary>
         public GoToFieldResult GoToField(double fieldInPreferredUnits, double fieldRampRateInPreferredUnitsPerSecond, FieldRampMode fieldRampMode, double pauseTimeAfterRampDone, CancellationToken cancellationToken)
@@ -416,37 +416,44 @@ namespace PrisaDex.Zalsalix
 
         private void RampController_SetpointRampDone(object sender, SetpointRampEventArgs e)
         {
+            OnSetpointRampDone(e);
+        }
+
+        private void FinishMove(Exception ex)
+        {
+            // A cancelled move is no result: its caller gets the cancellation.
+            if ((manualResetEventSlim == null && taskCompletionSource == null) || cancellationTokenRegistration.Token.IsCancellationRequested)
+            {
+                return;
+            }
+
             goToFieldResult.FinishDateTime = timestamp.SystemTimestamp;
             goToFieldResult.FinishSetpointInPreferredUnits = currentSetpointInPreferredUnits;
             goToFieldResult.FinishFieldInPreferredUnits = currentFieldInPreferredUnits;
             goToFieldResult.ActualDuration = goToFieldResult.FinishDateTime - goToFieldResult.StartDateTime;
             goToFieldResult.IsTimeout = false;
-            goToFieldResult.FieldControlException = null;
+            goToFieldResult.FieldControlException = ex as FieldControlException;
             goToFieldResultLogger.Log(goToFieldResult);
-
-            // A non-null event means a blocking call is waiting. Otherwise the ramp was started
-            // through GoToFieldAsync.
+            // A non-null event means a blocking call is waiting. Otherwise a move started through
+            // GoToFieldAsync may be waiting.
             if (manualResetEventSlim != null)
             {
-                FinishGoToField(goToFieldResult.FieldControlException);
+                FinishGoToField(ex);
             }
-            else // Asynchronous or task-based
+            else if (taskCompletionSource != null && !cancellationTokenForAsync.IsCancellationRequested)
             {
-                // The pause is waited in the background, so the ramp-done event is not held up by
-                // it.
+                exception = ex;
+                // The pause is waited in the background, so the state change is not held up by it.
                 Task.Run(() => packetWaiter.WaitAsync(pauseTimeForAsync, cancellationTokenForAsync)
                     .ContinueWith(FinishGoToFieldAsync, cancellationTokenForAsync), cancellationTokenForAsync);
             }
-
-            OnSetpointRampDone(e);
         }
 
         private void FinishGoToFieldAsync(Task obj)
         {
             if (exception == null)
             {
-                // exception is a shared field that the DoneRamping state handler may already have
-                // set.
+                // exception is the shared field that FinishMove set.
                 taskCompletionSource.SetResult(goToFieldResult);
             }
             else
@@ -460,10 +467,10 @@ namespace PrisaDex.Zalsalix
         private void StateController_StateChanged(object sender, FieldControlStateChangedEventArgs e)
         {
             FieldControlState = e.FieldControlState;
-            // if the field controller is done ramping, finish go to field cleanly
-            if (FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.DoneRamping)
+            // A move is finished once the field has settled (Ok) or the controller faulted.
+            if (FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.OK || FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.Fault)
             {
-                FinishGoToField(e.Exception);
+                FinishMove(e.Exception);
             }
 
             OnStateChanged(e);

@@ -34,11 +34,13 @@ namespace PrisaDex.Zalsalix
         public string Filename { get; set; }
 
         /// <summary>
-        /// This returns a new instance and leaves this one unchanged. Filename is not set here.
+        /// This returns a new instance and leaves this one unchanged; the new one keeps the file path as its Filename.
         /// </summary>
         public IFieldControllerConfiguration CreateFromFile(string filePath)
         {
-            return JsonSerializer<FieldControllerConfiguration>.CreateFromFile(filePath);
+            var configuration = JsonSerializer<FieldControllerConfiguration>.CreateFromFile(filePath);
+            configuration.Filename = filePath;
+            return configuration;
         }
 
         public void SaveToFile(string filePath)

@@ -186,7 +186,7 @@ namespace PrisaDex.Zalsalix
         public override FieldControlState FieldControlState
         {
             // Before a field controller exists the state reads as not ramping instead of failing.
-            get => fieldController?.FieldControlState ?? FieldControlState.NotRamping;
+            get => fieldController?.FieldControlState ?? FieldControlState.Off;
         }
 
         [Scriptable]
@@ -247,7 +247,7 @@ namespace PrisaDex.Zalsalix
         [Scriptable]
         public override bool HasFieldControlError
         {
-            get => fieldController.FieldControlState == FieldControlState.FaultDetected;
+            get => fieldController.FieldControlState == FieldControlState.Fault;
         }
 
         [Scriptable]
@@ -257,8 +257,8 @@ namespace PrisaDex.Zalsalix
         }
 
         [Scriptable]
-        public override bool IsFieldRamping => fieldController.FieldControlState == FieldControlState.RampingField ||
-                                               fieldController.FieldControlState == FieldControlState.RampingSetpoint;
+        public override bool IsFieldRamping => fieldController.FieldControlState == FieldControlState.Ramping ||
+                                               fieldController.FieldControlState == FieldControlState.Settling;
 
         public VsmControllerMeasurement CurrentVsmControllerMeasurement => vsmControllerMonitor.CurrentVsmControllerMeasurement;
 
@@ -736,7 +736,7 @@ namespace PrisaDex.Zalsalix
         {
             // Marking the state as a fault makes HasFieldControlError true until the state changes
             // again.
-            fieldController.FieldControlState = FieldControlState.FaultDetected;
+            fieldController.FieldControlState = FieldControlState.Fault;
             // For an AggregateException the message kept is that of the last flattened inner
             // exception, taking its own inner message when it has one; for example, two failures
             // where the second wraps a timeout report the timeout's message.

@@ -3,6 +3,7 @@ using System.IO;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.Zalsalix.FieldStateMachine;
 using PrisaDex.Zalsalix.PrisaDex737;
+using PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator;
 using PrisaDex.Zalsalix.MpsErrorDetectionStateMachine;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.InstrumentDriverCore;
@@ -51,6 +52,18 @@ namespace PrisaDex.Zalsalix
             container.Register<IDecryptor, Decryptor>();
             container.RegisterSingleton<ILineReader, LineReader>();
             container.Register<IPacketStreamConverter, PacketStreamConverter>();
+            // The receiver fills these queues and the retriever and communicator empty them, so each
+            // is one instance that all of them share.
+            container.RegisterSingleton<PacketStreamQueue>();
+            container.RegisterSingleton<QueryResponseQueue>();
+            container.Register<IQueryHeaderRemover, QueryHeaderRemover>();
+            container.Register<IPacketLogger, PacketLogger>();
+            container.RegisterSingleton<IDataReceivedEventGenerator, DataReceivedEventGenerator>();
+            // The parts of the instrument simulator that the communicator factory builds.
+            container.Register<IShortIntervalTimer, ShortIntervalTimer>();
+            container.Register<ISetpointRamper, SetpointRamper>();
+            container.Register<ILinearRampCalculator, LinearRampCalculator>();
+            container.Register<IExponentialTailCalculator, ExponentialTailCalculator>();
             // Loading the field controller configuration needs the product's preinstalled
             // directory, so IProduct has to be registered by the caller before this runs.
             var fieldControllerConfigurationLoader = container.Resolve<FieldControllerConfiguration>();
@@ -65,6 +78,7 @@ namespace PrisaDex.Zalsalix
             var communicator = communicatorFactory.Create(settings.CurrentInterfaceSettings);
             container.RegisterInstance(typeof(ICommunicator), communicator);
             container.RegisterInstance(typeof(IDiagnosticCommunicator), communicator);
+            container.RegisterInstance(typeof(ILoggingCommunicator), communicator);
             // Singletons hold shared state such as the receiver, monitor, ramp and state
             // controllers; the plain registrations that follow give a new instance on each
             // resolve.
@@ -92,7 +106,6 @@ namespace PrisaDex.Zalsalix
             container.Register<FieldStateMachine.IOkState, FieldStateMachine.OkState>();
             container.Register<FieldStateMachine.IFaultState, FieldStateMachine.FaultState>();
             container.Register<IRampingState, RampingState>();
-            container.Register<IThreadingTimerScheduler, ThreadingTimerScheduler>();
             container.Register<IFieldModeQuery, FieldModeQuery>();
             container.Register<IFieldControlErrorDetector, FieldControlErrorDetector>();
             container.Register<MpsErrorDetectionStateMachine.IOkState, MpsErrorDetectionStateMachine.OkState>();

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator;
-using PrisaDex.MCSPlatform.Extensions;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.PrismExtensions;

@@ -38,7 +38,7 @@ namespace PrisaDex.Zalsalix
         /// </summary>
         public IFieldControllerConfiguration FieldControllerConfiguration => new NullFieldControllerConfiguration();
 
-        public FieldControlState FieldControlState => FieldControlState.None;
+        public FieldControlState FieldControlState => FieldControlState.Off;
 
         public VsmControllerMeasurement CurrentVsmControllerMeasurement => new VsmControllerMeasurement() { FieldMeasurement = new FieldMeasurement() };
 

@@ -26,6 +26,8 @@ namespace PrisaDex.Zalsalix
 
         [System.ComponentModel.Description("Power supply at maximum current")]
         MpsMaxCurrent,
+        [System.ComponentModel.Description("Disruptive field")]
+        DisruptiveField,
 
         [System.ComponentModel.Description("Unknown error")]
         UnknownError
@@ -46,7 +48,8 @@ namespace PrisaDex.Zalsalix
         OpenLoop,
         ClosedLoop,
         Hold,
-        Balance
+        Balance,
+        ManualUni
     }
 
     /// <summary>
@@ -62,7 +65,12 @@ namespace PrisaDex.Zalsalix
         /// <summary>
         /// Does not overshoot and returns to the destination setpoint.
         /// </summary>
-        NoOvershoot
+        NoOvershoot,
+
+        /// <summary>
+        /// Uses the mode's own time constant, not an automatic one.
+        /// </summary>
+        Fast
     }
 
     /// <summary>

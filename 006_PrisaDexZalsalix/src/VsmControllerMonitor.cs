@@ -1,4 +1,3 @@
-using PrisaDex.MLInfrastructure.Dispatch;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.InstrumentDriverCore;
 using System;

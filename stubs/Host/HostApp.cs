@@ -30,7 +30,8 @@ namespace PrisaDex.HostStandIn
             "FieldPlatformModule",
             "Ls64xDriverModule",
             "OpenLoopFieldControllerModule",
-            "Ls625DriverModule"
+            "Ls625DriverModule",
+            "Ls737Module"
         };
 
         private readonly List<IDriver> devices = new List<IDriver>();
@@ -84,6 +85,7 @@ namespace PrisaDex.HostStandIn
         public void Start()
         {
             ContainerLocator.SetContainer(Container);
+            ConfigureLogging();
             Container.RegisterInstance(Output);
             Container.RegisterInstance<ILoggerFacade>(Logger);
             Container.RegisterInstance<IDriverRegistry>(Drivers);
@@ -134,6 +136,9 @@ namespace PrisaDex.HostStandIn
             {
                 ScriptRunner.SetMember(settings, name, value);
             }
+
+            // As the host's settings dialog shows them: checked once named.
+            settings.ValidateModel();
 
             var device = info.Factory(settings);
             device.Name = deviceName;
@@ -200,6 +205,15 @@ namespace PrisaDex.HostStandIn
             {
                 pane.Close();
             }
+        }
+
+        /// <summary>The drivers' log4net loggers write to files under the data folder's logs folder.</summary>
+        private void ConfigureLogging()
+        {
+            var repository = log4net.LogManager.GetRepository(typeof(HostApp).Assembly);
+            repository.ResetConfiguration();
+            log4net.GlobalContext.Properties["DataFolder"] = DataFolder;
+            log4net.Config.XmlConfigurator.Configure(repository, new FileInfo(Path.Combine(AppContext.BaseDirectory, "log4net.config")));
         }
 
         private static DeviceSettings DefaultSettings(InstantiableDriverInfo info) =>

@@ -151,6 +151,9 @@ namespace PrisaDex.HostStandIn
             DocumentDirectory = Path.Combine(dataFolder, "Documents");
         }
 
+        /// <summary>The field controllers' configurations that the parts install with the program.</summary>
+        public string PreInstalledFieldPlatformConfigurationsDirectory => Path.Combine(AppContext.BaseDirectory, "FieldPlatformConfigurations");
+
         public string PreInstalledPlatformConfigurationsDirectory { get; }
 
         public string PublicDocumentDirectory { get; }
@@ -209,6 +212,16 @@ namespace PrisaDex.HostStandIn
     public sealed class HostCommunicator : ICommunicator
     {
         public ICommunicationLogger CommunicationLogger { get; set; }
+
+        public string ActualResource => "none";
+
+        public bool IsSimulator => false;
+
+        public string InstrumentSignature { get; set; }
+
+        public void Dispose()
+        {
+        }
 
         public string Connect(InterfaceSettings interfaceSettings, string idQuery, string instrumentSignature) =>
             throw new InstrumentCommunicationException(
@@ -326,8 +339,11 @@ namespace PrisaDex.HostStandIn
 
         public void LogError(string message, Category category) => output.Line($"[pane {Driver.Name}] {category}: {message}");
 
-        public void ShowErrorDialog(string header, string message, MessageBoxImage image, string details = "", object owner = null) =>
+        public void ShowErrorDialog(string header, string message, MessageBoxImage image = MessageBoxImage.Warning, string details = "", object owner = null) =>
             dialogs.Show(header, message, MessageBoxButton.OK, image);
+
+        public MessageBoxResult ShowMessageBox(string message, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult defaultResult) =>
+            dialogs.ShowMessageBox(this, message, buttons, image, defaultResult);
 
         public void ReportCommunicationsError(InstrumentCommunicationException exception) =>
             output.Line($"[pane {Driver.Name}] communication error: {exception.Message}");

@@ -26,6 +26,8 @@ namespace PrisaDex.HostStandIn
         private readonly Dictionary<IDriver, object> settingsTabs = new Dictionary<IDriver, object>();
         private object lastResult;
 
+        private CancellationTokenSource scriptToken = new CancellationTokenSource();
+
         public ScriptRunner(HostApp host) => this.host = host;
 
         /// <summary>The reference to an added device, as the settings' device pickers make it.</summary>
@@ -129,6 +131,10 @@ namespace PrisaDex.HostStandIn
                         }
                     });
                     return $"started {background}";
+                case "cancel" when words[1] == "token":
+                    scriptToken.Cancel();
+                    scriptToken = new CancellationTokenSource();
+                    return "token cancelled";
                 case "cancel":
                     host.Device(words[1]).CancelLongRunningProcesses();
                     return $"{words[1]} cancelled";
@@ -209,6 +215,10 @@ namespace PrisaDex.HostStandIn
                     }
 
                     return tab;
+                case var view when view.StartsWith("as/"):
+                    var type = device.GetType().GetInterfaces().FirstOrDefault(i => i.Name == view[3..])
+                        ?? throw new ArgumentException($"{device.Name} is no {view[3..]}.");
+                    return new InterfaceView(device, type);
                 default:
                     throw new ArgumentException($"Unknown target '{parts[1]}'.");
             }
@@ -273,6 +283,11 @@ namespace PrisaDex.HostStandIn
                 return DeviceReference(text);
             }
 
+            if (type == typeof(CancellationToken) && text == "none")
+            {
+                return CancellationToken.None;
+            }
+
             if (type == typeof(TimeSpan))
             {
                 return TimeSpan.FromSeconds(double.Parse(text, CultureInfo.InvariantCulture));
@@ -329,6 +344,12 @@ namespace PrisaDex.HostStandIn
                 var reference = text.Substring(1).Split(':', 2);
                 var referenced = reference[0] == "last" ? lastResult : Target(reference[0]);
                 return reference.Length == 1 ? referenced : GetPath(referenced, reference[1], reference[0]);
+            }
+
+            if (type == typeof(CancellationToken) && text == "token")
+            {
+                // The script's own token, cancelled by 'cancel token'.
+                return scriptToken.Token;
             }
 
             return text == "null" && !type.IsValueType ? null : Convert(text, type);
@@ -396,7 +417,7 @@ namespace PrisaDex.HostStandIn
                 if (result is System.Threading.Tasks.Task task)
                 {
                     task.Wait();
-                    result = null;
+                    result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
                 }
 
                 var outParameters = parameters.Where(p => p.IsOut).ToList();
@@ -433,7 +454,21 @@ namespace PrisaDex.HostStandIn
         private (object Owner, string Member) Parent(object target, string path, string targetName)
         {
             var names = path.Split('.');
-            CheckScriptable(target, names[0]);
+            if (target is InterfaceView view)
+            {
+                // A device seen as one of its interfaces, the way other parts' code calls it.
+                if (!new[] { view.Type }.Concat(view.Type.GetInterfaces()).Any(i => i.GetMember(names[0]).Length > 0))
+                {
+                    throw new InvalidOperationException($"{view.Type.Name} has no member '{names[0]}'.");
+                }
+
+                target = view.Device;
+            }
+            else
+            {
+                CheckScriptable(target, names[0]);
+            }
+
             var owner = target;
             foreach (var name in names.Take(names.Length - 1))
             {
@@ -446,4 +481,7 @@ namespace PrisaDex.HostStandIn
         private static string[] Split(string line) =>
             Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
     }
+
+    /// <summary>A device as one of its interfaces: only that interface's members are reachable.</summary>
+    public sealed record InterfaceView(object Device, Type Type);
 }

@@ -15,9 +15,17 @@ namespace MCSPlatformCommon.Communicators
         void Log(string message);
     }
 
-    public interface ICommunicator
+    public interface ICommunicator : IDisposable
     {
         ICommunicationLogger CommunicationLogger { get; set; }
+
+        /// <summary>The resource the communicator is open on (a port name, or "Simulator").</summary>
+        string ActualResource { get; }
+
+        bool IsSimulator { get; }
+
+        /// <summary>What the instrument answered to its identification query.</summary>
+        string InstrumentSignature { get; set; }
 
         /// <summary>Opens the interface, sends the identification query and checks the reply against the signature.</summary>
         /// <returns>The identification reply.</returns>
@@ -40,6 +48,31 @@ namespace MCSPlatformCommon.Communicators
             : base(message, innerException)
         {
         }
+
+        public InstrumentCommunicationException(string instrumentName, string message, Exception innerException = null)
+            : base(message, innerException) => InstrumentName = instrumentName;
+
+        public string InstrumentName { get; }
+    }
+
+    /// <summary>Which way a logged exchange went.</summary>
+    public enum InstrumentAccessMode
+    {
+        [System.ComponentModel.Description("R")]
+        Read,
+
+        [System.ComponentModel.Description("W")]
+        Write
+    }
+
+    /// <summary>An <see cref="ICommunicationLogger"/> that writes to a log4net logger.</summary>
+    public class CommunicationLogger : ICommunicationLogger
+    {
+        private readonly log4net.ILog log;
+
+        public CommunicationLogger(log4net.ILog log) => this.log = log;
+
+        public void Log(string message) => log.Info(message);
     }
 }
 
@@ -66,13 +99,13 @@ namespace MCSPlatformCommon.DataFeed
     {
         private object value;
 
-        public DataChannel(string instrumentName, string channelName, string description, DataType dataType, double refreshIntervalInMilliseconds)
+        public DataChannel(string instrumentName, string channelName, string description, DataType dataType, double averageInterval)
         {
             InstrumentName = instrumentName;
             ChannelName = channelName;
             Description = description;
             DataType = dataType;
-            RefreshIntervalInMilliseconds = refreshIntervalInMilliseconds;
+            RefreshIntervalInMilliseconds = averageInterval;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -239,7 +239,9 @@ namespace MCSPlatformCommon.Drivers
 
         void LogError(string message, Category category);
 
-        void ShowErrorDialog(string header, string message, MessageBoxImage image, string details = "", object owner = null);
+        void ShowErrorDialog(string header, string message, MessageBoxImage image = MessageBoxImage.Warning, string details = "", object owner = null);
+
+        MessageBoxResult ShowMessageBox(string message, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult defaultResult);
 
         void ReportCommunicationsError(InstrumentCommunicationException exception);
 

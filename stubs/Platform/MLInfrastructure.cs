@@ -72,6 +72,9 @@ namespace PrisaDex.MLInfrastructure
 
         public static bool AreEqual(double a, double? b) => AreEqual((double?)a, b);
 
+        /// <summary>True when the value lies between the limits, both included.</summary>
+        public static bool IsWithinRange(this double value, double minimum, double maximum) => value >= minimum && value <= maximum;
+
         /// <summary>True when a is below b by more than the tolerance.</summary>
         public static bool LessThan(double a, double b) => a < b && !AreEqual(a, b);
 
@@ -188,6 +191,13 @@ namespace PrisaDex.MLInfrastructure
             });
     }
 
+    public static class FieldDisplay
+    {
+        /// <summary>The field as a pane shows it, e.g. "1.5 kG"; no value shows "--".</summary>
+        public static string GetFieldDisplayStringWithUnits(Field field) =>
+            field?.Value == null ? "--" : field.Value.Value.ToEngineeringNotationWithUnitPrefix(6) + field.Units.Abbreviation();
+    }
+
     /// <summary>A validation failure as a view shows it, by property.</summary>
     public class DisplayError
     {
@@ -244,7 +254,8 @@ namespace PrisaDex.MLInfrastructure
             None = 0,
             Abbreviated = 1,
             SignStrip = 2,
-            HideNumberWhenPrefixIsUnity = 4
+            HideNumberWhenPrefixIsUnity = 4,
+            UseThreeCharacterExponentNotationAsNecessary = 8
         }
 
         private static readonly string[] Prefixes = { "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
@@ -296,15 +307,16 @@ namespace PrisaDex.MLInfrastructure.Enums
         Oersted,
 
         [Description("A/m")]
-        AmpsPerMeter
+        AmpsPerMeter,
+
+        [Description("kOe")]
+        Kilooersted
     }
 
     public static class FieldUnitsExtensions
     {
         public static Field CreateField(this FieldUnits units, double? value) => new Field(value, units);
 
-        /// <summary>A value in one unit expressed in another.</summary>
-        public static double ConvertTo(FieldUnits from, FieldUnits to, double value) => value * to.PerTesla() / from.PerTesla();
 
         public static string Abbreviation(this FieldUnits units) => units.GetDescription();
 
@@ -313,8 +325,12 @@ namespace PrisaDex.MLInfrastructure.Enums
         {
             FieldUnits.Tesla => 1.0,
             FieldUnits.AmpsPerMeter => 1.0e7 / (4 * Math.PI),
+            FieldUnits.Kilooersted => 10.0,
             _ => 1.0e4
         };
+
+        /// <summary>A value in these units expressed in other units.</summary>
+        public static double ConvertTo(this FieldUnits from, FieldUnits to, double value) => value * to.PerTesla() / from.PerTesla();
     }
 
     public enum Category
@@ -322,6 +338,7 @@ namespace PrisaDex.MLInfrastructure.Enums
         Debug,
         Info,
         Warn,
+        Error,
         Exception,
         Operational
     }
@@ -401,11 +418,13 @@ namespace PrisaDex.MLInfrastructure.Types
         String
     }
 
-    /// <summary>A list of numbers compared value by value.</summary>
+    /// <summary>A list of numbers compared value by value, written as "a,b,c".</summary>
     public class CollectionOfDouble : System.Collections.Generic.List<double>
     {
         public bool AreEqual(CollectionOfDouble other) =>
             other != null && other.Count == Count && this.Zip(other, (a, b) => a.AreEqual(b)).All(equal => equal);
+
+        public override string ToString() => string.Join(",", this.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
     }
 }
 
@@ -417,6 +436,74 @@ namespace PrisaDex.MLInfrastructure.Exceptions
             : base(message)
         {
         }
+    }
+
+    /// <summary>The instrument attached is not the one the device's settings expect.</summary>
+    public class InvalidInstrumentConfigurationException : Exception
+    {
+        public InvalidInstrumentConfigurationException(string instrumentSignature, string message)
+            : base(message) => InstrumentSignature = instrumentSignature;
+
+        public string InstrumentSignature { get; }
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.InstrumentDriverCore
+{
+    using System.Diagnostics;
+    using System.Globalization;
+
+    /// <summary>An instrument driver's own log.</summary>
+    public interface ILogger
+    {
+        void Debug(string message);
+
+        void Info(string message);
+
+        void Error(string message);
+
+        void Fatal(string message);
+    }
+
+    /// <summary>An <see cref="ILogger"/> that writes to a log4net logger.</summary>
+    public class Logger : ILogger
+    {
+        private readonly log4net.ILog log;
+
+        public Logger(log4net.ILog log) => this.log = log;
+
+        public void Debug(string message) => log.Debug(message);
+
+        public void Info(string message) => log.Info(message);
+
+        public void Error(string message) => log.Error(message);
+
+        public void Fatal(string message) => log.Fatal(message);
+    }
+
+    /// <summary>The time now, as the driver stamps what it receives.</summary>
+    public interface ITimestamp
+    {
+        DateTime SystemTimestamp { get; }
+
+        string SystemTimestampText { get; }
+    }
+
+    /// <summary>A monotonic clock: the start time plus a running stopwatch.</summary>
+    public class Timestamp : ITimestamp
+    {
+        private readonly DateTime start;
+        private readonly Stopwatch running;
+
+        public Timestamp(DateTime start, Stopwatch running)
+        {
+            this.start = start;
+            this.running = running;
+        }
+
+        public DateTime SystemTimestamp => start + running.Elapsed;
+
+        public string SystemTimestampText => SystemTimestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
     }
 }
 
@@ -573,6 +660,10 @@ namespace PrisaDex.MLInfrastructure.PrismExtensions
 
     public static class PrismExtensions
     {
+        /// <summary>A child container: it resolves what its parent holds and keeps its own registrations.</summary>
+        public static IContainerExtension CreateChild(this IContainerProvider container) =>
+            ((UnityContainerExtension)container).CreateChildContainer();
+
         /// <summary>Registers a factory delegate that the container hands to constructors asking for it.</summary>
         public static void RegisterCustomFactory<T>(this IContainerProvider container, Func<T> factory) =>
             ((IContainerRegistry)container).RegisterInstance(factory());

@@ -129,6 +129,9 @@ namespace PrisaDex.MCSPlatform.Interfaces
         string PlatformConfigurationsFolderName { get; }
 
         string DocumentDirectory { get; }
+
+        /// <summary>Where the field controllers' own configuration files are installed with the program.</summary>
+        string PreInstalledFieldPlatformConfigurationsDirectory { get; }
     }
 
     /// <summary>Finds a device of the system configuration as the type its user needs.</summary>

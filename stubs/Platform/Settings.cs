@@ -113,6 +113,12 @@ namespace MCSPlatformCommon.Settings
         [DataMember]
         public bool DisableSerialSettingsChanges { get; set; }
 
+        [DataMember]
+        public bool TerminationCharacterEnabled { get; set; }
+
+        [DataMember]
+        public byte TerminationCharacter { get; set; } = 10;
+
         public void CopyTo(SerialSettings other)
         {
             other.Port = Port;
@@ -143,6 +149,15 @@ namespace MCSPlatformCommon.Settings
 
         [DataMember]
         public bool DisableSerialSettingsChanges { get; set; }
+
+        [DataMember]
+        public bool DisableTerminationSettingsChanges { get; set; }
+
+        [DataMember]
+        public bool DisableTimeoutSettingsChanges { get; set; }
+
+        [DataMember]
+        public bool DisableTestConnection { get; set; }
 
         public override InterfaceSettings Copy()
         {

@@ -5,9 +5,9 @@ namespace DryIoc
 {
     public class ContainerException : InvalidOperationException
     {
-        public ContainerException(string message)
-            : base(message)
-        {
-        }
+        public ContainerException(int error, string message)
+            : base(message) => Error = error;
+
+        public int Error { get; }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Prism.Ioc (Prism is not served): the container interfaces that the parts call,
 // handed on to the served Unity container, and ContainerLocator.
 using System;
+using System.Linq;
 using Unity;
 using Unity.Lifetime;
 
@@ -35,6 +36,8 @@ namespace Prism.Ioc
 
         IContainerRegistry RegisterInstance<T>(T instance);
 
+        IContainerRegistry RegisterInstance(Type type, object instance);
+
         IContainerRegistry RegisterFactory<T>(Func<T> factory);
 
         bool IsRegistered<T>();
@@ -57,8 +60,13 @@ namespace Prism.Ioc
     public sealed class UnityContainerExtension : IContainerExtension
     {
         public UnityContainerExtension()
+            : this(new UnityContainer())
         {
-            Instance = new UnityContainer();
+        }
+
+        private UnityContainerExtension(IUnityContainer container)
+        {
+            Instance = container;
             Instance.RegisterInstance<IContainerProvider>(this);
             Instance.RegisterInstance<IContainerRegistry>(this);
             Instance.RegisterInstance<IContainerExtension>(this);
@@ -66,13 +74,53 @@ namespace Prism.Ioc
 
         public IUnityContainer Instance { get; }
 
-        public object Resolve(Type type) => Instance.Resolve(type);
+
+        /// <summary>A child container that resolves what this one holds and keeps its own registrations.</summary>
+        public UnityContainerExtension CreateChildContainer() => new UnityContainerExtension(Instance.CreateChildContainer());
+
+        public object Resolve(Type type)
+        {
+            SelectConstructor(type);
+            return Instance.Resolve(type);
+        }
 
         public object Resolve(Type type, string name) => Instance.Resolve(type, name);
 
-        public T Resolve<T>() => Instance.Resolve<T>();
+        public T Resolve<T>() => (T)Resolve(typeof(T));
 
         public bool IsRegistered<T>() => Instance.IsRegistered<T>();
+
+        /// <summary>
+        /// For an unregistered class with several constructors, the longest one whose parameters
+        /// can all be resolved is the one used (registered types, Func of a type, concrete
+        /// classes), as the program's container chooses.
+        /// </summary>
+        private void SelectConstructor(Type type)
+        {
+            if (!type.IsClass || type.IsAbstract || Instance.IsRegistered(type))
+            {
+                return;
+            }
+
+            var constructors = type.GetConstructors();
+            if (constructors.Length < 2)
+            {
+                return;
+            }
+
+            var chosen = constructors
+                .OrderByDescending(c => c.GetParameters().Length)
+                .FirstOrDefault(c => c.GetParameters().All(p => CanResolve(p.ParameterType)));
+            if (chosen != null)
+            {
+                Instance.RegisterType(type, new Unity.Injection.InjectionConstructor(chosen.GetParameters().Select(p => (object)p.ParameterType).ToArray()));
+            }
+        }
+
+        private bool CanResolve(Type type) =>
+            Instance.IsRegistered(type)
+            || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
+            || (type.IsClass && !type.IsAbstract && type != typeof(string) && !typeof(Delegate).IsAssignableFrom(type));
 
         public IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom
         {
@@ -119,6 +167,12 @@ namespace Prism.Ioc
         public IContainerRegistry RegisterInstance<T>(T instance)
         {
             Instance.RegisterInstance(instance);
+            return this;
+        }
+
+        public IContainerRegistry RegisterInstance(Type type, object instance)
+        {
+            Instance.RegisterInstance(type, instance);
             return this;
         }
 

@@ -13,7 +13,7 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
         /// </summary>
         public OkState()
         {
-            FieldControlState = FieldControlState.Ok;
+            FieldControlState = FieldControlState.OK;
         }
     }
 }

@@ -49,7 +49,7 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
 
         private void SettleDetector_FieldSettled(object sender, FieldSettledEventArgs e)
         {
-            StateController.GoToNextState(new StateTransition(FieldControlState.Settling, FieldControlState.Ok, e));
+            StateController.GoToNextState(new StateTransition(FieldControlState.Settling, FieldControlState.OK, e));
         }
     }
 }

@@ -35,7 +35,7 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
         /// </summary>
         public virtual void Stop()
         {
-            StateController.GoToNextState(new StateTransition(FieldControlState, FieldControlState.Ok));
+            StateController.GoToNextState(new StateTransition(FieldControlState, FieldControlState.OK));
         }
 
         public void Dispose()

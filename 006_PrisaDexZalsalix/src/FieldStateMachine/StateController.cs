@@ -98,7 +98,7 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
                 case FieldControlState.Settling:
                     nextState = settlingState;
                     break;
-                case FieldControlState.Ok:
+                case FieldControlState.OK:
                     nextState = okState;
                     break;
                 case FieldControlState.Fault:

@@ -1,5 +1,4 @@
 using PrisaDex.Zalsalix.PrisaDex737;
-using PrisaDex.MLInfrastructure.Dispatch;
 using System;
 using System.ComponentModel;
 

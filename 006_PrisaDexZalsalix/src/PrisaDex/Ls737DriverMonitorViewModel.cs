@@ -216,14 +216,14 @@ namespace PrisaDex
             {
                 switch (fieldControlState)
                 {
-                    case FieldControlState.Disconnected:
-                    case FieldControlState.Connected:
-                    case FieldControlState.Stopped:
-                    case FieldControlState.SingleShot:
+                    case FieldControlState.Off:
+                    case FieldControlState.Ramping:
+                    case FieldControlState.Settling:
+                    case FieldControlState.OK:
                         this.monitorPaneTemplate.Status = fieldControlState.GetDescription();
                         this.monitorPaneTemplate.ClearFault();
                         break;
-                    case FieldControlState.Tripped:
+                    case FieldControlState.Fault:
                         this.SetFaultOnMonitorPaneStatus();
                         break;
                     default:
@@ -354,6 +354,7 @@ namespace PrisaDex
         private void Model_ConnectionComplete(object sender, EventArgs e)
         {
             this.isDisconnectionCompleted = false;
+            this.timer.Start();
         }
 
         private void Model_DisconnectionComplete(object sender, EventArgs e)
@@ -410,14 +411,14 @@ namespace PrisaDex
         {
             switch (this.model.FieldControlState)
             {
-                case FieldControlState.Connected:
-                    // On entering Connected, the entry box is reset to the destination the
-                    // controller is holding, in preferred units.
+                case FieldControlState.Ramping:
+                    // On entering Ramping, the entry box is reset to the destination the
+                    // controller is heading for, in preferred units.
                     this.SetpointParameterUserEntry = new Field(this.model.DestinationSetpointInPreferredUnits, this.model.PreferredFieldUnits);
                     break;
-                case FieldControlState.Tripped:
+                case FieldControlState.Fault:
                     string deviceTripTime = "Error in " + this.model.DriverName + ".";
-                    // Assumes a Tripped event always carries an exception.
+                    // Assumes a Fault event always carries an exception.
                     this.monitorPaneTemplate.ShowErrorDialog(deviceTripTime, e.Exception.Message);
                     break;
             }
@@ -510,9 +511,9 @@ namespace PrisaDex
 
         private void SetFaultOnMonitorPaneStatus()
         {
-            // Shows the Tripped wording whether or not the controller actually tripped, including
+            // Shows the Fault wording whether or not the controller actually faulted, including
             // when communication failed.
-            this.monitorPaneTemplate.Status = FieldControlState.Tripped.GetDescription();
+            this.monitorPaneTemplate.Status = FieldControlState.Fault.GetDescription();
             this.monitorPaneTemplate.SetFault(this.model.FieldControlErrorMessage);
         }
     }

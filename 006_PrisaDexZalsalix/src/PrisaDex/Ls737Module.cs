@@ -1,23 +1,11 @@
 using PrisaDex.Zalsalix;
 using PrisaDex.Zalsalix.FieldStateMachine;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.MLInfrastructure.Misc;
 using PrisaDex.MCSPlatform.Utilities;
-using PrisaDex.MCSPlatform.ViewModels;
 using PrisaDex.MCSPlatform.Views;
-using MCSPlatformCommon.CentralRegister;
 using MCSPlatformCommon.DataFeed;
-using MCSPlatformCommon.DataSaving;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.EngineSupport;
-using MCSPlatformCommon.Logging;
-using MCSPlatformCommon.ScanSetup;
-using MCSPlatformCommon.ScriptExecutor;
-using MCSPlatformCommon.ServiceDependencies;
-using MCSPlatformCommon.SystemMonitoring;
-using MCSPlatformCommon.SystemSetup;
-using MCSPlatformCommon.StateManagement;
 
 
 using Prism.Ioc;
@@ -33,6 +21,11 @@ namespace PrisaDex
     public class Ls737Module : IModule
     {
         private IContainerProvider container;
+
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<Ls737SettingsView, Ls737SettingsViewModel>();
+        }
 
         public void OnInitialized(IContainerProvider containerProvider)
         {

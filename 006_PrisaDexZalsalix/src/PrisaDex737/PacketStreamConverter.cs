@@ -79,6 +79,9 @@ namespace PrisaDex.Zalsalix.PrisaDex737 {
             raw.AddRange(BitConverter.GetBytes((uint)packetStream.HardwareTimestampIn10Milliseconds));
             raw.AddRange(BitConverter.GetBytes(packetStream.Field));
             raw.AddRange(BitConverter.GetBytes(packetStream.Setpoint));
+            // Bytes 21-28 are a field this model does not carry; they are written as zeros so the
+            // flags sit at bytes 29-31, where Decode reads them.
+            raw.AddRange(new byte[8]);
 
             // Range and status use the top two bits of their bytes (mask 3 after shifting right by
             // 6), so only values 0 to 3 survive the round trip.
@@ -96,8 +99,6 @@ namespace PrisaDex.Zalsalix.PrisaDex737 {
             int statusFlags = rampInProgress | rateOfChangeLimit | currentAtControlLimit | noHallProbe;
             raw.Add((byte)statusFlags);
 
-            // Bytes 21-28 are never written here, so the encoded array is shorter than the 32
-            // bytes Decode reads.
             return raw.ToArray();
         }
 

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
+using System.Globalization;
+using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.InstrumentDriverCore;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
@@ -264,12 +266,11 @@ namespace PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator
 		private void StartRamp(string arg)
 		{
 			var args = arg.Split(commaSeparator);
-			var rampRate = double.Parse(args[0]);
-			var partialSetpoint = double.Parse(args[1]);
+			// The command carries the rate and setpoint in tesla; the simulator works in gauss.
+			var rampRate = FieldUnitsExtensions.ConvertTo(FieldUnits.Tesla, FieldUnits.Gauss, double.Parse(args[0], CultureInfo.InvariantCulture));
+			var partialSetpoint = FieldUnitsExtensions.ConvertTo(FieldUnits.Tesla, FieldUnits.Gauss, double.Parse(args[1], CultureInfo.InvariantCulture));
 			var timeConstant = double.Parse(args[2]);
 			var alpha = double.Parse(args[3]);
-			// The rate and setpoint are passed in the units they arrive in from the command. No
-			// conversion happens here.
 			setpointRamper.Start(partialSetpoint, rampRate, timeConstant, alpha, hardwareTimestamp);
 			fieldMode = FieldMode.ClosedLoop;
 		}

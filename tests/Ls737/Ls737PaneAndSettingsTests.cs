@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using MCSPlatformCommon.Interfaces;
+using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Enums;
+using PrisaDex.Tests.Host;
+using PrisaDex.Zalsalix;
+using Xunit;
+
+namespace PrisaDex.Tests.Ls737
+{
+    /// <summary>The LS737 monitor pane, the change-control-parameters dialog's view model and the settings.</summary>
+    public class Ls737PaneAndSettingsTests : IDisposable
+    {
+        private readonly TestHost host = new TestHost();
+
+        public Ls737PaneAndSettingsTests()
+        {
+            host.Do("add Zalsalix vsm");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        private static void WaitFor(Func<bool> condition, double seconds = 5)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+            {
+                Thread.Sleep(20);
+            }
+
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void The_pane_ramps_to_the_entry_shows_the_state_and_asks_before_clamping_to_the_limit()
+        {
+            Assert.Equal("Not connected", host.Do("get vsm/template Status"));
+            host.Do("connect vsm");
+
+            host.Do("set vsm/pane SetpointParameterUserEntry 0.02T");
+            host.Do("call vsm/pane StartRampCommand");
+            WaitFor(() => host.Do("get vsm/template Status") == "OK" && host.Do("get vsm/pane CurrentSetpoint") == "20mT");
+            WaitFor(() => host.Do("get vsm/template Value").StartsWith("0.02"));
+
+            host.Run("set vsm/pane SetpointParameterUserEntry 5T", "answer No", "call vsm/pane StartRampCommand");
+            Assert.Contains("outside the bounds of [-1, 1]", host.Output);
+            Assert.Equal("0.02 T", host.Do("get vsm FieldSetPoint"));
+            host.Run("answer Yes", "call vsm/pane StartRampCommand");
+            WaitFor(() => host.Do("get vsm FieldSetPoint") == "1 T");
+
+            host.Do("disconnect vsm");
+            Assert.Equal("--", host.Do("get vsm/template Value"));
+            Assert.Throws<InvalidOperationException>(() => host.Do("call vsm/pane StartRampCommand"));
+        }
+
+        [Fact]
+        public void The_pane_shows_a_trip_dialog_and_the_fault_when_the_controller_faults()
+        {
+            host.Do("set vsm/deviceSettings SimulatorModeParams.SecondsToMaxCurrent 1");
+            host.Do("set vsm/deviceSettings SecondsToFlagMpsMaxCurrent 1");
+            host.Do("connect vsm");
+
+            WaitFor(() => host.Output.Contains("[dialog Exclamation] Error in Zalsalix.: Magnet power supply current held"));
+            WaitFor(() => host.Do("get vsm/template Status") == "Fault");
+        }
+
+        [Fact]
+        public void The_control_parameters_dialog_accepts_only_a_setpoint_and_a_rate_not_below_zero()
+        {
+            var preferences = host.App.Container.Resolve<IUserPreferences>();
+            var dialog = new ChangeControlParametersDialogViewModel(preferences, Field.Tesla(0.5), 0.1);
+            Assert.True(dialog.OkCommand.CanExecute());
+            Assert.Equal("T/s", dialog.RampRateUnits);
+
+            dialog.RampRateInFieldPerSecond = -0.1;
+            Assert.False(dialog.OkCommand.CanExecute());
+            dialog.RampRateInFieldPerSecond = 0;
+            dialog.SetPointField = new Field(double.NaN, FieldUnits.Tesla);
+            Assert.False(dialog.OkCommand.CanExecute());
+
+            dialog.SetPointField = Field.Tesla(0.2);
+            dialog.OkCommand.Execute();
+            Assert.True(dialog.DialogResult);
+            dialog.CancelCommand.Execute();
+            Assert.False(dialog.DialogResult);
+        }
+
+        [Fact]
+        public void Settings_are_valid_once_named_and_the_custom_limit_needs_a_value()
+        {
+            Assert.Equal("False", host.Do("get vsm/deviceSettings HasErrors"));
+
+            host.Do("set vsm/deviceSettings ApplyCustomMaxFieldSetpointInGauss true");
+            host.Do("set vsm/deviceSettings CustomMaxFieldSetpointInGauss null");
+            Assert.Equal("[Max setpoint cannot be empty]", host.Do("get vsm/deviceSettings Errors"));
+
+            host.Do("set vsm/deviceSettings CustomMaxFieldSetpointInGauss 5000");
+            Assert.Equal("False", host.Do("get vsm/deviceSettings HasErrors"));
+        }
+    }
+}
