@@ -1,8 +1,8 @@
+using FluentValidation;
 using PrisaDex.Interfaces;
 using PrisaDex.Linearization;
 using PrisaDex.MCSPlatform.Events;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Services;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
@@ -592,7 +592,7 @@ namespace PrisaDex
             // view model or the configuration, while any execution is active, and in read-only
             // mode.
             return !(this.State == LinearizationUtilityState.Running
-                || this.SelectedConfiguration.RegistrationType == RegistrationTypes.BuiltIn
+                || this.SelectedConfiguration.RegistrationType == RegistrationTypes.SystemRegistration
                 || this.HasErrors == true
                 || this.selectedConfiguration == null
                 || (this.selectedConfiguration?.HasErrors ?? true)

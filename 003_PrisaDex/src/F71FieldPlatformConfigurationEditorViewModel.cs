@@ -2,7 +2,6 @@ using FluentValidation.Results;
 using PrisaDex.Interfaces;
 using PrisaDex.Linearization;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Models.Extensions;
 using PrisaDex.MCSPlatform.Events;
 using PrisaDex.MCSPlatform.Views;
 using PrisaDex.MLInfrastructure;
@@ -157,7 +156,7 @@ namespace PrisaDex
             // editor always has something to show.
             if (FilteredCollection?.Count == 0)
             {
-                CreateNewConfiguration(RegistrationTypes.User);
+                CreateNewConfiguration(RegistrationTypes.UserRegistration);
             }
         }
 
@@ -241,7 +240,7 @@ namespace PrisaDex
         public int PreferredFieldDigits => userPreferences.PreferredFieldDigits;
 
         public bool SelectedConfigurationIsPreInstalled =>
-            SelectedConfiguration?.RegistrationType == RegistrationTypes.PreInstalled;
+            SelectedConfiguration?.RegistrationType == RegistrationTypes.SystemRegistration;
 
         public string SelectedFileName { get; set; }
         public bool AllowPreInstalledConfigs { get; }
@@ -812,7 +811,7 @@ namespace PrisaDex
         protected virtual bool CanSaveConfiguration()
         {
             return IsDirty &&
-                   SelectedConfiguration.RegistrationType != RegistrationTypes.PreInstalled &&
+                   SelectedConfiguration.RegistrationType != RegistrationTypes.SystemRegistration &&
                    State != LinearizationUtilityState.Running;
         }
 
@@ -908,7 +907,7 @@ namespace PrisaDex
             }
 
             return SelectedConfiguration != null &&
-                   SelectedConfiguration.RegistrationType != RegistrationTypes.PreInstalled &&
+                   SelectedConfiguration.RegistrationType != RegistrationTypes.SystemRegistration &&
                    State != LinearizationUtilityState.Running;
         }
 
@@ -1016,7 +1015,7 @@ namespace PrisaDex
 
         private void CreateNewConfigurationToShared()
         {
-            CreateNewConfiguration(RegistrationTypes.Shared);
+            CreateNewConfiguration(RegistrationTypes.SharedRegistration);
         }
 
         private bool CanCreateNewConfigurationToUser()
@@ -1026,7 +1025,7 @@ namespace PrisaDex
 
         private void CreateNewConfigurationToUser()
         {
-            CreateNewConfiguration(RegistrationTypes.User);
+            CreateNewConfiguration(RegistrationTypes.UserRegistration);
         }
 
         private void CreateNewConfiguration(RegistrationTypes registrationType)
@@ -1077,12 +1076,12 @@ namespace PrisaDex
             }
 
             return !IsDirty && !WorkingModel.HasErrors && State != LinearizationUtilityState.Running &&
-                   SelectedConfiguration.RegistrationType != RegistrationTypes.Shared;
+                   SelectedConfiguration.RegistrationType != RegistrationTypes.SharedRegistration;
         }
 
         private void CopyConfigurationToShared()
         {
-            CopyConfiguration(RegistrationTypes.Shared);
+            CopyConfiguration(RegistrationTypes.SharedRegistration);
         }
 
         private bool CanCopyConfigurationToUser()
@@ -1093,12 +1092,12 @@ namespace PrisaDex
             }
 
             return !IsDirty && !WorkingModel.HasErrors && State != LinearizationUtilityState.Running &&
-                   SelectedConfiguration.RegistrationType != RegistrationTypes.User;
+                   SelectedConfiguration.RegistrationType != RegistrationTypes.UserRegistration;
         }
 
         private void CopyConfigurationToUser()
         {
-            CopyConfiguration(RegistrationTypes.User);
+            CopyConfiguration(RegistrationTypes.UserRegistration);
         }
 
         private void CopyConfiguration(RegistrationTypes registrationType)
@@ -1173,9 +1172,9 @@ namespace PrisaDex
             // The collision check is made against the User group, but the file is saved to the
             // group carried by the imported configuration.
             if (File.Exists(configurationManager.CreateFilePath(configuration.Name,
-                    RegistrationTypes.User)) &&
+                    RegistrationTypes.UserRegistration)) &&
                 commonDialogService.ShowMessageBox(this,
-                    $"A new configuration,\n\n{configuration.Name},\n\nalready exists in the {RegistrationTypes.User} group.\n\nWould you like to overwrite it?",
+                    $"A new configuration,\n\n{configuration.Name},\n\nalready exists in the {RegistrationTypes.UserRegistration} group.\n\nWould you like to overwrite it?",
                     MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) !=
                 MessageBoxResult.Yes)
             {
@@ -1200,7 +1199,7 @@ namespace PrisaDex
             }
 
             return State != LinearizationUtilityState.Running &&
-                   SelectedConfiguration.RegistrationType != RegistrationTypes.PreInstalled &&
+                   SelectedConfiguration.RegistrationType != RegistrationTypes.SystemRegistration &&
                    !HasErrors &&
                    WorkingModel != null &&
                    !globalExecutionService.IsExecuting();
@@ -1365,10 +1364,10 @@ namespace PrisaDex
             // The rescan is awaited synchronously, so the UI thread blocks until disk scanning
             // finishes.
             configurationManager.RescanConfigurations().Wait();
-            // Only BxBy configurations for this meter are listed. The null arguments leave the
+            // Only closed-loop configurations for this meter are listed. The null arguments leave the
             // other filters open.
             FilteredCollection =
-                configurationManager.FilterFieldControlConfigurations(FieldMode.BxBy, TeslameterName,
+                configurationManager.FilterFieldControlConfigurations(FieldMode.ClosedLoop, TeslameterName,
                     null, null, null, null,
                     null);
             ValidateFilteredCollection();
@@ -1544,7 +1543,7 @@ namespace PrisaDex
             {
                 var fieldAverage = index.Average(ld => ld.Field);
                 var voltageAverage = index.Average(ld => ld.Voltage);
-                averagedData.Add(new LinearizationData(index.Key, 0, voltageAverage, fieldAverage));
+                averagedData.Add(new LinearizationData(index.Key, 0, voltageAverage, fieldAverage, false));
             }
         }
 

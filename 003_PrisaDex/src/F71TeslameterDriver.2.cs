@@ -18,150 +18,20 @@ namespace PrisaDex
     /// instrument I/O through Query, Read and Write.
     /// </summary>
     [SuppressMessage("ReSharper", "LocalizableElement", Justification = "This is a driver, UI prompts shouldn't appear here")]
-    public interface IF71TeslameterDriver : IFieldController, IDriver, INotifyPropertyChanged
+    public partial interface IF71TeslameterDriver : IFieldController, IDriver, INotifyPropertyChanged
     {
         IMonitorPaneTemplate MonitorPaneTemplate { get; }
         F71TeslameterSimulator Simulator { get; }
-        
-        AnalogOutputSource AnalogOutputSource { get; set; }
-
-        double AnalogOutputScaleFactor { get; set; }
-        
-        Field AnalogOutputBaseline { get; set; }
-        
-        Field MaximumField { get; }
-        
-        Field MinimumField { get; }
-
-        Field RelativeField { get; }
-
-        
-        MeasurementMode MeasurementMode { get; set; }
-        
-        Enums.FieldUnits FieldUnits { get; set; }
-
-        bool AutoRangeEnabled { get; set; }
-
-        /// <summary>
-        /// ManualRange is a Field, so its value is expressed with units attached.
-        /// </summary>
-        Field ManualRange { get; set; }
-
-        Field RelativeBaseline { get; set; }
-        
-        int MeasurementAveragingCount { get; set; }
-
-        
-        TemperatureCompensationSource TemperatureCompensationSource { get; set; }
-        
-        Temperature ManualCompensationTemperature { get; set; }
-        
-        /// <summary>
-        /// This is a plain double in Celsius alongside ManualCompensationTemperature, which is
-        /// typed as a Temperature.
-        /// </summary>
-        double ManualCompensationTemperatureInCelsius { get; set; }
-
-        bool CryogenicOperationEnabled { get; set; }
-
-        bool FrequencyCompensationEnabled { get; set; }
-
-        bool HighFrequencyModeFilterEnabled { get; set; }
-
-        FilterType HighFrequencyModeFilterType { get; set; }
-
-        double LowPassFilterCutoffFrequency { get; set; }
-
-        double HighPassFilterCutoffFrequency { get; set; }
-
-        double BandPassFilterCenterFrequency { get; set; }
-
-
-        double Frequency { get; }
-
-        
-        Temperature Temperature { get; }
-        
-        /// <summary>
-        /// This is a plain double in Celsius alongside the Temperature-typed reading above.
-        /// </summary>
-        double TemperatureInCelsius { get; }
-
-        
-        DigitalInputFunction DigitalInput1Function { get; set; }
-        
-        DigitalInputFunction DigitalInput2Function { get; set; }
-        
-        DigitalOutputFunction DigitalOutput1Function { get; set; }
-        
-        DigitalOutputFunction DigitalOutput2Function { get; set; }
-        
-        /// <summary>
-        /// This is a single integer, unlike the per-output function settings above it.
-        /// </summary>
-        int DigitalOutputManualSetting { get; set; }
-
-        void ResetQualifierLatch();
-        void TareRelativeBaseline();
-        
 
         int GetDigitalData();
-
-
-        int ProbeAxes { get; }
-
-        ProbeInformation Probe { get; }
 
         void ClearBuffer();
         string FetchBuffer();
         string GetBufferFormat();
 
-        Field GetField(ProbeAxis axis);
-
-        AllAxesFields GetFields();
-
-        Field GetPeak(ProbeAxis axis);
-
-        AllAxesFields GetPeaks();
-
-        Field GetMaxPeak(ProbeAxis axis);
-
-        Field GetMinPeak(ProbeAxis axis);
-
-        AllAxesFields GetMaxPeaks();
-
-        AllAxesFields GetMinPeaks();
-
-        double GetCrestFactor(ProbeAxis axis);
-
-        AllAxesCrestFactors GetCrestFactors();
-
-        void ResetMaximumAndMinimum();
-
-        void ResetMeasurementSettings();
-
         void ClearErrors();
 
         string GetAllErrors();
-
-
-        bool HasFieldControl { get; }
-
-        /// <summary>
-        /// SelectedControlMode is get-only, while FieldControlEnabled can be set.
-        /// </summary>
-        FieldMode SelectedControlMode { get; }
-
-        bool FieldControlEnabled { get; set; }
-
-        double Gain { get; set; }
-
-        double Integral { get; set; }
-
-        double VoltageLimit { get; set; }
-
-
-        bool HasProbe { get; }
 
         /// <summary>
         /// This returns before the field settles. GoToField takes the same arguments. The settle
@@ -176,48 +46,16 @@ namespace PrisaDex
         void GoToField(Field setPoint, double fieldSettleBandInGauss, double minimumAssertionTimeInSeconds, double settleTimeoutTimeInSeconds);
 
         /// <summary>
-        /// The set point is a raw voltage in volts, not a Field, so FieldUnits does not apply to
-        /// it.
-        /// </summary>
-        void StartGoToOpenLoopVoltage(double voltageSetPointInVolts);
-
-        void GoToOpenLoopVoltage(double voltageSetPointInVolts);
-
-        /// <summary>
         /// This is set-only, so callers cannot read back the callback they installed.
         /// </summary>
         Func<string> CustomFieldErrorMessageCallback { set; }
-        
-        
+
         MCSPlatformCommon.Drivers.ScpiUtilities.StandardEventStatusRegister StandardEventStatus { get; }
 
         MCSPlatformCommon.Drivers.ScpiUtilities.StatusRegister Status { get; }
 
-        /// <summary>
-        /// The condition register and its event register share one type. Check which property you
-        /// read, because the types cannot tell them apart.
-        /// </summary>
-        F71TeslameterDriver.OperationStatusRegister OperationStatus { get; }
-
         F71TeslameterDriver.OperationStatusRegister OperationStatusEvent { get; }
-        
-        bool QualifierEnabled { get; set; }
 
-        QualifierThreshold QualifierThreshold { get; set; }
-
-        bool QualifierLatchEnabled { get; set; }
-
-        bool QualifierConditionMet { get; }
-
-        /// <summary>
-        /// QuestionableCondition and QuestionableConditionEvent also share one type, like the
-        /// operation status registers.
-        /// </summary>
-        F71TeslameterDriver.QuestionableConditionRegister QuestionableCondition { get; }
-
-        F71TeslameterDriver.QuestionableConditionRegister QuestionableConditionEvent { get; }
-
-        
         bool LinearizationEnabled { get; set; }
 
         void ClearLinearizationCurve();
@@ -236,7 +74,6 @@ namespace PrisaDex
         /// </summary>
         void AddLinearizationCurvePoint(double fieldInOersted, double voltageInVolts, double curvature);
 
-        
         DataChannel FieldMagnitudeDataChannel { get; }
 
         DataChannel FieldXDataChannel { get; }
@@ -254,12 +91,6 @@ namespace PrisaDex
         DataChannel FrequencyDataChannel { get; }
 
         DataChannel ManualRangeDataChannel { get; }
-        
-        
-        DeviceMetadataCollection OwnedDevices { get; }
-        
-        String InstrumentId { get; }
-
 
         void Disconnect();
 
@@ -269,11 +100,6 @@ namespace PrisaDex
         /// The override is in milliseconds and applies to this one query only.
         /// </summary>
         string Query(string query, int timeoutOverrideInMilliseconds);
-
-        /// <summary>
-        /// The format string and its arguments build the query, and the reply is converted to T.
-        /// </summary>
-        T Query<T>(string fmt, params object[] args);
 
         string Read();
 

@@ -125,9 +125,10 @@ namespace PrisaDex
             cancellationTokenSource = null;
 
 
-            // Before any connection, a predefined configuration is cached from the settings. It is
+            // Before any connection, a predefined configuration is cached from the settings, when
+            // the driver has them yet (the module's factory sets them after construction). It is
             // reloaded on each connect unless a custom configuration is in use.
-            controlConfiguration = F71Settings.GetSelectedFieldControlConfiguration() as F71ClosedLoopControlConfiguration;
+            controlConfiguration = F71Settings?.GetSelectedFieldControlConfiguration() as F71ClosedLoopControlConfiguration;
         }
 
         public override string DriverName => "F71Teslameter";
@@ -478,8 +479,8 @@ namespace PrisaDex
 
                 // This instrument only supports gauss and tesla. Any other value is rejected
                 // before anything is written.
-                if (value == FieldUnits.OerstedSi ||
-                   value == FieldUnits.OerstedCgs)
+                if (value == FieldUnits.AmpsPerMeter ||
+                   value == FieldUnits.Oersted)
                 {
                     throw new InvalidOperationException($"Field unit \"{value}\" not supported by this instrument");
                 }
@@ -490,9 +491,9 @@ namespace PrisaDex
                 }
                 else
                 {
-                    // Any unit other than SI is sent as gauss, which is safe after the oersted
+                    // Any unit other than tesla is sent as gauss, which is safe after the oersted
                     // check above.
-                    var cmd = value == FieldUnits.SI ? "TESLa" : "GAUSs";
+                    var cmd = value == FieldUnits.Tesla ? "TESLa" : "GAUSs";
                     Write("UNIT:FIELd " + cmd);
                 }
 
@@ -1250,7 +1251,7 @@ namespace PrisaDex
                 UpdateStoredEnableFieldControl();
                 // The instrument keeps the selected loop mode separately from the on/off state.
                 // Disabled is reported only when control is off.
-                return FieldControlEnabled ? SelectedControlMode : FieldMode.ControlDisabled;
+                return FieldControlEnabled ? SelectedControlMode : FieldMode.Disabled;
             }
             set
             {
@@ -1264,15 +1265,15 @@ namespace PrisaDex
                     return;
                 }
 
-                // Selecting ControlDisabled leaves the instrument's loop mode untouched and only
+                // Selecting Disabled leaves the instrument's loop mode untouched and only
                 // turns the output off.
-                if (value != FieldMode.ControlDisabled)
+                if (value != FieldMode.Disabled)
                 {
                     var cmd = value == FieldMode.ClosedLoop ? "CLLoop" : "OPLoop";
                     Write("SOURce:FIELd:MODE " + cmd);
                 }
 
-                FieldControlEnabled = value != FieldMode.ControlDisabled;
+                FieldControlEnabled = value != FieldMode.Disabled;
             }
         }
 
@@ -1287,7 +1288,7 @@ namespace PrisaDex
                 {
                     // A disabled simulator still reports a selected mode, defaulting to closed
                     // loop, to mirror the instrument, which always has one selected.
-                    return Simulator.FieldMode == FieldMode.ControlDisabled ? FieldMode.ClosedLoop : Simulator.FieldMode;
+                    return Simulator.FieldMode == FieldMode.Disabled ? FieldMode.ClosedLoop : Simulator.FieldMode;
                 }
 
                 return Query("SOURce:FIELd:MODE?").StartsWith("CLL", StringComparison.InvariantCultureIgnoreCase)
@@ -1315,7 +1316,7 @@ namespace PrisaDex
                 {
                     // The simulator has no separate enable flag. Enabling restores its
                     // ActiveFieldMode.
-                    Simulator.FieldMode = value ? Simulator.ActiveFieldMode : FieldMode.ControlDisabled;
+                    Simulator.FieldMode = value ? Simulator.ActiveFieldMode : FieldMode.Disabled;
                 }
                 else
                 {
@@ -1476,7 +1477,7 @@ namespace PrisaDex
         /// </summary>
         [Scriptable]
         public override FieldControlState FieldControlState { get => Connected
-                                                                         ? (HasFieldControlError ? FieldControlState.Error
+                                                                         ? (HasFieldControlError ? FieldControlState.Fault
                                                                                                  : storedFieldControlState)
                                                                          : storedFieldControlState; }
         [Scriptable]
@@ -1504,7 +1505,7 @@ namespace PrisaDex
                 {
                     throw new InvalidOperationException("Cannot ramp to a null field");
                 }
-                // The state is reset to OK first, so an earlier Error state does not carry into
+                // The state is reset to OK first, so an earlier Fault state does not carry into
                 // this ramp.
                 UpdateStoredFieldControlState(FieldControlState.OK);
 
@@ -2791,10 +2792,10 @@ namespace PrisaDex
         private static FieldUnits ParseFieldUnitsResponse(string response)
         {
             if (response.Equals("TESLa", StringComparison.InvariantCultureIgnoreCase))
-                return FieldUnits.SI;
+                return FieldUnits.Tesla;
 
             if (response.Equals("GAUSs", StringComparison.InvariantCultureIgnoreCase))
-                return FieldUnits.GausCgs;
+                return FieldUnits.Gauss;
 
             throw new InvalidOperationException("Invalid field units reported from instrument: \"" + response + "\"");
         }
@@ -2836,6 +2837,16 @@ namespace PrisaDex
             // The source is disposed when the using block ends. Clearing the field stops a later
             // cancel from touching a disposed object.
             cancellationTokenSource = null;
+        }
+
+        private void DoFinishOperations(CancellationToken cancellationToken)
+        {
+            if (F71Settings.ApplyFieldAtFinish)
+            {
+                // Cancelling the finish operation cancels the blocking ramp.
+                cancellationToken.Register(CancelLongRunningProcesses);
+                GoToField(F71Settings.FieldAtFinish);
+            }
         }
 
         private string GetFinishOperationDescription()
@@ -3231,7 +3242,7 @@ namespace PrisaDex
         {
             // This setter writes SOURce:FIELd:STATe and updates the stored flag, which may stop an
             // active ramp.
-            FieldMode = FieldMode.ControlDisabled;
+            FieldMode = FieldMode.Disabled;
             LinearizationEnabled = false;
 
             ClearLinearizationCurve();
@@ -3370,13 +3381,13 @@ namespace PrisaDex
                 if (HasProbe && HasFieldControl)
                     UpdateStoredEnableFieldControl();
 
-                // Ramping, DelayingSettle and Error states need per-tick status polling. Off and
+                // Ramping, Settling and Fault states need per-tick status polling. Off and
                 // OK only refresh the data channels, and only on every second tick.
                 switch (storedFieldControlState)
                 {
                     case FieldControlState.Ramping:
-                    case FieldControlState.DelayingSettle:
-                    case FieldControlState.Error:
+                    case FieldControlState.Settling:
+                    case FieldControlState.Fault:
                         ExecuteRampingSettlingTimerTick();
                         break;
                     case FieldControlState.Off:
@@ -3418,7 +3429,7 @@ namespace PrisaDex
             {
                 if (IsSimulated)
                 {
-                    valueSet = Simulator.FieldMode != FieldMode.ControlDisabled;
+                    valueSet = Simulator.FieldMode != FieldMode.Disabled;
                 }
                 else
                 {
@@ -3455,8 +3466,8 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// This runs in the Ramping, DelayingSettle and Error states. Ramping waits for the
-        /// RampDone status bit, or the simulator flag, then moves to DelayingSettle. DelayingSettle
+        /// This runs in the Ramping, Settling and Fault states. Ramping waits for the
+        /// RampDone status bit, or the simulator flag, then moves to Settling. Settling
         /// evaluates the settle criteria on each tick.
         /// </summary>
         private void ExecuteRampingSettlingTimerTick()
@@ -3465,10 +3476,10 @@ namespace PrisaDex
             // FieldControlState reads *ESR?, which is read-and-clear. It is read once into a local
             // so one tick sees a single consistent value.
             var localFieldControlState = FieldControlState;
-            if (localFieldControlState == FieldControlState.Ramping || localFieldControlState == FieldControlState.Error)
+            if (localFieldControlState == FieldControlState.Ramping || localFieldControlState == FieldControlState.Fault)
             {
                 var operationStatus = OperationStatus;
-                if (localFieldControlState == FieldControlState.Error)
+                if (localFieldControlState == FieldControlState.Fault)
                 {
                     // An execution error raised while the meter is auto-ranging is tolerated. The
                     // ramp continues in whatever state was stored before the error. Any other
@@ -3495,13 +3506,13 @@ namespace PrisaDex
                     {
                         Log("Ramp Done", Category.Info);
                         PrepareForSettle();
-                        UpdateStoredFieldControlState(FieldControlState.DelayingSettle);
+                        UpdateStoredFieldControlState(FieldControlState.Settling);
                     }
                 }
             }
             // This tests the stored state, not the local copy. A ramp that finished earlier in
             // this same tick is evaluated for settling immediately.
-            if (storedFieldControlState == FieldControlState.DelayingSettle)
+            if (storedFieldControlState == FieldControlState.Settling)
             {
                 UpdateSettleStatus();
             }
@@ -3570,7 +3581,7 @@ namespace PrisaDex
         /// </summary>
         private void StoreSetpointValue()
         {
-            var fieldSetpointInGauss = FieldSetPoint.ConvertTo(FieldUnits.GausCgs);
+            var fieldSetpointInGauss = FieldSetPoint.ConvertTo(FieldUnits.Gauss);
             if (fieldSetpointInGauss.Value == null)
             {
                 throw new OperationFailedException("Invalid field setpoint value.");
@@ -3592,20 +3603,20 @@ namespace PrisaDex
             {
                 switch (fieldUnits)
                 {
-                    case FieldUnits.GausCgs:
+                    case FieldUnits.Gauss:
                         // Interpolated from F71 manual.  Final value chosen to alias similar curve elsewhere
                         settleRangeIndex = (int)Math.Abs(Math.Log10(manualRange.Value.Value / 350) - 3);
                         break;
-                    case FieldUnits.OerstedCgs:
+                    case FieldUnits.Oersted:
                         // Oersted units are rejected, because the FieldUnits setter never lets the
                         // instrument use them.
                         throw new NotSupportedException("Field unit not supported.");
-                    case FieldUnits.SI:
+                    case FieldUnits.Tesla:
                         // Based on F41 manual, 2019-10-29.
                         // Converted 350 G value to 0.035 T, taken from described example in 2.4.11.
                         settleRangeIndex = (int)Math.Abs(Math.Log10(manualRange.Value.Value / 0.035) - 3);
                         break;
-                    case FieldUnits.OerstedSi:
+                    case FieldUnits.AmpsPerMeter:
                         throw new NotSupportedException("Field unit not supported.");
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -3644,7 +3655,7 @@ namespace PrisaDex
 
             // The field is converted to gauss before comparison, to match settleSetpointInGauss
             // and the gauss settle bands.
-            var field = UpdateFieldDataChannels().ConvertTo(FieldUnits.GausCgs);
+            var field = UpdateFieldDataChannels().ConvertTo(FieldUnits.Gauss);
             if (field.Value != null)
             {
                 DoUpdateSettleStatus(field.Value.Value);

@@ -5,6 +5,7 @@ using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.PrismExtensions;
+using PrisaDex.Linearization;
 
 namespace PrisaDex
 {
@@ -12,6 +13,13 @@ namespace PrisaDex
     public sealed class F71TeslameterModule : IModule
     {
         private IContainerProvider container;
+
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.Register<ILinearizationDataCollectionEngine, LinearizationDataCollectionEngine>();
+            containerRegistry.Register<ILinearizationResultsExportService, LinearizationResultsExportService>();
+            containerRegistry.RegisterForNavigation<F71TeslameterSettingsView, F71TeslameterSettingsViewModel>();
+        }
 
         /// <summary>
         /// Called when module is initialized.

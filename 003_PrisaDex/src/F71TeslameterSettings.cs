@@ -587,7 +587,7 @@ namespace PrisaDex
             FieldUnits = FieldUnits.Tesla;
             ApplyFieldUnits = false;
 
-            FieldMode = FieldMode.High;
+            FieldMode = FieldMode.ClosedLoop;
             ApplyFieldMode = false;
 
             MeasurementMode = MeasurementMode.Dc;
@@ -622,7 +622,7 @@ namespace PrisaDex
             FrequencyCompensationEnabled = true;
             ApplyFrequencyCompensationEnabled = false;
 
-            SelectedPreDefinedFieldMode = FieldMode.High;
+            SelectedPreDefinedFieldMode = FieldMode.ClosedLoop;
             SelectedPreDefinedPowerSupply = "<Not Selected>";
             SelectedPreDefinedMagnet = "<Not Selected>";
             SelectedPreDefinedPoleCap = "<Not Selected>";

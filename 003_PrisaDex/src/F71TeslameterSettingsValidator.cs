@@ -3,7 +3,6 @@ using System.Linq;
 using FluentValidation;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.Utilities;
 using MCSPlatformCommon.Settings;
 
 namespace PrisaDex

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using PrisaDex.MCSPlatform.Events;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
-using PrisaDex.MCSPlatformCommon.Interfaces;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MCSPlatform.Utilities;
-using PrisaDex.MCSPlatformCommon.DataAcquisition;
+using MCSPlatformCommon.DataAcquisition;
 using Prism.Events;
 using Prism.Regions;
 using Prism.Ioc;
@@ -53,8 +53,8 @@ namespace PrisaDex
             // FieldMode value, so the two lists can differ.
             AvailableFieldModes = new List<KeyValuePair<string, Enum>>()
             {
-                new KeyValuePair<string,Enum>(FieldMode.DCFieldMode.GetDescription(), FieldMode.DCFieldMode),
-                new KeyValuePair<string,Enum>(FieldMode.DCCurrentMode.GetDescription(), FieldMode.DCCurrentMode)
+                new KeyValuePair<string,Enum>(FieldMode.ClosedLoop.GetDescription(), FieldMode.ClosedLoop),
+                new KeyValuePair<string,Enum>(FieldMode.OpenLoop.GetDescription(), FieldMode.OpenLoop)
             };
 
             this.userPreferences = userPreferences;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Exceptions;
@@ -43,7 +43,7 @@ namespace PrisaDex
         private const bool DefaultFrequencyCompensationEnabled = false;
         private const bool DefaultCryogenicOperationEnabled = false;
         private const double DefaultRelativeBaseline = 0;
-        private const FieldMode DefaultFieldMode = FieldMode.InternalClosedLoop;
+        private const FieldMode DefaultFieldMode = FieldMode.ClosedLoop;
         private const double DefaultRampRateInTeslaPerSecond = 0.2;
         private const double DefaultSlewRateInVoltsPerSecond = 0.5;
         /// <summary>
@@ -199,7 +199,7 @@ namespace PrisaDex
             {
                 this.targetSetpoint = value;
 
-                if (this.FieldMode != FieldMode.InternalClosedLoop)
+                if (this.FieldMode != FieldMode.ClosedLoop)
                 {
                     // If we are in open loop mode, the change will only apply when when next enter internal closed loop mode through enable
                     // nor do we need to ramp.
@@ -214,7 +214,7 @@ namespace PrisaDex
         public double EffectiveSetpoint { get { return this.setpoint; } }
         /// <summary>
         /// Starts the timer, but the voltage only drives the field on ticks made while FieldMode is
-        /// ExternalOpenLoop.
+        /// OpenLoop.
         /// </summary>
         public double OpenLoopVoltageSetPointInVolts
         {
@@ -245,16 +245,16 @@ namespace PrisaDex
 
                 switch (value)
                 {
-                    case FieldMode.InternalClosedLoop:
+                    case FieldMode.ClosedLoop:
                         StartInternalClosedLoopRamp(this.FieldSetpoint);    // This just sets current setpoint and starts the ramp
-                        this.ActiveFieldMode = FieldMode.InternalClosedLoop;
+                        this.ActiveFieldMode = FieldMode.ClosedLoop;
                         break;
-                    case FieldMode.None:
+                    case FieldMode.Disabled:
                         // None ramps the field to zero and leaves ActiveFieldMode unchanged.
                         StartInternalClosedLoopRamp(0);    // This just sets current setpoint and starts the ramp
                         break;
-                    case FieldMode.ExternalOpenLoop:
-                        this.ActiveFieldMode = FieldMode.ExternalOpenLoop;
+                    case FieldMode.OpenLoop:
+                        this.ActiveFieldMode = FieldMode.OpenLoop;
                         break;
                 }
             }
@@ -550,7 +550,7 @@ namespace PrisaDex
             // matching field or slew rate.
             if (this.settings.ApplyFieldMode)
             {
-                if (this.settings.FieldMode != FieldMode.None)
+                if (this.settings.FieldMode != FieldMode.Disabled)
                 {
                     // We store the actual field mode in order for the config chooser to show the
                     // correct field / slew rate
@@ -618,7 +618,7 @@ namespace PrisaDex
         private void Timer_OnTick(object sender, EventArgs e)
         {
             // None shares the closed-loop ramp; its setpoint was set to 0 by the FieldMode setter.
-            if (this.FieldMode == FieldMode.InternalClosedLoop || this.FieldMode == FieldMode.None)
+            if (this.FieldMode == FieldMode.ClosedLoop || this.FieldMode == FieldMode.Disabled)
             {
                 var currentSetpoint = this.GetActualField(ProbeAxis.Default);
 
@@ -638,7 +638,7 @@ namespace PrisaDex
                     this.SetActualField(ProbeAxis.Default, newSetpoint);
                 }
             }
-            else if (this.FieldMode == FieldMode.ExternalOpenLoop)
+            else if (this.FieldMode == FieldMode.OpenLoop)
             {
                 var currentVoltage = this.actualVoltage;
 

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PrisaDex.MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Drivers;
 using PrisaDex.MLInfrastructure.Windows.Controls;
 using Path = System.IO.Path;
 

@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 using FluentValidation;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
-using PrisaDex.MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Interfaces;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using Prism.Events;

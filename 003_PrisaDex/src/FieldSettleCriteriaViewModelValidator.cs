@@ -1,5 +1,5 @@
 using FluentValidation;
-using PrisaDex.MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Interfaces;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 

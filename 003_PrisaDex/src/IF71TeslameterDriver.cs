@@ -11,7 +11,7 @@ namespace PrisaDex
     /// <summary>
     /// Defines an interface to control an F71 teslameter.
     /// </summary>
-    public interface IF71TeslameterDriver : IFieldController, IOpenLoopFieldController
+    public partial interface IF71TeslameterDriver : IFieldController, IOpenLoopFieldController
     {
         #region Instrument Property Methods
 
@@ -279,7 +279,7 @@ namespace PrisaDex
 
         /// <summary>
         /// Sets or retrieves the field control mode.  When the field mode is set to 
-        /// <see cref="MCSPlatformCommon.Drivers.FieldMode.ControlDisabled"/>, no
+        /// <see cref="MCSPlatformCommon.Drivers.FieldMode.Disabled"/>, no
         /// field control is active.
         /// </summary>
         /// <value>The field mode.</value>

@@ -10,6 +10,8 @@ namespace PrisaDex
         [Description("No Overshoot")]
         NoOvershoot = 0,
         [Description("Fast")]
-        Fast = 1
+        Fast = 1,
+        [Description("PID Control")]
+        PidControl = 2
     }
 }

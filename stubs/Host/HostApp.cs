@@ -30,6 +30,7 @@ namespace PrisaDex.HostStandIn
             "FieldPlatformModule",
             "Ls64xDriverModule",
             "OpenLoopFieldControllerModule",
+            "F71TeslameterModule",
             "Ls625DriverModule",
             "Ls737Module"
         };
@@ -108,6 +109,7 @@ namespace PrisaDex.HostStandIn
             Container.RegisterInstance<IMonitorPaneTemplateService>(Panes);
             Container.RegisterInstance<IUtilityTemplateService>(Utilities);
             Container.Register<ICommunicator, HostCommunicator>();
+            Container.Register<IScpiCommunicator, HostCommunicator>();
             Container.Register<ITimer, HostTimer>();
             Container.RegisterInstance<IDispatcherService>(new Dispatcher());
             HostTimer.UnhandledException = ex => Output.Line($"[host] unhandled exception in a timer: {ex.GetType().Name}: {ex.Message}");

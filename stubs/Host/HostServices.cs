@@ -121,6 +121,7 @@ namespace PrisaDex.HostStandIn
         private int currentDigits = 4;
         private int voltageDigits = 4;
         private int fieldDigits = 4;
+        private int temperatureDigits = 3;
         private FieldUnits fieldUnits = FieldUnits.Tesla;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -130,6 +131,8 @@ namespace PrisaDex.HostStandIn
         public int PreferredVoltageDigits { get => voltageDigits; set => Set(ref voltageDigits, value); }
 
         public int PreferredFieldDigits { get => fieldDigits; set => Set(ref fieldDigits, value); }
+
+        public int PreferredTemperatureDigits { get => temperatureDigits; set => Set(ref temperatureDigits, value); }
 
         public FieldUnits PreferredFieldUnits { get => fieldUnits; set => Set(ref fieldUnits, value); }
 
@@ -201,15 +204,51 @@ namespace PrisaDex.HostStandIn
     {
     }
 
+    /// <summary>One execution at a time: a script (Executing) or a target such as a utility's run.</summary>
     public sealed class GlobalExecutionService : IGlobalExecutionService
     {
+        private IExecutionTarget running;
+
+        public event EventHandler<ExecutionChangedEventArgs> ExecutionChanged;
+
         public bool Executing { get; set; }
 
-        public bool IsExecuting(object context) => Executing;
+        public bool IsExecuting(object context = null) => Executing || running != null;
+
+        public bool NotifyStartExecution(object owner, IExecutionTarget target)
+        {
+            lock (this)
+            {
+                if (IsExecuting())
+                {
+                    return false;
+                }
+
+                running = target;
+            }
+
+            ExecutionChanged?.Invoke(this, new ExecutionChangedEventArgs(true));
+            return true;
+        }
+
+        public void NotifyFinishingExecution(object owner, IExecutionTarget target)
+        {
+            lock (this)
+            {
+                if (running != target)
+                {
+                    return;
+                }
+
+                running = null;
+            }
+
+            ExecutionChanged?.Invoke(this, new ExecutionChangedEventArgs(false));
+        }
     }
 
     /// <summary>No instrument is attached to this machine: a real interface cannot be opened.</summary>
-    public sealed class HostCommunicator : ICommunicator
+    public sealed class HostCommunicator : IScpiCommunicator
     {
         public ICommunicationLogger CommunicationLogger { get; set; }
 
@@ -464,7 +503,7 @@ namespace PrisaDex.HostStandIn
             return answer;
         }
 
-        public void ShowErrorDialog(object owner, string caption, string message, MessageBoxImage image, string details = "") =>
+        public void ShowErrorDialog(object owner, string caption, string message, MessageBoxImage image, string details = "", object context = null) =>
             output.Line($"[dialog {image}] {caption}: {message}");
 
         public MessageBoxResult ShowSaveDontSaveMessageBox(object owner, string message, string caption) =>

@@ -42,6 +42,11 @@ namespace MCSPlatformCommon.Communicators
         void Write(string command);
     }
 
+    /// <summary>A communicator for instruments that speak SCPI.</summary>
+    public interface IScpiCommunicator : ICommunicator
+    {
+    }
+
     public class InstrumentCommunicationException : Exception
     {
         public InstrumentCommunicationException(string message, Exception innerException = null)

@@ -304,6 +304,31 @@ namespace MCSPlatformCommon.Drivers
         public static bool FromScpi(string response) => response.Trim() == "1" || response.Trim().Equals("ON", StringComparison.OrdinalIgnoreCase);
 
         public static string ToScpi(this bool value) => value ? "1" : "0";
+
+        /// <summary>A SCPI number or word as the type asked for (numbers with '.').</summary>
+        public static T ScpiConvert<T>(string response) =>
+            (T)Convert.ChangeType(response.Trim(), typeof(T), CultureInfo.InvariantCulture);
+
+        /// <summary>IEEE 488.2 standard event status register (*ESR?).</summary>
+        [Flags]
+        public enum StandardEventStatusRegister
+        {
+            OperationComplete = 1,
+            QueryError = 4,
+            DeviceSpecificError = 8,
+            CommandExecutionError = 16,
+            CommandError = 32,
+            PowerOn = 128
+        }
+
+        /// <summary>IEEE 488.2 status byte (*STB?).</summary>
+        [Flags]
+        public enum StatusRegister
+        {
+            MessageAvailable = 16,
+            EventSummary = 32,
+            RequestService = 64
+        }
     }
 
     /// <summary>
@@ -446,6 +471,27 @@ namespace MCSPlatformCommon.Drivers
                     Logger?.Log($"{DriverName} ({Name}): a disconnect callback did not finish within {entry.Timeout} ms", Category.Warn);
                 }
             }
+        }
+
+        /// <summary>Clears the values the data channels hold, as when readings change meaning.</summary>
+        protected void ClearDataChannelValues()
+        {
+            foreach (var channel in DataChannels.Values)
+            {
+                channel.UpdateCurrentValue(null);
+            }
+        }
+
+        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(storage, value))
+            {
+                return false;
+            }
+
+            storage = value;
+            RaisePropertyChanged(propertyName);
+            return true;
         }
 
         protected void SetDataChannelsInactive()
@@ -604,10 +650,14 @@ namespace MCSPlatformCommon.Drivers
             template.ConnectionSwitchEnabled = true;
         }
 
+        /// <summary>Sends a command; while simulated with replies held in the settings, the simulator takes it silently.</summary>
         public virtual void Write(string command)
         {
             ThrowIfNotConnected();
-            Communicator.Write(command);
+            if (SimulatedCommands == null)
+            {
+                Communicator.Write(command);
+            }
         }
 
         public virtual string Read()
@@ -619,14 +669,22 @@ namespace MCSPlatformCommon.Drivers
         public virtual string Query(string query)
         {
             ThrowIfNotConnected();
-            return Communicator.Query(query);
+            return SimulatedCommands != null ? SimulatedReply(query) : Communicator.Query(query);
         }
 
         public virtual string Query(string query, int timeoutInMilliseconds)
         {
             ThrowIfNotConnected();
-            return Communicator.Query(query, timeoutInMilliseconds);
+            return SimulatedCommands != null ? SimulatedReply(query) : Communicator.Query(query, timeoutInMilliseconds);
         }
+
+        /// <summary>While simulated, the replies that the simulator settings hold (none: the communicator answers).</summary>
+        private Dictionary<string, string> SimulatedCommands => IsSimulated ? (Settings.CurrentInterfaceSettings as SimulatorSettings)?.SimulatedCommands : null;
+
+        private string SimulatedReply(string query) =>
+            SimulatedCommands.TryGetValue(query, out var reply)
+                ? reply
+                : throw new InstrumentCommunicationException(Name, $"The simulator has no reply to '{query}'.");
 
         /// <summary>Sends a formatted query and converts the reply.</summary>
         public T Query<T>(string format, params object[] args) =>

@@ -56,8 +56,42 @@ namespace PrisaDex.MLInfrastructure
 
         public override int GetHashCode() => ConvertTo(FieldUnits.Tesla).Value.GetHashCode();
 
+        /// <summary>A quantity per unit field (such as V/T) expressed per other field units (V/G).</summary>
+        public static double ConvertUnitsPerField(double valuePerField, FieldUnits from, FieldUnits to) => to.ConvertTo(from, valuePerField);
+
         public override string ToString() =>
             Value.HasValue ? $"{Value.Value.ToString("G6", CultureInfo.CurrentCulture)} {Units.Abbreviation()}" : "--";
+    }
+
+    /// <summary>A temperature with its units.</summary>
+    public class Temperature
+    {
+        public Temperature(double? value, PrisaDex.MLInfrastructure.Enums.TemperatureUnits units)
+        {
+            Value = value;
+            Units = units;
+        }
+
+        public double? Value { get; }
+
+        public PrisaDex.MLInfrastructure.Enums.TemperatureUnits Units { get; }
+
+        public static Temperature Celsius(double value) => new Temperature(value, PrisaDex.MLInfrastructure.Enums.TemperatureUnits.Celsius);
+
+        /// <summary>The same temperature in other units (0 °C = 273.15 K).</summary>
+        public Temperature ConvertTo(PrisaDex.MLInfrastructure.Enums.TemperatureUnits units)
+        {
+            const double ZeroCelsiusInKelvin = 273.15;
+            if (units == Units || Value == null)
+            {
+                return new Temperature(Value, units);
+            }
+
+            return new Temperature(units == PrisaDex.MLInfrastructure.Enums.TemperatureUnits.Kelvin ? Value + ZeroCelsiusInKelvin : Value - ZeroCelsiusInKelvin, units);
+        }
+
+        public override string ToString() =>
+            Value == null ? "--" : $"{Value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)} {(Units == PrisaDex.MLInfrastructure.Enums.TemperatureUnits.Kelvin ? "K" : "°C")}";
     }
 
     public static class MathHelper
@@ -77,6 +111,9 @@ namespace PrisaDex.MLInfrastructure
 
         /// <summary>True when a is below b by more than the tolerance.</summary>
         public static bool LessThan(double a, double b) => a < b && !AreEqual(a, b);
+
+        /// <summary>True when a is below b or equal to it within the tolerance.</summary>
+        public static bool LessThanOrEqual(double a, double b) => a < b || AreEqual(a, b);
 
         /// <summary>Equal when both round to the same value at the given number of decimal digits.</summary>
         public static bool AreEqual(double a, double b, int digits) => Math.Round(a, digits) == Math.Round(b, digits);
@@ -115,6 +152,13 @@ namespace PrisaDex.MLInfrastructure
                 }
             }
         }
+
+        /// <summary>Subscribes an errors-changed handler (the host keeps it weak; here it is a plain subscription).</summary>
+        public static void AddWeakDataErrorInfoChangedHandler(INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler) =>
+            source.ErrorsChanged += handler;
+
+        public static void RemoveWeakDataErrorInfoChangedHandler(INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler) =>
+            source.ErrorsChanged -= handler;
 
         private sealed class WeakHandler
         {
@@ -189,6 +233,10 @@ namespace PrisaDex.MLInfrastructure
                 var member = v.GetType().GetField(v.ToString(), BindingFlags.Public | BindingFlags.Static);
                 return member?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? v.ToString();
             });
+
+        /// <summary>Every member of an enum type as (description, member), as a view's list offers them.</summary>
+        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, Enum>> ToList(Type enumType) =>
+            Enum.GetValues(enumType).Cast<Enum>().Select(v => new System.Collections.Generic.KeyValuePair<string, Enum>(v.GetDescription(), v)).ToList();
     }
 
     public static class FieldDisplay
@@ -255,7 +303,10 @@ namespace PrisaDex.MLInfrastructure
             Abbreviated = 1,
             SignStrip = 2,
             HideNumberWhenPrefixIsUnity = 4,
-            UseThreeCharacterExponentNotationAsNecessary = 8
+            UseThreeCharacterExponentNotationAsNecessary = 8,
+
+            /// <summary>The shortest text: trailing zeros dropped (as every form here does).</summary>
+            ShortFormat = 16
         }
 
         private static readonly string[] Prefixes = { "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
@@ -333,6 +384,12 @@ namespace PrisaDex.MLInfrastructure.Enums
         public static double ConvertTo(this FieldUnits from, FieldUnits to, double value) => value * to.PerTesla() / from.PerTesla();
     }
 
+    public enum TemperatureUnits
+    {
+        Celsius,
+        Kelvin
+    }
+
     public enum Category
     {
         Debug,
@@ -340,7 +397,8 @@ namespace PrisaDex.MLInfrastructure.Enums
         Warn,
         Error,
         Exception,
-        Operational
+        Operational,
+        InfoStatus
     }
 
     public enum Priority
@@ -369,13 +427,13 @@ namespace PrisaDex.MLInfrastructure.Interfaces
         System.Windows.MessageBoxResult ShowMessageBox(object owner, string message, System.Windows.MessageBoxButton buttons,
             System.Windows.MessageBoxImage image, System.Windows.MessageBoxResult defaultResult);
 
-        void ShowErrorDialog(object owner, string caption, string message, System.Windows.MessageBoxImage image, string details = "");
+        void ShowErrorDialog(object owner, string caption, string message, System.Windows.MessageBoxImage image, string details = "", object context = null);
 
         System.Windows.MessageBoxResult ShowSaveDontSaveMessageBox(object owner, string message, string caption);
 
         bool ShowOpenFileDialog(object owner, string fileName, string extension, string filter, string initialDirectory, out string path);
 
-        bool ShowSaveFileDialog(object owner, string defaultFileName, string extension, string filter, bool overwritePrompt, out string path);
+        bool ShowSaveFileDialog(object owner, string defaultPath, string defaultExt, string filter, bool overwritePrompt, out string path);
     }
 
     /// <summary>Shows one kind of dialog window with the data context it is given.</summary>
@@ -415,7 +473,9 @@ namespace PrisaDex.MLInfrastructure.Types
         Float,
         Int32,
         Field,
-        String
+        String,
+        Temperature,
+        Int
     }
 
     /// <summary>A list of numbers compared value by value, written as "a,b,c".</summary>

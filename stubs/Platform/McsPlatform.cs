@@ -51,7 +51,12 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         protected IEventAggregator EventAggregator { get; }
 
-        public abstract void OnNavigatedTo(NavigationContext navigationContext);
+        /// <summary>The settings part being edited.</summary>
+        public T Model { get; set; }
+
+        public virtual void OnNavigatedTo(NavigationContext navigationContext)
+        {
+        }
 
         public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
 

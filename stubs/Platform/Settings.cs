@@ -49,6 +49,10 @@ namespace MCSPlatformCommon.Settings
     public class SimulatorSettings : InterfaceSettings
     {
         public SimulatorSettings() => Name = "Simulator";
+
+        /// <summary>The simulated instrument's replies by query, for drivers whose simulator answers that way.</summary>
+        [DataMember]
+        public Dictionary<string, string> SimulatedCommands { get; set; }
     }
 
     [DataContract(Namespace = "")]
@@ -119,6 +123,9 @@ namespace MCSPlatformCommon.Settings
         [DataMember]
         public byte TerminationCharacter { get; set; } = 10;
 
+        [DataMember]
+        public int MaximumQueryStringLength { get; set; }
+
         public void CopyTo(SerialSettings other)
         {
             other.Port = Port;
@@ -132,6 +139,47 @@ namespace MCSPlatformCommon.Settings
             other.DisableSerialSettingsChanges = DisableSerialSettingsChanges;
             other.DisableTerminationSettingsChanges = DisableTerminationSettingsChanges;
         }
+    }
+
+    /// <summary>A raw TCP/IP socket (VISA TCPIP::address::port::SOCKET).</summary>
+    [DataContract(Namespace = "")]
+    public class TcpipSocketSettings : RealInterfaceSettings
+    {
+        public TcpipSocketSettings() => Name = "TcpipSocket";
+
+        [DataMember]
+        public int Board { get; set; }
+
+        [DataMember]
+        public string IpAddress { get; set; }
+
+        [DataMember]
+        public int Port { get; set; }
+
+        [DataMember]
+        public string CommunicationLoggerName { get; set; }
+
+        [DataMember]
+        public bool TerminationCharacterEnabled { get; set; }
+
+        [DataMember]
+        public byte TerminationCharacter { get; set; } = 10;
+
+        public override string ConnectionString => $"TCPIP{Board}::{IpAddress}::{Port}::SOCKET";
+    }
+
+    /// <summary>A TCP/IP socket opened by the operating system rather than VISA, over the wrapped socket settings.</summary>
+    [DataContract(Namespace = "")]
+    public class NativeTcpipSocketSettings : InterfaceSettings
+    {
+        public NativeTcpipSocketSettings(TcpipSocketSettings tcpipSocketSettings)
+        {
+            Name = "NativeTcpipSocket";
+            TcpipSocketSettings = tcpipSocketSettings;
+        }
+
+        [DataMember]
+        public TcpipSocketSettings TcpipSocketSettings { get; private set; }
     }
 
     /// <summary>A serial port driven by the operating system rather than VISA, over the wrapped serial settings.</summary>
@@ -186,6 +234,10 @@ namespace MCSPlatformCommon.Settings
 
         [DataMember]
         public string InstrumentSignature { get; set; }
+
+        /// <summary>The identification texts of the models this device may be.</summary>
+        [DataMember]
+        public List<string> InstrumentSignatures { get; set; }
 
         [DataMember]
         public string IdQuery { get; set; } = "*IDN?";

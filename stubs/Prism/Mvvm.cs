@@ -54,6 +54,21 @@ namespace Prism.Commands
 
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
+        /// <summary>Raises CanExecuteChanged whenever the property that the expression reads changes on its owner.</summary>
+        protected void Observe<TProperty>(System.Linq.Expressions.Expression<Func<TProperty>> propertyExpression)
+        {
+            var member = (System.Linq.Expressions.MemberExpression)propertyExpression.Body;
+            var owner = System.Linq.Expressions.Expression.Lambda<Func<object>>(
+                System.Linq.Expressions.Expression.Convert(member.Expression, typeof(object))).Compile()();
+            ((INotifyPropertyChanged)owner).PropertyChanged += (sender, e) =>
+            {
+                if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == member.Member.Name)
+                {
+                    RaiseCanExecuteChanged();
+                }
+            };
+        }
+
         protected abstract bool CanExecuteCore(object parameter);
 
         protected abstract void ExecuteCore(object parameter);
@@ -73,6 +88,12 @@ namespace Prism.Commands
         public bool CanExecute() => canExecute();
 
         public void Execute() => execute();
+
+        public DelegateCommand ObservesProperty<TProperty>(System.Linq.Expressions.Expression<Func<TProperty>> propertyExpression)
+        {
+            Observe(propertyExpression);
+            return this;
+        }
 
         protected override bool CanExecuteCore(object parameter) => CanExecute();
 

@@ -1,0 +1,11 @@
+// Placeholder for the WPF view PrisaDex.FieldPlatformConfigurationEditor in the net10.0 build (WPF does not run here): it
+// keeps the view model it is given as its DataContext.
+using System.Windows.Controls;
+
+namespace PrisaDex
+{
+    public partial class FieldPlatformConfigurationEditor : UserControl
+    {
+        public FieldPlatformConfigurationEditor(F71FieldPlatformConfigurationEditorViewModel viewModel) => DataContext = viewModel;
+    }
+}
