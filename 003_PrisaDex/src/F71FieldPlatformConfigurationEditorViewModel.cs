@@ -889,8 +889,10 @@ namespace PrisaDex
 
             // A copy is assigned so that later edits do not change the saved snapshot's criteria.
             WorkingModel.SettleCriteria = savedModel.SettleCriteria.Copy();
-            Gain = savedModel.Gain ?? 0.0;
-            Integral = savedModel.Integral ?? 0.0;
+            // Assigned on the model, so an unset saved gain or integral stays unset (the setters
+            // would store 0 and leave the configuration dirty).
+            WorkingModel.Gain = savedModel.Gain;
+            WorkingModel.Integral = savedModel.Integral;
             RawLinearization = savedModel.RawLinearization;
             Linearization = savedModel.Linearization;
             Comment = savedModel.Comment;
@@ -1169,8 +1171,7 @@ namespace PrisaDex
             // The imported model is wrapped in a new configuration of this type before it is
             // saved.
             var configuration = new F71ClosedLoopControlConfiguration((F71ClosedLoopControlConfiguration)model);
-            // The collision check is made against the User group, but the file is saved to the
-            // group carried by the imported configuration.
+            // An imported configuration goes to the User group.
             if (File.Exists(configurationManager.CreateFilePath(configuration.Name,
                     RegistrationTypes.UserRegistration)) &&
                 commonDialogService.ShowMessageBox(this,
@@ -1181,9 +1182,9 @@ namespace PrisaDex
                 return;
             }
 
-            configurationManager.SaveToFile(configuration.Name, configuration.RegistrationType, configuration);
+            configurationManager.SaveToFile(configuration.Name, RegistrationTypes.UserRegistration, configuration);
             RefreshFilteredCollection();
-            SelectConfiguration(configuration.Name, configuration.RegistrationType);
+            SelectConfiguration(configuration.Name, RegistrationTypes.UserRegistration);
         }
 
         #endregion

@@ -256,7 +256,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:AOUT:SFACtor {value}");
+                Write(FormattableString.Invariant($"SOURce:AOUT:SFACtor {value}"));
             }
         }
 
@@ -291,7 +291,7 @@ namespace PrisaDex
 
                     return;
                 }
-                Write($"SOURce:AOUT:BASEline {value.Value}");
+                Write(FormattableString.Invariant($"SOURce:AOUT:BASEline {value.Value}"));
             }
         }
 
@@ -506,8 +506,8 @@ namespace PrisaDex
             get => _lastFieldUnits;
             set
             {
-                SetProperty(ref _lastFieldUnits, value);
-                Log($"LastFieldUnits changed to {value}", Category.Info);
+                if (SetProperty(ref _lastFieldUnits, value))
+                    Log($"LastFieldUnits changed to {value}", Category.Info);
             }
         }
 
@@ -570,7 +570,7 @@ namespace PrisaDex
                         Simulator.ManualRange = tmp.Value.Value;
                     return;
                 }
-                Write($"SENSe:RANGe {value.Value}");
+                Write(FormattableString.Invariant($"SENSe:RANGe {value.Value}"));
             }
         }
 
@@ -604,7 +604,7 @@ namespace PrisaDex
                         Simulator.RelativeBaseline = tmp.Value.Value;
                     return;
                 }
-                Write($"SENSe:RELative:BASEline {value.Value}");
+                Write(FormattableString.Invariant($"SENSe:RELative:BASEline {value.Value}"));
             }
         }
         
@@ -633,7 +633,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:AVERage:COUNt {value}");
+                Write(FormattableString.Invariant($"SENSe:AVERage:COUNt {value}"));
             }
         }
 
@@ -723,7 +723,7 @@ namespace PrisaDex
                         Simulator.ManualCompensationTemperatureInCelsius = valueCelsius.Value.Value;
                     return;
                 }
-                Write($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}");
+                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}"));
             }
         }
 
@@ -752,7 +752,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:TCOMpensation:MTEMperature {value}");
+                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {value}"));
             }
         }
 
@@ -915,7 +915,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:LPASs:CUToff {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:LPASs:CUToff {value}"));
             }
         }
 
@@ -944,7 +944,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:HPASs:CUToff {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:HPASs:CUToff {value}"));
             }
         }
 
@@ -973,7 +973,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:BPASs:CENTer {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:BPASs:CENTer {value}"));
             }
         }
 
@@ -1179,7 +1179,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"DIGital:OSETting {value}");
+                Write(FormattableString.Invariant($"DIGital:OSETting {value}"));
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:GAIN {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:GAIN {value}"));
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:INTegral {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:INTegral {value}"));
             }
         }
 
@@ -1411,7 +1411,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:VLIMit {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:VLIMit {value}"));
             }
         }
 
@@ -1436,7 +1436,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:SLEW {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:SLEW {value}"));
             }
         }
 
@@ -1467,7 +1467,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:RAMPrate {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:RAMPrate {value}"));
             }
         }
 
@@ -1522,7 +1522,7 @@ namespace PrisaDex
 
                 // Clear errors
                 var _ = StandardEventStatus;
-                Write($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}"));
 
                 if (!FieldControlEnabled)
                     return;
@@ -1571,7 +1571,7 @@ namespace PrisaDex
                 // Empty criteria have zero times, so IsSettleDisabled is true. An open-loop ramp
                 // ends as soon as RampDone is seen, with no field settling.
                 activeSettleCriteria = new FieldSettleCriteria();
-                Write($"SOURce:FIELd:OPLoop:VOLTage {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:OPLoop:VOLTage {value}"));
 
                 isFieldRamping = true;
                 UpdateStoredFieldControlState(FieldControlState.Ramping);
@@ -2017,10 +2017,10 @@ namespace PrisaDex
             {
                 return new AllAxesFields
                 {
-                    Magnitude = new Field(double.Parse(values[0]), LastFieldUnits),
-                    X = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[2]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[3]), LastFieldUnits)
+                    Magnitude = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    X = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return BuildNaNResult();
@@ -2101,9 +2101,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2220,9 +2220,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2271,9 +2271,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2357,9 +2357,9 @@ namespace PrisaDex
             {
                 return new AllAxesCrestFactors
                 {
-                    X = double.Parse(values[0]),
-                    Y = double.Parse(values[1]),
-                    Z = double.Parse(values[2])
+                    X = double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture),
+                    Y = double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture),
+                    Z = double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture)
                 };
             }
             var nanField = double.NaN;
@@ -2735,7 +2735,7 @@ namespace PrisaDex
             ThrowIfNotConnected();
             ThrowIfNoFieldControl();
 
-            Write($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}");
+            Write(FormattableString.Invariant($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}"));
         }
 
         T IF71TeslameterDriver.Query<T>(string fmt, params object[] args) => base.Query<T>(fmt, args);
@@ -2808,35 +2808,39 @@ namespace PrisaDex
         /// </summary>
         private void StartAndWaitForTask(Action<CancellationToken> actionToPerform, Action cleanupAction)
         {
-            using (cancellationTokenSource = new CancellationTokenSource())
+            try
             {
-                var token        = cancellationTokenSource.Token;
-                token.Register(cleanupAction);
-                var task = Task.Factory
-                               .StartNew(() =>
-                                {
-                                    actionToPerform(token);
-                                }, token)
-                               .ContinueWith(_ =>
-                                                {
-                                                    return cleanupAction;
-                                                }
-                                            , token);
-
-                // Wait(token) throws OperationCanceledException when cancelled. The caller sees
-                // that exception rather than the task's own fault.
-                task.Wait(token);
-
-                if (task.Exception != null)
+                using (cancellationTokenSource = new CancellationTokenSource())
                 {
-                    // Only the first inner exception is rethrown, so callers get the driver's own
-                    // exception type instead of an AggregateException.
-                    throw task.Exception.InnerExceptions.First();
+                    var token        = cancellationTokenSource.Token;
+                    token.Register(cleanupAction);
+                    var work = Task.Factory
+                                   .StartNew(() =>
+                                    {
+                                        actionToPerform(token);
+                                    }, token);
+                    // The cleanup runs once the action has ended, whether it succeeded or failed.
+                    var task = work.ContinueWith(_ => cleanupAction(), token);
+
+                    // Wait(token) throws OperationCanceledException when cancelled. The caller sees
+                    // that exception rather than the task's own fault.
+                    task.Wait(token);
+
+                    if (work.Exception != null)
+                    {
+                        // Only the first inner exception is rethrown, so callers get the driver's own
+                        // exception type instead of an AggregateException.
+                        throw work.Exception.InnerExceptions.First();
+                    }
                 }
             }
-            // The source is disposed when the using block ends. Clearing the field stops a later
-            // cancel from touching a disposed object.
-            cancellationTokenSource = null;
+            finally
+            {
+                // The source is disposed when the using block ends. Clearing the field, also when
+                // the wait was cancelled or the action failed, stops a later cancel from touching
+                // a disposed object.
+                cancellationTokenSource = null;
+            }
         }
 
         private void DoFinishOperations(CancellationToken cancellationToken)
@@ -3028,12 +3032,12 @@ namespace PrisaDex
             var lower = value.LowerThresholdField.Value.ToString();
             if (value.ThresholdMode == QualifierThresholdMode.Over || value.ThresholdMode == QualifierThresholdMode.Under)
             {
-                Write($"{QualifierThresholdScpi} {mode},{lower}");
+                Write(FormattableString.Invariant($"{QualifierThresholdScpi} {mode},{lower}"));
             }
             else
             {
                 var upper = value.UpperThresholdField.Value.ToString();
-                Write($"{QualifierThresholdScpi} {mode},{lower},{upper}");
+                Write(FormattableString.Invariant($"{QualifierThresholdScpi} {mode},{lower},{upper}"));
             }
         }
 
@@ -3301,7 +3305,7 @@ namespace PrisaDex
             if (value == DigitalInputFunction.QualifierLatchReset)
                 cmd = DigitalInputFunctionLatchResetScpi;
 
-            Write($"DIGital:INPut{digitalInput}:FUNCtion {cmd}");
+            Write(FormattableString.Invariant($"DIGital:INPut{digitalInput}:FUNCtion {cmd}"));
         }
 
         private DigitalOutputFunction QueryDigitalOutputFunction(int digitalOutput)
@@ -3329,12 +3333,12 @@ namespace PrisaDex
             if (value == DigitalOutputFunction.Qualifier)
                 cmd = DigitalOutputFunctionQualifierScpi;
 
-            Write($"DIGital:OUTPut{digitalOutput}:FUNCtion {cmd}");
+            Write(FormattableString.Invariant($"DIGital:OUTPut{digitalOutput}:FUNCtion {cmd}"));
         }
 
         /// <summary>
         /// *OPC? is appended, so a good reply is "value;1". Anything other than exactly two parts
-        /// gives NaN. double.Parse uses the current culture here.
+        /// gives NaN.
         /// </summary>
         private Field QueryField(string fmt, params object[] args)
         {
@@ -3345,7 +3349,7 @@ namespace PrisaDex
             var cmd = string.Format(System.Globalization.CultureInfo.InvariantCulture, fmt, args);
             var response = Query(cmd);
             var values = response.Split(';');
-            return values.Length != 2 ? new Field(double.NaN, LastFieldUnits) : new Field(double.Parse(values[0]), LastFieldUnits);
+            return values.Length != 2 ? new Field(double.NaN, LastFieldUnits) : new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits);
         }
         #endregion
 
@@ -3686,7 +3690,7 @@ namespace PrisaDex
             Log("Settle iteration: " + settleTimeoutIterationCount, Category.Debug);
 
             // The post-increment means the first tick counts as zero elapsed time.
-            if (((timer.Interval.Milliseconds*settleTimeoutIterationCount++)/1000.0) > settleCriteria.SettleTimeoutTime)
+            if (((timer.Interval.TotalMilliseconds*settleTimeoutIterationCount++)/1000.0) > settleCriteria.SettleTimeoutTime)
             {
                 Log($"Settle timeout (field = {fieldInGauss} G).", Category.Debug);
                 StopFieldRamp();
@@ -3701,7 +3705,7 @@ namespace PrisaDex
                 // The ramp is declared settled only once the assertion time strictly exceeds
                 // MinimumAssertionTime. For example, 2 s at 500 ms needs the fifth consecutive
                 // in-band tick (0.5 × 4 = 2.0 is not enough).
-                var assertionTime = (timer.Interval.Milliseconds*minimumAssertionTimeIterationCount++)/1000.0;
+                var assertionTime = (timer.Interval.TotalMilliseconds*minimumAssertionTimeIterationCount++)/1000.0;
                 if (assertionTime <= settleCriteria.MinimumAssertionTime)
                 {
                     Log($"Field in settle band (field = {fieldInGauss} G). Assertion time = {assertionTime}.", Category.Debug);

@@ -91,6 +91,17 @@ namespace PrisaDex.HostStandIn
                 case "disconnect":
                     var device = host.Device(words[1]);
                     device.Connected = verb == "connect";
+                    // The pane's connection switch: the pane refreshes while its device is connected.
+                    var pane = host.Panes.TemplateOf(device);
+                    if (device.Connected)
+                    {
+                        pane?.RefreshTimer.Start();
+                    }
+                    else
+                    {
+                        pane?.RefreshTimer.Stop();
+                    }
+
                     return $"{device.Name} connected: {device.Connected}";
                 case "get":
                     lastResult = GetPath(Target(words[1]), words[2], words[1]);

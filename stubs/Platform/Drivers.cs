@@ -650,13 +650,24 @@ namespace MCSPlatformCommon.Drivers
             template.ConnectionSwitchEnabled = true;
         }
 
-        /// <summary>Sends a command; while simulated with replies held in the settings, the simulator takes it silently.</summary>
+        /// <summary>
+        /// Sends a command. While simulated with replies held in the settings, the simulator keeps
+        /// a setting's value as the reply to its query ("HEADer value" is then read by "HEADer?").
+        /// </summary>
         public virtual void Write(string command)
         {
             ThrowIfNotConnected();
-            if (SimulatedCommands == null)
+            var simulated = SimulatedCommands;
+            if (simulated == null)
             {
                 Communicator.Write(command);
+                return;
+            }
+
+            var parts = command.Split(' ', 2);
+            if (parts.Length == 2)
+            {
+                simulated[parts[0] + "?"] = parts[1];
             }
         }
 

@@ -105,7 +105,7 @@ namespace PrisaDex.Linearization
 				string pass = linData.IsFirstPass ? "First" : "Second";
 				// Fields are written with three decimals, for example 0.12345 becomes "0.123".
 				report.AppendLine($"Index: {linData.PointIndex}, Voltage: {linData.Voltage.ToString("f3")}[V], " +
-				                  $"Field: {linData.Field.ToString("f3")}[T], Pass: {pass}");
+				                  $"Field: {linData.Field.ToString("f3")}[Oe], Pass: {pass}");
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace PrisaDex.Linearization
 			foreach(LinearizationData data in averageData)
 			{
 				report.AppendLine($"Index: {data.PointIndex}, Voltage: {data.Voltage.ToString("f3")}[V], " +
-				                  $"Field: {data.Field.ToString("f3")}[T]");
+				                  $"Field: {data.Field.ToString("f3")}[Oe]");
 			}
 		}
 

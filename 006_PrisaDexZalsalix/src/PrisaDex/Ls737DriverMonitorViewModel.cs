@@ -354,7 +354,6 @@ namespace PrisaDex
         private void Model_ConnectionComplete(object sender, EventArgs e)
         {
             this.isDisconnectionCompleted = false;
-            this.timer.Start();
         }
 
         private void Model_DisconnectionComplete(object sender, EventArgs e)
