@@ -45,7 +45,7 @@ namespace PrisaDex
         private readonly ICommonDialogService commonDialogService;
         private readonly IFieldControlConfigurationManager configurationManager;
         private readonly IFieldControllerConfigurationDialogService configurationDialogService;
-        private readonly FieldPlatformConfigurationEditorViewModelValidator validator;
+        private readonly F71FieldPlatformConfigurationEditorViewModelValidator validator;
         private readonly IUserPreferences userPreferences;
         private F71ClosedLoopControlConfiguration savedModel;
 
@@ -74,7 +74,7 @@ namespace PrisaDex
             IUserPreferences userPreferences,
             ILoggerFacade logger)
         {
-            validator = new FieldPlatformConfigurationEditorViewModelValidator();
+            validator = new F71FieldPlatformConfigurationEditorViewModelValidator();
 
             this.configurationDialogService = configurationDialogService;
             this.configurationDialogService.TeslameterName = TeslameterName;

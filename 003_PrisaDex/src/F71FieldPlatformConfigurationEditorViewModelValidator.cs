@@ -7,9 +7,9 @@ namespace PrisaDex
 	/// Field-platform editor rules. Settle bands are checked in gauss here, so 0 to 1000 G covers 0
 	/// to 1 kG whatever units the user prefers.
 	/// </summary>
-	public class FieldPlatformConfigurationEditorViewModelValidator : FluentValidator<F71FieldPlatformConfigurationEditorViewModel>
+	public class F71FieldPlatformConfigurationEditorViewModelValidator : FluentValidator<F71FieldPlatformConfigurationEditorViewModel>
 	{
-		public FieldPlatformConfigurationEditorViewModelValidator()
+		public F71FieldPlatformConfigurationEditorViewModelValidator()
 		{
 			RuleFor(vm => vm.PowerSupply).NotEmpty().WithMessage("Power supply is required");
 			RuleFor(vm => vm.Magnet).NotEmpty().WithMessage("Magnet is required");
