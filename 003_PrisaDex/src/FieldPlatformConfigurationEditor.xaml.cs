@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MCSPlatformCommon.Drivers;
-using PrisaDex.MLInfrastructure.Windows.Controls;
 using Path = System.IO.Path;
 
 namespace PrisaDex
@@ -33,8 +32,9 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// Selects a configuration by name, preferring Factory, then Installed, then User. Null or
-        /// non-string arguments, and names with no match, leave the selection as it is.
+        /// Selects a configuration by name, preferring a pre-installed one, then a shared one, then
+        /// the user's own. Null or non-string arguments, and names with no match, leave the
+        /// selection as it is.
         /// </summary>
         public void Initialize(object argument = null)
         {
@@ -53,14 +53,14 @@ namespace PrisaDex
             FieldControlConfiguration configToSelect =
                 this.viewModel.FilteredCollection.FirstOrDefault(
                     c => c.Name == argumentAsString
-                         && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.Factory);
+                         && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.SystemRegistration);
 
             if ( configToSelect == null )
             {
                 configToSelect =
                     this.viewModel.FilteredCollection.FirstOrDefault(
                         c => c.Name == argumentAsString
-                             && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.Installed);
+                             && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.SharedRegistration);
             }
 
             if ( configToSelect == null )
@@ -68,7 +68,7 @@ namespace PrisaDex
                 configToSelect =
                     this.viewModel.FilteredCollection.FirstOrDefault(
                         c => c.Name == argumentAsString
-                             && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.User);
+                             && c.RegistrationType == MCSPlatform.Models.RegistrationTypes.UserRegistration);
             }
 
             if ( configToSelect != null )

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using MCS.Platform.MLVariables;
 using Prism.Ioc;
 using Prism.Regions;
 

@@ -45,18 +45,18 @@ namespace PrisaDex
 				return;
 			}
 
-			// Lookup prefers a configuration registered both locally and online, then local only,
-			// then online only, when names repeat.
-			var field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.LocalAndOnline);
+			// Lookup prefers a pre-installed configuration, then a shared one, then the user's own,
+			// when names repeat.
+			var field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.SystemRegistration);
 
 			if (field == null)
 			{
-				field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.LocalOnly);
+				field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.SharedRegistration);
 			}
 
 			if (field == null)
 			{
-				field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.OnlineOnly);
+				field = viewModel.FilteredCollection.FirstOrDefault(c => c.Name == configurationName && c.RegistrationType == RegistrationTypes.UserRegistration);
 			}
 
 			// An unknown or non-string argument leaves the current selection unchanged.

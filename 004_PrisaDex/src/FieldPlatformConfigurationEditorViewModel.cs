@@ -1,3 +1,4 @@
+using ValidationResult = FluentValidation.Results.ValidationResult;
 using FluentValidation.Results;
 using PrisaDex.Interfaces;
 using PrisaDex.MCSPlatform.Interfaces;

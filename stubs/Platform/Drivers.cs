@@ -293,6 +293,12 @@ namespace MCSPlatformCommon.Drivers
         public object Icon { get; set; }
     }
 
+    /// <summary>A utility's view that the host can hand an argument when it opens it (such as a configuration to select).</summary>
+    public interface IUtilityViewWithInitialization
+    {
+        void Initialize(object argument = null);
+    }
+
     /// <summary>An installed utility's template, as the host shows it.</summary>
     public interface IUtilityTemplate
     {

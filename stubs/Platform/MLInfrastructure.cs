@@ -207,8 +207,19 @@ namespace PrisaDex.MLInfrastructure
     /// <summary>Loads an image that the calling assembly carries; here it names the image it shows.</summary>
     public static class ImageResourceLoader
     {
+#if WINDOWS
+        /// <summary>The image resource of that name in the calling assembly.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static System.Windows.Controls.Image LoadCallingAssemblyImage(string resourceName) =>
+            new System.Windows.Controls.Image
+            {
+                Source = new System.Windows.Media.Imaging.BitmapImage(
+                    new Uri($"pack://application:,,,/{Assembly.GetCallingAssembly().GetName().Name};component/{resourceName}"))
+            };
+#else
         public static System.Windows.Controls.Image LoadCallingAssemblyImage(string resourceName) =>
             new System.Windows.Controls.Image { Source = resourceName };
+#endif
     }
 
     public static class CollectionExtensions

@@ -140,7 +140,7 @@ namespace PrisaDex.Tests.Ls64X
             host.Do("connect mps");
             var pane = host.App.Panes.TemplateOf(Mps);
 
-            host.Do("set mps/pane RampRateParameter 20");
+            host.Do("set mps/pane RampRateParameter 2");
             host.Do("set mps/pane SetpointParameter 4");
             host.Do("call mps/pane StartRampCommand");
             // The setpoint is not shown as if it were the measured current.
@@ -148,7 +148,7 @@ namespace PrisaDex.Tests.Ls64X
 
             Assert.True(SpinWait.SpinUntil(() => pane.Value == "4A" && pane.Status == "Ok", 8000));
             Assert.Equal(
-                new[] { "CurrentAmplitude = 4", "CurrentRampRate = 20", "CurrentRampRateLimit = 50" },
+                new[] { "CurrentAmplitude = 4", "CurrentRampRate = 2", "CurrentRampRateLimit = 50" },
                 host.Do("feed mps").Split(Environment.NewLine));
         }
 

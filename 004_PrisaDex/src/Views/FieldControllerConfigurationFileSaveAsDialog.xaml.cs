@@ -22,7 +22,7 @@ namespace PrisaDex.Views
             var viewModel = (FieldControllerConfigurationDialogService)DataContext;
             var configuration = viewModel.SelectedConfiguration;
             var oldFilePath = configuration.SourceFilePath;
-            var targetRegistrationType = viewModel.IsShared ? PrisaDex.MCSPlatform.Models.RegistrationTypes.Shared : PrisaDex.MCSPlatform.Models.RegistrationTypes.Machine;
+            var targetRegistrationType = viewModel.IsShared ? PrisaDex.MCSPlatform.Models.RegistrationTypes.SharedRegistration : PrisaDex.MCSPlatform.Models.RegistrationTypes.UserRegistration;
             // The path is set on the shared configuration before the overwrite check, and must be
             // put back if the user declines.
             configuration.SourceFilePath = viewModel.ConfigurationManager.CreateFilePath(viewModel.SelectedFileName, targetRegistrationType);
