@@ -1,19 +1,7 @@
 namespace PrisaDex
 {
-    using System;
     using System.Diagnostics.CodeAnalysis;
-    using System.Linq;
-    using System.Threading.Tasks;
-    using System.Windows;
     using System.Windows.Controls;
-
-    using global::MCSPlatformCommon.Drivers;
-
-    using PrisaDex.MLInfrastructure;
-    using PrisaDex.MLInfrastructure.Enums;
-
-    using Prism.Commands;
-    using Prism.Mvvm;
 
     /// <summary>
     /// Interaction logic for F71TeslameterDriverMonitor.xaml

@@ -686,20 +686,22 @@ namespace MCSPlatformCommon.Drivers
         public virtual string Query(string query)
         {
             ThrowIfNotConnected();
-            return SimulatedCommands != null ? SimulatedReply(query) : Communicator.Query(query);
+            var simulated = SimulatedCommands;
+            return simulated != null ? SimulatedReply(simulated, query) : Communicator.Query(query);
         }
 
         public virtual string Query(string query, int timeoutInMilliseconds)
         {
             ThrowIfNotConnected();
-            return SimulatedCommands != null ? SimulatedReply(query) : Communicator.Query(query, timeoutInMilliseconds);
+            var simulated = SimulatedCommands;
+            return simulated != null ? SimulatedReply(simulated, query) : Communicator.Query(query, timeoutInMilliseconds);
         }
 
         /// <summary>While simulated, the replies that the simulator settings hold (none: the communicator answers).</summary>
-        private Dictionary<string, string> SimulatedCommands => IsSimulated ? (Settings.CurrentInterfaceSettings as SimulatorSettings)?.SimulatedCommands : null;
+        private Dictionary<string, string> SimulatedCommands => (Settings?.CurrentInterfaceSettings as SimulatorSettings)?.SimulatedCommands;
 
-        private string SimulatedReply(string query) =>
-            SimulatedCommands.TryGetValue(query, out var reply)
+        private string SimulatedReply(Dictionary<string, string> simulated, string query) =>
+            simulated.TryGetValue(query, out var reply)
                 ? reply
                 : throw new InstrumentCommunicationException(Name, $"The simulator has no reply to '{query}'.");
 

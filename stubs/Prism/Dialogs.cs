@@ -1,7 +1,6 @@
 // Stand-in for Prism.Services.Dialogs (Prism is not served): the dialog service contract,
 // parameters and results.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Prism.Services.Dialogs
@@ -29,31 +28,8 @@ namespace Prism.Services.Dialogs
         bool TryGetValue<T>(string key, out T value);
     }
 
-    public class DialogParameters : IDialogParameters
+    public class DialogParameters : Prism.Common.ParametersBase, IDialogParameters
     {
-        private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
-
-        public void Add(string key, object value) => entries[key] = value;
-
-        public bool ContainsKey(string key) => entries.ContainsKey(key);
-
-        public T GetValue<T>(string key) => entries.TryGetValue(key, out var value) ? (T)value : default;
-
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            if (entries.TryGetValue(key, out var found) && found is T typed)
-            {
-                value = typed;
-                return true;
-            }
-
-            value = default;
-            return false;
-        }
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => entries.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public interface IDialogResult

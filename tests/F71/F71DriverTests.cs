@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using System.Threading.Tasks;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Settings;
@@ -17,17 +15,6 @@ namespace PrisaDex.Tests.F71
         public void Dispose() => host.Dispose();
 
         private F71TeslameterDriver Meter => host.Device<F71TeslameterDriver>("f71");
-
-        private static void WaitFor(Func<bool> condition, double seconds = 8)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                Thread.Sleep(50);
-            }
-
-            Assert.True(condition());
-        }
 
         [Fact]
         public void Connect_applies_the_settings_that_are_marked_to_apply()
@@ -69,7 +56,7 @@ namespace PrisaDex.Tests.F71
             host.Do("set f71 MeasurementMode Ac");
             Assert.Equal("1", host.Do("call f71 GetCrestFactor X"));
             Assert.InRange(Meter.GetPeaks().X.Value.Value, 0.1999, 0.2001);
-            WaitFor(() => host.Do("feed f71").Contains("Field Setpoint = 0.2 T"));
+            TestHost.WaitFor(() => host.Do("feed f71").Contains("Field Setpoint = 0.2 T"), 8);
             Assert.Equal("OK", host.Do("get f71/template Status"));
 
             host.Do("disconnect f71");
@@ -105,8 +92,8 @@ namespace PrisaDex.Tests.F71
 
             host.Do("call f71 StartGoToField 0.3T");
             Assert.Equal("Ramping", host.Do("get f71 FieldControlState"));
-            WaitFor(() => host.Do("get f71 FieldControlState") == "Settling");
-            WaitFor(() => host.Do("get f71 FieldControlState") == "OK");
+            TestHost.WaitFor(() => host.Do("get f71 FieldControlState") == "Settling", 8);
+            TestHost.WaitFor(() => host.Do("get f71 FieldControlState") == "OK", 8);
             Assert.InRange(Meter.Field.Value.Value, 0.2999, 0.3001);
 
             host.Do("call f71 GoToField 0.1T 0.5");
@@ -133,7 +120,7 @@ namespace PrisaDex.Tests.F71
             host.Do("add F71Teslameter f71");
             host.Do("connect f71");
             var move = Task.Run(() => host.Do("call f71 GoToField -0.5T"));
-            WaitFor(() => host.Do("get f71 FieldControlState") == "Ramping");
+            TestHost.WaitFor(() => host.Do("get f71 FieldControlState") == "Ramping", 8);
 
             host.Do("cancel f71");
 

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using PrisaDex.Linearization;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.Tests.Host;
@@ -78,12 +76,7 @@ namespace PrisaDex.Tests.F71
 
             host.Do($"call {Utility} StartLinearizationCommand");
 
-            var clock = Stopwatch.StartNew();
-            while (Editor.State != LinearizationUtilityState.Complete && clock.Elapsed.TotalSeconds < 60)
-            {
-                Thread.Sleep(200);
-            }
-
+            TestHost.WaitFor(() => Editor.State == LinearizationUtilityState.Complete, 60);
             Assert.Equal(LinearizationUtilityState.Complete, Editor.State);
             Assert.Equal(42, Editor.WorkingModel.RawLinearization.Length);
             var curve = Editor.WorkingModel.Linearization;
@@ -137,12 +130,7 @@ namespace PrisaDex.Tests.F71
             host.Do("set f71/pane SetpointParameterUserEntry 0.05T");
             host.Do("call f71/pane ApplySetpointCommand");
 
-            var clock = Stopwatch.StartNew();
-            while (host.Do("get f71/pane FormattedSetPoint") != "50mT" && clock.Elapsed.TotalSeconds < 5)
-            {
-                Thread.Sleep(50);
-            }
-
+            TestHost.WaitFor(() => host.Do("get f71/pane FormattedSetPoint") == "50mT");
             Assert.Equal("50mT", host.Do("get f71/pane FormattedSetPoint"));
             host.Do("call f71/pane SetMaxCommand");
             Assert.Equal("1 T", host.Do("get f71/pane SetpointParameterUserEntry"));

@@ -31,6 +31,18 @@ namespace PrisaDex.Tests.Host
 
         public T Device<T>(string name) => (T)App.Device(name);
 
+        /// <summary>Waits, checking every 20 ms, until the condition holds or the time is up, then asserts it.</summary>
+        public static void WaitFor(Func<bool> condition, double seconds = 5)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+
+            Xunit.Assert.True(condition());
+        }
+
         public void Dispose()
         {
             App.Dispose();

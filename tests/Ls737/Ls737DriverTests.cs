@@ -34,28 +34,17 @@ namespace PrisaDex.Tests.Ls737
             return reader.ReadToEnd();
         }
 
-        private static void WaitFor(Func<bool> condition, double seconds = 5)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                Thread.Sleep(20);
-            }
-
-            Assert.True(condition());
-        }
-
         [Fact]
         public void Connect_streams_measurements_into_the_readings_and_channels_and_disconnect_stops()
         {
             host.Do("connect vsm");
 
             var first = Vsm.GetLatestVsmControllerMeasurement();
-            WaitFor(() => Vsm.GetLatestVsmControllerMeasurement() != first);
+            TestHost.WaitFor(() => Vsm.GetLatestVsmControllerMeasurement() != first);
             Assert.Equal("OK", host.Do("get vsm FieldControlState"));
             Assert.Equal("0 T", host.Do("get vsm FieldSetPoint"));
             Assert.InRange(Vsm.Field.Value.Value, -1e-4, 1e-4);
-            WaitFor(() => host.Do("feed vsm").Contains("Setpoint = 0 T"));
+            TestHost.WaitFor(() => host.Do("feed vsm").Contains("Setpoint = 0 T"));
             Assert.Contains("PrisaDex 737 VSM Controller", host.Do("call vsm Query *IDN?"));
 
             host.Do("disconnect vsm");
@@ -90,7 +79,7 @@ namespace PrisaDex.Tests.Ls737
 
             host.Do("call vsm StartGoToField 0.02T");
             Assert.Equal("True", host.Do("get vsm IsFieldRamping"));
-            WaitFor(() => host.Do("get vsm FieldControlState") == "OK");
+            TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "OK");
             Assert.Equal("0.02 T", host.Do("get vsm FieldSetPoint"));
 
             var result = await Vsm.GoToFieldAsync(-0.01, FieldRampMode.NoOvershoot, 0.2, CancellationToken.None);
@@ -103,11 +92,11 @@ namespace PrisaDex.Tests.Ls737
         {
             host.Do("connect vsm");
             host.Do("start call vsm/as/IVsmController GoToField 0.2 0.01 Normal 0 token");
-            WaitFor(() => host.Do("get vsm FieldControlState") == "Ramping");
+            TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "Ramping");
 
             host.Do("cancel token");
 
-            WaitFor(() => host.Output.Contains("[failed] call vsm/as/IVsmController GoToField 0.2 0.01 Normal 0 token: OperationCanceledException"));
+            TestHost.WaitFor(() => host.Output.Contains("[failed] call vsm/as/IVsmController GoToField 0.2 0.01 Normal 0 token: OperationCanceledException"));
             Assert.Equal("OK", host.Do("get vsm FieldControlState"));
             Assert.InRange(Vsm.FieldSetPoint.Value.Value, 0.0001, 0.05);
             Assert.DoesNotContain(",Normal,", Log("gotofield.csv"));
@@ -115,7 +104,7 @@ namespace PrisaDex.Tests.Ls737
             host.Do($"call {Api} TurnOffField");
             Assert.Equal("Off", host.Do("get vsm FieldControlState"));
             Assert.Contains("DisableField", Log("packets.csv"));
-            WaitFor(() => Math.Abs(Vsm.Field.Value.Value) < 1e-4);
+            TestHost.WaitFor(() => Math.Abs(Vsm.Field.Value.Value) < 1e-4);
         }
 
         [Fact]
@@ -191,10 +180,10 @@ namespace PrisaDex.Tests.Ls737
             host.Do("set vsm/deviceSettings SecondsToFlagMpsMaxCurrent 1");
             host.Do("connect vsm");
 
-            WaitFor(() => host.Do("get vsm FieldControlState") == "Fault");
+            TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "Fault");
 
             Assert.Equal("True", host.Do("get vsm HasFieldControlError"));
-            WaitFor(() => host.Output.Contains("Magnet power supply current held at +100% output for 1 seconds"));
+            TestHost.WaitFor(() => host.Output.Contains("Magnet power supply current held at +100% output for 1 seconds"));
             var error = Assert.Throws<FieldControlException>(() => host.Do("call vsm GoToField 0.01T"));
             Assert.Equal(FieldControlError.MpsMaxCurrent, error.FieldControlError);
             Assert.Contains("DisableField", Log("packets.csv"));
@@ -219,7 +208,7 @@ namespace PrisaDex.Tests.Ls737
             host.Do("connect diag");
             host.Do("call diag Write \"GetDiagnostic? FieldProgramVoltage\"");
             var diag = host.Device<Ls737Driver>("diag");
-            WaitFor(() => diag.HasFieldControlError || !diag.Connected);
+            TestHost.WaitFor(() => diag.HasFieldControlError || !diag.Connected);
             Assert.Contains("Packet decryption error", diag.FieldControlErrorMessage);
         }
 

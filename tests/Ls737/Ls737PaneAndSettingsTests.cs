@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using MCSPlatformCommon.Interfaces;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
@@ -22,17 +20,6 @@ namespace PrisaDex.Tests.Ls737
 
         public void Dispose() => host.Dispose();
 
-        private static void WaitFor(Func<bool> condition, double seconds = 5)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                Thread.Sleep(20);
-            }
-
-            Assert.True(condition());
-        }
-
         [Fact]
         public void The_pane_ramps_to_the_entry_shows_the_state_and_asks_before_clamping_to_the_limit()
         {
@@ -41,14 +28,14 @@ namespace PrisaDex.Tests.Ls737
 
             host.Do("set vsm/pane SetpointParameterUserEntry 0.02T");
             host.Do("call vsm/pane StartRampCommand");
-            WaitFor(() => host.Do("get vsm/template Status") == "OK" && host.Do("get vsm/pane CurrentSetpoint") == "20mT");
-            WaitFor(() => host.Do("get vsm/template Value").StartsWith("0.02"));
+            TestHost.WaitFor(() => host.Do("get vsm/template Status") == "OK" && host.Do("get vsm/pane CurrentSetpoint") == "20mT");
+            TestHost.WaitFor(() => host.Do("get vsm/template Value").StartsWith("0.02"));
 
             host.Run("set vsm/pane SetpointParameterUserEntry 5T", "answer No", "call vsm/pane StartRampCommand");
             Assert.Contains("outside the bounds of [-1, 1]", host.Output);
             Assert.Equal("0.02 T", host.Do("get vsm FieldSetPoint"));
             host.Run("answer Yes", "call vsm/pane StartRampCommand");
-            WaitFor(() => host.Do("get vsm FieldSetPoint") == "1 T");
+            TestHost.WaitFor(() => host.Do("get vsm FieldSetPoint") == "1 T");
 
             host.Do("disconnect vsm");
             Assert.Equal("--", host.Do("get vsm/template Value"));
@@ -62,8 +49,8 @@ namespace PrisaDex.Tests.Ls737
             host.Do("set vsm/deviceSettings SecondsToFlagMpsMaxCurrent 1");
             host.Do("connect vsm");
 
-            WaitFor(() => host.Output.Contains("[dialog Exclamation] Error in Zalsalix.: Magnet power supply current held"));
-            WaitFor(() => host.Do("get vsm/template Status") == "Fault");
+            TestHost.WaitFor(() => host.Output.Contains("[dialog Exclamation] Error in Zalsalix.: Magnet power supply current held"));
+            TestHost.WaitFor(() => host.Do("get vsm/template Status") == "Fault");
         }
 
         [Fact]
