@@ -109,9 +109,9 @@ namespace PrisaDex
             try
             {
                 // A ramp is offered only when connected, field capable, both the setpoint and the
-                // present field have values, and they differ; a setpoint equal to the present
-                // field disables the command.
-                return this.model.Connected && this.model.CanDoField && this.setpoint.Value.HasValue && (this.model.Field.Value.HasValue && MathHelper.AreEqual(this.model.Field.Value, this.setpoint.Value) == false) ? true : false;
+                // present field have values, and they differ in the field's units; a setpoint
+                // equal to the present field disables the command.
+                return this.model.Connected && this.model.CanDoField && this.setpoint.Value.HasValue && (this.model.Field.Value.HasValue && MathHelper.AreEqual(this.model.Field.Value, this.setpoint.ConvertTo(this.model.Field.Units).Value) == false) ? true : false;
             }
             catch (InstrumentCommunicationException exc)
             {

@@ -136,7 +136,9 @@ namespace PrisaDex
 
 		/// <summary>
 		/// Comment may be missing from older payloads; it is normalised to empty so equality
-		/// compares strings, not null.
+		/// compares strings, not null. What the file leaves out, or sets without a validating
+		/// setter, was never checked, so the configuration and its child models (the magnet and
+		/// the settle criteria) are validated here.
 		/// </summary>
 		[OnDeserialized]
 		internal void OnDeserialized(StreamingContext context)
@@ -145,6 +147,13 @@ namespace PrisaDex
 			{
 				this.Comment = string.Empty;
 			}
+
+			foreach (var child in this.ChildModels)
+			{
+				child?.ValidateModel();
+			}
+
+			this.ValidateModel();
 		}
 
 		/// <summary>
@@ -162,8 +171,8 @@ namespace PrisaDex
 
 		protected override ValidationResult Validate()
 		{
-			// The validator field is not set during deserialization, so validation then returns an
-			// empty result instead of failing.
+			// The validator field is not set yet while the constructor assigns the magnet
+			// configuration, so validation then returns an empty result instead of failing.
 			return this.validator?.Validate(this) ?? new ValidationResult();
 		}
 

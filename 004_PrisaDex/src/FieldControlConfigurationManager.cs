@@ -228,9 +228,9 @@ namespace PrisaDex
                 var fullFilePath = Path.GetFullPath(config.SourceFilePath);
                 var backupPath = Path.Combine(Directory.GetParent(fullFilePath).ToString(), BackupPath);
                 Directory.CreateDirectory(backupPath);
-                // Named after the configuration's Name, not its file name, so two configurations
-                // with the same Name overwrite each other's backup.
-                var destination = Path.Combine(backupPath, config.Name);
+                // Named after the file's own name (a configuration's Name can hold a path
+                // separator, such as the teslameter "N/A").
+                var destination = Path.Combine(backupPath, Path.GetFileName(fullFilePath));
                 // File.Move fails if the destination exists, so any older backup with this name is
                 // removed first.
                 if (File.Exists(destination))

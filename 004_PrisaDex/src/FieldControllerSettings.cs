@@ -335,12 +335,8 @@ namespace PrisaDex
         /// <returns>The configuration or <c>null</c>.</returns>
         public virtual FieldControlConfiguration GetSelectedFieldControlConfiguration()
         {
-            // The cached configuration holds until a selection changes.
-            if (this.currentFieldControlConfiguration != null)
-            {
-                return this.currentFieldControlConfiguration;
-            }
-
+            // Chosen again from what the manager holds now, so an edited or deleted configuration
+            // is not kept in use.
             this.RefreshMatchingFieldControlConfigurations();
             // Zero or several matches both count as no selection, which mirrors the single-match
             // rule in the validator.

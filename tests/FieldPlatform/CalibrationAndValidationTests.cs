@@ -32,9 +32,11 @@ namespace PrisaDex.Tests.FieldPlatform
         [Fact]
         public void An_older_table_is_migrated_on_load_and_the_configuration_is_valid()
         {
-            var configuration = Load("[], \"CurrentFieldTable\": { \"0\": 0.0, \"35\": 5000.0, \"70\": 10000.0 }");
+            var configuration = Load("[], \"CurrentFieldTable\": { \"40\": 3000.0, \"10\": 1000.0, \"20\": 1800.0 }");
 
-            Assert.Equal(new[] { 0.0, 35.0, 70.0 }, configuration.CalibrationTable.Currents);
+            // Sorted, with the 0 A row.
+            Assert.Equal(new[] { 0.0, 10.0, 20.0, 40.0 }, configuration.CalibrationTable.Currents);
+            Assert.Equal(new[] { 0.0, 1000.0, 1800.0, 3000.0 }, configuration.CalibrationTable.Fields);
             Assert.Null(configuration.CurrentFieldTable);
             Assert.False(configuration.HasErrors);
         }
@@ -64,6 +66,25 @@ namespace PrisaDex.Tests.FieldPlatform
                 configuration.Errors.Select(e => e.Message));
             Assert.Equal(new[] { "Optimization is required" }, configuration.MagnetConfiguration.Errors.Select(e => e.Message));
             Assert.True(configuration.HasErrors);
+        }
+
+        [Fact]
+        public void A_configuration_read_from_a_file_is_validated_with_its_magnet_and_settle_criteria()
+        {
+            using var host = new TestHost();
+            ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.System, "a.cfg",
+                "{ \"$type\": \"PrisaDex.ClosedLoopControlConfiguration, FieldPlatformModule\", " +
+                "\"MagnetConfiguration\": { \"Teslameter\": \"N/A\", \"PowerSupply\": \"Ls648\", \"Magnet\": \"EM4\", \"PoleCap\": \"2in\", \"AirGap\": \"10mm\", \"Optimization\": \"\" }, " +
+                "\"SettleCriteria\": { \"FieldSettleBandsInGauss\": [ 1.0, 1500.0 ] } }");
+            var manager = host.App.Container.Resolve<IFieldControlConfigurationManager>();
+            manager.RescanConfigurations().Wait();
+
+            var configuration = (ClosedLoopControlConfiguration)manager.FieldControlConfigurations.Single();
+
+            Assert.True(configuration.HasErrors);
+            Assert.Equal(new[] { "Max field setpoint is required", "Max ramp rate is required" }, configuration.Errors.Select(e => e.Message));
+            Assert.Equal(new[] { "Optimization is required" }, configuration.MagnetConfiguration.Errors.Select(e => e.Message));
+            Assert.Equal(new[] { "Field settle band 1 must be in the range of 0 G to 1000 G." }, configuration.SettleCriteria.Errors.Select(e => e.Message));
         }
 
         [Fact]

@@ -16,15 +16,17 @@ namespace PrisaDex.Tests.FieldPlatform
         public void On_start_the_rescan_finds_duplicates_and_backs_up_the_file_not_kept()
         {
             using var host = new TestHost();
-            ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.System, "a.cfg", ConfigurationFiles.OpenLoop("OpenLoop", "EM7", "20mm"));
-            var first = ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.User, "b.cfg", ConfigurationFiles.OpenLoop("OpenLoop", "EM7", "20mm"));
-            var second = ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.User, "c.cfg", ConfigurationFiles.OpenLoop("OpenLoop", "EM7", "20mm"));
+            // The manual field driver's teslameter "N/A" puts a path separator in the name.
+            ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.System, "a.cfg", ConfigurationFiles.OpenLoop("N/A", "EM7", "20mm"));
+            var first = ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.User, "b.cfg", ConfigurationFiles.OpenLoop("N/A", "EM7", "20mm"));
+            var second = ConfigurationFiles.Write(host.DataFolder, ConfigurationFiles.User, "c.cfg", ConfigurationFiles.OpenLoop("N/A", "EM7", "20mm"));
 
             host.Run("add ManualField manual", "devices");
 
             Assert.Contains("[dialog None] Duplicate Field Configurations", host.Output);
             Assert.Single(new[] { first, second }, File.Exists);
-            Assert.True(Directory.Exists(Path.Combine(host.DataFolder, ConfigurationFiles.User, "DuplicateBackups")));
+            // The file not kept is in the backup folder under its own name.
+            Assert.Single(new[] { first, second }, f => File.Exists(Path.Combine(host.DataFolder, ConfigurationFiles.User, "DuplicateBackups", Path.GetFileName(f))));
             // The system copy and the kept user copy, each listed once.
             Assert.Equal(2, Manager(host).FieldControlConfigurations.Count);
         }

@@ -139,6 +139,25 @@ namespace PrisaDex.Tests.OpenLoop
 
             Assert.True(SpinWait.SpinUntil(() => pane.Value == "1000 G" && pane.Status == "OK", 8000));
             Assert.DoesNotContain("monitor pane", host.Output);
+            // The typed setpoint is compared with the present field in the same units.
+            var view = (OpenLoopFieldControllerMonitorViewModel)host.App.Commands.Target("ol/pane");
+            view.Setpoint = Field.Tesla(0.1);
+            Assert.False(view.StartRampCommand.CanExecute());
+            view.Setpoint = Field.Tesla(1000);
+            Assert.True(view.StartRampCommand.CanExecute());
+        }
+
+        [Fact]
+        public void A_configuration_edited_or_deleted_in_the_utility_is_the_one_used_on_the_next_connect()
+        {
+            const string Utility = "\"utility/Open Loop Field Calibration\"";
+            host.Run("connect ol", $"call {Utility} EditCommand", "set dialog CalibrationTableViewModel.1.Current 40", "call dialog SaveCommand", "disconnect ol", "connect ol");
+
+            host.Do("call ol GoToField 5000G");
+            Assert.Equal(40.0, Supply.OutputCurrent, 6);
+
+            host.Run("answer Yes", $"call {Utility} DeleteConfigurationCommand", "disconnect ol", "connect ol");
+            Assert.False(Controller.CanDoField);
         }
 
         [Fact]

@@ -89,7 +89,8 @@ namespace PrisaDex
 
         /// <summary>
         /// Older saved files kept their calibration data in CurrentFieldTable. Rows move into
-        /// CalibrationTable only when it is empty and the old table has rows.
+        /// CalibrationTable, sorted by current and with the 0 A row, only when it is empty and the
+        /// old table has rows.
         /// </summary>
         [OnDeserialized]
         private void OnDeserializedDerived(StreamingContext context)
@@ -97,7 +98,7 @@ namespace PrisaDex
             void MigrateCurrentFieldValuesTableDataToCalibrationTable()
             {
                 this.CalibrationTable = new CurrentFieldTable();
-                foreach (var row in this.CurrentFieldTable)
+                foreach (var row in this.CurrentFieldTable.GetSortedCurrentFieldTable())
                 {
                     this.CalibrationTable.AddRow(row.Key, row.Value);
                 }
