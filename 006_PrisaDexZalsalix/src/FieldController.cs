@@ -11,7 +11,7 @@ namespace PrisaDex.Zalsalix
 {
     /// <summary>
     /// Drives the magnet field through the state controller. A GoToField call completes when the
-    /// field has settled (the Ok state) or the controller faulted.
+    /// field has settled, the controller faulted or the field was turned off.
     /// </summary>
     public class FieldController : IFieldController, IDisposable
     {
@@ -31,6 +31,7 @@ namespace PrisaDex.Zalsalix
         private readonly IMpsMaxCurrentDetector mpsMaxCurrentDetector;
         private readonly IPacketWaiter packetWaiter;
         private readonly IRampController rampController;
+        private readonly IFieldControlErrorDetector fieldControlErrorDetector;
         private readonly ILogger logger;
 
         private IFieldControllerConfiguration fieldControllerConfiguration;
@@ -70,6 +71,7 @@ namespace PrisaDex.Zalsalix
             IMpsMaxCurrentDetector mpsMaxCurrentDetector,
             IPacketWaiter packetWaiter,
             IRampController rampController,
+            IFieldControlErrorDetector fieldControlErrorDetector,
             ILogger logger)
         {
             this.biCurveLinearizationCommand = biCurveLinearizationCommand;
@@ -87,6 +89,7 @@ namespace PrisaDex.Zalsalix
             this.mpsMaxCurrentDetector = mpsMaxCurrentDetector;
             this.packetWaiter = packetWaiter;
             this.rampController = rampController;
+            this.fieldControlErrorDetector = fieldControlErrorDetector;
             this.logger = logger;
         }
 
@@ -152,6 +155,7 @@ namespace PrisaDex.Zalsalix
         public void Start(double initialSetpointInPreferredUnit)
         {
             stateController.StateChanged += StateController_StateChanged;
+            stateController.FieldSettled += StateController_FieldSettled;
             mpsMaxCurrentDetector.Start();
             FieldMode fieldMode = fieldModeQuery.GetFieldMode();
             MCSPlatformCommon.Drivers.FieldControlState initialFieldControlState = fieldMode == FieldMode.ManualUni ? MCSPlatformCommon.Drivers.FieldControlState.Off : MCSPlatformCommon.Drivers.FieldControlState.OK;
@@ -165,6 +169,8 @@ namespace PrisaDex.Zalsalix
         public void Stop()
         {
             stateController.Stop();
+            // No settling follows a stop, so a move still pending ends here.
+            FinishMove(null, false);
         }
 
         public void TurnOffField()
@@ -184,14 +190,14 @@ namespace PrisaDex.Zalsalix
             // The event is created before the ramp starts, so a ramp that finishes at once still
             // finds the event there to set.
             manualResetEventSlim = new ManualResetEventSlim();
-
-            StartRampIfParametersAreValid(fieldInPreferredUnits, fieldRampRateInPreferredUnitsPerSecond, fieldRampMode);
-
-            // Registers after the ramp has started, so cancellation stops the state controller for
-            // a ramp that is running.
-            cancellationTokenRegistration = cancellationToken.Register(Canceled);
             try
             {
+                // Inside the try, so a refused move leaves no event behind for a later state change.
+                StartRampIfParametersAreValid(fieldInPreferredUnits, fieldRampRateInPreferredUnitsPerSecond, fieldRampMode);
+
+                // Registers after the ramp has started, so cancellation stops the state controller
+                // for a ramp that is running.
+                cancellationTokenRegistration = cancellationToken.Register(Canceled);
                 exception = null;
                 // Throws OperationCanceledException when the token is cancelled. The event is
                 // still disposed by the finally block.
@@ -317,6 +323,7 @@ namespace PrisaDex.Zalsalix
             if (disposing)
             {
                 stateController.StateChanged -= StateController_StateChanged;
+                stateController.FieldSettled -= StateController_FieldSettled;
                 vsmControllerMonitor.VsmControllerMeasurementUpdated -= VsmControllerMonitor_VsmControllerMeasurementUpdated;
                 rampController.SetpointRampDone -= RampController_SetpointRampDone;
                 disposed = true;
@@ -419,7 +426,7 @@ namespace PrisaDex.Zalsalix
             OnSetpointRampDone(e);
         }
 
-        private void FinishMove(Exception ex)
+        private void FinishMove(Exception ex, bool isTimeout)
         {
             // A cancelled move is no result: its caller gets the cancellation.
             if ((manualResetEventSlim == null && taskCompletionSource == null) || cancellationTokenRegistration.Token.IsCancellationRequested)
@@ -431,7 +438,7 @@ namespace PrisaDex.Zalsalix
             goToFieldResult.FinishSetpointInPreferredUnits = currentSetpointInPreferredUnits;
             goToFieldResult.FinishFieldInPreferredUnits = currentFieldInPreferredUnits;
             goToFieldResult.ActualDuration = goToFieldResult.FinishDateTime - goToFieldResult.StartDateTime;
-            goToFieldResult.IsTimeout = false;
+            goToFieldResult.IsTimeout = isTimeout;
             goToFieldResult.FieldControlException = ex as FieldControlException;
             goToFieldResultLogger.Log(goToFieldResult);
             // A non-null event means a blocking call is waiting. Otherwise a move started through
@@ -467,13 +474,19 @@ namespace PrisaDex.Zalsalix
         private void StateController_StateChanged(object sender, FieldControlStateChangedEventArgs e)
         {
             FieldControlState = e.FieldControlState;
-            // A move is finished once the field has settled (Ok) or the controller faulted.
-            if (FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.OK || FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.Fault)
+            // A move is finished here when the controller faulted or the field was turned off; a
+            // settled field finishes it in StateController_FieldSettled.
+            if (FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.Off || FieldControlState == MCSPlatformCommon.Drivers.FieldControlState.Fault)
             {
-                FinishMove(e.Exception);
+                FinishMove(e.Exception, false);
             }
 
             OnStateChanged(e);
+        }
+
+        private void StateController_FieldSettled(object sender, FieldSettledEventArgs e)
+        {
+            FinishMove(fieldControlErrorDetector.DetermineFieldControlException(DestinationSetpointInPreferredUnits, PreferredUnits, e.IsTimeout), e.IsTimeout);
         }
 
         private void VsmControllerMonitor_VsmControllerMeasurementUpdated(object sender, VsmControllerMeasurementEventArgs e)

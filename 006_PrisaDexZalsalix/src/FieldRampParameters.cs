@@ -94,6 +94,7 @@ namespace PrisaDex.Zalsalix
                 return new FieldRampParameters
                 {
                     { FieldRampMode.Normal, new FieldRampParameter { TimeConstant = 0.001, Alpha = 1.0 } },
+                    { FieldRampMode.Fast, new FieldRampParameter { TimeConstant = 0.001, Alpha = 1.0 } },
                     { FieldRampMode.NoOvershoot, new FieldRampParameter { TimeConstant = 0.3, Alpha = 1.0 } }
                 };
             }

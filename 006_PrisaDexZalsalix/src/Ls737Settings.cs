@@ -106,8 +106,8 @@ namespace PrisaDex.Zalsalix
         #endregion
 
         /// <summary>
-        /// ExponentialTailRatio and SimulatorModeParams are copied here, but ExponentialTailRatio
-        /// is not compared by Equals.
+        /// Every setting of this class is copied here, ThrowOnPacketCommunicationFailure included;
+        /// Equals compares them all but ExponentialTailRatio and MinimumSetpointInGauss.
         /// </summary>
         public override DeviceSettings Copy()
         {
@@ -128,6 +128,7 @@ namespace PrisaDex.Zalsalix
             copiedObject.MinimumSetpointInGauss = MinimumSetpointInGauss;
             copiedObject.PacketBufferSize = PacketBufferSize;
             copiedObject.SecondsToFlagMpsMaxCurrent = SecondsToFlagMpsMaxCurrent;
+            copiedObject.ThrowOnPacketCommunicationFailure = ThrowOnPacketCommunicationFailure;
             copiedObject.UseAutomaticTimeConstant = UseAutomaticTimeConstant;
             copiedObject.PreferredFieldUnits = PreferredFieldUnits;
             copiedObject.SimulatorModeParams = SimulatorModeParams.Copy();
@@ -201,14 +202,15 @@ namespace PrisaDex.Zalsalix
             LowLevelBufferSize == other.LowLevelBufferSize &&
             PacketBufferSize == other.PacketBufferSize &&
             SecondsToFlagMpsMaxCurrent == other.SecondsToFlagMpsMaxCurrent &&
+            ThrowOnPacketCommunicationFailure == other.ThrowOnPacketCommunicationFailure &&
             UseAutomaticTimeConstant == other.UseAutomaticTimeConstant &&
             PreferredFieldUnits == other.PreferredFieldUnits &&
             SimulatorModeParams.Equals(other.SimulatorModeParams);
         }
 
         /// <summary>
-        /// Default ramp time constants are 0.001 for Normal and 0.4 for NoOvershoot, both with
-        /// Alpha 5.
+        /// Default ramp time constants are 0.001 for Normal and Fast and 0.4 for NoOvershoot, all
+        /// with Alpha 5.
         /// </summary>
         private void CreateDefaultSettings()
         {
@@ -217,6 +219,7 @@ namespace PrisaDex.Zalsalix
             FieldRampParameters = new FieldRampParameters()
             {
                 { FieldRampMode.Normal, new FieldRampParameter() { Alpha = 5, TimeConstant = 0.001 } },
+                { FieldRampMode.Fast, new FieldRampParameter() { Alpha = 5, TimeConstant = 0.001 } },
                 { FieldRampMode.NoOvershoot, new FieldRampParameter() { Alpha = 5, TimeConstant = 0.4 } }
             };
             FieldControllerConfigurationFileName = "Zalsalix EM4-CSB LS643 Gap1.json";

@@ -88,7 +88,7 @@ namespace PrisaDex.Tests.Ls737
         }
 
         [Fact]
-        public void Cancelling_freezes_the_setpoint_and_logs_no_result_and_turning_off_disables_the_field()
+        public void Cancelling_freezes_the_setpoint_and_logs_no_result_and_turning_off_disables_the_field_and_ends_a_waiting_move()
         {
             host.Do("connect vsm");
             host.Do("start call vsm/as/IVsmController GoToField 0.2 0.01 Normal 0 token");
@@ -101,10 +101,33 @@ namespace PrisaDex.Tests.Ls737
             Assert.InRange(Vsm.FieldSetPoint.Value.Value, 0.0001, 0.05);
             Assert.DoesNotContain(",Normal,", Log("gotofield.csv"));
 
+            host.Do($"start call {Api} GoToField 0.3 0.01 Normal 0 none");
+            TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "Ramping");
             host.Do($"call {Api} TurnOffField");
+            TestHost.WaitFor(() => host.Output.Contains($"[done] call {Api} GoToField 0.3 0.01 Normal 0 none: "));
             Assert.Equal("Off", host.Do("get vsm FieldControlState"));
             Assert.Contains("DisableField", Log("packets.csv"));
             TestHost.WaitFor(() => Math.Abs(Vsm.Field.Value.Value) < 1e-4);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task A_move_ends_with_what_the_settling_found_a_settle_timeout_or_the_field_control_error()
+        {
+            host.Do("set vsm/deviceSettings SimulatorModeParams.FieldControlErrorOnGoToTarget UnreachableField");
+            host.Do("connect vsm");
+
+            var error = Assert.Throws<FieldControlException>(() => host.Do($"call {Api} GoToField 0.02 Fast 0 none"));
+            Assert.Equal(FieldControlError.UnreachableField, error.FieldControlError);
+            await Assert.ThrowsAsync<FieldControlException>(() => Vsm.GoToFieldAsync(0.01, FieldRampMode.Normal, 0, CancellationToken.None));
+            host.Do("set vsm/deviceSettings SimulatorModeParams.FieldControlErrorOnGoToTarget None");
+            var criteria = Vsm.FieldControllerConfiguration.FieldSettleCriteria;
+            criteria.SettleTimeoutTime = 1;
+            criteria.FieldSettleBandsInGauss = new FieldSettleBandsInGauss { 0.0001, 0.0001, 0.0001 };
+
+            Assert.True(Vsm.GoToField(0.03, FieldRampMode.Normal, 0, CancellationToken.None).IsTimeout);
+            var rows = Log("gotofield.csv").Trim().Split('\n');
+            Assert.Contains(",Fast,0,False,PrisaDex.Zalsalix.FieldControlException: Field control error - Unreachable field", rows[1]);
+            Assert.EndsWith(",Normal,0,True,", rows[3].TrimEnd());
         }
 
         [Fact]

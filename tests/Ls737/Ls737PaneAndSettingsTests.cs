@@ -86,5 +86,19 @@ namespace PrisaDex.Tests.Ls737
             host.Do("set vsm/deviceSettings CustomMaxFieldSetpointInGauss 5000");
             Assert.Equal("False", host.Do("get vsm/deviceSettings HasErrors"));
         }
+
+        [Fact]
+        public void A_copy_of_the_settings_keeps_throwing_on_packet_failures_and_equality_compares_it()
+        {
+            host.Do("set vsm/deviceSettings ThrowOnPacketCommunicationFailure true");
+            var settings = host.Device<Ls737Driver>("vsm").Settings;
+
+            var copy = (Ls737Settings)settings.Copy();
+
+            Assert.True(copy.ThrowOnPacketCommunicationFailure);
+            Assert.Equal(settings, copy);
+            copy.ThrowOnPacketCommunicationFailure = false;
+            Assert.NotEqual(settings, copy);
+        }
     }
 }
