@@ -223,35 +223,14 @@ namespace PrisaDex.HostStandIn
 
         private void LoadModules()
         {
-            var modules = PartAssemblies
-                .Select(Assembly.Load)
-                .SelectMany(a => a.GetTypes())
-                .Where(t => typeof(IModule).IsAssignableFrom(t) && !t.IsAbstract)
-                .ToList();
-            var loaded = new HashSet<string>();
-            while (modules.Count > 0)
+            // The catalog lists the parts in ModuleDependency order: FieldPlatformModule first.
+            foreach (var type in PartAssemblies.Select(Assembly.Load).SelectMany(a => a.GetTypes()).Where(t => typeof(IModule).IsAssignableFrom(t) && !t.IsAbstract))
             {
-                var ready = modules.FirstOrDefault(m => Dependencies(m).All(d => loaded.Contains(d) || modules.All(o => o.Name != d)));
-                if (ready == null)
-                {
-                    throw new InvalidOperationException("The modules' dependencies form a cycle.");
-                }
-
-                foreach (var missing in Dependencies(ready).Where(d => !loaded.Contains(d)))
-                {
-                    Output.Line($"[host] module {ready.Name} depends on {missing}, which is not loaded");
-                }
-
-                var module = (IModule)Activator.CreateInstance(ready);
+                var module = (IModule)Activator.CreateInstance(type);
                 module.RegisterTypes(Container);
                 module.OnInitialized(Container);
-                loaded.Add(ready.Name);
-                LoadedModules.Add(ready.Name);
-                modules.Remove(ready);
+                LoadedModules.Add(type.Name);
             }
         }
-
-        private static IEnumerable<string> Dependencies(Type module) =>
-            module.GetCustomAttributes<ModuleDependencyAttribute>().Select(a => a.ModuleName);
     }
 }

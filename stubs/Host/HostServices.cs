@@ -50,11 +50,9 @@ namespace PrisaDex.HostStandIn
 
         public ConsoleLogger(HostOutput output) => this.output = output;
 
-        public bool ShowDebug { get; set; }
-
         public void Log(string message, Category category, Priority priority = Priority.None)
         {
-            if (category == Category.Debug && !ShowDebug)
+            if (category == Category.Debug)
             {
                 return;
             }
@@ -204,16 +202,14 @@ namespace PrisaDex.HostStandIn
     {
     }
 
-    /// <summary>One execution at a time: a script (Executing) or a target such as a utility's run.</summary>
+    /// <summary>One execution at a time: a target such as a utility's run.</summary>
     public sealed class GlobalExecutionService : IGlobalExecutionService
     {
         private IExecutionTarget running;
 
         public event EventHandler<ExecutionChangedEventArgs> ExecutionChanged;
 
-        public bool Executing { get; set; }
-
-        public bool IsExecuting(object context = null) => Executing || running != null;
+        public bool IsExecuting(object context = null) => running != null;
 
         public bool NotifyStartExecution(object owner, IExecutionTarget target)
         {
@@ -435,8 +431,6 @@ namespace PrisaDex.HostStandIn
         private readonly List<UtilityTemplateParameters> utilities = new List<UtilityTemplateParameters>();
         private readonly Dictionary<UtilityTemplateParameters, object> opened = new Dictionary<UtilityTemplateParameters, object>();
 
-        public IEnumerable<UtilityTemplateParameters> Utilities => utilities;
-
         public bool IsUtilityInstalled(string header) => utilities.Any(u => u.Header == header);
 
         public void AddUtility(UtilityTemplateParameters parameters) => utilities.Add(parameters);
@@ -571,8 +565,6 @@ namespace PrisaDex.HostStandIn
 
             OpenDialog = null;
         }
-
-        private static ButtonResult ToButton(MessageBoxResult answer) => (ButtonResult)(int)answer;
 
         private MessageBoxResult NextAnswer(MessageBoxResult fallback) =>
             answers.TryDequeue(out var answer) && Enum.TryParse<MessageBoxResult>(answer, true, out var parsed) ? parsed : fallback;

@@ -215,8 +215,6 @@ namespace PrisaDex.HostStandIn
                     return host.Panes.TemplateOf(device)?.ViewModel ?? throw new InvalidOperationException($"{device.Name} has no monitor pane view model.");
                 case "deviceSettings":
                     return device.Settings;
-                case "finish":
-                    return device.GetFinishOperation();
                 case "settings":
                     if (!settingsTabs.TryGetValue(device, out var tab))
                     {

@@ -90,8 +90,6 @@ namespace MCSPlatformCommon.Drivers
         string ChannelName { get; }
 
         object Value { get; }
-
-        bool IsActive { get; }
     }
 }
 
@@ -110,7 +108,6 @@ namespace MCSPlatformCommon.DataFeed
             ChannelName = channelName;
             Description = description;
             DataType = dataType;
-            RefreshIntervalInMilliseconds = averageInterval;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -123,33 +120,20 @@ namespace MCSPlatformCommon.DataFeed
 
         public DataType DataType { get; }
 
-        public double RefreshIntervalInMilliseconds { get; }
-
-        public bool IsActive { get; private set; }
-
-        public DateTime LastUpdated { get; private set; }
-
         public object Value => value;
 
         public void UpdateCurrentValue(object newValue)
         {
             value = newValue;
-            IsActive = true;
-            LastUpdated = DateTime.Now;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value)));
         }
 
+        /// <summary>Marks the channel inactive in the host's data feed, which shows only its value here.</summary>
         public void SetInactive()
         {
-            IsActive = false;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsActive)));
         }
 
-        public void SetInactiveAndClearValue()
-        {
-            value = null;
-            SetInactive();
-        }
+        public void SetInactiveAndClearValue() => value = null;
     }
 
     public interface IDataFeedEngine

@@ -182,7 +182,6 @@ namespace MCSPlatformCommon.Drivers
             License = license;
             DriverType = driverType;
             Factory = factory;
-            Assemblies = assemblies;
         }
 
         public string DriverName { get; }
@@ -196,8 +195,6 @@ namespace MCSPlatformCommon.Drivers
         public Type DriverType { get; }
 
         public Func<DeviceSettings, IDriver> Factory { get; }
-
-        public IEnumerable<Assembly> Assemblies { get; }
 
         /// <summary>Full type names of the drivers a device of this type owns, one entry per owned device.</summary>
         public ICollection<string> OwnedDrivers { get; } = new List<string>();
@@ -319,21 +316,13 @@ namespace MCSPlatformCommon.Drivers
         [Flags]
         public enum StandardEventStatusRegister
         {
-            OperationComplete = 1,
-            QueryError = 4,
-            DeviceSpecificError = 8,
-            CommandExecutionError = 16,
-            CommandError = 32,
-            PowerOn = 128
+            CommandExecutionError = 16
         }
 
         /// <summary>IEEE 488.2 status byte (*STB?).</summary>
         [Flags]
         public enum StatusRegister
         {
-            MessageAvailable = 16,
-            EventSummary = 32,
-            RequestService = 64
         }
     }
 

@@ -79,12 +79,9 @@ namespace MCSPlatformCommon.Events
         public LocalPayload(object owner, T payload)
         {
             Owner = owner;
-            Payload = payload;
         }
 
         public object Owner { get; }
-
-        public T Payload { get; }
     }
 
     public class ExecStateChangedEventArgs : System.EventArgs

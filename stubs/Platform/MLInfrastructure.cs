@@ -121,37 +121,12 @@ namespace PrisaDex.MLInfrastructure
 
     public static class Utilities
     {
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<INotifyPropertyChanged, System.Collections.Generic.List<WeakHandler>> Handlers =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<INotifyPropertyChanged, System.Collections.Generic.List<WeakHandler>>();
+        /// <summary>Subscribes a property-changed handler (the host keeps it weak; here it is a plain subscription).</summary>
+        public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler) =>
+            source.PropertyChanged += handler;
 
-        /// <summary>Subscribes a handler that does not keep its target alive.</summary>
-        public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
-        {
-            var weak = new WeakHandler(source, handler);
-            lock (Handlers)
-            {
-                Handlers.GetOrCreateValue(source).Add(weak);
-            }
-
-            source.PropertyChanged += weak.Forward;
-        }
-
-        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
-        {
-            lock (Handlers)
-            {
-                if (!Handlers.TryGetValue(source, out var list))
-                {
-                    return;
-                }
-
-                foreach (var weak in list.FindAll(w => w.Matches(handler)))
-                {
-                    source.PropertyChanged -= weak.Forward;
-                    list.Remove(weak);
-                }
-            }
-        }
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler) =>
+            source.PropertyChanged -= handler;
 
         /// <summary>Subscribes an errors-changed handler (the host keeps it weak; here it is a plain subscription).</summary>
         public static void AddWeakDataErrorInfoChangedHandler(INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler) =>
@@ -159,49 +134,6 @@ namespace PrisaDex.MLInfrastructure
 
         public static void RemoveWeakDataErrorInfoChangedHandler(INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler) =>
             source.ErrorsChanged -= handler;
-
-        private sealed class WeakHandler
-        {
-            private readonly INotifyPropertyChanged source;
-            private readonly WeakReference target;
-            private readonly MethodInfo method;
-            private readonly PropertyChangedEventHandler staticHandler;
-
-            public WeakHandler(INotifyPropertyChanged source, PropertyChangedEventHandler handler)
-            {
-                this.source = source;
-                method = handler.Method;
-                if (handler.Target == null)
-                {
-                    staticHandler = handler;
-                }
-                else
-                {
-                    target = new WeakReference(handler.Target);
-                }
-            }
-
-            public bool Matches(PropertyChangedEventHandler handler) =>
-                handler.Method == method && (staticHandler != null || ReferenceEquals(target.Target, handler.Target));
-
-            public void Forward(object sender, PropertyChangedEventArgs e)
-            {
-                if (staticHandler != null)
-                {
-                    staticHandler(sender, e);
-                    return;
-                }
-
-                var alive = target.Target;
-                if (alive == null)
-                {
-                    source.PropertyChanged -= Forward;
-                    return;
-                }
-
-                method.Invoke(alive, new[] { sender, e });
-            }
-        }
     }
 
     /// <summary>Loads an image that the calling assembly carries; here it names the image it shows.</summary>

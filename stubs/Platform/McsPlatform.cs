@@ -198,22 +198,13 @@ namespace PrisaDex.MCSPlatform
 namespace PrisaDex.MCSPlatform.Views
 {
     using System;
-    using System.Collections.Generic;
     using System.ComponentModel;
 
-    /// <summary>The host's main window shell: runs the closing actions that views add before it closes.</summary>
+    /// <summary>The host's main window shell, to which views add their closing actions; nothing closes it here.</summary>
     public class WindowShell
     {
-        private readonly List<Action<CancelEventArgs>> closingActions = new List<Action<CancelEventArgs>>();
-
-        public void AddClosingAction(Action<CancelEventArgs> action) => closingActions.Add(action);
-
-        /// <summary>True when no closing action cancelled the close.</summary>
-        public bool Close()
+        public void AddClosingAction(Action<CancelEventArgs> action)
         {
-            var args = new CancelEventArgs();
-            closingActions.ForEach(a => a(args));
-            return !args.Cancel;
         }
     }
 }

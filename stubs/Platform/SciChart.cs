@@ -15,8 +15,6 @@ namespace SciChart.Charting.Model.DataSeries
     /// <summary>Points of a chart line.</summary>
     public interface IDataSeries<TX, TY>
     {
-        IReadOnlyList<(TX X, TY Y)> Points { get; }
-
         void Append(TX x, TY y);
 
         void Clear();
@@ -32,8 +30,6 @@ namespace SciChart.Charting.Model.DataSeries
 
         /// <summary>False: points must come in ascending X.</summary>
         public bool AcceptsUnsortedData { get; set; }
-
-        public IReadOnlyList<(TX X, TY Y)> Points => points;
 
         public void Append(TX x, TY y)
         {

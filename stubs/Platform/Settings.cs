@@ -164,8 +164,6 @@ namespace MCSPlatformCommon.Settings
 
         [DataMember]
         public byte TerminationCharacter { get; set; } = 10;
-
-        public override string ConnectionString => $"TCPIP{Board}::{IpAddress}::{Port}::SOCKET";
     }
 
     /// <summary>A TCP/IP socket opened by the operating system rather than VISA, over the wrapped socket settings.</summary>

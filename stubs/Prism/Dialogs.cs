@@ -7,13 +7,10 @@ namespace Prism.Services.Dialogs
 {
     public enum ButtonResult
     {
-        Abort = 3,
         Cancel = 2,
-        Ignore = 5,
         No = 7,
         None = 0,
         OK = 1,
-        Retry = 4,
         Yes = 6
     }
 

@@ -4,13 +4,6 @@ using System.Collections.Generic;
 
 namespace Prism.Events
 {
-    public enum ThreadOption
-    {
-        PublisherThread,
-        UIThread,
-        BackgroundThread
-    }
-
     public abstract class EventBase
     {
     }
@@ -19,21 +12,11 @@ namespace Prism.Events
     {
         private readonly List<Action<TPayload>> subscribers = new List<Action<TPayload>>();
 
-        public void Subscribe(Action<TPayload> action) => Subscribe(action, ThreadOption.PublisherThread);
-
-        public void Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive = false)
+        public void Subscribe(Action<TPayload> action)
         {
             lock (subscribers)
             {
                 subscribers.Add(action);
-            }
-        }
-
-        public void Unsubscribe(Action<TPayload> action)
-        {
-            lock (subscribers)
-            {
-                subscribers.Remove(action);
             }
         }
 

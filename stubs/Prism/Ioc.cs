@@ -14,8 +14,6 @@ namespace Prism.Ioc
         object Resolve(Type type, string name);
 
         T Resolve<T>();
-
-        bool IsRegistered<T>();
     }
 
     public interface IContainerRegistry
@@ -37,15 +35,10 @@ namespace Prism.Ioc
         IContainerRegistry RegisterInstance<T>(T instance);
 
         IContainerRegistry RegisterInstance(Type type, object instance);
-
-        IContainerRegistry RegisterFactory<T>(Func<T> factory);
-
-        bool IsRegistered<T>();
     }
 
     public interface IContainerExtension : IContainerProvider, IContainerRegistry
     {
-        new bool IsRegistered<T>();
     }
 
     /// <summary>The container of the running program, as Prism exposes it.</summary>
@@ -87,8 +80,6 @@ namespace Prism.Ioc
         public object Resolve(Type type, string name) => Instance.Resolve(type, name);
 
         public T Resolve<T>() => (T)Resolve(typeof(T));
-
-        public bool IsRegistered<T>() => Instance.IsRegistered<T>();
 
         /// <summary>
         /// For an unregistered class with several constructors, the longest one whose parameters
@@ -173,12 +164,6 @@ namespace Prism.Ioc
         public IContainerRegistry RegisterInstance(Type type, object instance)
         {
             Instance.RegisterInstance(type, instance);
-            return this;
-        }
-
-        public IContainerRegistry RegisterFactory<T>(Func<T> factory)
-        {
-            Instance.RegisterFactory<T>(_ => factory());
             return this;
         }
     }

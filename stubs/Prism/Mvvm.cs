@@ -24,17 +24,6 @@ namespace Prism.Mvvm
             return true;
         }
 
-        protected virtual bool SetProperty<T>(ref T storage, T value, Action onChanged, [CallerMemberName] string propertyName = null)
-        {
-            if (!SetProperty(ref storage, value, propertyName))
-            {
-                return false;
-            }
-
-            onChanged?.Invoke();
-            return true;
-        }
-
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
             OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
 

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using PrisaDex.HostStandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PrisaDex.Tests.Host
 {

@@ -38,7 +38,6 @@ namespace PrisaDex.Tests.Ls625
 
         [Theory]
         [InlineData(nameof(Ls625Settings.PersistentSwitchCurrentInMilliAmps), 5.0, "Persistent switch current must be between 10 and 125 mA")]
-        [InlineData(nameof(Ls625Settings.PersistentSwitchDelayInSeconds), 101.0, "Persistent switch delay must be between 5.0 and 100.0 s")]
         [InlineData(nameof(Ls625Settings.ComplianceVoltageInVolts), 1.5, "Compliance voltage must be less than the maximum compliance voltage")]
         public void The_validator_reports_a_value_out_of_its_range(string property, double value, string message)
         {

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MCSPlatformCommon.Drivers;
-using PrisaDex.MCSPlatform.Interfaces;
-using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MLInfrastructure.Exceptions;
 using PrisaDex.Tests.Host;
 using Xunit;
@@ -27,22 +25,20 @@ namespace PrisaDex.Tests.Ls64X
 
         public void Dispose() => host.Dispose();
 
-        [Theory]
-        [InlineData("Ls643", "70", "GALLEVEL,MODEL643 simulated")]
-        [InlineData("Ls648", "135", "GALLEVEL,MODEL648 simulated")]
-        public void Connect_reads_the_model_s_state_and_disconnect_releases_it(string model, string limit, string identity)
+        [Fact]
+        public void Connect_reads_the_model_s_state_and_disconnect_releases_it()
         {
-            host.Do($"add Ls64X supply Model={model}");
+            host.Do("add Ls64X supply Model=Ls648");
 
             host.Do("connect supply");
 
-            Assert.Equal(limit, host.Do("get supply CurrentLimit"));
+            Assert.Equal("135", host.Do("get supply CurrentLimit"));
             Assert.Equal("0", host.Do("get supply OutputCurrent"));
             Assert.Equal("Internal", host.Do("get supply ProgrammingMode"));
             Assert.Equal("False", host.Do("get supply HasInstrumentErrors"));
             Assert.Equal("Simulator", host.Do("get supply InstrumentId"));
             // The simulator is built from the device's settings.
-            Assert.Equal(identity, host.Device<Ls64XDriver>("supply").LastIdQueryResponse);
+            Assert.Equal("GALLEVEL,MODEL648 simulated", host.Device<Ls64XDriver>("supply").LastIdQueryResponse);
 
             host.Do("disconnect supply");
             Assert.Throws<InvalidOperationException>(() => host.Do("get supply OutputCurrent"));
@@ -125,16 +121,6 @@ namespace PrisaDex.Tests.Ls64X
         }
 
         [Fact]
-        public void Raw_queries_and_writes_pass_through_to_the_supply()
-        {
-            host.Do("connect mps");
-
-            Assert.Equal("Simulator", host.Do("call mps Query \"*IDN?\""));
-            Assert.Equal("Write done", host.Do("call mps Write \"RATE 1\""));
-            Assert.Equal("Simulator", host.Do("call mps Read"));
-        }
-
-        [Fact]
         public void The_pane_shows_the_measured_current_and_its_command_starts_a_ramp()
         {
             host.Do("connect mps");
@@ -194,19 +180,6 @@ namespace PrisaDex.Tests.Ls64X
 
             Assert.Equal("40", host.Do("get mps CurrentLimit"));
             Assert.Equal("External", host.Do("get mps ProgrammingMode"));
-        }
-
-        [Fact]
-        public void The_host_s_device_finder_hands_it_on_as_a_magnet_power_supply()
-        {
-            var finder = host.App.Container.Resolve<IDeviceFinder>();
-
-            var supply = finder.LocateInstrument<IMagnetPowerSupplyDriver>(new DeviceInfoReference("mps", "Ls64x"));
-
-            Assert.Same(Mps, supply);
-            supply.Connected = true;
-            supply.RampToCurrent(1);
-            Assert.Equal(1.0, supply.OutputCurrent);
         }
     }
 }

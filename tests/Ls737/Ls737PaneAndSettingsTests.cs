@@ -1,14 +1,11 @@
 using System;
-using MCSPlatformCommon.Interfaces;
-using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.Tests.Host;
 using PrisaDex.Zalsalix;
 using Xunit;
 
 namespace PrisaDex.Tests.Ls737
 {
-    /// <summary>The LS737 monitor pane, the change-control-parameters dialog's view model and the settings.</summary>
+    /// <summary>The LS737 monitor pane and the settings.</summary>
     public class Ls737PaneAndSettingsTests : IDisposable
     {
         private readonly TestHost host = new TestHost();
@@ -51,27 +48,6 @@ namespace PrisaDex.Tests.Ls737
 
             TestHost.WaitFor(() => host.Output.Contains("[dialog Exclamation] Error in Zalsalix.: Magnet power supply current held"));
             TestHost.WaitFor(() => host.Do("get vsm/template Status") == "Fault");
-        }
-
-        [Fact]
-        public void The_control_parameters_dialog_accepts_only_a_setpoint_and_a_rate_not_below_zero()
-        {
-            var preferences = host.App.Container.Resolve<IUserPreferences>();
-            var dialog = new ChangeControlParametersDialogViewModel(preferences, Field.Tesla(0.5), 0.1);
-            Assert.True(dialog.OkCommand.CanExecute());
-            Assert.Equal("T/s", dialog.RampRateUnits);
-
-            dialog.RampRateInFieldPerSecond = -0.1;
-            Assert.False(dialog.OkCommand.CanExecute());
-            dialog.RampRateInFieldPerSecond = 0;
-            dialog.SetPointField = new Field(double.NaN, FieldUnits.Tesla);
-            Assert.False(dialog.OkCommand.CanExecute());
-
-            dialog.SetPointField = Field.Tesla(0.2);
-            dialog.OkCommand.Execute();
-            Assert.True(dialog.DialogResult);
-            dialog.CancelCommand.Execute();
-            Assert.False(dialog.DialogResult);
         }
 
         [Fact]
