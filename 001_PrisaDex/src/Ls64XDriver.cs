@@ -510,7 +510,8 @@ namespace PrisaDex
                     cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     // Cancellation surfaces as an OperationCanceledException, and the finally
-                    // block still disposes and clears the token source.
+                    // block still disposes and clears the token source and leaves a ramp still
+                    // running to the timer.
                     Task.Delay(RampPollInterval, cancellationTokenSource.Token).Wait(cancellationTokenSource.Token);
                     CheckRampStatus();
                 }
@@ -519,6 +520,10 @@ namespace PrisaDex
             {
                 cancellationTokenSource.Dispose();
                 cancellationTokenSource = null;
+                if (IsCurrentRamping)
+                {
+                    rampStatusQueryTimer.Start();
+                }
             }
         }
 

@@ -647,9 +647,11 @@ namespace PrisaDex
             finally
             {
                 // Set back to null so later setpoint writes go back to timer polling and a later
-                // cancel call does nothing.
+                // cancel call does nothing; a ramp left running (cancelled) goes to the timer.
                 cancellationTokenSource.Dispose();
                 cancellationTokenSource = null;
+                if (isFieldRamping)
+                    rampStatusQueryTimer.Start();
             }
         }
 
@@ -678,6 +680,8 @@ namespace PrisaDex
             {
                 cancellationTokenSource.Dispose();
                 cancellationTokenSource = null;
+                if (isFieldRamping)
+                    rampStatusQueryTimer.Start();
             }
         }
 

@@ -111,9 +111,9 @@ namespace PrisaDex
                     {
                         if (this.model.Field.Value.HasValue)
                         {
-                            // Ramping is disabled when the field already equals the setpoint. The
-                            // field is read twice here.
-                            return !MathHelper.AreEqual(this.model.Field.Value, this.setpointParameter.Value);
+                            // Ramping is disabled when the field (in tesla) already equals the
+                            // setpoint taken in tesla. The field is read twice here.
+                            return !MathHelper.AreEqual(this.model.Field.Value, this.setpointParameter.ConvertTo(FieldUnits.Tesla).Value);
                         }
                     }
                 }

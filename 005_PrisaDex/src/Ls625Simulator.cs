@@ -418,8 +418,9 @@ namespace PrisaDex
                 }
             }
 
-            // Reached when every segment is nonzero and the output is at or beyond the last one.
-            throw new InvalidOperationException("Something is messed up with ramp segments.");
+            // Reached when every segment is nonzero and the output is at or beyond the last one:
+            // past the table's end the maximum rate applies, as after a zero segment.
+            return this.maxRampRate;
         }
 
         private void UpdatePowerStatus()

@@ -78,13 +78,27 @@ namespace PrisaDex.Tests.Ls625
         public void Cancel_ends_a_blocking_ramp()
         {
             host.Do("connect coil");
-            var ramp = Task.Run(() => Coil.GoToField(Field.Tesla(3)));
+            var ramp = Task.Run(() => Coil.GoToField(Field.Tesla(1)));
             Assert.True(SpinWait.SpinUntil(() => Coil.IsFieldRamping, 5000));
 
             host.Do("cancel coil");
 
             var error = Assert.ThrowsAny<Exception>(() => ramp.Wait(5000));
             Assert.IsAssignableFrom<OperationCanceledException>(error.GetBaseException());
+            // The supply goes on to the setpoint, and the ramp status timer sees the ramp end.
+            TestHost.WaitFor(() => Coil.FieldControlState == FieldControlState.OK, 10);
+            Assert.Equal(1.0, Coil.Field.Value.Value, 3);
+        }
+
+        [Fact]
+        public void Past_the_last_ramp_segment_the_simulator_ramps_at_the_rate_limit()
+        {
+            host.Do("add Ls625 segmented CurrentInterface=Simulator RampSegmentCurrentsInAmps=0.1,0.2,0.3,0.4,0.5");
+            host.Do("connect segmented");
+
+            host.Do("call segmented GoToField 0.2T");
+
+            Assert.Equal(0.2, host.Device<Ls625Driver>("segmented").Field.Value.Value, 3);
         }
 
         [Fact]
@@ -136,6 +150,8 @@ namespace PrisaDex.Tests.Ls625
             Assert.Equal("LS625 error: Magnet quench detected", Coil.Errors);
             Assert.True(SpinWait.SpinUntil(() => host.App.Panes.TemplateOf(Coil).Fault == "Magnet quench detected", 5000));
 
+            // The supply ramps down on the quench; the ramp status timer ends the ramp in its time.
+            TestHost.WaitFor(() => !Coil.IsFieldRamping);
             Coil.ClearError();
 
             Assert.Equal(FieldControlState.OK, Coil.FieldControlState);
@@ -157,6 +173,9 @@ namespace PrisaDex.Tests.Ls625
                 host.App.Feed.ChannelsOf("coil").Select(c => c.ChannelName));
             // With the field at the setpoint the command is disabled.
             Assert.Throws<InvalidOperationException>(() => host.Do("call coil/pane StartRampCommand"));
+            // The setpoint is compared in tesla: 0.1 G is not the present 0.1 T.
+            host.Do("set coil/pane SetpointParameter 0.1G");
+            host.Do("call coil/pane StartRampCommand");
         }
 
         [Fact]

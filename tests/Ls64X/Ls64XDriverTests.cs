@@ -67,13 +67,16 @@ namespace PrisaDex.Tests.Ls64X
         {
             host.Do("connect mps");
             host.Do("set mps CurrentRampRate 1");
-            var ramp = Task.Run(() => Mps.RampToCurrent(50));
+            var ramp = Task.Run(() => Mps.RampToCurrent(2));
             Assert.True(SpinWait.SpinUntil(() => Mps.IsCurrentRamping, 5000));
 
             host.Do("cancel mps");
 
             var error = Assert.ThrowsAny<Exception>(() => ramp.Wait(5000));
             Assert.IsAssignableFrom<OperationCanceledException>(error.GetBaseException());
+            // The supply goes on to the setpoint, and the ramp status timer sees the ramp end.
+            TestHost.WaitFor(() => !Mps.IsCurrentRamping, 10);
+            Assert.Equal(2.0, Mps.OutputCurrent);
         }
 
         [Fact]
