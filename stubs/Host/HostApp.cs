@@ -47,6 +47,7 @@ namespace PrisaDex.HostStandIn
             Dialogs = new DialogService(Output) { Container = Container };
             Panes = new MonitorPaneTemplateService(Output, Dialogs);
             Regions = new RegionManager(Container, Output);
+            UserInterface = new HostSynchronizationContext(ex => Output.Line($"[host] unhandled exception on the dispatcher: {ex.GetType().Name}: {ex.Message}"));
             Commands = new ScriptRunner(this);
         }
 
@@ -63,6 +64,9 @@ namespace PrisaDex.HostStandIn
         public MonitorPaneTemplateService Panes { get; }
 
         public RegionManager Regions { get; }
+
+        /// <summary>The user interface thread's synchronization context, under which the commands run.</summary>
+        public HostSynchronizationContext UserInterface { get; }
 
         public DriverRegistry Drivers { get; } = new DriverRegistry();
 
@@ -207,6 +211,8 @@ namespace PrisaDex.HostStandIn
             {
                 pane.Close();
             }
+
+            UserInterface.Dispose();
         }
 
         /// <summary>The drivers' log4net loggers write to files under the data folder's logs folder.</summary>

@@ -476,6 +476,59 @@ namespace PrisaDex.HostStandIn
     }
 
     /// <summary>
+    /// The synchronization context of the user interface thread, as WPF's dispatcher gives it: what
+    /// is posted to it (progress reports, continuations of awaits) runs on one thread of its own,
+    /// one at a time, in order. What is posted once the host has closed is dropped.
+    /// </summary>
+    public sealed class HostSynchronizationContext : SynchronizationContext, IDisposable
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> queue = new BlockingCollection<(SendOrPostCallback, object)>();
+
+        /// <param name="unhandledException">Where an exception that a callback lets out goes, as the host's unhandled-exception handler.</param>
+        public HostSynchronizationContext(Action<Exception> unhandledException)
+        {
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in queue.GetConsumingEnumerable())
+                {
+                    try
+                    {
+                        callback(state);
+                    }
+                    catch (Exception ex)
+                    {
+                        unhandledException(ex);
+                    }
+                }
+            })
+            { IsBackground = true, Name = "host dispatcher" };
+            thread.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            lock (queue)
+            {
+                if (!queue.IsAddingCompleted)
+                {
+                    queue.Add((d, state));
+                }
+            }
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        public void Dispose()
+        {
+            lock (queue)
+            {
+                queue.CompleteAdding();
+            }
+        }
+    }
+
+    /// <summary>
     /// Shows a message by printing it, and answers with the next answer the script gave, else with
     /// the default button.
     /// </summary>

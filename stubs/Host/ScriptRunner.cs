@@ -69,8 +69,26 @@ namespace PrisaDex.HostStandIn
             return failures;
         }
 
-        /// <summary>Runs one command and returns what it prints, or null.</summary>
+        /// <summary>
+        /// Runs one command and returns what it prints, or null. The command runs as on the host's
+        /// user interface thread: what it posts back (progress reports, continuations) runs on the
+        /// host's dispatcher thread, one at a time, in order.
+        /// </summary>
         public string Execute(string line)
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(host.UserInterface);
+            try
+            {
+                return ExecuteCommand(line);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private string ExecuteCommand(string line)
         {
             var words = Split(line);
             var verb = words[0].ToLowerInvariant();
