@@ -2439,6 +2439,7 @@ namespace PrisaDex
             if (IsSimulated)
             {
                 Simulator.ResetMeasurementSettings();
+                LastFieldUnits = Simulator.FieldUnits;
                 return;
             }
 

@@ -47,8 +47,8 @@ namespace PrisaDex
         private const double DefaultRampRateInTeslaPerSecond = 0.2;
         private const double DefaultSlewRateInVoltsPerSecond = 0.5;
         /// <summary>
-        /// Open-loop field is voltage times this factor. For example, 2 V gives 1.5 in the active
-        /// field units.
+        /// Open-loop field is voltage times this factor, converted to the active field units. For
+        /// example, 2 V gives 1.5 T, which reads 15 000 G in gauss.
         /// </summary>
         private const double OpenLoopFactorInTeslaPerVolt = 0.75;
         private const DigitalInputFunction DefaultDigitalInputFunction = DigitalInputFunction.Manual;
@@ -118,9 +118,9 @@ namespace PrisaDex
         public MeasurementMode MeasurementMode { get; set; }
 
         /// <summary>
-        /// Changing units converts the stored axis values so the physical field stays the same. The
-        /// values are read under the old units before the assignment. An axis whose conversion
-        /// yields no value keeps its old number.
+        /// Changing units converts the stored axis values, the relative baseline and the ramp rate
+        /// so the physical field stays the same. The values are read under the old units before
+        /// the assignment. An axis whose conversion yields no value keeps its old number.
         /// </summary>
         public FieldUnits FieldUnits
         {
@@ -130,6 +130,8 @@ namespace PrisaDex
                 var fieldX = new Field(this.GetActualField(ProbeAxis.X), this.fieldUnits);
                 var fieldY = new Field(this.GetActualField(ProbeAxis.Y), this.fieldUnits);
                 var fieldZ = new Field(this.GetActualField(ProbeAxis.Z), this.fieldUnits);
+                this.RelativeBaseline = new Field(this.RelativeBaseline, this.fieldUnits).ConvertTo(value).Value.GetValueOrDefault();
+                this.RampRate = new Field(this.RampRate, this.fieldUnits).ConvertTo(value).Value.GetValueOrDefault();
                 this.fieldUnits = value;
                 var newFieldX = fieldX.ConvertTo(this.fieldUnits);
                 if (newFieldX.Value.HasValue)
@@ -648,7 +650,7 @@ namespace PrisaDex
                 if (Math.Abs(currentVoltage - this.voltageSetPoint) < stepSize)
                 {
                     this.actualVoltage = this.voltageSetPoint;
-                    this.SetActualField(ProbeAxis.Default, actualVoltage * OpenLoopFactorInTeslaPerVolt);
+                    this.SetActualField(ProbeAxis.Default, new Field(actualVoltage * OpenLoopFactorInTeslaPerVolt, FieldUnits.Tesla).ConvertTo(this.FieldUnits).Value.GetValueOrDefault());
                     this.timer.Stop();
                     this.IsRampCompleted = true;
                 }
@@ -657,7 +659,7 @@ namespace PrisaDex
                     var change = currentVoltage < this.voltageSetPoint ? stepSize : -stepSize;
                     var newVoltage = currentVoltage + change;
                     this.actualVoltage = newVoltage;
-                    this.SetActualField(ProbeAxis.Default, actualVoltage * OpenLoopFactorInTeslaPerVolt);
+                    this.SetActualField(ProbeAxis.Default, new Field(actualVoltage * OpenLoopFactorInTeslaPerVolt, FieldUnits.Tesla).ConvertTo(this.FieldUnits).Value.GetValueOrDefault());
                 }
             }
         }

@@ -77,10 +77,12 @@ namespace PrisaDex.Tests.F71
             Assert.InRange(Meter.MinimumField.Value.Value, 0.0999, 0.1001);
             host.Do("set f71 FieldUnits Gauss");
             Assert.InRange(Meter.Field.Value.Value, 999, 1001);
+            Assert.InRange(Meter.RelativeBaseline.Value.Value, 999, 1001);
             Assert.Throws<InvalidOperationException>(() => host.Do("set f71 FieldUnits Oersted"));
 
             host.Do("call f71 ResetMeasurementSettings");
             Assert.Equal("Tesla", host.Do("get f71 FieldUnits"));
+            Assert.Equal(PrisaDex.MLInfrastructure.Enums.FieldUnits.Tesla, Meter.Field.Units);
             Assert.Equal(0.0, Meter.RelativeBaseline.Value.Value);
         }
 
@@ -150,6 +152,20 @@ namespace PrisaDex.Tests.F71
             Assert.Equal("2", host.Do("get f71 OpenLoopVoltageSetPointInVolts"));
             Assert.InRange(Meter.Field.Value.Value, 1.49, 1.51);
             Assert.Throws<InvalidOperationException>(() => host.Do("call f71 GoToField 0.1T"));
+        }
+
+        [Fact]
+        public void A_meter_in_gauss_ramps_and_drives_open_loop_in_gauss()
+        {
+            host.Do("add F71Teslameter f71 ApplyFieldUnits=true FieldUnits=Gauss");
+            host.Do("connect f71");
+
+            Assert.Equal("2000", host.Do("get f71 CurrentRampRate"));
+            host.Do("call f71 GoToField 0.12T");
+            Assert.InRange(Meter.Field.Value.Value, 1199, 1201);
+            host.Do("set f71 FieldMode OpenLoop");
+            host.Do("call f71 GoToOpenLoopVoltage 0.4");
+            Assert.InRange(Meter.Field.Value.Value, 2999, 3001);
         }
 
         [Fact]
