@@ -928,14 +928,11 @@ namespace PrisaDex
             // selection sets the model.
             configurationManager.DeleteFile(WorkingModel.SourceFilePath, type);
             RefreshFilteredCollection();
-            // After the rescan, if nothing is selected the first remaining entry is picked. An
-            // empty list keeps the current model.
-            if (SelectedConfiguration == null)
+            // After the rescan the first remaining entry is picked. An empty list keeps the
+            // current model.
+            if (FilteredCollection?.Count > 0)
             {
-                if (FilteredCollection?.Count > 0)
-                {
-                    SelectedConfiguration = FilteredCollection.First();
-                }
+                SelectedConfiguration = FilteredCollection.First();
             }
         }
 

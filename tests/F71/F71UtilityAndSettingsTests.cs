@@ -60,6 +60,7 @@ namespace PrisaDex.Tests.F71
             Assert.Equal("F71_ClosedLoop_F71_", Editor.SelectedConfiguration.Name);
             host.Run("answer OK", $"call {Utility} DeleteCommand");
             Assert.Equal(2, Editor.FilteredCollection.Count);
+            Assert.Same(Editor.FilteredCollection.First(), Editor.SelectedConfiguration);
 
             File.Delete(UserFile);
             host.Run($"file {export}", $"call {Utility} ImportCommand");
