@@ -256,7 +256,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:AOUT:SFACtor {value}"));
+                Write($"SOURce:AOUT:SFACtor {value}");
             }
         }
 
@@ -291,7 +291,7 @@ namespace PrisaDex
 
                     return;
                 }
-                Write(FormattableString.Invariant($"SOURce:AOUT:BASEline {value.Value}"));
+                Write($"SOURce:AOUT:BASEline {value.Value}");
             }
         }
 
@@ -506,8 +506,8 @@ namespace PrisaDex
             get => _lastFieldUnits;
             set
             {
-                if (SetProperty(ref _lastFieldUnits, value))
-                    Log($"LastFieldUnits changed to {value}", Category.Info);
+                SetProperty(ref _lastFieldUnits, value);
+                Log($"LastFieldUnits changed to {value}", Category.Info);
             }
         }
 
@@ -570,7 +570,7 @@ namespace PrisaDex
                         Simulator.ManualRange = tmp.Value.Value;
                     return;
                 }
-                Write(FormattableString.Invariant($"SENSe:RANGe {value.Value}"));
+                Write($"SENSe:RANGe {value.Value}");
             }
         }
 
@@ -604,7 +604,7 @@ namespace PrisaDex
                         Simulator.RelativeBaseline = tmp.Value.Value;
                     return;
                 }
-                Write(FormattableString.Invariant($"SENSe:RELative:BASEline {value.Value}"));
+                Write($"SENSe:RELative:BASEline {value.Value}");
             }
         }
         
@@ -633,7 +633,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SENSe:AVERage:COUNt {value}"));
+                Write($"SENSe:AVERage:COUNt {value}");
             }
         }
 
@@ -723,7 +723,7 @@ namespace PrisaDex
                         Simulator.ManualCompensationTemperatureInCelsius = valueCelsius.Value.Value;
                     return;
                 }
-                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}"));
+                Write($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}");
             }
         }
 
@@ -752,7 +752,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {value}"));
+                Write($"SENSe:TCOMpensation:MTEMperature {value}");
             }
         }
 
@@ -915,7 +915,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SENSe:FILTer:LPASs:CUToff {value}"));
+                Write($"SENSe:FILTer:LPASs:CUToff {value}");
             }
         }
 
@@ -944,7 +944,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SENSe:FILTer:HPASs:CUToff {value}"));
+                Write($"SENSe:FILTer:HPASs:CUToff {value}");
             }
         }
 
@@ -973,7 +973,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SENSe:FILTer:BPASs:CENTer {value}"));
+                Write($"SENSe:FILTer:BPASs:CENTer {value}");
             }
         }
 
@@ -1179,7 +1179,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"DIGital:OSETting {value}"));
+                Write($"DIGital:OSETting {value}");
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:GAIN {value}"));
+                Write($"SOURce:FIELd:CLLoop:GAIN {value}");
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:INTegral {value}"));
+                Write($"SOURce:FIELd:CLLoop:INTegral {value}");
             }
         }
 
@@ -1411,7 +1411,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:FIELd:VLIMit {value}"));
+                Write($"SOURce:FIELd:VLIMit {value}");
             }
         }
 
@@ -1436,7 +1436,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:FIELd:SLEW {value}"));
+                Write($"SOURce:FIELd:SLEW {value}");
             }
         }
 
@@ -1467,7 +1467,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:RAMPrate {value}"));
+                Write($"SOURce:FIELd:CLLoop:RAMPrate {value}");
             }
         }
 
@@ -1522,7 +1522,7 @@ namespace PrisaDex
 
                 // Clear errors
                 var _ = StandardEventStatus;
-                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}"));
+                Write($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}");
 
                 if (!FieldControlEnabled)
                     return;
@@ -1571,7 +1571,7 @@ namespace PrisaDex
                 // Empty criteria have zero times, so IsSettleDisabled is true. An open-loop ramp
                 // ends as soon as RampDone is seen, with no field settling.
                 activeSettleCriteria = new FieldSettleCriteria();
-                Write(FormattableString.Invariant($"SOURce:FIELd:OPLoop:VOLTage {value}"));
+                Write($"SOURce:FIELd:OPLoop:VOLTage {value}");
 
                 isFieldRamping = true;
                 UpdateStoredFieldControlState(FieldControlState.Ramping);
@@ -2017,10 +2017,10 @@ namespace PrisaDex
             {
                 return new AllAxesFields
                 {
-                    Magnitude = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    X = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Y = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Z = new Field(double.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
+                    Magnitude = new Field(double.Parse(values[0]), LastFieldUnits),
+                    X = new Field(double.Parse(values[1]), LastFieldUnits),
+                    Y = new Field(double.Parse(values[2]), LastFieldUnits),
+                    Z = new Field(double.Parse(values[3]), LastFieldUnits)
                 };
             }
             return BuildNaNResult();
@@ -2101,9 +2101,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
+                    X = new Field(double.Parse(values[0]), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2220,9 +2220,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
+                    X = new Field(double.Parse(values[0]), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2271,9 +2271,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
+                    X = new Field(double.Parse(values[0]), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2357,9 +2357,9 @@ namespace PrisaDex
             {
                 return new AllAxesCrestFactors
                 {
-                    X = double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture),
-                    Y = double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture),
-                    Z = double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture)
+                    X = double.Parse(values[0]),
+                    Y = double.Parse(values[1]),
+                    Z = double.Parse(values[2])
                 };
             }
             var nanField = double.NaN;
@@ -2736,7 +2736,7 @@ namespace PrisaDex
             ThrowIfNotConnected();
             ThrowIfNoFieldControl();
 
-            Write(FormattableString.Invariant($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}"));
+            Write($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}");
         }
 
         T IF71TeslameterDriver.Query<T>(string fmt, params object[] args) => base.Query<T>(fmt, args);
@@ -3033,12 +3033,12 @@ namespace PrisaDex
             var lower = value.LowerThresholdField.Value.ToString();
             if (value.ThresholdMode == QualifierThresholdMode.Over || value.ThresholdMode == QualifierThresholdMode.Under)
             {
-                Write(FormattableString.Invariant($"{QualifierThresholdScpi} {mode},{lower}"));
+                Write($"{QualifierThresholdScpi} {mode},{lower}");
             }
             else
             {
                 var upper = value.UpperThresholdField.Value.ToString();
-                Write(FormattableString.Invariant($"{QualifierThresholdScpi} {mode},{lower},{upper}"));
+                Write($"{QualifierThresholdScpi} {mode},{lower},{upper}");
             }
         }
 
@@ -3306,7 +3306,7 @@ namespace PrisaDex
             if (value == DigitalInputFunction.QualifierLatchReset)
                 cmd = DigitalInputFunctionLatchResetScpi;
 
-            Write(FormattableString.Invariant($"DIGital:INPut{digitalInput}:FUNCtion {cmd}"));
+            Write($"DIGital:INPut{digitalInput}:FUNCtion {cmd}");
         }
 
         private DigitalOutputFunction QueryDigitalOutputFunction(int digitalOutput)
@@ -3334,7 +3334,7 @@ namespace PrisaDex
             if (value == DigitalOutputFunction.Qualifier)
                 cmd = DigitalOutputFunctionQualifierScpi;
 
-            Write(FormattableString.Invariant($"DIGital:OUTPut{digitalOutput}:FUNCtion {cmd}"));
+            Write($"DIGital:OUTPut{digitalOutput}:FUNCtion {cmd}");
         }
 
         /// <summary>

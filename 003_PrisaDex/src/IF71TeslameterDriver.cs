@@ -96,6 +96,9 @@ namespace PrisaDex
         /// valid.
         /// </summary>
         /// <value>The manual range.</value>
+        /// <remarks>
+        /// ManualRange is a Field, so its value is expressed with units attached.
+        /// </remarks>
         Field ManualRange { get; set; }
 
         /// <summary>
@@ -133,6 +136,10 @@ namespace PrisaDex
         /// <value>
         /// The manual compensation temperature value in degrees Celsius.
         /// </value>
+        /// <remarks>
+        /// This is a plain double in Celsius alongside ManualCompensationTemperature, which is
+        /// typed as a Temperature.
+        /// </remarks>
         [Scriptable]
         double ManualCompensationTemperatureInCelsius { get; set; }
 
@@ -226,6 +233,9 @@ namespace PrisaDex
         /// the Temperature property for this reason.
         /// </summary>
         /// <value>The temperature from the instrument's probe's temperature sensor in degrees Celsius.</value>
+        /// <remarks>
+        /// This is a plain double in Celsius alongside the Temperature-typed reading above.
+        /// </remarks>
         [Scriptable]
         double TemperatureInCelsius { get; }
 
@@ -262,6 +272,9 @@ namespace PrisaDex
         /// unless the digital output function is currently set to manual.
         /// </summary>
         /// <value>The digital output manual setting.</value>
+        /// <remarks>
+        /// This is a single integer, unlike the per-output function settings above it.
+        /// </remarks>
         [Scriptable]
         int DigitalOutputManualSetting { get; set; }
 
@@ -291,6 +304,9 @@ namespace PrisaDex
         /// instrument.
         /// </summary>
         /// <value>Which control mode is selected.</value>
+        /// <remarks>
+        /// SelectedControlMode is get-only, while FieldControlEnabled can be set.
+        /// </remarks>
         FieldMode SelectedControlMode { get; }
 
         /// <summary>
@@ -418,6 +434,10 @@ namespace PrisaDex
         /// <summary>
         /// Gets the current value of the questionable condition register.
         /// </summary>
+        /// <remarks>
+        /// QuestionableCondition and QuestionableConditionEvent also share one type, like the
+        /// operation status registers.
+        /// </remarks>
         F71TeslameterDriver.QuestionableConditionRegister QuestionableCondition { get; }
 
         /// <summary>
@@ -428,6 +448,10 @@ namespace PrisaDex
         /// <summary>
         /// Gets the operation status of the instrument.
         /// </summary>
+        /// <remarks>
+        /// The condition register and its event register share one type. Check which property you
+        /// read, because the types cannot tell them apart.
+        /// </remarks>
         F71TeslameterDriver.OperationStatusRegister OperationStatus { get; }
 
         /// <summary>
@@ -677,6 +701,10 @@ namespace PrisaDex
         /// is false until the new criteria is met.
         /// </summary>
         /// <param name="voltageSetPointInVolts">The target field.</param>
+        /// <remarks>
+        /// The set point is a raw voltage in volts, not a Field, so FieldUnits does not apply to
+        /// it.
+        /// </remarks>
         [Scriptable]
         void StartGoToOpenLoopVoltage(double voltageSetPointInVolts);
 
@@ -706,6 +734,9 @@ namespace PrisaDex
         /// <summary>
         /// Sends a query to the instrument and converts the response to the requested type.
         /// </summary>
+        /// <remarks>
+        /// The format string and its arguments build the query, and the reply is converted to T.
+        /// </remarks>
         T Query<T>(string fmt, params object[] args);
 
         #endregion
