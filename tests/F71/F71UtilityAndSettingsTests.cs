@@ -60,6 +60,7 @@ namespace PrisaDex.Tests.F71
             Assert.Equal("F71_ClosedLoop_F71_", Editor.SelectedConfiguration.Name);
             host.Run("answer OK", $"call {Utility} DeleteCommand");
             Assert.Equal(2, Editor.FilteredCollection.Count);
+            Assert.Same(Editor.FilteredCollection.First(), Editor.SelectedConfiguration);
 
             File.Delete(UserFile);
             host.Run($"file {export}", $"call {Utility} ImportCommand");
@@ -79,6 +80,7 @@ namespace PrisaDex.Tests.F71
             TestHost.WaitFor(() => Editor.State == LinearizationUtilityState.Complete, 60);
             Assert.Equal(LinearizationUtilityState.Complete, Editor.State);
             Assert.Equal(42, Editor.WorkingModel.RawLinearization.Length);
+            Assert.Equal((21, 21), (Editor.AscendingData.Points.Count, Editor.DescendingData.Points.Count));
             var curve = Editor.WorkingModel.Linearization;
             Assert.Equal(21, curve.Length);
             // The simulator's open loop gives 0.75 T a volt, kept in oersted.
