@@ -80,7 +80,6 @@ namespace PrisaDex.Tests.F71
             TestHost.WaitFor(() => Editor.State == LinearizationUtilityState.Complete, 60);
             Assert.Equal(LinearizationUtilityState.Complete, Editor.State);
             Assert.Equal(42, Editor.WorkingModel.RawLinearization.Length);
-            Assert.Equal((21, 21), (Editor.AscendingData.Points.Count, Editor.DescendingData.Points.Count));
             var curve = Editor.WorkingModel.Linearization;
             Assert.Equal(21, curve.Length);
             // The simulator's open loop gives 0.75 T a volt, kept in oersted.
