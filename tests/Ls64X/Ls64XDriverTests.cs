@@ -135,10 +135,10 @@ namespace PrisaDex.Tests.Ls64X
             // The setpoint is not shown as if it were the measured current.
             Assert.NotEqual(4.0, Mps.CurrentAmplitudeDataChannel.Value);
 
-            Assert.True(SpinWait.SpinUntil(() => pane.Value == "4A" && pane.Status == "Ok", 8000));
-            Assert.Equal(
-                new[] { "CurrentAmplitude = 4", "CurrentRampRate = 2", "CurrentRampRateLimit = 50" },
-                host.Do("feed mps").Split(Environment.NewLine));
+            // One refresh updates the channels one after the other: the pane may show 4A before the
+            // same refresh has read the limits.
+            TestHost.WaitFor(() => pane.Value == "4A" && pane.Status == "Ok" &&
+                host.Do("feed mps") == string.Join(Environment.NewLine, "CurrentAmplitude = 4", "CurrentRampRate = 2", "CurrentRampRateLimit = 50"), 8);
         }
 
         [Fact]
