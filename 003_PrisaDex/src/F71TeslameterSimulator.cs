@@ -118,9 +118,9 @@ namespace PrisaDex
         public MeasurementMode MeasurementMode { get; set; }
 
         /// <summary>
-        /// Changing units converts the stored axis values, the relative baseline and the ramp rate
-        /// so the physical field stays the same. The values are read under the old units before
-        /// the assignment. An axis whose conversion yields no value keeps its old number.
+        /// Changing units converts the stored axis values, the relative baseline, the ramp rate and
+        /// the noise so the physical field stays the same. The values are read under the old units
+        /// before the assignment. An axis whose conversion yields no value keeps its old number.
         /// </summary>
         public FieldUnits FieldUnits
         {
@@ -132,6 +132,7 @@ namespace PrisaDex
                 var fieldZ = new Field(this.GetActualField(ProbeAxis.Z), this.fieldUnits);
                 this.RelativeBaseline = new Field(this.RelativeBaseline, this.fieldUnits).ConvertTo(value).Value.GetValueOrDefault();
                 this.RampRate = new Field(this.RampRate, this.fieldUnits).ConvertTo(value).Value.GetValueOrDefault();
+                this.noiseFactor = new Field(this.noiseFactor, this.fieldUnits).ConvertTo(value).Value.GetValueOrDefault();
                 this.fieldUnits = value;
                 var newFieldX = fieldX.ConvertTo(this.fieldUnits);
                 if (newFieldX.Value.HasValue)

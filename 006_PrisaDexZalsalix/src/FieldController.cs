@@ -190,6 +190,8 @@ namespace PrisaDex.Zalsalix
             // The event is created before the ramp starts, so a ramp that finishes at once still
             // finds the event there to set.
             manualResetEventSlim = new ManualResetEventSlim();
+            // Cleared before the ramp starts, so a move that finishes at once keeps its error.
+            exception = null;
             try
             {
                 // Inside the try, so a refused move leaves no event behind for a later state change.
@@ -198,7 +200,6 @@ namespace PrisaDex.Zalsalix
                 // Registers after the ramp has started, so cancellation stops the state controller
                 // for a ramp that is running.
                 cancellationTokenRegistration = cancellationToken.Register(Canceled);
-                exception = null;
                 // Throws OperationCanceledException when the token is cancelled. The event is
                 // still disposed by the finally block.
                 manualResetEventSlim.Wait(cancellationToken);
@@ -513,10 +514,9 @@ namespace PrisaDex.Zalsalix
 
         private void FinishGoToField(Exception ex)
         {
-            manualResetEventSlim?.Set();
-            // Set is called before exception is assigned. A blocking caller only reads exception
-            // after the pause wait has finished.
+            // Assigned before Set, so a blocking caller that returns at once (no pause) reads it.
             exception = ex;
+            manualResetEventSlim?.Set();
             DisposeCancellationTokenRegistration();
         }
 

@@ -166,6 +166,9 @@ namespace PrisaDex.Tests.F71
             host.Do("set f71 FieldMode OpenLoop");
             host.Do("call f71 GoToOpenLoopVoltage 0.4");
             Assert.InRange(Meter.Field.Value.Value, 2999, 3001);
+            // Back in tesla, the noise is the meter's in tesla too.
+            host.Do("call f71 ResetMeasurementSettings");
+            Assert.InRange(Meter.Field.Value.Value, 0.2999, 0.3001);
         }
 
         [Fact]
