@@ -97,13 +97,21 @@ namespace PrisaDex
                         InitializeCommunicationLogger(ls64xSettings.CurrentInterfaceSettings);
                     }
 
-                    // Initialize runs before initialized is set. It only calls members guarded by
-                    // ThrowIfNotConnecting, because ThrowIfNotConnected would fail here.
-                    Initialize();
-                    initialized = true;
-                    // ApplySettings runs after initialized is true, because setting
-                    // ProgrammingMode requires the full Connected state.
-                    ApplySettings();
+                    try
+                    {
+                        // Initialize runs before initialized is set. It only calls members guarded by
+                        // ThrowIfNotConnecting, because ThrowIfNotConnected would fail here.
+                        Initialize();
+                        initialized = true;
+                        // ApplySettings runs after initialized is true, because setting
+                        // ProgrammingMode requires the full Connected state.
+                        ApplySettings();
+                    }
+                    catch
+                    {
+                        Disconnect();
+                        throw;
+                    }
                     OnConnectedComplete();
                     StartDataChannelUpdates();
                     Log(nameof(Connected), Category.Debug);
