@@ -140,7 +140,7 @@ namespace PrisaDex
                 } 
 
                 monitorPaneTemplate.Value = FormatValue(currentAmplitude, CurrentSignificantDigits, CurrentUnits); 
-                monitorPaneTemplate.Status = "Ok"; 
+                monitorPaneTemplate.Status = model.IsCurrentRamping ? "Ramping" : "Ok"; 
             } 
             catch (Exception ex) 
             { 
