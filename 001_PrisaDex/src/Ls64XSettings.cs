@@ -47,7 +47,7 @@ namespace PrisaDex
                 Port = "ASRL3", 
                 BaudRate = 57600, 
                 DataBits = 7, 
-                StopBits = default(Ivi.Visa.SerialStopBitsMode), 
+                StopBits = Ivi.Visa.SerialStopBitsMode.One, 
                 FlowControl = Ivi.Visa.SerialFlowControlModes.None, 
                 Parity = Ivi.Visa.SerialParity.Odd, 
                 TimeoutInMilliseconds = 15000, 
