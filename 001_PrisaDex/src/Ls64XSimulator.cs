@@ -172,6 +172,7 @@ namespace PrisaDex
 
         public void ConfigureOutput(bool onOff)
         {
+            UpdateState();
             on = onOff;
         }
 
@@ -288,7 +289,10 @@ namespace PrisaDex
             int signForRamping = Math.Abs(desiredCurrent) < Math.Abs(outputCurrent) ? -1 : 1;
             // With output off, current can only move toward zero; ramping away from zero is held.
             if (signForRamping > 0 && !on)
+            {
+                stopwatch.Restart();
                 return;
+            }
 
             // Example: 500 ms elapsed at 20 A/s going down moves output by -10 A.
             double currentModified = (stopwatch.ElapsedMilliseconds / 1000.0) * rampRate * signForCurrent;
