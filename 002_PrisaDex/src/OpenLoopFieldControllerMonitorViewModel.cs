@@ -33,8 +33,9 @@ namespace PrisaDex
             // pane is gone.
             MLInfrastructure.Utilities.AddWeakPropertyChangedHandler(this.model, this.Model_PropertyChanged);
             // Runs once at start so the command state and the disconnected display match the
-            // initial state; connected starts false, so the pane first shows the disconnected
-            // text.
+            // initial state; connected is read from the driver, so a pane created while
+            // disconnected first shows the disconnected text.
+            this.connected = this.model.Connected;
             this.UpdateAppearance();
         }
 
