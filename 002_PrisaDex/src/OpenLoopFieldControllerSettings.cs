@@ -26,7 +26,7 @@ namespace PrisaDex
     {
         private const string SettingsHelpContext = "OpenLoopFieldControllerSettings.html";
 
-        private readonly OpenLoopFieldControllerSettingsValidator validator;
+        private OpenLoopFieldControllerSettingsValidator validator;
         private DeviceInfoReference magnetPowerSupplyReference;
 
         public OpenLoopFieldControllerSettings()
@@ -148,6 +148,12 @@ namespace PrisaDex
         [OnDeserialized]
         private void OnDeserialized(StreamingContext c)
         {
+            // Loading skips the constructor, so the validator and event subscriptions are set up here.
+            this.validator = new OpenLoopFieldControllerSettingsValidator();
+            var eventAggregator = ContainerLocator.Container.Resolve<Prism.Events.IEventAggregator>();
+            eventAggregator.GetEvent<DeviceAddedOrRemovedFromConfigurationEvent>().Subscribe(this.OnNeedToValidateAgainstConfiguration);
+            eventAggregator.GetEvent<WorkingSystemConfigurationChangedEvent>().Subscribe(this.OnNeedToValidateAgainstConfiguration);
+
             // Settings stored without the real interface get it restored after loading.
             if (this.SupportedInterfaces.FirstOrDefault(si => si.Name == "Real") == null)
             {
