@@ -13,6 +13,7 @@ namespace PrisaDex
     {
         private readonly IDeviceFinder deviceFinder;
         private int magnetPowerSupplyDisconnectKey;
+        private IMagnetPowerSupplyDriver registeredMagnetPowerSupplyDriver;
 
         public OpenLoopMagnetPowerSupplyFactory(IDeviceFinder deviceFinder)
         {
@@ -24,10 +25,14 @@ namespace PrisaDex
             IMagnetPowerSupplyDriver magnetPowerSupplyDriver = this.deviceFinder.LocateInstrument<IMagnetPowerSupplyDriver>(deviceToFind);
 
             // Removes the callback left by the previous Create so repeated calls do not stack
-            // callbacks; on the first call the key is still zero.
-            magnetPowerSupplyDriver.UnRegisterDisconnectCallback(this.magnetPowerSupplyDisconnectKey);
+            // callbacks; on the first call there is no previous callback.
+            if (this.registeredMagnetPowerSupplyDriver != null)
+            {
+                this.registeredMagnetPowerSupplyDriver.UnRegisterDisconnectCallback(this.magnetPowerSupplyDisconnectKey);
+            }
             // The new key replaces the old one; only the latest callback can be removed later.
             this.magnetPowerSupplyDisconnectKey = magnetPowerSupplyDriver.RegisterDisconnectCallback(disconnectCallback, 750);
+            this.registeredMagnetPowerSupplyDriver = magnetPowerSupplyDriver;
             // The callback is registered before connecting, so a disconnect after connecting is
             // reported.
             magnetPowerSupplyDriver.Connected = true;
