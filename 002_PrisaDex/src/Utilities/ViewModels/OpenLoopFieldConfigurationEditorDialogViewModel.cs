@@ -364,6 +364,8 @@ namespace PrisaDex.Utilities.ViewModels
             if (calibrationTable is not null)
             {
                 CalibrationTableViewModel = new CurrentFieldTableViewModel(calibrationTable, userPreferences);
+                // The view asked CanExecute before the table was attached.
+                SortCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -451,9 +453,8 @@ namespace PrisaDex.Utilities.ViewModels
 
         private bool CanSortTable()
         {
-            // There is no null check; this assumes a calibration table was attached when the
-            // dialog opened.
-            return CalibrationTableViewModel.Count > 1;
+            // Sorting is unavailable until a calibration table has been attached.
+            return CalibrationTableViewModel?.Count > 1;
         }
 
         private void EditOrCreateNew()
