@@ -744,8 +744,8 @@ namespace PrisaDex
             // The estimate assumes 20 settle periods per pass and two passes, plus a 20 V sweep at
             // the ramp rate and a final 10 V ramp down. With the defaults of 60 s settle and 3 V/s
             // this gives 2 * 1200 + 6.67 + 3.33 = 2410 s, shown as 0:40:10.
-            double passLengthSeconds = 2 * (20 * this.SettleTimeInSeconds) + 20 / this.rampRateInVoltsPerSec;
-            double rampDownSeconds = 10 / this.rampRateInVoltsPerSec;
+            double passLengthSeconds = 2 * (20 * this.SettleTimeInSeconds) + 20 / this.RampRateInVoltsPerSec;
+            double rampDownSeconds = 10 / this.RampRateInVoltsPerSec;
             double totalSeconds = passLengthSeconds + rampDownSeconds;
 
             TimeSpan t = TimeSpan.FromSeconds(totalSeconds);
