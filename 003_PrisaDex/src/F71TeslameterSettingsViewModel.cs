@@ -305,16 +305,16 @@ namespace PrisaDex
                 {
                     // The new units are stored first, because the conversions below read
                     // f71Settings.FieldUnits as their target.
+                    FieldUnits previousFieldUnits = f71Settings.FieldUnits;
                     f71Settings.FieldUnits = (FieldUnits)Enum.Parse(typeof(FieldUnits), value);
                     //Changing FieldUnits requires reset of the related parameters that need to be shown in FieldUnits
                     f71Settings.RampRate = this.RampRate.ConvertTo(f71Settings.FieldUnits); 
                     f71Settings.MeasurementRange = f71Settings.MeasurementRange.ConvertTo(f71Settings.FieldUnits);
                     f71Settings.RelativeBaseline = f71Settings.RelativeBaseline.ConvertTo(f71Settings.FieldUnits);
                     f71Settings.AnalogOutputBaseline = f71Settings.AnalogOutputBaseline.ConvertTo(f71Settings.FieldUnits);
-                    // The scale factor is a per-field quantity and is converted from the preferred
-                    // units, not from the old device units. The result is only right when the
-                    // stored value was already in the preferred units.
-                    f71Settings.AnalogOutputScaleFactor = Field.ConvertUnitsPerField(f71Settings.AnalogOutputScaleFactor, userPreferences.PreferredFieldUnits, f71Settings.FieldUnits);
+                    // The scale factor is a per-field quantity and is converted from the old
+                    // device units, in which it is stored.
+                    f71Settings.AnalogOutputScaleFactor = Field.ConvertUnitsPerField(f71Settings.AnalogOutputScaleFactor, previousFieldUnits, f71Settings.FieldUnits);
                     // QualifierThreshold is rebuilt rather than edited, so the settings object
                     // always receives a whole new threshold. The mode is kept and both limits are
                     // converted.
