@@ -157,7 +157,7 @@ namespace PrisaDex
                     var newThreshold = new QualifierThreshold(
                         this.QualifierThreshold.ThresholdMode,
                         this.QualifierThreshold.LowerThresholdField.ConvertTo(fieldUnits),
-                        this.QualifierThreshold.UpperThresholdField.ConvertTo(fieldUnits));
+                        this.QualifierThreshold.UpperThresholdField?.ConvertTo(fieldUnits));
                     this.QualifierThreshold = newThreshold;
                 }
             }
@@ -357,7 +357,7 @@ namespace PrisaDex
         {
             // The value lives in the simulated command table under the slew query key, so a
             // simulated query for that key returns it. This getter parses it again on every tick.
-            get { return double.Parse(this.SimulatorSettings.SimulatedCommands["SOURce:FIELd:SLEW?"]); }
+            get { return double.Parse(this.SimulatorSettings.SimulatedCommands["SOURce:FIELd:SLEW?"], CultureInfo.InvariantCulture); }
             set
             {
                 this.SimulatorSettings.SimulatedCommands["SOURce:FIELd:SLEW?"] =
