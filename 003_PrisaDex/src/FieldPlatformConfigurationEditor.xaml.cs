@@ -161,7 +161,7 @@ namespace PrisaDex
         {
             // SelectionChanged also bubbles up from inner selectors such as the DataGrid, so only
             // tab changes are acted on.
-            if ( !( e.AddedItems[0] is TabItem changed ) )
+            if ( e.AddedItems.Count == 0 || !( e.AddedItems[0] is TabItem changed ) )
             {
                 return;
             }
