@@ -14,11 +14,11 @@ namespace PrisaDex.Linearization
 		}
 
 		[DataMember]
-		public double FieldInOersted { get; }
+		public double FieldInOersted { get; private set; }
 		[DataMember]
-		public double VoltageInVolts { get; }
+		public double VoltageInVolts { get; private set; }
 		[DataMember]
-		public double Curvature { get; }
+		public double Curvature { get; private set; }
 
 		#region Overrides of Object
 
