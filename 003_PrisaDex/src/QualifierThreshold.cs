@@ -18,9 +18,8 @@ namespace PrisaDex
 
 		private readonly QualifierThresholdValidator validator;
 		/// <summary>
-		/// The hash is a unique per-instance id, not derived from the values. Two instances that
-		/// compare equal therefore get different hash codes, so hash-based lookups will not find a
-		/// value-equal copy.
+		/// A unique per-instance id. The hash code is derived from the values instead, so instances
+		/// that compare equal get the same hash code.
 		/// </summary>
 		private readonly int hashCode = UniqueIdService.GetNextId(nameof(QualifierThreshold));
 
@@ -145,7 +144,16 @@ namespace PrisaDex
 			return Equals((QualifierThreshold)obj);
 		}
 
-		public override int GetHashCode() => hashCode;
+		public override int GetHashCode()
+		{
+			unchecked
+			{
+				int hash = ThresholdMode.GetHashCode();
+				hash = (hash * 397) ^ (LowerThresholdField?.GetHashCode() ?? 0);
+				hash = (hash * 397) ^ (UpperThresholdField?.GetHashCode() ?? 0);
+				return hash;
+			}
+		}
 
 		#endregion
 
