@@ -27,7 +27,7 @@ namespace PrisaDex
 				.Must(v => v != null && v.Value.HasValue).WithMessage("The lower threshold field value must be defined.");
 			// Applies only in the absolute modes, where zero is allowed as a lower bound, unlike
 			// the upper bound below.
-			this.RuleFor(qt => qt.LowerThresholdField.Value).Must(v => v.HasValue && !double.IsNaN(v.Value) && v.Value >= 0).
+			this.RuleFor(qt => qt.LowerThresholdField).Must(v => v != null && v.Value.HasValue && !double.IsNaN(v.Value.Value) && v.Value.Value >= 0).
 				WithMessage("The lower threshold field value must be zero or positive when using absolute threshold modes.")
 				.When(qt => qt.ThresholdMode == QualifierThresholdMode.AbsoluteBetween ||
 				            qt.ThresholdMode == QualifierThresholdMode.AbsoluteOutside);
