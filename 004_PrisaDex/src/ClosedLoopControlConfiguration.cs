@@ -106,6 +106,11 @@ namespace PrisaDex
 
 				void AddHandlers()
 				{
+					if (this.settleCriteria == null)
+					{
+						return;
+					}
+
 					this.ChildModels.Add(value);
 
 					WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.AddHandler((INotifyDataErrorInfo)this.settleCriteria, nameof(INotifyDataErrorInfo.ErrorsChanged), SettleCriteria_ErrorsChanged);
