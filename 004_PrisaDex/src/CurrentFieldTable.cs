@@ -227,13 +227,16 @@ namespace PrisaDex
 				return false;
 			}
 
-			// The sorted views can gain a (0,0) row. Comparing only the first Count entries means
-			// a table with an explicit zero row and one without can differ only in their last row,
-			// which is then not checked.
+			// The sorted views can gain a (0,0) row, so their lengths are compared and every
+			// entry of them is checked.
 			var thisTable = this.GetSortedByCurrentValues();
 			var otherTable = other.GetSortedByCurrentValues();
+			if (thisTable.Count != otherTable.Count)
+			{
+				return false;
+			}
 
-			for (var i = 0; i < count; i++)
+			for (var i = 0; i < thisTable.Count; i++)
 			{
 				if (!MathHelper.AreEqual(thisTable[i].Current, otherTable[i].Current))
 				{
