@@ -105,7 +105,7 @@ namespace PrisaDex
                 // Blocks until any running rescan finishes, so callers never see a list that is
                 // half cleared or half filled.
                 this.resetEvent.WaitOne();
-                return this.fieldControlConfigurations;
+                return this.fieldControlConfigurations.ToList();
             }
         }
 
@@ -131,14 +131,14 @@ namespace PrisaDex
         /// </summary>
         public Task RescanConfigurations()
         {
+            // Reset happens before the task starts, and so before the two Clear calls, so no
+            // reader can observe the emptied collections.
+            this.resetEvent.Reset();
             return Task.Run(() =>
             {
                 try
                 {
                     this.logger.Log("Rescanning field platform configuration files");
-                    // Reset must come before the two Clear calls so no reader can observe the
-                    // emptied collections.
-                    this.resetEvent.Reset();
                     this.fieldControlConfigurations.Clear();
                     this.duplicateFieldControlConfigurations.Clear();
                     // Order matters only within one type, since duplicates are detected per
