@@ -482,7 +482,8 @@ namespace PrisaDex
             SelectedAirGap = airGap;
             SelectedOptimization = optimization;
 
-            FieldModeComboBox.SelectedItem = fieldMode;
+            int fieldModeIndex = FieldModeComboBox.Items.Cast<KeyValuePair<string, Enum>>().ToList().FindIndex(fm => Equals(fm.Value, fieldMode));
+            if (fieldModeIndex >= 0) FieldModeComboBox.SelectedIndex = fieldModeIndex;
             // An empty saved value selects the "<Not Selected>" entry. Each assignment raises
             // SelectionChanged with the flag cleared, which refilters and updates the match count.
             PowerSupplyComboBox.SelectedItem = String.IsNullOrEmpty(powerSupply) ? "<Not Selected>" : powerSupply;
