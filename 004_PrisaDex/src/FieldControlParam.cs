@@ -11,8 +11,7 @@ namespace PrisaDex
     public class FieldControlParam
     {
         /// <summary>
-        /// Each instance gets its own id as its hash code, so equal parameters do not share a hash
-        /// code.
+        /// Each instance gets its own id.
         /// </summary>
         private readonly int hashCode = UniqueIdService.GetNextId(nameof(FieldControlParam));
 
@@ -49,7 +48,18 @@ namespace PrisaDex
         public override int GetHashCode()
         {
             // ReSharper disable once NonReadonlyMemberInGetHashCode
-            return hashCode;
+            unchecked
+            {
+                // ReSharper disable once NonReadonlyMemberInGetHashCode
+                int hash = P.GetHashCode();
+                // ReSharper disable once NonReadonlyMemberInGetHashCode
+                hash = (hash * 397) ^ I.GetHashCode();
+                // ReSharper disable once NonReadonlyMemberInGetHashCode
+                hash = (hash * 397) ^ D.GetHashCode();
+                // ReSharper disable once NonReadonlyMemberInGetHashCode
+                hash = (hash * 397) ^ BandWidth.GetHashCode();
+                return hash;
+            }
         }
 
         private bool Equals(FieldControlParam other)
