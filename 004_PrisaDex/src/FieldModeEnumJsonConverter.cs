@@ -42,7 +42,7 @@ namespace PrisaDex
             }
             else if (reader.TokenType == JsonToken.String && reader.Value.ToString().Equals("<Any>", StringComparison.InvariantCultureIgnoreCase))
             {
-                return FieldMode.ClosedLoop;
+                return FieldMode.Disabled;
             }
             
             return base.ReadJson(reader, objectType, existingValue, serializer);
