@@ -29,8 +29,7 @@ namespace PrisaDex
         private string airGap;
         private string optimization;
         /// <summary>
-        /// Taken once per instance from a shared counter, so two configurations with equal fields
-        /// still hash differently; the copy constructor takes a new id too.
+        /// Taken once per instance from a shared counter; the copy constructor takes a new id too.
         /// </summary>
         private readonly int hashCode = UniqueIdService.GetNextId(nameof(MagnetConfiguration));
 
@@ -160,8 +159,7 @@ namespace PrisaDex
 
         public MagnetConfiguration Copy()
         {
-            // Uses the copy constructor, so the copy gets its own hash id and is Equal to this one
-            // without sharing its hash code.
+            // Uses the copy constructor, so the copy is Equal to this one and has the same hash code.
             return new MagnetConfiguration(this);
         }
 
@@ -229,7 +227,17 @@ namespace PrisaDex
 
         public override int GetHashCode()
         {
-            return this.hashCode;
+            unchecked
+            {
+                int hash = 17;
+                hash = (hash * 31) + (this.Teslameter?.GetHashCode() ?? 0);
+                hash = (hash * 31) + (this.PowerSupply?.GetHashCode() ?? 0);
+                hash = (hash * 31) + (this.Magnet?.GetHashCode() ?? 0);
+                hash = (hash * 31) + (this.PoleCap?.GetHashCode() ?? 0);
+                hash = (hash * 31) + (this.AirGap?.GetHashCode() ?? 0);
+                hash = (hash * 31) + (this.Optimization?.GetHashCode() ?? 0);
+                return hash;
+            }
         }
 
         protected override ValidationResult Validate()
