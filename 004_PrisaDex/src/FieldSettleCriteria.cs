@@ -27,7 +27,7 @@ namespace PrisaDex
         public FieldSettleCriteria() :
             base()
         {
-            // The hash code is a per-instance id, so two equal criteria still hash differently.
+            // A per-instance id; it is not used as the hash code, so equal criteria hash alike.
             hashCode = UniqueIdService.GetNextId(nameof(FieldSettleCriteriaValidator));
             FieldSettleBandsInGauss = new FieldSettleBandsInGauss();
             // Gauss is only a default until UserPreferences is set, and then the validator is
@@ -162,8 +162,8 @@ namespace PrisaDex
 
         public override int GetHashCode()
         {
-            // ReSharper disable once NonReadonlyMemberInGetHashCode
-            return hashCode;
+            // Equality is tolerance-based on mutable values, so all instances share one hash code.
+            return typeof(FieldSettleCriteria).GetHashCode();
         }
 
         protected virtual bool Equals(FieldSettleCriteria other)
