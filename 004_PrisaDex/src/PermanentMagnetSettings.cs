@@ -69,10 +69,10 @@ namespace PrisaDex
 
         public override DeviceSettings Copy()
         {
-            // The base copy creates the instance; only the nominal field is copied here, while
-            // DisplayFieldUnits is left to whatever the base copy produced.
+            // The base copy creates the instance; the nominal field and display units are copied here.
             var copy = (PermanentMagnetSettings)base.Copy();
             copy.NominalFieldInTesla = NominalFieldInTesla;
+            copy.DisplayFieldUnits = DisplayFieldUnits;
             return copy;
         }
 
