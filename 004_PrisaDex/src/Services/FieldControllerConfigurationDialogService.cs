@@ -69,7 +69,12 @@ namespace PrisaDex.Services
             set
             {
                 SetProperty(ref selectedConfiguration, value);
-                // Assumes a non-null value: clearing the selection to null throws here.
+                // A cleared selection keeps the registration type and file name as they were.
+                if (selectedConfiguration == null)
+                {
+                    return;
+                }
+
                 SelectedRegistrationType = SelectedConfiguration.RegistrationType;
 
                 // A configuration with no name keeps the file name the user typed last.
