@@ -26,6 +26,7 @@ namespace PrisaDex.ViewModels
         private readonly int disconnectCallbackKey;
         private readonly DelegateCommand startRampCommand;
         private readonly IUserPreferences userPreferences;
+        private Field setpoint;
 
         public ManualFieldDriverMonitorViewModel(ManualFieldDriver driver,
             IMonitorPaneTemplate monitorPaneTemplate,
@@ -58,7 +59,15 @@ namespace PrisaDex.ViewModels
 
         public ICommand StartRampCommand => this.startRampCommand;
 
-        public Field Setpoint { get; set; }
+        public Field Setpoint
+        {
+            get { return this.setpoint; }
+            set
+            {
+                this.setpoint = value;
+                this.startRampCommand?.RaiseCanExecuteChanged();
+            }
+        }
 
         private void StartRamp()
         {
@@ -75,8 +84,8 @@ namespace PrisaDex.ViewModels
         }
 
         /// <summary>
-        /// The ramp command is enabled only when the setpoint has a value; nothing here re-raises
-        /// CanExecuteChanged, so the command may not re-evaluate when Setpoint changes.
+        /// The ramp command is enabled only when the setpoint has a value; the Setpoint setter
+        /// re-raises CanExecuteChanged so the command re-evaluates when Setpoint changes.
         /// </summary>
         private bool CanRamp() => this.Setpoint.Value != null;
 
