@@ -116,7 +116,7 @@ namespace PrisaDex
         /// The list of interfaces the PrisaDex 625 supports along with the associated settings.
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        protected List<InterfaceSettings> SecondSupportedInterfaces { get; }
+        protected List<InterfaceSettings> SecondSupportedInterfaces { get; private set; }
 
         /// <summary>
         /// This builds the first unit's settings from the pair's GPIB and serial entries. It throws
@@ -279,7 +279,7 @@ namespace PrisaDex
         [System.Runtime.Serialization.OnDeserializing]
         private void OnDeserializing(System.Runtime.Serialization.StreamingContext c)
         {
-            SecondSupportedInterfaces.Clear();
+            SecondSupportedInterfaces = new List<InterfaceSettings>();
         }
 
         [System.Runtime.Serialization.OnDeserialized]
