@@ -78,13 +78,14 @@ namespace PrisaDex.Zalsalix
         #region Methods
 
         /// <summary>
-        /// Start is not guarded by isRunning. Calling it twice subscribes the handler twice, and
-        /// each reading is then queued twice.
+        /// Start subscribes only when not already running. Calling it twice clears the window but
+        /// keeps a single subscription.
         /// </summary>
         public void Start()
         {
             fields.Clear();
-            vsmControllerMonitor.VsmControllerMeasurementUpdating += VsmControllerMonitor_VsmControllerMeasurementUpdating;
+            if (!isRunning)
+                vsmControllerMonitor.VsmControllerMeasurementUpdating += VsmControllerMonitor_VsmControllerMeasurementUpdating;
             isRunning = true;
         }
 
