@@ -171,13 +171,17 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
         {
             // Ensure that the settling state has timed out, so it can't trigger ok state
             // after it detects field is at final setpoint.
-            settlingState.Stop();
+            FieldControlState previousState = CurrentState.FieldControlState;
+            if (CurrentState == settlingState)
+            {
+                settlingState.Stop();
+            }
 
             // Allow transition from fault state to fault state even, so that the most recent
             // exception can be pushed to clients
             FieldControlException exception = e.GetException();
             // Fault-to-Fault is allowed on purpose so the newest exception reaches clients.
-            GoToNextState(new StateTransition(CurrentState.FieldControlState, FieldControlState.Fault, exception));
+            GoToNextState(new StateTransition(previousState, FieldControlState.Fault, exception));
         }
     }
 }
