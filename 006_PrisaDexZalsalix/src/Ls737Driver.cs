@@ -71,6 +71,7 @@ namespace PrisaDex.Zalsalix
             this.dataReceivedEventGenerator = dataReceivedEventGenerator;
             this.dataChannelProvider = dataChannelProvider;
             this.fieldController.SetFieldControllerConfiguration(fieldControllerConfiguration);
+            FieldControllerConfiguration = fieldControllerConfiguration;
             Communicator = communicator;
             this.logger = logger;
 
@@ -400,6 +401,7 @@ namespace PrisaDex.Zalsalix
 
         public void Start()
         {
+            latestVsmControllerMeasurement = null;
             vsmControllerMonitor.VsmControllerMeasurementUpdated += VsmControllerMonitor_VsmControllerMeasurementUpdated;
             fieldController.StateChanged += FieldController_StateChanged;
             loggingDataReceiver.TaskCompleted += LoggingDataReceiver_TaskCompleted;
@@ -413,10 +415,18 @@ namespace PrisaDex.Zalsalix
             packetRetriever.Start();
             loggingDataReceiver.Start();
             instrumentInitializer.QueryInstrumentId();
-            // Identity is checked before anything relies on measurements from the device.
-            ThrowIfWrongInstrument();
+            try
+            {
+                // Identity is checked before anything relies on measurements from the device.
+                ThrowIfWrongInstrument();
 
-            ThrowIfNoProbe();
+                ThrowIfNoProbe();
+            }
+            catch
+            {
+                DisconnectAndIgnoreException();
+                throw;
+            }
 
             // The field controller starts from the setpoint the instrument already holds, so
             // connecting does not move the field.
@@ -563,7 +573,17 @@ namespace PrisaDex.Zalsalix
 
             if (disposing)
             {
-                logger.Info("VSM controller driver is disposed.");
+                if (connected)
+                {
+                    DisconnectAndIgnoreException();
+                    connected = false;
+                }
+                else
+                {
+                    Communicator?.Dispose();
+                }
+
+                logger?.Info("VSM controller driver is disposed.");
                 disposed = true;
             }
         }
@@ -685,9 +705,13 @@ namespace PrisaDex.Zalsalix
         {
             latestVsmControllerMeasurement = e.VsmControllerMeasurement;
             OnVsmControllerMeasurementUpdated(e);
-            // RefreshPropertyValues reads Connected, which may rethrow a stored fault on this
-            // event thread.
-            RefreshPropertyValues();
+            // The connected field is read here rather than Connected, so a stored fault is not
+            // rethrown on this event thread.
+            if (connected)
+            {
+                RaisePropertyChanged(nameof(Field));
+                RaisePropertyChanged(nameof(FieldSetPoint));
+            }
         }
 
         private void FieldController_SetpointRampDone(object sender, SetpointRampEventArgs e)
@@ -716,8 +740,8 @@ namespace PrisaDex.Zalsalix
         }
 
         /// <summary>
-        /// A task ending without error clears any stored fault, so only a failure that is still
-        /// current is rethrown by Connected.
+        /// A stored fault is kept until Connected rethrows it, even if another task then ends
+        /// without error.
         /// </summary>
         private void CheckAsyncCompletedException(AsyncCompletedEventArgs e)
         {
@@ -725,10 +749,6 @@ namespace PrisaDex.Zalsalix
             {
                 SetFieldControlFault(e.Error);
                 OnErrorDetectedWhileMonitoring(new ErrorEventArgs(e.Error));
-            }
-            else
-            {
-                exception = null;
             }
         }
 

@@ -61,8 +61,8 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
         }
 
         /// <summary>
-        /// TurnOff, StartRamp and Stop throw NullReferenceException before Start, since
-        /// CurrentState is null until then.
+        /// TurnOff and StartRamp throw NullReferenceException before Start, since CurrentState is
+        /// null until then; Stop does nothing then, so a driver whose start failed can be torn down.
         /// </summary>
         public void TurnOff()
         {
@@ -76,7 +76,7 @@ namespace PrisaDex.Zalsalix.FieldStateMachine
 
         public void Stop()
         {
-            CurrentState.Stop();
+            CurrentState?.Stop();
         }
 
         /// <summary>
