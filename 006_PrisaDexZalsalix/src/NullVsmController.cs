@@ -69,17 +69,16 @@ namespace PrisaDex.Zalsalix
         }
 
         /// <summary>
-        /// The returned task never completes, so awaiting it without a cancellation path blocks
-        /// forever.
+        /// The returned task is already completed with a default result.
         /// </summary>
         public Task<GoToFieldResult> GoToFieldAsync(double fieldInPreferredUnits, double fieldRampRateInPreferredUnitsPerSecond, FieldRampMode fieldRampMode, double pauseTimeAfterLinearRampDone, CancellationToken cancellationToken)
         {
-            return new TaskCompletionSource<GoToFieldResult>().Task;
+            return Task.FromResult(new GoToFieldResult());
         }
 
         public Task<GoToFieldResult> GoToFieldAsync(double fieldInPreferredUnits, FieldRampMode fieldRampMode, double pauseTimeAfterLinearRampDone, CancellationToken cancellationToken)
         {
-            return new TaskCompletionSource<GoToFieldResult>().Task;
+            return Task.FromResult(new GoToFieldResult());
         }
 
         public VsmControllerMeasurement GetLatestVsmControllerMeasurement()
@@ -117,11 +116,11 @@ namespace PrisaDex.Zalsalix
         }
 
         /// <summary>
-        /// Returns a null task; awaiting it throws NullReferenceException.
+        /// Returns a completed task with a result of zero.
         /// </summary>
         public Task<int> WaitUsingPacketAsync(double seconds, CancellationToken cancellationToken)
         {
-            return null;
+            return Task.FromResult(0);
         }
 
         public int GetCurrentFieldRange()
