@@ -73,14 +73,15 @@ namespace PrisaDex.Zalsalix
                 return temporaryTaskCompletionSource.Task;
             }
             waitTimestampIn10Milliseconds = (long)(seconds * 100.0);
-            cancellationTokenRegistration = cancellationToken.Register(Canceled);
-            isWaiting = true;
-            startingTimestamp = hardwareTimestampIn10Milliseconds;
+            TaskCompletionSource<int> newTaskCompletionSource = new TaskCompletionSource<int>();
             lock (lockObject)
             {
-                taskCompletionSource = new TaskCompletionSource<int>();
+                taskCompletionSource = newTaskCompletionSource;
             }
-            return taskCompletionSource.Task;
+            startingTimestamp = hardwareTimestampIn10Milliseconds;
+            cancellationTokenRegistration = cancellationToken.Register(Canceled);
+            isWaiting = true;
+            return newTaskCompletionSource.Task;
         }
 
         public void Dispose()
