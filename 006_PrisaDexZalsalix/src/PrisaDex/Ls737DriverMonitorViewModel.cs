@@ -202,18 +202,18 @@ namespace PrisaDex
 
         private void UpdateState()
         {
-            if(!this.model.Connected)
-            {
-                return;
-            }
-
-            // Read once so every case below works on a single snapshot.
-            FieldControlState fieldControlState = this.model.FieldControlState;
-
-            // Here the field control states are looped over here to explicitly
-            // show that all cases have been considered.
             try
             {
+                if(!this.model.Connected)
+                {
+                    return;
+                }
+
+                // Read once so every case below works on a single snapshot.
+                FieldControlState fieldControlState = this.model.FieldControlState;
+
+                // Here the field control states are looped over here to explicitly
+                // show that all cases have been considered.
                 switch (fieldControlState)
                 {
                     case FieldControlState.Off:
@@ -244,14 +244,13 @@ namespace PrisaDex
 
         private void UpdateCurrentSetpoint()
         {
-            if(!this.model.Connected)
-            {
-                return;
-            }
-
             // Update the label to indicate what field the field platfrom is preparing ramp to.
             try
             {
+                if(!this.model.Connected)
+                {
+                    return;
+                }
                 // Both comparisons are false only when the value is NaN, so this guard skips NaN
                 // setpoints.
                 if(this.model.FieldSetPoint.Value > 0
@@ -278,13 +277,12 @@ namespace PrisaDex
 
         private void UpdateFieldSetpointUserEntryUnits()
         {
-            if(!this.model.Connected)
-            {
-                return;
-            }
-
             try
             {
+                if(!this.model.Connected)
+                {
+                    return;
+                }
                 // Keeps the user's entry in the units the instrument currently reports. Converting
                 // changes the units, not the physical field.
                 if(this.setpointParameterUserEntry.Units == this.model.Field.Units)
@@ -438,10 +436,10 @@ namespace PrisaDex
             }
 
             // Warn the user if the value they are going to ramp to exceeds the configuration limits.
-            double fieldMaxInGauss = FieldUnits.Gauss.ConvertTo(this.model.PreferredFieldUnits, this.model.FieldControllerConfiguration.MaxFieldSetpointInGauss);
-            // Limit example: MaxFieldSetpointInGauss 20000 with preferred units of tesla gives a
-            // limit of 2. The entry's Value is compared to this in its own units, so the entry is
-            // expected to be in preferred units. The units sync in Refresh keeps it in the field's
+            double fieldMaxInGauss = FieldUnits.Gauss.ConvertTo(this.SetpointParameterUserEntry.Units, this.model.FieldControllerConfiguration.MaxFieldSetpointInGauss);
+            // Limit example: MaxFieldSetpointInGauss 20000 with entry units of tesla gives a
+            // limit of 2. The limit is converted to the entry's own units before the entry's
+            // Value is compared to it. The units sync in Refresh keeps it in the field's
             // reported units.
             if (this.SetpointParameterUserEntry.Value > fieldMaxInGauss ||
                 this.SetpointParameterUserEntry.Value < -fieldMaxInGauss)
