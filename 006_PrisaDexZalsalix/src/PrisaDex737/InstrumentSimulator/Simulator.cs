@@ -133,9 +133,9 @@ namespace PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator
 
 		private int FieldRange { get; set; }
 		/// <summary>
-		/// In Auto mode GetFieldRange can set FieldRange to -1, and indexing with -1 throws here.
+		/// In Auto mode GetFieldRange can set FieldRange to -1, which reads as Overload here.
 		/// </summary>
-		private ReadingStatus FieldReadingStatus => Math.Abs(CurrentFieldInGauss) <= fieldRangesInGauss[FieldRange] ? ReadingStatus.Good : ReadingStatus.Overload;
+		private ReadingStatus FieldReadingStatus => FieldRange >= 0 && Math.Abs(CurrentFieldInGauss) <= fieldRangesInGauss[FieldRange] ? ReadingStatus.Good : ReadingStatus.Overload;
 		private int NoHallProbe => simulatorModeParams.NoProbe ? 1 : 0;
 		/// <summary>
 		/// This flag turns on once the simulated clock passes SecondsToMaxCurrent. A value of 0
