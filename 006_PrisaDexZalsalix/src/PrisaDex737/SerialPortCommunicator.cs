@@ -153,15 +153,15 @@ namespace PrisaDex.Zalsalix.PrisaDex737 {
                 LogAndThrow(message, ex);
             }
             catch (ObjectDisposedException ex) {
-                DataReceivedEventGenerator.Stop();
+                DataReceivedEventGenerator?.Stop();
                 LogAndThrow(message, ex);
             }
             catch (InvalidOperationException ex) {
-                DataReceivedEventGenerator.Stop();
+                DataReceivedEventGenerator?.Stop();
                 LogAndThrow(message, ex);
             }
             catch (System.IO.IOException ex) {
-                DataReceivedEventGenerator.Stop();
+                DataReceivedEventGenerator?.Stop();
                 LogAndThrow(message, ex);
             }
         }
@@ -183,9 +183,21 @@ namespace PrisaDex.Zalsalix.PrisaDex737 {
 
             try {
                 lock (lockObject) {
-                    // Stream.Read may return fewer bytes than requested, and its return value is
-                    // ignored; any bytes not filled stay zero.
-                    port.BaseStream.Read(buffer, 0, count);
+                    // Stream.Read may return fewer bytes than requested, so it is called until
+                    // count bytes have arrived; if the stream ends early only the bytes read are returned.
+                    var offset = 0;
+                    while (offset < count) {
+                        var read = port.BaseStream.Read(buffer, offset, count - offset);
+                        if (read == 0) {
+                            break;
+                        }
+
+                        offset += read;
+                    }
+
+                    if (offset < count) {
+                        Array.Resize(ref buffer, offset);
+                    }
                 }
             }
             catch (TimeoutException ex) {
@@ -311,7 +323,16 @@ namespace PrisaDex.Zalsalix.PrisaDex737 {
             OpenPort();
 
             // An empty line (just CR LF) is sent once right after the port opens.
-            Write(string.Empty);
+            try {
+                Write(string.Empty);
+            }
+            catch {
+                lock (lockObject) {
+                    port.Dispose();
+                }
+
+                throw;
+            }
         }
 
         private void StopDataReceivedEventGenerator() {
