@@ -1490,7 +1490,7 @@ namespace PrisaDex
             }
 
             var settleTime = SettleTimeInSeconds;
-            var rampRate = rampRateInVoltsPerSec;
+            var rampRate = RampRateInVoltsPerSec;
             // The estimate is two passes of 20 settle periods plus ramp time for 20 V and then 10
             // V. With the defaults (settle 60 s, 3 V/s) that is 2·(20·60) + 20/3 + 10/3 = 2400 +
             // 6.67 + 3.33 = 2410 s, shown as "0:40:10".
