@@ -136,8 +136,8 @@ namespace PrisaDex
 
 		private void Selector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			// Assumes at least one added item; AddedItems[0] throws on an empty list.
-			var tabItem = e.AddedItems[0] as TabItem;
+			// A deselection bubbled up from an inner selector carries no added item.
+			var tabItem = e.AddedItems.Count > 0 ? e.AddedItems[0] as TabItem : null;
 
 			if (tabItem == null)
 			{
