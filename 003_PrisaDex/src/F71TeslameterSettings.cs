@@ -502,7 +502,7 @@ namespace PrisaDex
                 FlowControl = SerialFlowControlModes.RtsCts,
                 Parity = SerialParity.None,
                 Port = "ASRL3",
-                StopBits = default(SerialStopBitsMode),
+                StopBits = SerialStopBitsMode.One,
                 TerminationCharacterEnabled = true,
                 TerminationCharacter = 0xA,
                 DisableTerminationSettingsChanges = true,

@@ -31,7 +31,7 @@ namespace PrisaDex.Zalsalix
             {
                 BaudRate = 921600,
                 DataBits = 8,
-                StopBits = default(Ivi.Visa.SerialStopBitsMode),
+                StopBits = Ivi.Visa.SerialStopBitsMode.One,
                 FlowControl = Ivi.Visa.SerialFlowControlModes.RtsCts,
                 Parity = Ivi.Visa.SerialParity.None,
                 Port = "ASRL6",
