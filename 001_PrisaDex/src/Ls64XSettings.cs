@@ -134,13 +134,13 @@ namespace PrisaDex
         /// Gets the settings for the LS-643 power supply. 
         /// </summary> 
         [DataMember] 
-        public Ls643Settings Ls643Settings { get; } 
+        public Ls643Settings Ls643Settings { get; private set; } 
 
         /// <summary> 
         /// Gets the settings for the LS-648 power supply. 
         /// </summary> 
         [DataMember] 
-        public Ls648Settings Ls648Settings { get; } 
+        public Ls648Settings Ls648Settings { get; private set; } 
 
         /// <summary> 
         /// Gets or sets a value indicating whether to set the programming mode at finish. 
