@@ -268,7 +268,7 @@ namespace PrisaDex
             }
 
             // Display warning If setpoint to be applied is outside the bounds of setpoint limits
-            if (this.MaxFieldSetpoint != null && this.MaxFieldSetpoint.Value != null && (this.SetpointParameterUserEntry.Value > this.MaxFieldSetpoint.Value || this.SetpointParameterUserEntry.Value < -this.MaxFieldSetpoint.Value))
+            if (this.MaxFieldSetpoint != null && this.MaxFieldSetpoint.Value != null && (this.SetpointParameterUserEntry.ConvertTo(this.MaxFieldSetpoint.Units).Value > this.MaxFieldSetpoint.Value || this.SetpointParameterUserEntry.ConvertTo(this.MaxFieldSetpoint.Units).Value < -this.MaxFieldSetpoint.Value))
             {
                 var defaultSetpointValue = this.SetpointParameterUserEntry.Value > 0 ?
                     this.MaxFieldSetpoint.Value :
