@@ -22,7 +22,7 @@ namespace PrisaDex
         /// </summary>
         public const string UnselectedFilterValue = "<Not Selected>";
 
-        private readonly FieldControllerSettingsValidator validator;
+        private FieldControllerSettingsValidator validator;
 
         private FieldControlConfiguration currentFieldControlConfiguration;
         private string selectedPreDefinedPowerSupply;
@@ -274,7 +274,7 @@ namespace PrisaDex
         /// <value>
         /// The field control configuration manager.
         /// </value>
-        protected IFieldControlConfigurationManager FieldControlConfigurationManager { get; }
+        protected IFieldControlConfigurationManager FieldControlConfigurationManager { get; private set; }
 
         /// <summary>
         /// Creates a complete copy of the settings.
@@ -392,6 +392,9 @@ namespace PrisaDex
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {
+            // Loading skips the constructor, so the validator and the manager are set up here.
+            this.validator = new FieldControllerSettingsValidator();
+            this.FieldControlConfigurationManager = ContainerLocator.Container.Resolve<IFieldControlConfigurationManager>();
             this.RefreshMatchingFieldControlConfigurations();
             // The selection is restored only when exactly one configuration matches; otherwise the
             // cache stays null.
