@@ -473,9 +473,8 @@ namespace PrisaDex
 
         protected override ValidationResult Validate()
         {
-            // The null-conditional guards against a missing validator. The constructor assigns it,
-            // but it is not set on the deserialization path, so validation of a loaded object
-            // yields null instead of throwing.
+            // The validator is missing only while a stored object is read, until OnDeserialized
+            // creates it after its repairs.
             return validator?.Validate(this);
         }
 
@@ -795,6 +794,8 @@ namespace PrisaDex
             // loaded file are kept, and newly introduced commands still get answered.
             VerifySimulatedCommands();
             // Validation runs last, after every repair above, so errors reflect the final state.
+            // Loading skips the constructor, so the validator is created here.
+            validator = new F71TeslameterSettingsValidator();
             ValidateModel();
         }
 
@@ -824,7 +825,7 @@ namespace PrisaDex
         }
 
         private const string F71SettingsHelpContext = "F71TeslameterSettings.html";
-        private readonly F71TeslameterSettingsValidator validator;
+        private F71TeslameterSettingsValidator validator;
         private FieldSettleCriteria fieldSettleCriteria;
         #endregion
 
