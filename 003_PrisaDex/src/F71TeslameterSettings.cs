@@ -205,10 +205,11 @@ namespace PrisaDex
                     Utilities.RemoveWeakDataErrorInfoChangedHandler(fieldSettleCriteria, FieldSettleCriteria_ErrorsChanged);
                 }
                 fieldSettleCriteria = value;
-                // The new value is added without a null check, so callers must always pass a
-                // non-null criteria object.
-                ChildModels.Add(value);
-                Utilities.AddWeakDataErrorInfoChangedHandler(fieldSettleCriteria, FieldSettleCriteria_ErrorsChanged);
+                if (fieldSettleCriteria != null)
+                {
+                    ChildModels.Add(value);
+                    Utilities.AddWeakDataErrorInfoChangedHandler(fieldSettleCriteria, FieldSettleCriteria_ErrorsChanged);
+                }
                 // Revalidates at once, because a new criteria object can change whether the whole
                 // model has errors.
                 ValidateModel();
