@@ -47,9 +47,12 @@ namespace PrisaDex.Zalsalix
             timeoutTime = FieldControllerConfiguration.FieldSettleCriteria.SettleTimeoutTime + FieldControllerConfiguration.FieldSettleCriteria.MinimumAssertionTime;
             timeoutTimer = Stopwatch.StartNew();
             minimumAssertionTimer = null;
-            // Calling Start twice without Stop subscribes the handlers twice.
-            fieldAverager.FieldAveragingDone += FieldAverager_FieldAveragingDone;
-            fieldAverager.FieldOverload += FieldAverager_FieldOverload;
+            // A second Start without Stop restarts the timers but keeps a single subscription.
+            if (!IsRunning)
+            {
+                fieldAverager.FieldAveragingDone += FieldAverager_FieldAveragingDone;
+                fieldAverager.FieldOverload += FieldAverager_FieldOverload;
+            }
             IsRunning = true;
 
         }
