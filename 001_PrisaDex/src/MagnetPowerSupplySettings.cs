@@ -12,8 +12,8 @@ namespace PrisaDex
 
         protected MagnetPowerSupplySettings()
         {
-            // Each instance takes its own id as its hash code, so the hash stays fixed while the
-            // mutable properties change.
+            // Each instance takes its own id; it is not used as the hash code, so equal settings
+            // hash alike.
             hashCode = UniqueIdService.GetNextId(nameof(MagnetPowerSupplySettings));
         }
 
@@ -56,7 +56,8 @@ namespace PrisaDex
         /// </summary>
         public string InstrumentSignature { get; protected set; }
 
-        public override int GetHashCode() => hashCode;
+        // Equality compares mutable values, so all instances share one hash code.
+        public override int GetHashCode() => typeof(MagnetPowerSupplySettings).GetHashCode();
 
         public override bool Equals(object other)
         {

@@ -23,8 +23,7 @@ namespace PrisaDex
 		}
 
 		/// <summary>
-		/// The hash is a per-instance id, not derived from Current and Field, so rows stay stable
-		/// as dictionary keys after edits.
+		/// A per-instance id; it is not used as the hash code, so equal rows hash alike.
 		/// </summary>
 		private readonly int hashCode = UniqueIdService.GetNextId(nameof(CurrentFieldRow));
 		public CurrentFieldRow(double current, double field)
@@ -56,7 +55,8 @@ namespace PrisaDex
 			return obj is CurrentFieldRow otherCurrentFieldRow && this.Equals(otherCurrentFieldRow);
 		}
 
-		public override int GetHashCode() => this.hashCode;
+		// Equality is tolerance-based on mutable values, so all instances share one hash code.
+		public override int GetHashCode() => typeof(CurrentFieldRow).GetHashCode();
 
 		protected override ValidationResult Validate() => new ValidationResult();
 

@@ -214,7 +214,8 @@ namespace PrisaDex
 			return obj is CurrentFieldTable otherCurrentFieldTable && this.Equals(otherCurrentFieldTable);
 		}
 
-		public override int GetHashCode() => this.hashCode;
+		// Equality is tolerance-based on mutable values, so all instances share one hash code.
+		public override int GetHashCode() => typeof(CurrentFieldTable).GetHashCode();
 
 		/// <summary>
 		/// Compares values in current order, so row order does not affect equality.

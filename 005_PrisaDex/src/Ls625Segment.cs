@@ -42,9 +42,10 @@ public class Ls625Segment : ModelBase
                MathHelper.AreEqual(RampRateInMilliAmpsPerSecond, segment.RampRateInMilliAmpsPerSecond);
     }
 
+    // Equality is tolerance-based on mutable values, so all instances share one hash code.
     public override int GetHashCode()
     {
-        return uniqueId;
+        return typeof(Ls625Segment).GetHashCode();
     }
 
     protected override ValidationResult Validate()

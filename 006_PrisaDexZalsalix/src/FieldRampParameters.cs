@@ -13,12 +13,12 @@ namespace PrisaDex.Zalsalix
     public class FieldRampParameter
     {
         /// <summary>
-        /// Each instance draws its own id when constructed, so the hash code identifies the object
-        /// rather than its values. Two instances that compare equal still hash differently.
+        /// Each instance draws its own id when constructed; it is not used as the hash code, so
+        /// instances that compare equal hash alike.
         /// </summary>
         private readonly int hashCode = UniqueIdService.GetNextId(nameof(FieldRampParameter));
 
-        public override int GetHashCode() { return hashCode; }
+        public override int GetHashCode() { return typeof(FieldRampParameter).GetHashCode(); }
 
         /// <summary>
         /// Gets or sets the time constant.
@@ -101,11 +101,11 @@ namespace PrisaDex.Zalsalix
         }
 
         /// <summary>
-        /// This keeps reference-based hashing even though Equals compares contents.
+        /// Equals compares contents, so all instances share one hash code.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return typeof(FieldRampParameters).GetHashCode();
         }
 
         /// <summary>
