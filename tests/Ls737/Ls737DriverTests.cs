@@ -93,6 +93,8 @@ namespace PrisaDex.Tests.Ls737
             host.Do("connect vsm");
             host.Do("start call vsm/as/IVsmController GoToField 0.2 0.01 Normal 0 token");
             TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "Ramping");
+            // The setpoint has moved at least two ramp steps before the cancel freezes it.
+            TestHost.WaitFor(() => Vsm.FieldSetPoint.Value.Value >= 0.0002);
 
             host.Do("cancel token");
 
