@@ -121,6 +121,10 @@ namespace PrisaDex.Tests.F71
             host.Do("set service/IUserPreferences PreferredFieldUnits Gauss");
             Assert.Equal("3000 G", host.Do("get f71/settings MeasurementRange"));
             Assert.Equal("0.3 T", host.Do("get f71/deviceSettings MeasurementRange"));
+            // The scale factor, stored per device unit, is converted from the old device units.
+            host.Do("set f71/settings AnalogOutputScaleFactor 0.0005");
+            host.Do("set f71/settings SelectedFieldUnits Gauss");
+            Assert.Equal("0.0005", host.Do("get f71/deviceSettings AnalogOutputScaleFactor"));
         }
 
         [Fact]
@@ -133,6 +137,10 @@ namespace PrisaDex.Tests.F71
 
             TestHost.WaitFor(() => host.Do("get f71/pane FormattedSetPoint") == "50mT");
             Assert.Equal("50mT", host.Do("get f71/pane FormattedSetPoint"));
+            // An entry in gauss is compared with the limit in its own units.
+            host.Run("set f71/pane SetpointParameterUserEntry 5000G", "answer No", "call f71/pane ApplySetpointCommand");
+            Assert.DoesNotContain("outside the bounds", host.Output);
+            TestHost.WaitFor(() => host.Do("get f71/pane FormattedSetPoint") == "500mT");
             host.Do("call f71/pane SetMaxCommand");
             Assert.Equal("1 T", host.Do("get f71/pane SetpointParameterUserEntry"));
             host.Do("set f71/pane FieldControlEnabled false");

@@ -95,6 +95,21 @@ namespace PrisaDex.Tests.Ls64X
         }
 
         [Fact]
+        public void A_ramp_held_while_the_output_is_off_goes_on_from_where_it_stopped()
+        {
+            host.Do("connect mps");
+            host.Do("set mps CurrentRampRate 1");
+            host.Do("call mps StartRampToCurrent 10");
+            Thread.Sleep(1000);
+
+            host.Do("call mps ConfigureOutput false");
+            Thread.Sleep(3000);
+            host.Do("call mps ConfigureOutput true");
+
+            Assert.InRange(Mps.OutputCurrent, 0, 2.5);
+        }
+
+        [Fact]
         public void The_programming_mode_is_retried_until_the_supply_takes_it()
         {
             host.Do("connect mps");

@@ -199,13 +199,24 @@ namespace PrisaDex.Tests.Ls737
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task A_packet_wait_on_a_cancelled_token_is_cancelled()
+        {
+            host.Do("connect vsm");
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Vsm.WaitUsingPacketAsync(0.5, new CancellationToken(true)));
+        }
+
+        [Fact]
         public void The_supply_held_at_its_limit_faults_the_controller_and_refuses_moves()
         {
             host.Do("set vsm/deviceSettings SimulatorModeParams.SecondsToMaxCurrent 1");
             host.Do("set vsm/deviceSettings SecondsToFlagMpsMaxCurrent 1");
             host.Do("connect vsm");
+            var states = new System.Collections.Concurrent.ConcurrentQueue<FieldControlState>();
+            Vsm.FieldControlStateChanged += (s, e) => states.Enqueue(e.FieldControlState);
 
             TestHost.WaitFor(() => host.Do("get vsm FieldControlState") == "Fault");
+            Assert.DoesNotContain(FieldControlState.OK, states);
 
             Assert.Equal("True", host.Do("get vsm HasFieldControlError"));
             TestHost.WaitFor(() => host.Output.Contains("Magnet power supply current held at +100% output for 1 seconds"));
@@ -221,6 +232,11 @@ namespace PrisaDex.Tests.Ls737
             host.Do("set noprobe/deviceSettings SimulatorModeParams.NoProbe true");
             var noProbe = Assert.Throws<FieldControlException>(() => host.Do("connect noprobe"));
             Assert.Equal(FieldControlError.NoHallProbe, noProbe.FieldControlError);
+            // The refused connect releases the communicator, and a connect with the probe fitted
+            // takes fresh measurements.
+            TestHost.WaitFor(() => Log("driver.log").Contains("communicator on Simulator is disposed"), 2);
+            host.Do("set noprobe/deviceSettings SimulatorModeParams.NoProbe false");
+            host.Do("connect noprobe");
 
             host.Do("set vsm/deviceSettings SimulatorModeParams.SecondsToThrowExceptionOnWrite 1");
             host.Do("connect vsm");

@@ -33,6 +33,10 @@ namespace PrisaDex.Tests.Ls737
             Assert.Equal("0.02 T", host.Do("get vsm FieldSetPoint"));
             host.Run("answer Yes", "call vsm/pane StartRampCommand");
             TestHost.WaitFor(() => host.Do("get vsm FieldSetPoint") == "1 T");
+            // An entry in gauss is compared with the limit in gauss.
+            host.Run("set vsm/pane SetpointParameterUserEntry 5000G", "answer No", "call vsm/pane StartRampCommand");
+            Assert.DoesNotContain("5000 G is outside the bounds", host.Output);
+            TestHost.WaitFor(() => host.Do("get vsm FieldSetPoint") == "0.5 T");
 
             host.Do("disconnect vsm");
             Assert.Equal("--", host.Do("get vsm/template Value"));

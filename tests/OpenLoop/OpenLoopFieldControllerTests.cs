@@ -42,6 +42,16 @@ namespace PrisaDex.Tests.OpenLoop
             host.Do("disconnect mps");
             // Losing the supply disconnects the controller.
             Assert.False(Controller.Connected);
+
+            // Another supply chosen before the next connect: only that one disconnects the controller.
+            host.Do("add Ls64X mps2");
+            ((OpenLoopFieldControllerSettings)Controller.Settings).MagnetPowerSupplyReference = new MCSPlatform.Models.DeviceInfoReference("mps2", Supply.DriverName);
+            host.Do("connect ol");
+            host.Do("connect mps");
+            host.Do("disconnect mps");
+            Assert.True(Controller.Connected);
+            host.Do("disconnect mps2");
+            Assert.False(Controller.Connected);
         }
 
         [Fact]
