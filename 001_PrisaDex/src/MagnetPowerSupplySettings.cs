@@ -8,13 +8,8 @@ namespace PrisaDex
     [DataContract(Namespace = "")]
     public abstract class MagnetPowerSupplySettings
     {
-        private readonly int hashCode;
-
         protected MagnetPowerSupplySettings()
         {
-            // Each instance takes its own id; it is not used as the hash code, so equal settings
-            // hash alike.
-            hashCode = UniqueIdService.GetNextId(nameof(MagnetPowerSupplySettings));
         }
 
         [DataMember]

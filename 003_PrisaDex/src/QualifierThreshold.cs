@@ -17,11 +17,6 @@ namespace PrisaDex
 		#region Fields
 
 		private readonly QualifierThresholdValidator validator;
-		/// <summary>
-		/// A unique per-instance id. The hash code is derived from the values instead, so instances
-		/// that compare equal get the same hash code.
-		/// </summary>
-		private readonly int hashCode = UniqueIdService.GetNextId(nameof(QualifierThreshold));
 
 		#endregion
 

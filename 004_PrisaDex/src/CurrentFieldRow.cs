@@ -22,10 +22,6 @@ namespace PrisaDex
 		{
 		}
 
-		/// <summary>
-		/// A per-instance id; it is not used as the hash code, so equal rows hash alike.
-		/// </summary>
-		private readonly int hashCode = UniqueIdService.GetNextId(nameof(CurrentFieldRow));
 		public CurrentFieldRow(double current, double field)
 		{
 			this.Current = current;

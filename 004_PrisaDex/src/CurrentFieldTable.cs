@@ -257,7 +257,5 @@ namespace PrisaDex
 		{
 			base.RaiseItemChanged((CurrentFieldRow)sender);
 		}
-
-		private readonly int hashCode = UniqueIdService.GetNextId(nameof(CurrentFieldTable));
 	}
 }

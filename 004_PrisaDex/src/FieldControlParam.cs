@@ -10,11 +10,6 @@ namespace PrisaDex
     [DataContract(Namespace = "")]
     public class FieldControlParam
     {
-        /// <summary>
-        /// Each instance gets its own id.
-        /// </summary>
-        private readonly int hashCode = UniqueIdService.GetNextId(nameof(FieldControlParam));
-
 
         [DataMember]
         public double P { get; set; }

@@ -12,8 +12,6 @@ namespace PrisaDex
     {
         public const double DefaultSettleBandValue = 1;
 
-        private readonly int hashCode;
-
         private FieldSettleCriteriaValidator validator;
 
         private double minimumAssertionTime;
@@ -27,8 +25,6 @@ namespace PrisaDex
         public FieldSettleCriteria() :
             base()
         {
-            // A per-instance id; it is not used as the hash code, so equal criteria hash alike.
-            hashCode = UniqueIdService.GetNextId(nameof(FieldSettleCriteriaValidator));
             FieldSettleBandsInGauss = new FieldSettleBandsInGauss();
             // Gauss is only a default until UserPreferences is set, and then the validator is
             // rebuilt in the preferred units.

@@ -7,8 +7,6 @@ namespace PrisaDex;
 
 public class Ls625Segment : ModelBase
 {
-    private readonly int uniqueId = UniqueIdService.GetNextId(nameof(Ls625Segment));
-
     private double amplitude;
 
     private double rampRate;

@@ -12,12 +12,6 @@ namespace PrisaDex.Zalsalix
     [DataContract(Namespace = "")]
     public class FieldRampParameter
     {
-        /// <summary>
-        /// Each instance draws its own id when constructed; it is not used as the hash code, so
-        /// instances that compare equal hash alike.
-        /// </summary>
-        private readonly int hashCode = UniqueIdService.GetNextId(nameof(FieldRampParameter));
-
         public override int GetHashCode() { return typeof(FieldRampParameter).GetHashCode(); }
 
         /// <summary>

@@ -28,10 +28,6 @@ namespace PrisaDex
         private string poleCap;
         private string airGap;
         private string optimization;
-        /// <summary>
-        /// Taken once per instance from a shared counter; the copy constructor takes a new id too.
-        /// </summary>
-        private readonly int hashCode = UniqueIdService.GetNextId(nameof(MagnetConfiguration));
 
         /// <summary>
         /// Json.NET builds instances through this constructor, so renaming a parameter changes
