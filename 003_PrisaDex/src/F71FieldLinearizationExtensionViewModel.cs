@@ -814,18 +814,18 @@ namespace PrisaDex
 
         private void CalculateLinearizationCurvature()
         {
-            var fields = this.averagedData.Select(ld => ld.Voltage).ToList();
-            var voltages = this.averagedData.Select(ld => ld.Field).ToList();
+            var voltages = this.averagedData.Select(ld => ld.Voltage).ToList();
+            var fields = this.averagedData.Select(ld => ld.Field).ToList();
 
-            List<double> curvatures = CubicSplineInterpolationCalculator.CalculateCurvature(fields, voltages).ToList();
+            List<double> curvatures = CubicSplineInterpolationCalculator.CalculateCurvature(voltages, fields).ToList();
 
-            LinearizationDataPoint[] linearization = new LinearizationDataPoint[fields.Count];
+            LinearizationDataPoint[] linearization = new LinearizationDataPoint[voltages.Count];
 
             string summary = "Calculated linearization (fields, voltages, curvatures):  \n";
 
-            for (int i = 0; i < fields.Count; i++)
+            for (int i = 0; i < voltages.Count; i++)
             {
-                LinearizationDataPoint point = new LinearizationDataPoint(voltages[i], fields[i], curvatures[i]);
+                LinearizationDataPoint point = new LinearizationDataPoint(fields[i], voltages[i], curvatures[i]);
                 linearization[i] = point;
 
                 summary += $"{point.FieldInOersted}, {point.VoltageInVolts}, {point.Curvature}\n";
