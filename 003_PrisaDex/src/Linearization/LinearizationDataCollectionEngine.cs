@@ -219,11 +219,9 @@ namespace PrisaDex.Linearization
 				{
 					this.Status = $"{step}/{numSteps}:  Ramping to {voltage:G3} V";
 					this.UpdateProgress(progress);
-					// Despite the name, this is the ramp time in seconds, added to the settle
-					// time.
-					double voltsPerSec = Math.Abs(voltage - controller.OpenLoopVoltageSetPointInVolts) / controller.SlewRateLimit;
+					double rampTimeInSeconds = Math.Abs(voltage - controller.OpenLoopVoltageSetPointInVolts) / controller.SlewRateLimit;
 					controller.OpenLoopVoltageSetPointInVolts = voltage;
-					await this.Settle(settleTimeInSeconds + voltsPerSec, progress, token);
+					await this.Settle(settleTimeInSeconds + rampTimeInSeconds, progress, token);
 				}
 
 				double? fieldInOersted = controller.Field.ConvertTo(FieldUnits.Oersted).Value;
