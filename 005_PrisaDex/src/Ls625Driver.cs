@@ -610,17 +610,14 @@ namespace PrisaDex
         [Scriptable]
         public override void StartGoToField(Field field, double fieldRampRate)
         {
-            // Despite its name, this holds the ramp rate converted to tesla per second, e.g. 1000
-            // G/s becomes 0.1 T/s.
-            double? fieldConstantInTeslaPerAmp = (field.Units == FieldUnits.Tesla) ?
+            double? rampRateInTeslaPerSecond = (field.Units == FieldUnits.Tesla) ?
                 fieldRampRate
                 : new Field(fieldRampRate, field.Units).ConvertTo(FieldUnits.Tesla).Value;
 
             // Divides by the field constant in T/A: 0.1 T/s with 0.05 T/A gives 2 A/s.
-            double currentRampRate = FieldToCurrent((double)fieldConstantInTeslaPerAmp);
             // This setter uses ThrowIfNotConnecting, so the ramp rate is written before the
             // setpoint setter checks the connection.
-            CurrentRampRate = currentRampRate;
+            CurrentRampRate = FieldToCurrent(rampRateInTeslaPerSecond.Value);
 
             StartGoToField(field);
         }
@@ -660,14 +657,14 @@ namespace PrisaDex
         {
             try
             {
-                double? fieldConstantInTeslaPerAmp = field.Units == FieldUnits.Tesla ?
+                double? rampRateInTeslaPerSecond = field.Units == FieldUnits.Tesla ?
                     fieldRampRate
                     : new Field(fieldRampRate, field.Units).ConvertTo(FieldUnits.Tesla).Value;
 
                 cancellationTokenSource = new CancellationTokenSource();
                 // The rate is written before the setpoint, so the new ramp runs at it from the
                 // start.
-                CurrentRampRate = FieldToCurrent((double)fieldConstantInTeslaPerAmp);
+                CurrentRampRate = FieldToCurrent(rampRateInTeslaPerSecond.Value);
                 FieldSetPoint = field;
                 while (IsFieldRamping)
                 {
