@@ -928,10 +928,8 @@ namespace PrisaDex
                 return true;
             }
 
-            // Despite the variable name, true here means the instrument reports the ramp as
-            // finished.
-            var isRampingStatus = supply.QueryCurrentRampDone();
-            if (!isRampingStatus)
+            var rampDone = supply.QueryCurrentRampDone();
+            if (!rampDone)
                 return false;
 
             isFieldRamping = false;
