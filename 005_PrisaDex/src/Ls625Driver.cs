@@ -399,9 +399,9 @@ namespace PrisaDex
         {
             get
             {
-                var err = QueryErrorCodes(); // Error buffer has 3 16-bit ints.  First is hardware error reg, second is operational, third p/sw error.
+                var errorCodes = QueryErrorCodes(); // Error buffer has 3 16-bit ints.  First is hardware error reg, second is operational, third p/sw error.
                 // Reports a fault if any of the three registers is non-zero.
-                return (err[0] != 0 || err[1] != 0 || err[2] != 0);
+                return (errorCodes[0] != 0 || errorCodes[1] != 0 || errorCodes[2] != 0);
             }
         }
 
@@ -415,17 +415,17 @@ namespace PrisaDex
 
                 // Queried again instead of reusing the result from HasFieldControlError, so the
                 // registers can change between the two reads.
-                var err = QueryErrorCodes(); // Error buffer has 3 16-bit ints.  First is hardware error reg, second is operational, third p/sw error.
-                var index = (Ls625Real.HardwareError)err[0];
-                if (index != Ls625Real.HardwareError.NoError)
-                    return GetHardwareErrorDescription(index);
-                var oindex = (Ls625Real.OperationalError)err[1];
-                if (oindex != Ls625Real.OperationalError.NoError)
-                    return GetOperationalErrorDescription(oindex);
-                var pindex = (Ls625Real.PersistentSwitchHeaterErrors)err[2];
+                var errorCodes = QueryErrorCodes(); // Error buffer has 3 16-bit ints.  First is hardware error reg, second is operational, third p/sw error.
+                var hardwareError = (Ls625Real.HardwareError)errorCodes[0];
+                if (hardwareError != Ls625Real.HardwareError.NoError)
+                    return GetHardwareErrorDescription(hardwareError);
+                var operationalError = (Ls625Real.OperationalError)errorCodes[1];
+                if (operationalError != Ls625Real.OperationalError.NoError)
+                    return GetOperationalErrorDescription(operationalError);
+                var switchHeaterError = (Ls625Real.PersistentSwitchHeaterErrors)errorCodes[2];
                 // Reached only when the first two registers are zero; because of the check above,
                 // this register is non-zero when it is read.
-                return GetPersistentSwitchHeaterErrorDescription(pindex);
+                return GetPersistentSwitchHeaterErrorDescription(switchHeaterError);
             }
         }
 
