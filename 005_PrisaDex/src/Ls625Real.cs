@@ -40,8 +40,8 @@ namespace PrisaDex
         {
             get
             {
-                double setf = Query<double>("SETF?");
-                return FieldUnitsExtensions.CreateField(FieldUnits.Tesla, setf);
+                double fieldSetpointInTesla = Query<double>("SETF?");
+                return FieldUnitsExtensions.CreateField(FieldUnits.Tesla, fieldSetpointInTesla);
             }
 
             set
@@ -60,9 +60,8 @@ namespace PrisaDex
         {
             get
             {
-                double gauss = Query<double>("RDGF?");
-                // RDGF? is read as tesla, even though the local variable is named "gauss".
-                return FieldUnitsExtensions.CreateField(FieldUnits.Tesla, gauss);
+                double fieldInTesla = Query<double>("RDGF?");
+                return FieldUnitsExtensions.CreateField(FieldUnits.Tesla, fieldInTesla);
             }
         }
 
@@ -72,16 +71,16 @@ namespace PrisaDex
             {
                 // The reply is "units,constant". A units value of "1" means kG/A, and dividing by
                 // 10 converts it to T/A; for example, 2.0121 becomes 0.20121.
-                string[] fld = Query<string>("FLDS?").Split(',');
-                double fc = double.Parse(fld[1], CultureInfo.InvariantCulture);
+                string[] reply = Query<string>("FLDS?").Split(',');
+                double fieldConstant = double.Parse(reply[1], CultureInfo.InvariantCulture);
 
                 // Device returns lkG/A.
-                if (fld[0] == "1")
+                if (reply[0] == "1")
                 {
-                    fc = fc/10;
+                    fieldConstant = fieldConstant/Ls625Driver.TeslaToKGaussConversionFactor;
                 }
 
-                return fc;
+                return fieldConstant;
             }
 
             set
@@ -195,17 +194,17 @@ namespace PrisaDex
         public bool QueryCurrentRampDone()
         {
             // Current Ramp Event Register
-            var reg1 = Query<int>("OPSTR?");
+            var operationalStatus = Query<int>("OPSTR?");
 
-            return (reg1 & (int)EventRegisterFlags.RampDone) == (int)EventRegisterFlags.RampDone;
+            return (operationalStatus & (int)EventRegisterFlags.RampDone) == (int)EventRegisterFlags.RampDone;
         }
 
         public bool QueryPersistentSwitchStable()
         {
             // Operational Status
-            var reg1 = Query<int>("OPST?");
+            var operationalStatus = Query<int>("OPST?");
 
-            return (reg1 & (int)EventRegisterFlags.PshStable) == (int)EventRegisterFlags.PshStable;
+            return (operationalStatus & (int)EventRegisterFlags.PshStable) == (int)EventRegisterFlags.PshStable;
         }
 
         public void ConfigureOutput(bool onOff)
