@@ -110,11 +110,11 @@ namespace PrisaDex.Zalsalix
                 return;
             }
 
-            var settleBandInPreferredUnits = FieldControllerConfiguration.FieldSettleCriteria.GetFieldSettleBandInGauss(e.FieldRange);
-            var settleBandInGauss = FieldUnitsExtensions.ConvertTo(FieldUnits.Gauss, FieldUnits.Oersted, settleBandInPreferredUnits);
+            var settleBandInGauss = FieldControllerConfiguration.FieldSettleCriteria.GetFieldSettleBandInGauss(e.FieldRange);
+            var settleBandInOersted = FieldUnitsExtensions.ConvertTo(FieldUnits.Gauss, FieldUnits.Oersted, settleBandInGauss);
             // For a setpoint of 1000 and a band of 5, the field must stay between 995 and 1005.
-            double maximum = destinationSetpoint + settleBandInGauss;
-            double minimum = destinationSetpoint - settleBandInGauss;
+            double maximum = destinationSetpoint + settleBandInOersted;
+            double minimum = destinationSetpoint - settleBandInOersted;
 
             if (e.AveragedField < minimum || maximum < e.AveragedField)
             {
