@@ -436,22 +436,22 @@ namespace PrisaDex
             }
 
             // Warn the user if the value they are going to ramp to exceeds the configuration limits.
-            double fieldMaxInGauss = FieldUnits.Gauss.ConvertTo(this.SetpointParameterUserEntry.Units, this.model.FieldControllerConfiguration.MaxFieldSetpointInGauss);
+            double fieldMaxInEntryUnits = FieldUnits.Gauss.ConvertTo(this.SetpointParameterUserEntry.Units, this.model.FieldControllerConfiguration.MaxFieldSetpointInGauss);
             // Limit example: MaxFieldSetpointInGauss 20000 with entry units of tesla gives a
             // limit of 2. The limit is converted to the entry's own units before the entry's
             // Value is compared to it. The units sync in Refresh keeps it in the field's
             // reported units.
-            if (this.SetpointParameterUserEntry.Value > fieldMaxInGauss ||
-                this.SetpointParameterUserEntry.Value < -fieldMaxInGauss)
+            if (this.SetpointParameterUserEntry.Value > fieldMaxInEntryUnits ||
+                this.SetpointParameterUserEntry.Value < -fieldMaxInEntryUnits)
             {
                 Field fieldSetPointBounded = new Field(
-                    (this.SetpointParameterUserEntry.Value > 0) ? fieldMaxInGauss : -fieldMaxInGauss,
+                    (this.SetpointParameterUserEntry.Value > 0) ? fieldMaxInEntryUnits : -fieldMaxInEntryUnits,
                     this.SetpointParameterUserEntry.Units);
 
                 MessageBoxResult result = this.monitorPaneTemplate.ShowMessageBox(
                     string.Format("Setpoint value {0} is outside the bounds of ", this.setpointParameterUserEntry) +
                     string.Format("[-{0}, {1}] set by the current field platform configuration. ",
-                                  fieldMaxInGauss, fieldMaxInGauss) +
+                                  fieldMaxInEntryUnits, fieldMaxInEntryUnits) +
                     string.Format("Would you like to ramp to {0}?", fieldSetPointBounded),
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Hand,
