@@ -130,15 +130,15 @@ namespace PrisaDex
             firstSettings.CommunicationLoggerName = this.CommunicationLoggerName;
 
             // Map from this to the child settings.
-            var pgpib = (GpibSettings) Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
-            var ggpib = (GpibSettings) firstSettings.Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
+            var dualGpib = (GpibSettings) Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
+            var childGpib = (GpibSettings) firstSettings.Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
 
-            pgpib.CopyTo(ggpib);
+            dualGpib.CopyTo(childGpib);
 
-            var pserial = (SerialSettings) Interfaces.FirstOrDefault(i => i.Name == "Serial");
-            var gserial = (SerialSettings) firstSettings.Interfaces.FirstOrDefault(i => i.Name == "Serial");
+            var dualSerial = (SerialSettings) Interfaces.FirstOrDefault(i => i.Name == "Serial");
+            var childSerial = (SerialSettings) firstSettings.Interfaces.FirstOrDefault(i => i.Name == "Serial");
 
-            pserial.CopyTo(gserial);
+            dualSerial.CopyTo(childSerial);
 
 
             return firstSettings;
@@ -156,15 +156,15 @@ namespace PrisaDex
             secondSettings.CommunicationLoggerName = this.SecondaryCommunicationsLoggerName;
 
             // Map from this to the childsettings.
-            var sgpib = (GpibSettings) SecondInterfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
-            var hgpib = (GpibSettings) secondSettings.Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
+            var dualSecondGpib = (GpibSettings) SecondInterfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
+            var childGpib = (GpibSettings) secondSettings.Interfaces.FirstOrDefault(i => i.Name == PreferredRealInterface);
 
-            sgpib.CopyTo(hgpib);
+            dualSecondGpib.CopyTo(childGpib);
 
-            var sserial = (SerialSettings) SecondInterfaces.FirstOrDefault(i => i.Name == "Serial");
-            var hserial = (SerialSettings) secondSettings.Interfaces.FirstOrDefault(i => i.Name == "Serial");
+            var dualSecondSerial = (SerialSettings) SecondInterfaces.FirstOrDefault(i => i.Name == "Serial");
+            var childSerial = (SerialSettings) secondSettings.Interfaces.FirstOrDefault(i => i.Name == "Serial");
 
-            sserial.CopyTo(hserial);
+            dualSecondSerial.CopyTo(childSerial);
 
 
             return secondSettings;
