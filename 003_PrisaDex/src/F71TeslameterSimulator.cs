@@ -590,17 +590,17 @@ namespace PrisaDex
                 throw new OperationFailedException("Invalid field conversion");
             }
 
-            var absfield = Math.Abs(gaussField.Value.Value);
+            var fieldMagnitudeInGauss = Math.Abs(gaussField.Value.Value);
             Field manualField;
-            if (absfield <= 350)
+            if (fieldMagnitudeInGauss <= 350)
             {
                 manualField = new Field(350, FieldUnits.Gauss).ConvertTo(this.fieldUnits);
             }
-            else if (absfield <= 3500)
+            else if (fieldMagnitudeInGauss <= 3500)
             {
                 manualField = new Field(3500, FieldUnits.Gauss).ConvertTo(this.fieldUnits);
             }
-            else if (absfield <= 35E3)
+            else if (fieldMagnitudeInGauss <= 35E3)
             {
                 manualField = new Field(35E3, FieldUnits.Gauss).ConvertTo(this.fieldUnits);
             }

@@ -396,7 +396,7 @@ namespace PrisaDex
         private double CalculateRampRate
             ()
         {
-            var targC = Math.Abs(this.outCurrent);
+            var outputCurrentMagnitude = Math.Abs(this.outCurrent);
             for (var i = 0; i < this.rampSegments.Count; i++)
             {
                 // A zero-current segment ends the table, and the maximum rate applies beyond it.
@@ -406,7 +406,7 @@ namespace PrisaDex
                     return this.maxRampRate;
                 }
 
-                if (this.rampSegments[i].Item1 > targC)
+                if (this.rampSegments[i].Item1 > outputCurrentMagnitude)
                 {
                     // match - but first check is ramp rate is more then max.
                     if (this.rampSegments[i].Item2 < this.maxRampRate)

@@ -151,22 +151,22 @@ namespace PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator
             {
                 // Each step multiplies the running value by the prime 397 and XORs in the next
                 // member, so member order affects the result.
-                var hasCode = StartupFieldRange;
-                hasCode = (hasCode * 397) ^ (int)StartupFieldRangeMode;
-                hasCode = (hasCode * 397) ^ StartupSetpointInGauss.GetHashCode();
-                hasCode = (hasCode * 397) ^ (int)StartupFieldMode;
-                hasCode = (hasCode * 397) ^ FieldLagInSeconds.GetHashCode();
-                hasCode = (hasCode * 397) ^ FieldNoiseInGauss.GetHashCode();
-                hasCode = (hasCode * 397) ^ NoProbe.GetHashCode();
-                hasCode = (hasCode * 397) ^ SecondsToMaxCurrent;
-                hasCode = (hasCode * 397) ^ (int)FieldControlErrorOnGoToTarget;
-                hasCode = (hasCode * 397) ^ SecondsToThrowExceptionOnWrite;
-                hasCode = (hasCode * 397) ^ SecondsToThrowExceptionOnRead;
-                hasCode = (hasCode * 397) ^ SecondsToThrowExceptionOnBytesAvailable;
-                hasCode = (hasCode * 397) ^ ProgramVoltage.GetHashCode();
-                hasCode = (hasCode * 397) ^ SaturationFieldInGauss.GetHashCode();
-                hasCode = (hasCode * 397) ^ ForceDecryptionErrorOnGetDiagnosticQuery.GetHashCode();
-                return hasCode;
+                var hashCode = StartupFieldRange;
+                hashCode = (hashCode * 397) ^ (int)StartupFieldRangeMode;
+                hashCode = (hashCode * 397) ^ StartupSetpointInGauss.GetHashCode();
+                hashCode = (hashCode * 397) ^ (int)StartupFieldMode;
+                hashCode = (hashCode * 397) ^ FieldLagInSeconds.GetHashCode();
+                hashCode = (hashCode * 397) ^ FieldNoiseInGauss.GetHashCode();
+                hashCode = (hashCode * 397) ^ NoProbe.GetHashCode();
+                hashCode = (hashCode * 397) ^ SecondsToMaxCurrent;
+                hashCode = (hashCode * 397) ^ (int)FieldControlErrorOnGoToTarget;
+                hashCode = (hashCode * 397) ^ SecondsToThrowExceptionOnWrite;
+                hashCode = (hashCode * 397) ^ SecondsToThrowExceptionOnRead;
+                hashCode = (hashCode * 397) ^ SecondsToThrowExceptionOnBytesAvailable;
+                hashCode = (hashCode * 397) ^ ProgramVoltage.GetHashCode();
+                hashCode = (hashCode * 397) ^ SaturationFieldInGauss.GetHashCode();
+                hashCode = (hashCode * 397) ^ ForceDecryptionErrorOnGetDiagnosticQuery.GetHashCode();
+                return hashCode;
             }
         }
     }
