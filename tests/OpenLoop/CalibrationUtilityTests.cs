@@ -22,7 +22,7 @@ namespace PrisaDex.Tests.OpenLoop
             host.Do("connect ol");
         }
 
-        private OpenLoopFieldCalibrationUtilityViewModel View => (OpenLoopFieldCalibrationUtilityViewModel)host.App.Commands.Target(Utility.Trim('"'));
+        private OpenLoopFieldCalibrationUtilityViewModel ViewModel => (OpenLoopFieldCalibrationUtilityViewModel)host.App.Commands.Target(Utility.Trim('"'));
 
         public void Dispose() => host.Dispose();
 
@@ -31,19 +31,19 @@ namespace PrisaDex.Tests.OpenLoop
         {
             host.Do("disconnect ol");
 
-            Assert.Throws<InvalidOperationException>(() => View);
+            Assert.Throws<InvalidOperationException>(() => ViewModel);
         }
 
         [Fact]
         public void The_utility_lists_and_filters_the_open_loop_configurations()
         {
-            Assert.Equal(2, View.FilteredConfigurations.Count);
+            Assert.Equal(2, ViewModel.FilteredConfigurations.Count);
 
             host.Do($"set {Utility} SelectedMagnet EM4");
 
-            Assert.Equal("OpenLoop_Ls648_EM4_4in_5mm_None", View.SelectedConfiguration.Name);
+            Assert.Equal("OpenLoop_Ls648_EM4_4in_5mm_None", ViewModel.SelectedConfiguration.Name);
             host.Do($"set {Utility} SelectedMagnet \"<Not Selected>\"");
-            Assert.Equal(2, View.FilteredConfigurations.Count);
+            Assert.Equal(2, ViewModel.FilteredConfigurations.Count);
         }
 
         [Fact]
@@ -65,14 +65,14 @@ namespace PrisaDex.Tests.OpenLoop
         public void Delete_removes_the_configuration_and_its_file_once_confirmed()
         {
             host.Do($"set {Utility} SelectedMagnet EM4");
-            var file = View.SelectedConfiguration.SourceFilePath;
+            var file = ViewModel.SelectedConfiguration.SourceFilePath;
 
             host.Run("answer No", $"call {Utility} DeleteConfigurationCommand");
             Assert.True(File.Exists(file));
 
             host.Run("answer Yes", $"call {Utility} DeleteConfigurationCommand");
             Assert.False(File.Exists(file));
-            Assert.Empty(View.FilteredConfigurations);
+            Assert.Empty(ViewModel.FilteredConfigurations);
         }
 
         [Fact]
@@ -105,7 +105,7 @@ namespace PrisaDex.Tests.OpenLoop
             Assert.Equal(100, saved.MaxRampRateInGaussPerSecond);
             Assert.Equal(new[] { 0.0, 20.0 }, saved.CalibrationTable.Currents);
             Assert.Equal(new[] { 0.0, 4000.0 }, saved.CalibrationTable.Fields);
-            Assert.Equal("OpenLoop_Ls648_EM9_2in_10mm_None", View.SelectedConfiguration.Name);
+            Assert.Equal("OpenLoop_Ls648_EM9_2in_10mm_None", ViewModel.SelectedConfiguration.Name);
         }
 
         [Fact]
@@ -131,13 +131,13 @@ namespace PrisaDex.Tests.OpenLoop
         public void Editing_a_configuration_replaces_its_file()
         {
             host.Do($"set {Utility} SelectedMagnet EM4");
-            var old = View.SelectedConfiguration.SourceFilePath;
+            var old = ViewModel.SelectedConfiguration.SourceFilePath;
 
             host.Run($"call {Utility} EditCommand", "set dialog Comment edited", "call dialog SaveCommand");
 
             Assert.False(File.Exists(old));
-            Assert.Equal("edited", View.SelectedConfiguration.Comment);
-            Assert.True(File.Exists(View.SelectedConfiguration.SourceFilePath));
+            Assert.Equal("edited", ViewModel.SelectedConfiguration.Comment);
+            Assert.True(File.Exists(ViewModel.SelectedConfiguration.SourceFilePath));
         }
     }
 }
