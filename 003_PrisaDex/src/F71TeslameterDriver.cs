@@ -3070,8 +3070,7 @@ namespace PrisaDex
         /// </summary>
         private void ApplySettings()
         {
-            // ReSharper disable once RedundantCast
-            var errorMask = (ScpiUtilities.StandardEventStatusRegister)(int)ScpiUtilities.StandardEventStatusRegister.CommandExecutionError;
+            var errorMask = ScpiUtilities.StandardEventStatusRegister.CommandExecutionError;
             Write("*ESE " + (int)errorMask);
 
             if (F71Settings.ApplyFieldUnits)
@@ -3211,10 +3210,10 @@ namespace PrisaDex
                 return;
 
             if (controlConfiguration.Gain.HasValue)
-                Gain = (double)controlConfiguration.Gain.Value;
+                Gain = controlConfiguration.Gain.Value;
 
             if (controlConfiguration.Integral.HasValue)
-                Integral = (double)controlConfiguration.Integral.Value;
+                Integral = controlConfiguration.Integral.Value;
 
             if (F71Settings.ApplyVoltageLimit)
                 VoltageLimit = F71Settings.VoltageLimitInVolts;
