@@ -169,8 +169,7 @@ namespace PrisaDex
 
         protected override DeviceSettings CreateNewSettings()
         {
-            var result = new OpenLoopFieldControllerSettings();
-            return result;
+            return new OpenLoopFieldControllerSettings();
         }
 
         protected override ValidationResult Validate()

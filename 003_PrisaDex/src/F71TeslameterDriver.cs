@@ -2871,8 +2871,7 @@ namespace PrisaDex
         private void QueryOptionCard()
         {
             // The option card is present only when the reply is exactly "1".
-            var hasFieldControlResponse = Query("CAL:OPTion?") == "1";
-            HasFieldControl = hasFieldControlResponse;
+            HasFieldControl = Query("CAL:OPTion?") == "1";
         }
 
         private void ThrowIfNoFieldControl()

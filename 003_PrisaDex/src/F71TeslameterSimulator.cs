@@ -658,8 +658,7 @@ namespace PrisaDex
                 else
                 {
                     var change = currentVoltage < this.voltageSetPoint ? stepSize : -stepSize;
-                    var newVoltage = currentVoltage + change;
-                    this.actualVoltage = newVoltage;
+                    this.actualVoltage = currentVoltage + change;
                     this.SetActualField(ProbeAxis.Default, new Field(actualVoltage * OpenLoopFactorInTeslaPerVolt, FieldUnits.Tesla).ConvertTo(this.FieldUnits).Value.GetValueOrDefault());
                 }
             }

@@ -93,8 +93,7 @@ namespace PrisaDex
 
         protected override DeviceSettings CreateNewSettings()
         {
-            var userPrefieredFieldUnits = GetUserPreferredFieldUnits();
-            return new ManualFieldDriverSettings{ DisplayFieldUnits = userPrefieredFieldUnits};
+            return new ManualFieldDriverSettings{ DisplayFieldUnits = GetUserPreferredFieldUnits()};
         }
 
         protected override ValidationResult Validate()

@@ -652,8 +652,7 @@ namespace PrisaDex
 
             // The rate is converted through the field constant and applied before the set point,
             // because setting FieldSetPoint starts the ramp and polling straight away.
-            double currentPerSec = this.FieldToCurrent(ratePerSec);
-            this.CurrentRampRate = currentPerSec;
+            this.CurrentRampRate = this.FieldToCurrent(ratePerSec);
             this.FieldSetPoint = setPoint;
         }
 
