@@ -7,6 +7,7 @@ using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.Enums; 
 using System.Runtime.Serialization; 
 using PrisaDex.MLInfrastructure; 
+using PrisaDex.MCSPlatform; 
 
 namespace PrisaDex 
 { 
@@ -329,7 +330,7 @@ namespace PrisaDex
 
             // The settings view receives the settings through the "DeviceSettings" navigation
             // parameter.
-            regionManager.RequestNavigate("DeviceSettingsTabRegion", "Ls64XSettingsView", NavigationUtility.Callback, navigationParameters); 
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, "Ls64XSettingsView", NavigationUtility.Callback, navigationParameters); 
         } 
 
         /// <inheritdoc /> 

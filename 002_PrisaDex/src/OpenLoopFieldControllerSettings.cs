@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using FluentValidation;
 using FluentValidation.Results;
+using PrisaDex.MCSPlatform;
 using PrisaDex.MCSPlatform.Events;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MLInfrastructure.Enums;
@@ -138,9 +139,8 @@ namespace PrisaDex
 
             var p = new NavigationParameters();
             p.Add(nameof(DeviceSettings), deviceSettings);
-            const string tabRegion = "DeviceSettingsTabRegion";
             const string viewName = "OpenLoopFieldControllerSettingsView";
-            regionManager.RequestNavigate(tabRegion, viewName, NavigationUtility.Callback, p);
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, viewName, NavigationUtility.Callback, p);
         }
 
         #endregion methods

@@ -1031,7 +1031,7 @@ namespace PrisaDex
                 if (IsSimulated)
                 {
                     // In simulation the temperature is a fixed value.
-                    return 21.2;
+                    return F71TeslameterSimulator.BaseTemperatureInC;
                 }
 
                 return Query<double>("FETCh:TEMPerature?");

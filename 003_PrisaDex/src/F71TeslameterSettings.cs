@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using FluentValidation.Results;
 using Ivi.Visa;
+using PrisaDex.MCSPlatform;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
@@ -245,7 +246,7 @@ namespace PrisaDex
 
             var navigationParameters = new NavigationParameters { { "DeviceSettings", deviceSettings } };
 
-            regionManager.RequestNavigate("DeviceSettingsTabRegion", "F71TeslameterSettingsView", NavigationUtility.Callback, navigationParameters);
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, "F71TeslameterSettingsView", NavigationUtility.Callback, navigationParameters);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using FluentValidation.Results;
+using PrisaDex.MCSPlatform;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.Views;
 using PrisaDex.ViewModels;
@@ -72,7 +73,7 @@ namespace PrisaDex
         {
             var navigationParameters = new NavigationParameters();
             navigationParameters.Add(nameof(DeviceSettings), deviceSettings);
-            regionManager.RequestNavigate(@"DeviceSettingsTabRegion", nameof(ManualFieldDriverSettingsView),
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, nameof(ManualFieldDriverSettingsView),
                                           NavigationUtility.Callback, navigationParameters);
         }
 

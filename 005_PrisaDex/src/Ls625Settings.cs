@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
+using PrisaDex.MCSPlatform;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.PrismExtensions;
@@ -195,7 +196,7 @@ namespace PrisaDex
 
             // The view resolves the settings object from the "DeviceSettings" navigation
             // parameter, so this key must match Ls625SettingsViewModel.OnNavigatedTo.
-            regionManager.RequestNavigate("DeviceSettingsTabRegion", "Ls625SettingsView",
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, "Ls625SettingsView",
                 NavigationUtility.Callback, ls625SettingsParameter);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator;
+using PrisaDex.MCSPlatform;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.PrismExtensions;
@@ -142,7 +143,7 @@ namespace PrisaDex.Zalsalix
             logger.Log("Show settings for ZALSALIX", Category.Debug);
 
             var navigationParameters = new NavigationParameters { { "DeviceSettings", deviceSettings } };
-            regionManager.RequestNavigate("DeviceSettingsTabRegion", "Ls737SettingsView", NavigationUtility.Callback, navigationParameters);
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, "Ls737SettingsView", NavigationUtility.Callback, navigationParameters);
         }
 
         /// <summary>

@@ -151,7 +151,7 @@ namespace PrisaDex.Services
 
         public bool ImportDialog(object owner, out FieldControlConfiguration importedConfiguration)
         {
-            if (commonDialogService.ShowOpenFileDialog(owner, null, "cfg", "Field configuration files (*.cfg)|*.cfg", null, out var selectedFilePath))
+            if (commonDialogService.ShowOpenFileDialog(owner, null, FieldControlConfigurationManager.ConfigurationFileExtension, FieldControlConfigurationManager.ConfigurationFileFilter, null, out var selectedFilePath))
             {
                 try
                 {
@@ -187,7 +187,7 @@ namespace PrisaDex.Services
 
         public bool ExportDialog(object owner, FieldControlConfiguration configurationToExport)
         {
-            if (!commonDialogService.ShowSaveFileDialog(owner, configurationToExport.SourceFilePath, "cfg", "Field configuration files (*.cfg)|*.cfg", true, out var selectedFilePath))
+            if (!commonDialogService.ShowSaveFileDialog(owner, configurationToExport.SourceFilePath, FieldControlConfigurationManager.ConfigurationFileExtension, FieldControlConfigurationManager.ConfigurationFileFilter, true, out var selectedFilePath))
             {
                 return false;
             }

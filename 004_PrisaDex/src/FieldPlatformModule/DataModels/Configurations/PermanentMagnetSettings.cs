@@ -1,6 +1,7 @@
 namespace PrisaDex
 {
     using FluentValidation.Results;
+    using MCSPlatform;
     using MCSPlatformCommon.Interfaces;
     using MCSPlatformCommon.Settings;
     using MLInfrastructure;
@@ -80,7 +81,7 @@ namespace PrisaDex
             {
                 { "DeviceSettings", deviceSettings }
             };
-            regionManager.RequestNavigate("DeviceSettingsTabRegion", "PermanentMagnetSettingsView", NavigationUtility.Callback, navigationParameters);
+            regionManager.RequestNavigate(RegionNames.DeviceSettingsTabRegion, "PermanentMagnetSettingsView", NavigationUtility.Callback, navigationParameters);
         }
 
 #pragma warning disable CS0108 // Member hides inherited member
