@@ -3361,7 +3361,7 @@ namespace PrisaDex
         /// </summary>
         private void Timer_OnTick(object sender, EventArgs e)
         {
-            // RED-11304 There are some issues when the field is ramping. The current theory is that
+            // There are some issues when the field is ramping. The current theory is that
             // a fresh Timer_OnTick event fires before the previous one completes and we start
             // stomping on calls midway. For now the effort is to allow queued requests to indeed
             // queue/wait until the issues are better understood.

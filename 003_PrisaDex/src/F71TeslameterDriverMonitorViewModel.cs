@@ -763,7 +763,7 @@ namespace PrisaDex
                 {
                     fieldControlState = state;
 
-                    // BUGFIX #2266 Updating of field control state in monitor pane displays state based on actual
+                    // Updating of field control state in monitor pane displays state based on actual
                     // control state regardless of whether the monitor indicates the sample pane as Connected.
                     // If we are changing monitor panes, RefreshTimer.IsEnabled is false during the startup phase.
                     if (this.monitorPaneTemplate.RefreshTimer.IsEnabled)

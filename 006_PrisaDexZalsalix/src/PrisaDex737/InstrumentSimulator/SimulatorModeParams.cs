@@ -78,7 +78,7 @@ namespace PrisaDex.Zalsalix.PrisaDex737.InstrumentSimulator
         public double SaturationFieldInGauss { get; set; }
 
         [DataMember]
-        public bool ForceDecryptionErrorOnGetDiagnosticQuery { get; set; }//RW-6317 To Test VsmControllerErrorDetectionStateMachine
+        public bool ForceDecryptionErrorOnGetDiagnosticQuery { get; set; }//To Test VsmControllerErrorDetectionStateMachine
 
         /// <summary>
         /// Shallow copy; every member is a value type or enum, so the copy shares no mutable state
