@@ -1031,7 +1031,7 @@ namespace PrisaDex
                 if (IsSimulated)
                 {
                     // In simulation the temperature is a fixed value.
-                    return 21.2;
+                    return F71TeslameterSimulator.BaseTemperatureInC;
                 }
 
                 return Query<double>("FETCh:TEMPerature?");
@@ -2871,8 +2871,7 @@ namespace PrisaDex
         private void QueryOptionCard()
         {
             // The option card is present only when the reply is exactly "1".
-            var hasFieldControlResponse = Query("CAL:OPTion?") == "1";
-            HasFieldControl = hasFieldControlResponse;
+            HasFieldControl = Query("CAL:OPTion?") == "1";
         }
 
         private void ThrowIfNoFieldControl()
@@ -3070,8 +3069,7 @@ namespace PrisaDex
         /// </summary>
         private void ApplySettings()
         {
-            // ReSharper disable once RedundantCast
-            var errorMask = (ScpiUtilities.StandardEventStatusRegister)(int)ScpiUtilities.StandardEventStatusRegister.CommandExecutionError;
+            var errorMask = ScpiUtilities.StandardEventStatusRegister.CommandExecutionError;
             Write("*ESE " + (int)errorMask);
 
             if (F71Settings.ApplyFieldUnits)
@@ -3211,10 +3209,10 @@ namespace PrisaDex
                 return;
 
             if (controlConfiguration.Gain.HasValue)
-                Gain = (double)controlConfiguration.Gain.Value;
+                Gain = controlConfiguration.Gain.Value;
 
             if (controlConfiguration.Integral.HasValue)
-                Integral = (double)controlConfiguration.Integral.Value;
+                Integral = controlConfiguration.Integral.Value;
 
             if (F71Settings.ApplyVoltageLimit)
                 VoltageLimit = F71Settings.VoltageLimitInVolts;
@@ -3363,7 +3361,7 @@ namespace PrisaDex
         /// </summary>
         private void Timer_OnTick(object sender, EventArgs e)
         {
-            // RED-11304 There are some issues when the field is ramping. The current theory is that
+            // There are some issues when the field is ramping. The current theory is that
             // a fresh Timer_OnTick event fires before the previous one completes and we start
             // stomping on calls midway. For now the effort is to allow queued requests to indeed
             // queue/wait until the issues are better understood.
