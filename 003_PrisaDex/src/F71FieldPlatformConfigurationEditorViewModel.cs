@@ -589,8 +589,9 @@ namespace PrisaDex
             get => WorkingModel.RampRateInVoltsPerSecond ?? rampRateInVoltsPerSec;
             set
             {
-                // SetProperty compares against the local field, not the model. A value equal to
-                // the field is ignored even when the model holds a different value.
+                // The field first takes the value shown, so SetProperty compares against the
+                // model's stored rate when there is one.
+                rampRateInVoltsPerSec = RampRateInVoltsPerSec;
                 if (SetProperty(ref rampRateInVoltsPerSec, value))
                 {
                     WorkingModel.RampRateInVoltsPerSecond = value;
@@ -608,6 +609,8 @@ namespace PrisaDex
             get => WorkingModel.SettleTimeInSeconds ?? settleTimeInSeconds;
             set
             {
+                // As with the ramp rate, the value shown is what the new value is compared with.
+                settleTimeInSeconds = SettleTimeInSeconds;
                 if (SetProperty(ref settleTimeInSeconds, value))
                 {
                     WorkingModel.SettleTimeInSeconds = value;
@@ -1265,21 +1268,20 @@ namespace PrisaDex
                         "Linearization calculated and the field configuration has been updated.";
                 }
             }
-            catch (InvalidOperationException e)
+            catch (Exception e) when (!(e is OperationCanceledException))
             {
                 exception = e;
                 State = LinearizationUtilityState.Error;
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 State = LinearizationUtilityState.Canceled;
                 ProgressCallback(new LinearizationProgress(0, "Operation canceled", step));
                 logger.Log("Linearization task canceled", Category.Info, Priority.None);
             }
 
-            // This runs on completion, on cancel and on InvalidOperationException, so the global
-            // execution lock is released on those paths. Any other exception type leaves the
-            // method before this line.
+            // This runs on completion, on cancel and on any failure, so the global execution lock
+            // is always released.
             globalExecutionService.NotifyFinishingExecution(Owner, this);
 
             // The source is disposed and nulled only after the engine has finished with its token.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using MCSPlatformCommon.Settings;
 using PrisaDex.Linearization;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.Tests.Host;
@@ -44,6 +45,13 @@ namespace PrisaDex.Tests.F71
             Assert.Contains(Editor.WorkingModel.Errors, e => e.Message == "Max field setpoint is required");
             MakeConfiguration();
             Assert.False(Editor.WorkingModel.HasErrors);
+            // A rate and settle time read from a file give way to entries equal to the editor's defaults.
+            host.Do($"set {Utility} WorkingModel.RampRateInVoltsPerSecond 20");
+            host.Do($"set {Utility} WorkingModel.SettleTimeInSeconds 10");
+            host.Do($"set {Utility} RampRateInVoltsPerSec 3");
+            host.Do($"set {Utility} SettleTimeInSeconds 60");
+            Assert.Equal(3, Editor.WorkingModel.RampRateInVoltsPerSecond);
+            Assert.Equal(60, Editor.WorkingModel.SettleTimeInSeconds);
 
             host.Do($"call {Utility} SaveCommand");
             Assert.True(File.Exists(UserFile));
@@ -74,6 +82,14 @@ namespace PrisaDex.Tests.F71
             MakeConfiguration();
             host.Do($"set {Utility} SettleTimeInSeconds 0.3");
             host.Do($"set {Utility} RampRateInVoltsPerSec 20");
+            // A meter that stops answering ends the sweep in error and frees the utility for the next one.
+            var replies = ((SimulatorSettings)host.Device<F71TeslameterDriver>("f71").Settings.Interfaces[0]).SimulatedCommands;
+            var slewRate = replies["SOURce:FIELd:SLEW?"];
+            replies.Remove("SOURce:FIELd:SLEW?");
+            host.Do($"call {Utility} StartLinearizationCommand");
+            TestHost.WaitFor(() => Editor.State != LinearizationUtilityState.Running);
+            Assert.Equal(LinearizationUtilityState.Error, Editor.State);
+            replies["SOURce:FIELd:SLEW?"] = slewRate;
 
             host.Do($"call {Utility} StartLinearizationCommand");
 
