@@ -256,7 +256,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:AOUT:SFACtor {value}");
+                Write(FormattableString.Invariant($"SOURce:AOUT:SFACtor {value}"));
             }
         }
 
@@ -291,7 +291,7 @@ namespace PrisaDex
 
                     return;
                 }
-                Write($"SOURce:AOUT:BASEline {value.Value}");
+                Write(FormattableString.Invariant($"SOURce:AOUT:BASEline {value.ConvertTo(FieldUnits).Value}"));
             }
         }
 
@@ -570,7 +570,7 @@ namespace PrisaDex
                         Simulator.ManualRange = tmp.Value.Value;
                     return;
                 }
-                Write($"SENSe:RANGe {value.Value}");
+                Write(FormattableString.Invariant($"SENSe:RANGe {value.ConvertTo(FieldUnits).Value}"));
             }
         }
 
@@ -604,7 +604,7 @@ namespace PrisaDex
                         Simulator.RelativeBaseline = tmp.Value.Value;
                     return;
                 }
-                Write($"SENSe:RELative:BASEline {value.Value}");
+                Write(FormattableString.Invariant($"SENSe:RELative:BASEline {value.ConvertTo(FieldUnits).Value}"));
             }
         }
         
@@ -723,7 +723,7 @@ namespace PrisaDex
                         Simulator.ManualCompensationTemperatureInCelsius = valueCelsius.Value.Value;
                     return;
                 }
-                Write($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}");
+                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {valueCelsius.Value}"));
             }
         }
 
@@ -752,7 +752,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:TCOMpensation:MTEMperature {value}");
+                Write(FormattableString.Invariant($"SENSe:TCOMpensation:MTEMperature {value}"));
             }
         }
 
@@ -915,7 +915,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:LPASs:CUToff {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:LPASs:CUToff {value}"));
             }
         }
 
@@ -944,7 +944,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:HPASs:CUToff {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:HPASs:CUToff {value}"));
             }
         }
 
@@ -973,7 +973,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SENSe:FILTer:BPASs:CENTer {value}");
+                Write(FormattableString.Invariant($"SENSe:FILTer:BPASs:CENTer {value}"));
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:GAIN {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:GAIN {value}"));
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:INTegral {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:INTegral {value}"));
             }
         }
 
@@ -1411,7 +1411,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:VLIMit {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:VLIMit {value}"));
             }
         }
 
@@ -1436,7 +1436,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:SLEW {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:SLEW {value}"));
             }
         }
 
@@ -1467,7 +1467,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"SOURce:FIELd:CLLoop:RAMPrate {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:RAMPrate {value}"));
             }
         }
 
@@ -1522,7 +1522,7 @@ namespace PrisaDex
 
                 // Clear errors
                 var _ = StandardEventStatus;
-                Write($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:CLLoop:SETPoint {valueInDeviceUnits.Value}"));
 
                 if (!FieldControlEnabled)
                     return;
@@ -1571,7 +1571,7 @@ namespace PrisaDex
                 // Empty criteria have zero times, so IsSettleDisabled is true. An open-loop ramp
                 // ends as soon as RampDone is seen, with no field settling.
                 activeSettleCriteria = new FieldSettleCriteria();
-                Write($"SOURce:FIELd:OPLoop:VOLTage {value}");
+                Write(FormattableString.Invariant($"SOURce:FIELd:OPLoop:VOLTage {value}"));
 
                 isFieldRamping = true;
                 UpdateStoredFieldControlState(FieldControlState.Ramping);
@@ -2017,10 +2017,10 @@ namespace PrisaDex
             {
                 return new AllAxesFields
                 {
-                    Magnitude = new Field(double.Parse(values[0]), LastFieldUnits),
-                    X = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[2]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[3]), LastFieldUnits)
+                    Magnitude = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    X = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return BuildNaNResult();
@@ -2101,9 +2101,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2220,9 +2220,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2271,9 +2271,9 @@ namespace PrisaDex
                 return new AllAxesFields
                 {
                     Magnitude = nanField,
-                    X = new Field(double.Parse(values[0]), LastFieldUnits),
-                    Y = new Field(double.Parse(values[1]), LastFieldUnits),
-                    Z = new Field(double.Parse(values[2]), LastFieldUnits)
+                    X = new Field(double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Y = new Field(double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits),
+                    Z = new Field(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), LastFieldUnits)
                 };
             }
             return new AllAxesFields
@@ -2357,9 +2357,9 @@ namespace PrisaDex
             {
                 return new AllAxesCrestFactors
                 {
-                    X = double.Parse(values[0]),
-                    Y = double.Parse(values[1]),
-                    Z = double.Parse(values[2])
+                    X = double.Parse(values[0], System.Globalization.CultureInfo.InvariantCulture),
+                    Y = double.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture),
+                    Z = double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture)
                 };
             }
             var nanField = double.NaN;
@@ -2736,7 +2736,7 @@ namespace PrisaDex
             ThrowIfNotConnected();
             ThrowIfNoFieldControl();
 
-            Write($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}");
+            Write(FormattableString.Invariant($"CAL:OPTion:FCONTrol:LCURve:POINt {fieldInOersted},{voltageInVolts},{curvature}"));
         }
 
         T IF71TeslameterDriver.Query<T>(string fmt, params object[] args) => base.Query<T>(fmt, args);
@@ -2999,7 +2999,7 @@ namespace PrisaDex
             var mode = qualifierModes[responses[0]];
 
             double temp;
-            if (!double.TryParse(responses[1], out temp))
+            if (!double.TryParse(responses[1], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out temp))
             {
                 throw new InstrumentCommunicationException(Name,
                                                             "Unexpected response to the SENSe:QUALifier:THReshold? query. Response = \"" +
@@ -3010,7 +3010,7 @@ namespace PrisaDex
                 return new QualifierThreshold(mode, new Field(temp, LastFieldUnits), null);
             }
 
-            if (!double.TryParse(responses[2], out var temp2))
+            if (!double.TryParse(responses[2], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var temp2))
             {
                 throw new InstrumentCommunicationException(Name,
                                                             "Unexpected response to the SENSe:QUALifier:THReshold? query. Response = \"" +
@@ -3029,14 +3029,14 @@ namespace PrisaDex
             // This is a reverse lookup by enum value. Over and Under send only the lower limit.
             // Every other mode sends both.
             var mode = qualifierModes.FirstOrDefault(kvp => kvp.Value == value.ThresholdMode).Key;
-            var lower = value.LowerThresholdField.Value.ToString();
+            var lower = value.LowerThresholdField.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (value.ThresholdMode == QualifierThresholdMode.Over || value.ThresholdMode == QualifierThresholdMode.Under)
             {
                 Write($"{QualifierThresholdScpi} {mode},{lower}");
             }
             else
             {
-                var upper = value.UpperThresholdField.Value.ToString();
+                var upper = value.UpperThresholdField.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 Write($"{QualifierThresholdScpi} {mode},{lower},{upper}");
             }
         }
@@ -3126,13 +3126,18 @@ namespace PrisaDex
             if (F71Settings.ApplyBandPassFilterCenterFrequency)
                 BandPassFilterCenterFrequency = F71Settings.BandPassFilterCenterFrequency;
 
-            if (F71Settings.IsCustomConfiguration)
+            // Control settings throw without field control, so a meter without the option card
+            // skips them.
+            if (HasFieldControl)
             {
-                ApplyCustomControlConfiguration();
-            }
-            else
-            {
-                ApplyPreDefinedControlConfiguration();
+                if (F71Settings.IsCustomConfiguration)
+                {
+                    ApplyCustomControlConfiguration();
+                }
+                else
+                {
+                    ApplyPreDefinedControlConfiguration();
+                }
             }
 
             if (F71Settings.ApplyAnalogOutputSource)

@@ -38,6 +38,13 @@ namespace PrisaDex.Tests.F71
             Assert.Equal("Qualifier", host.Do("get f71 DigitalOutput1Function"));
             // Not marked to apply: the meter keeps its own mode.
             Assert.Equal("Dc", host.Do("get f71 MeasurementMode"));
+
+            // A meter without the field control option connects and measures; control stays refused.
+            host.Do("add F71Teslameter bare ApplyCustomGain=true");
+            ((SimulatorSettings)host.Device<F71TeslameterDriver>("bare").Settings.Interfaces[0]).SimulatedCommands["CAL:OPTion?"] = "0";
+            host.Do("connect bare");
+            Assert.InRange(host.Device<F71TeslameterDriver>("bare").Field.Value.Value, -1e-4, 1e-4);
+            Assert.Throws<InvalidOperationException>(() => host.Do("get bare Gain"));
         }
 
         [Fact]
