@@ -285,6 +285,7 @@ namespace PrisaDex
             // Each property is assigned through its setter, so the copy refreshes its matching
             // list and revalidates once per changed value.
             var copy = (FieldControllerSettings)base.Copy();
+            copy.IsCustomConfiguration = this.IsCustomConfiguration;
             copy.ApplyCustomMaxFieldSetpointInGauss = this.ApplyCustomMaxFieldSetpointInGauss;
             copy.CustomMaxFieldSetpointInGauss = this.CustomMaxFieldSetpointInGauss;
             copy.MagnetPowerSupply = this.MagnetPowerSupply;
@@ -309,6 +310,7 @@ namespace PrisaDex
             var value = other as FieldControllerSettings;
             return value != null &&
                    base.Equals(other) &&
+                   this.IsCustomConfiguration == value.IsCustomConfiguration &&
                    this.ApplyCustomMaxFieldSetpointInGauss == value.ApplyCustomMaxFieldSetpointInGauss &&
                    MathHelper.AreEqual(this.CustomMaxFieldSetpointInGauss, value.customMaxFieldSetpointInGauss) &&
                    this.MagnetPowerSupply == value.MagnetPowerSupply &&

@@ -79,6 +79,13 @@ namespace PrisaDex.Tests.Ls737
             Assert.Equal(settings, copy);
             copy.ThrowOnPacketCommunicationFailure = false;
             Assert.NotEqual(settings, copy);
+
+            // A choice of a predefined configuration is copied, and a change of it is seen.
+            ((Ls737Settings)settings).IsCustomConfiguration = false;
+            copy = (Ls737Settings)settings.Copy();
+            Assert.Equal(settings, copy);
+            copy.IsCustomConfiguration = true;
+            Assert.NotEqual(settings, copy);
         }
     }
 }
