@@ -897,11 +897,13 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// Goes through the property setters so validation and notifications run. Settle criteria
-        /// are copied directly, so the later RaiseAllPropertyChanged covers the bands.
+        /// Goes through the property setters so validation and notifications run. Settle criteria,
+        /// gain and integral are set on the model directly, so the later RaiseAllPropertyChanged
+        /// covers them.
         /// </summary>
         private void RevertToSavedValues()
         {
+            this.Teslameter = this.savedModel.MagnetConfiguration.Teslameter;
             this.PowerSupply = this.savedModel.MagnetConfiguration.PowerSupply;
             this.Magnet = this.savedModel.MagnetConfiguration.Magnet;
             this.PoleCap = this.savedModel.MagnetConfiguration.PoleCap;
@@ -911,8 +913,10 @@ namespace PrisaDex
             this.MaximumRampRateInUnitsPerSecond = Field.Gauss(this.savedModel.MaxRampRateInGaussPerSecond);
             // A copy, so later edits to the bands do not change the snapshot.
             this.WorkingModel.SettleCriteria = this.savedModel.SettleCriteria.Copy();
-            this.Gain = this.savedModel.Gain.GetValueOrDefault();
-            this.Integral = this.savedModel.Integral.GetValueOrDefault();
+            // Assigned on the model, so an unset saved gain or integral stays unset (the setters
+            // would store 0 and leave the configuration dirty).
+            this.WorkingModel.Gain = this.savedModel.Gain;
+            this.WorkingModel.Integral = this.savedModel.Integral;
             this.Comment = this.savedModel.Comment;
             this.linearizationExtensionViewModel?.RevertConfiguration(this.savedModel);
         }
@@ -947,7 +951,9 @@ namespace PrisaDex
             this.configurationManager.DeleteFile(this.WorkingModel.SourceFilePath, registrationType);
             this.RefreshFilteredCollection(true);
 
-            if (this.SelectedConfiguration == null)
+            // The selection setter ignores null, so the first entry is selected once the deleted
+            // one is gone from the list.
+            if (this.GetConfiguration(name, registrationType) == null)
             {
                 if (this.FilteredCollection?.Count > 0)
                 {

@@ -100,6 +100,26 @@ namespace PrisaDex.Tests.FieldPlatform
         }
 
         [Fact]
+        public void The_editor_moves_off_a_deleted_configuration_and_reverts_a_changed_teslameter()
+        {
+            using var host = new TestHost();
+            var editor = host.App.Container.Resolve<FieldPlatformConfigurationEditorViewModel>();
+            editor.OnNavigatedTo(null);
+            editor.CreateNewConfigurationToSharedCommand.Execute(null);
+            Assert.Equal(RegistrationTypes.SharedRegistration, editor.SelectedConfiguration.RegistrationType);
+
+            editor.DeleteCommand.Execute(null);
+            Assert.Same(editor.FilteredCollection.Single(), editor.SelectedConfiguration);
+
+            var teslameter = editor.Teslameter;
+            editor.Teslameter = "F71";
+            host.Do("answer Yes");
+            editor.CancelModificationsCommand.Execute(null);
+            Assert.Equal(teslameter, editor.Teslameter);
+            Assert.False(editor.IsDirty);
+        }
+
+        [Fact]
         public void An_unreadable_file_is_skipped_by_the_rescan()
         {
             using var host = new TestHost();
