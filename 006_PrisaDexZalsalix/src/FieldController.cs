@@ -224,16 +224,19 @@ namespace PrisaDex.Zalsalix
             // Runs the same checks as GoToField. A validation error is thrown synchronously, not
             // through the returned task.
             StartRampIfParametersAreValid(fieldInPreferredUnits, fieldRampRateInPreferredUnitsPerSecond, fieldRampMode);
-            cancellationTokenRegistration = cancellationToken.Register(Canceled);
 
             // The pause and token are stored in fields, so only one asynchronous ramp can be
             // pending at a time.
             pauseTimeForAsync = pauseTimeAfterRampDone;
             cancellationTokenForAsync = cancellationToken;
-            // The task source is created after the ramp starts.
+            // The task source is created after the ramp starts and before the token is registered,
+            // so a token already cancelled cancels it. Its task is kept, because cancelling clears
+            // the field.
             taskCompletionSource = new TaskCompletionSource<GoToFieldResult>();
-            
-            return taskCompletionSource.Task;
+            var task = taskCompletionSource.Task;
+            cancellationTokenRegistration = cancellationToken.Register(Canceled);
+
+            return task;
         }
 
         public void SetFieldManualRangeNumber(int range)

@@ -38,7 +38,7 @@ namespace PrisaDex.Zalsalix
         private IDataReceivedEventGenerator dataReceivedEventGenerator;
         private ILogger logger;
         private FieldUnits preferredFieldUnits;
-        private VsmControllerMeasurement latestVsmControllerMeasurement;
+        private volatile VsmControllerMeasurement latestVsmControllerMeasurement;
         private CancellationTokenSource cancellationTokenSource;
         private Exception exception;
         private string fieldControlErrorMessage;
@@ -458,10 +458,17 @@ namespace PrisaDex.Zalsalix
 
         public VsmControllerMeasurement GetLatestVsmControllerMeasurement()
         {
-            // Blocks by polling until the first measurement event arrives; there is no timeout, so
-            // if no measurement is ever delivered this call never returns.
+            // Blocks by polling until the first measurement event arrives, for at most the
+            // communication timeout.
+            var waitStart = DateTime.UtcNow;
             while (latestVsmControllerMeasurement == null)
             {
+                if ((DateTime.UtcNow - waitStart).TotalMilliseconds > VsmControllerConfiguration.CommunicationTimeoutMilliseconds)
+                {
+                    throw new InstrumentCommunicationException(SerialPortCommunicator.InstrumentName,
+                        $"No measurement from the controller within {VsmControllerConfiguration.CommunicationTimeoutMilliseconds} ms.");
+                }
+
                 Thread.Sleep(1);
             }
 

@@ -6,8 +6,8 @@ using System.Diagnostics;
 namespace PrisaDex.Zalsalix
 {
   /// <summary>
-  /// Turns each stream packet into a VsmControllerMeasurement, raises Updating, logs it, raises
-  /// Updated, then stores it as CurrentVsmControllerMeasurement.
+  /// Turns each stream packet into a VsmControllerMeasurement, raises Updating, logs it, stores it
+  /// as CurrentVsmControllerMeasurement, then raises Updated.
   /// </summary>
   public class VsmControllerMonitor : IVsmControllerMonitor
   {
@@ -112,11 +112,9 @@ namespace PrisaDex.Zalsalix
       var logEventElapsed = swTotal.ElapsedMilliseconds - updatingEventElapsed;
       measurementLogger.Log(retrievedVsmControllerMeasurement);
 
-      OnVsmControllerMeasurementUpdated(new VsmControllerMeasurementEventArgs(retrievedVsmControllerMeasurement));
-
-      // Assigned only after both events, so Updated handlers still read the previous measurement
-      // here.
+      // Assigned before Updated, so Updated handlers read this measurement as the current one.
       CurrentVsmControllerMeasurement = retrievedVsmControllerMeasurement;
+      OnVsmControllerMeasurementUpdated(new VsmControllerMeasurementEventArgs(retrievedVsmControllerMeasurement));
       var totalElapsed = swTotal.ElapsedMilliseconds;
       // Only a new maximum is logged, so the debug log grows only when a packet takes longer than
       // every earlier one.

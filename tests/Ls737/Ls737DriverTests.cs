@@ -37,10 +37,17 @@ namespace PrisaDex.Tests.Ls737
         [Fact]
         public void Connect_streams_measurements_into_the_readings_and_channels_and_disconnect_stops()
         {
+            var currentWhenUpdated = new List<bool>();
+            Vsm.VsmControllerMeasurementUpdated += (sender, e) =>
+            {
+                lock (currentWhenUpdated) currentWhenUpdated.Add(Vsm.CurrentVsmControllerMeasurement == e.VsmControllerMeasurement);
+            };
             host.Do("connect vsm");
 
             var first = Vsm.GetLatestVsmControllerMeasurement();
             TestHost.WaitFor(() => Vsm.GetLatestVsmControllerMeasurement() != first);
+            // An Updated handler finds the new measurement already current.
+            lock (currentWhenUpdated) Assert.All(currentWhenUpdated, Assert.True);
             Assert.Equal("OK", host.Do("get vsm FieldControlState"));
             Assert.Equal("0 T", host.Do("get vsm FieldSetPoint"));
             Assert.InRange(Vsm.Field.Value.Value, -1e-4, 1e-4);
@@ -85,6 +92,11 @@ namespace PrisaDex.Tests.Ls737
             var result = await Vsm.GoToFieldAsync(-0.01, FieldRampMode.NoOvershoot, 0.2, CancellationToken.None);
             Assert.Equal(-0.01, result.FinishSetpointInPreferredUnits, 6);
             Assert.Equal(FieldRampMode.NoOvershoot, result.FieldRampMode);
+
+            // A move on a token that is already cancelled ends cancelled.
+            var cancelled = Vsm.GoToFieldAsync(0.01, FieldRampMode.Normal, 0, new CancellationToken(true));
+            TestHost.WaitFor(() => cancelled.IsCompleted);
+            Assert.True(cancelled.IsCanceled);
         }
 
         [Fact]
