@@ -454,25 +454,35 @@ namespace PrisaDex.Zalsalix
             else if (taskCompletionSource != null && !cancellationTokenForAsync.IsCancellationRequested)
             {
                 exception = ex;
+                // This move's task source, result, pause and token are handed on, so a move started
+                // during the pause is neither completed in its place nor changes them.
+                var source = taskCompletionSource;
+                var result = goToFieldResult;
+                var pause = pauseTimeForAsync;
+                var token = cancellationTokenForAsync;
                 // The pause is waited in the background, so the state change is not held up by it.
-                Task.Run(() => packetWaiter.WaitAsync(pauseTimeForAsync, cancellationTokenForAsync)
-                    .ContinueWith(FinishGoToFieldAsync, cancellationTokenForAsync), cancellationTokenForAsync);
+                Task.Run(() => packetWaiter.WaitAsync(pause, token)
+                    .ContinueWith(waited => FinishGoToFieldAsync(source, result, ex), token), token);
             }
         }
 
-        private void FinishGoToFieldAsync(Task obj)
+        private void FinishGoToFieldAsync(TaskCompletionSource<GoToFieldResult> source, GoToFieldResult result, Exception ex)
         {
-            if (exception == null)
+            if (ex == null)
             {
-                // exception is the shared field that FinishMove set.
-                taskCompletionSource.SetResult(goToFieldResult);
+                source.TrySetResult(result);
             }
             else
             {
-                taskCompletionSource.SetException(exception);
+                source.TrySetException(ex);
             }
-            taskCompletionSource = null;
-            DisposeCancellationTokenRegistration();
+
+            // A move started during the pause keeps its own task source and registration.
+            if (taskCompletionSource == source)
+            {
+                taskCompletionSource = null;
+                DisposeCancellationTokenRegistration();
+            }
         }
 
         private void StateController_StateChanged(object sender, FieldControlStateChangedEventArgs e)
@@ -490,6 +500,13 @@ namespace PrisaDex.Zalsalix
 
         private void StateController_FieldSettled(object sender, FieldSettledEventArgs e)
         {
+            // The state is OK before this is raised, so a new move may already be ramping; the
+            // settle then belongs to the move it replaced, and must not finish the new one.
+            if (FieldControlState != MCSPlatformCommon.Drivers.FieldControlState.OK)
+            {
+                return;
+            }
+
             FinishMove(fieldControlErrorDetector.DetermineFieldControlException(DestinationSetpointInPreferredUnits, PreferredUnits, e.IsTimeout), e.IsTimeout);
         }
 
