@@ -453,7 +453,6 @@ namespace PrisaDex.Zalsalix
             }
             else if (taskCompletionSource != null && !cancellationTokenForAsync.IsCancellationRequested)
             {
-                exception = ex;
                 // This move's task source, result, pause and token are handed on, so a move started
                 // during the pause is neither completed in its place nor changes them.
                 var source = taskCompletionSource;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -460,10 +461,10 @@ namespace PrisaDex.Zalsalix
         {
             // Blocks by polling until the first measurement event arrives, for at most the
             // communication timeout.
-            var waitStart = DateTime.UtcNow;
+            var waited = Stopwatch.StartNew();
             while (latestVsmControllerMeasurement == null)
             {
-                if ((DateTime.UtcNow - waitStart).TotalMilliseconds > VsmControllerConfiguration.CommunicationTimeoutMilliseconds)
+                if (waited.ElapsedMilliseconds > VsmControllerConfiguration.CommunicationTimeoutMilliseconds)
                 {
                     throw new InstrumentCommunicationException(SerialPortCommunicator.InstrumentName,
                         $"No measurement from the controller within {VsmControllerConfiguration.CommunicationTimeoutMilliseconds} ms.");
